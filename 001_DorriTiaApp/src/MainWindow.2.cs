@@ -1,0 +1,411 @@
+using DorriTia.Core;
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Graphics;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using UiColor = Windows.UI.Color;
+using UiStorageFolder = Windows.Storage.StorageFolder;
+using WinRT.Interop;
+
+namespace DorriTia.App;
+
+public sealed partial class MainWindow : Window
+{
+internal async void RunAiProfileDiagnostics()
+    {
+        var output=Path.Combine(AppContext.BaseDirectory,"diagnostics","ai-profiles");
+        var results=new List<object>();Window? fixture=null;
+        try
+        {
+            // The diagnostics overwrite settings and the library, so they refuse to run unless the
+            // settings store root is the isolated profile folder under the diagnostics output.
+            Assert(Path.GetFullPath(settingsStore.Root).Equals(Path.Combine(output,"profile"),StringComparison.OrdinalIgnoreCase),"AI profile checks require isolated data");
+            Directory.CreateDirectory(output);
+            settings=new(){Theme="Light",Language="nl",Shortcuts=[],AfterCapture=[new("Save")],EnableOcr=false,PopupAutoClose=false,StorageFolder=Path.Combine(output,"captures")};
+            var baseAi=(AiOptions)settings;baseAi.AiModel="fixture-base";baseAi.AiEndpoint="https://base.example.test/v1/chat/completions";baseAi.ProtectedApiKey=SettingsStore.Protect("fixture-base-key");
+            Workflow.Migrate(settings);hotkeys.Apply([]);l.Language="nl";
+            loadAiModels=(_,_)=>Task.FromResult(new List<string>{"fixture-work","fixture-private"});
+            settingsDraft=Clone(settings);page="Settings";settingsTab="AiSettings";BuildShell();await Settle();
+            string workId="",copyId="";
+            await Run("Add AI profile, set connection/model/context and preserve unsaved edits on switching",async()=>
+            {
+                await Click(settingsTab!);await Click("AddAiProfile");
+                Assert(settingsDraft!.AiProfiles.Count==2&&settingsDraft.PasteAiProfileId==settingsDraft.AiProfiles[1].Id,"new profile is not persisted and assigned");
+                editingAiProfileId=settingsDraft.AiProfiles[1].Id;Type(GetChild<TextBox>("ProfileName")!,"Werk fixture");await Click(settingsTab!);await Click("AiSettings");
+                Assert(settingsDraft.AiProfiles[1].Name=="Werk fixture"&&page=="AiSettings","AI settings draft was discarded");
+                GetChild<ComboBox>("Provider")!.SelectedIndex=1;GetChild<TextBox>("Endpoint")!.Text="http://127.0.0.1:18081/v1/chat/completions";GetChild<ComboBox>("Model")!.Text="fixture-chat";
+                GetChild<TextBox>("AiFolderContext")!.Text="Gebruik projecten en onderwerpen.";Pass();
+            });
+            await Run("Duplicate, rename and choose default profile, then persist",async()=>
+            {
+                await Click("DuplicateRecordingProfile");Type(GetChild<TextBox>("ProfileName")!,"Reserve");
+                copyId=settingsDraft!.AiProfiles[2].Id;workId=settingsDraft.AiProfiles[1].Id;
+                await Click("SetDefaultRecordingProfile");await Click("SaveSettings");
+                var saved=settingsStore.Load();settings=saved;
+                Assert(saved.AiProfiles.Count==3&&saved.AiProfiles.Any(p=>p.Id==copyId&&p.Name=="Reserve")&&saved.DefaultAiProfileId==copyId&&saved.AiProfiles[1].Options.AiEndpoint=="http://127.0.0.1:18081/v1/chat/completions","profile settings did not survive save/load");
+                foreach(var c in saved.AiProfiles)
+                {
+                    Assert(c.Options.AiApiKey.Length==0,"plaintext API key present in profile JSON");
+                    foreach(string f in new[]{"EnableAi","AiModel","AiEndpoint","AutoCategorize","PasteAiProfileId","DefaultAiProfileId"}) Assert(!c.Options.Unknown.ContainsKey(f),"flat AI setting was not removed from unknown profile JSON");
+                }
+                page="Library";BuildShell();
+            });
+            await Run("Profile model requests cannot overwrite a newly selected profile",async()=>
+            {
+                page="Settings";settingsTab="AiSettings";BuildShell();await Settle();await Click(settingsTab);
+                var model=GetChild<ComboBox>("Model")!;ModelsCompleted(model,["old-profile"],settingsStore);
+                var target=model.Items.Cast<ModelChoice>().First(c=>c.Id.Equals("fixture-work",StringComparison.OrdinalIgnoreCase));
+                ((Selector)GetChild<ComboBox>("AiProfile")!).SelectedValue=workId;await Settle();
+                Assert(model.Items.Cast<ModelChoice>().All(c=>c.Id!="old-profile")&&settingsDraft!.SelectedAiProfile.Id==workId,"stale profile request changed the new selection");
+                model.SelectedItem=target;((Selector)GetChild<ComboBox>("AiProfile")!).SelectedValue=copyId;await Settle();
+                Assert(settingsDraft.AiProfiles[1].Options.AiModel=="fixture-work","selected model leaked to another existing profile");
+                Pass();
+            });
+            await Run("Shortcut and per-action selectors store independent profile IDs",async()=>
+            {
+                var workSettings=Clone(settings)!;
+                var shortcuts=workSettings.Shortcuts=new(){new(ShortcutAction.CaptureRegion,"","Ctrl+Shift+Alt+Z",AiProfileId:"$sel"),new(ShortcutAction.CaptureFullScreen,"","Ctrl+Shift+Alt+W",AiProfileId:workId)};
+                var removed=workSettings.CaptureMethods[CaptureMethod.DesktopArea].AiProfileId="missing-profile";
+                var beforeAction=Clone(workSettings.AfterCapture.First(c=>c.Action=="AI"))!;
+                workSettings.AfterCapture.First(c=>c.Action=="AI").AiProfileId="$sel";
+                var loaded=WorkflowProfileCoordinator.Load(workSettings,settingsStore);
+                Assert(loaded.Shortcuts[0].AiProfileId=="default"&&loaded.Shortcuts[1].AiProfileId==workId&&loaded.CaptureMethods[CaptureMethod.DesktopArea].AiProfileId=="default"&&WorkflowProfileCoordinator.ValidationWarnings(workSettings)==1,"invalid profile references were not repaired independently");
+                loaded.Shortcuts[0].AiProfileId=loaded.Shortcuts[1].AiProfileId=copyId;loaded.CaptureMethods[CaptureMethod.DesktopArea].AiProfileId=workId;loaded.AfterCapture.First(c=>c.Action=="AI").AiProfileId=copyId;
+                Assert(loaded.CaptureMethods[CaptureMethod.WindowArea].AiProfileId==""&&beforeAction.AiProfileId=="$sel","profile actions shared mutable state");
+                page="Library";pendingAiAction=null;BuildShell();Pass();
+            });
+            await Run("Method profile selection saves and cancel keeps previous assignment",async()=>
+            {
+                page="Settings";settingsTab="Hotkeys";BuildShell();await Settle();
+                var picker=Children<ComboBox>().First(c=>c.Tag is CaptureMethod m&&m==CaptureMethod.DesktopArea);
+                int original=picker.SelectedIndex;
+                ((Selector)picker).SelectedValue=workId;await Settle();
+                Assert(settingsDraft!.CaptureMethods[CaptureMethod.DesktopArea].AiProfileId==workId,"method profile draft was not updated");
+                await Click("SaveSettings");Assert(settingsStore.Load().CaptureMethods[CaptureMethod.DesktopArea].AiProfileId==workId,"method profile was not persisted");
+                page="Settings";settingsTab="Hotkeys";BuildShell();await Settle();
+                picker=Children<ComboBox>().First(c=>c.Tag is CaptureMethod m&&m==CaptureMethod.DesktopArea);
+                ((Selector)picker).SelectedValue="default";await Settle();await Click("Cancel");
+                Assert(settingsStore.Load().CaptureMethods[CaptureMethod.DesktopArea].AiProfileId==workId,"canceled method edit changed the saved assignment");
+                picker.SelectedIndex=original;await Settle();await Click("SaveSettings");
+                Assert(settingsStore.Load().CaptureMethods[CaptureMethod.DesktopArea].AiProfileId=="","method back to default was not persisted");
+                page="Library";BuildShell();Pass();
+            });
+            await Run("Enabling automatic AI asks consent; cancelling does not save",async()=>
+            {
+                await Click(settingsTab!);Toggle("AutoShort",true);SetConfirmDialogResultForTesting(ContentDialogResult.None);
+                await Click("SaveSettings");var afterCancel=settingsStore.Load();
+                Assert(!afterCancel.AfterCapture.Any(c=>c.Action=="Save"&&c.AiProfileId=="work-ai")&&afterCancel.AfterCapture.Any(c=>c.Action=="AI"&&c.AiProfileId==workId),"cancelled consent changed saved settings");
+                page="Settings";settingsTab="AiSettings";BuildShell();await Settle();await Click(settingsTab);Toggle("AutoShort",true);
+                SetConfirmDialogResultForTesting(ContentDialogResult.Primary);await Click("SaveSettings");
+                SetConfirmDialogResultForTesting(null);settings=settingsStore.Load();
+                Assert(settings.AfterCapture.Any(c=>c.Action=="Save"&&c.AiProfileId==workId&&c.Enabled),"confirmed setting was not saved");
+                Pass();
+            });
+            await Run("Compact light/dark profile layout in Dutch, German and French",async()=>
+            {
+                var dark=Clone(settings)!;dark.Theme="Dark";dark.Language="de";settingsStore.Save(dark);settings=dark;ApplyTheme();page="Settings";settingsTab="AiSettings";BuildShell();await Settle();await Click(settingsTab);
+                var picker=GetChild<ComboBox>("AiProfile")!;
+                Assert(picker.Parent is StackPanel field&&Canvas.GetZIndex(field)>0,"profile picker form is not above following controls");
+                double previous=double.MaxValue;Canvas? connection=null;
+                foreach(var name in new[]{"Connection","AiCategories","AiFiling"})
+                {
+                    if(GetChild<TextBlock>(name) is TextBlock title && title.Parent is Panel p && p.Parent is Border card && card.Parent is Canvas c)
+                    {
+                        var point=title.TransformToVisual(c).TransformPoint(default);
+                        Assert(point.Y<previous && card.RenderTransform is TranslateTransform move && Canvas.GetTop(card)+move.Y>=0,$"{name} overlaps or leaves a compact form");
+                        previous=point.Y;if(name=="Connection")connection=c;
+                    }
+                }
+                Assert(connection!=null && GetChild<Button>("TestConnection") is Button test && test.TransformToVisual(connection).TransformPoint(default).Y+36<=connection.ActualHeight,"connection action is not vertically centered inside its card");
+                await Capture("ai-profile-dark-de");
+                var light=Clone(settings)!;light.Theme="Light";light.Language="fr";settingsStore.Save(light);settings=light;ApplyTheme();page="Settings";settingsTab="AiSettings";BuildShell();await Settle();await Click(settingsTab);
+                var french=GetChild<ComboBox>("AiProfile")!;Assert(french.Parent is StackPanel frenchField&&Canvas.GetZIndex(frenchField)>0&&frenchField.TransformToVisual(french.XamlRoot.Content).TransformPoint(default).Y>=0,"French profile hides below viewport");
+                await Capture("ai-profile-light-fr");
+                var nl=Clone(settings)!;nl.Language="nl";settingsStore.Save(nl);settings=nl;page="Library";BuildShell();Pass();
+            });
+            var captured=new Dictionary<string,AppSettings>();
+            using(var handler=new AiProfileFixtureHandler())
+            {
+                analyzeWithAi=(_,profileSettings,_,_)=>{captured[profileSettings.SelectedAiProfile.Id]=Clone(profileSettings)!;return Task.FromResult(true);};
+                var work=settings.AiProfiles.Single(p=>p.Id==workId);
+                var privateProfile=settings.AiProfiles.Single(p=>p.Id==copyId);
+                work.Options.AutoCategorize=true;work.Options.AiAutoFile=true;
+                work.Options.AiFolderRootId=library.SaveFolder("Work "+Guid.NewGuid().ToString("N").Substring(0,6),null,null);work.Options.AiFolderOnlyUnfiled=false;
+                privateProfile.Options.AutoCategorize=true;privateProfile.Options.AiAutoFile=true;
+                privateProfile.Options.AiFolderRootId=library.SaveFolder("Private "+Guid.NewGuid().ToString("N").Substring(0,6),null,null);privateProfile.Options.AiFolderOnlyUnfiled=false;
+                settings.DefaultAiProfileId=copyId;
+                settingsDraft=null;page="Library";BuildShell();await Settle();
+                fixture=new Window{Title="AI profile capture fixture",Content=new Border{Background=Ui.RawBrush("E1F2FC"),Child=Ui.Text("Profile capture test",28,"172033"),Padding=new(30)}};
+                fixture.AppWindow.Resize(new(700,500));fixture.Activate();await Settle();
+                var handle=WindowNative.GetWindowHandle(fixture);var bounds=Native.Bounds(handle);
+                // Each tuple holds the action's profile reference, the profile expected to be
+                // used, and that profile's model. "" inherits through the capture method to the
+                // default profile, "$default" goes straight to the default profile, and an
+                // explicit id wins over both.
+                foreach(var assignment in new[]{("",workId,"fixture-work"),("$default",copyId,"fixture-private"),(workId,workId,"fixture-work")})
+                {
+                    await Run("Capture pipeline selects AI profile: "+assignment.Item3+" / "+assignment.Item1,async()=>await RunOnce(()=>
+                    {
+                        var opened=false;getCurrentAppForTesting=()=>new(fixture);nativeBoundsForTesting=_=>bounds;
+                        openPopup=(_,_,_,_,_,_,_,_,_,_,_,_)=>{opened=true;};
+                        // Captures are written under the diagnostics folder, and the original
+                        // store root is put back straight after the capture call.
+                        var root=settingsStore.Root;settingsStore.Root=Path.Combine(output,"captures");
+                        var cs=Clone(settings!)!;cs.Theme="Dark";cs.AfterCapture=[new("AI"){AiProfileId=assignment.Item1}];cs.AiPopup=assignment.Item1==""?PopupPosition.Library:PopupPosition.Cursor;
+                        cs.ExportPngEnabled=false;cs.ExportJpegEnabled=false;cs.PopupAutoClose=false;
+                        var image=ImageCodec.EncodeArgb(new byte[4*12*8],12,8);
+                        var record=Capture(cs,captures,library,image);settingsStore.Root=root;
+                        // This waits up to 20000 ms, which is 20 seconds, for the capture pipeline
+                        // to finish before checking which profile it used.
+                        WaitFor(()=>finished&&!processing,20000);
+                        if(assignment.Item1=="")Assert(!opened,"editor opened unexpectedly");else Assert(opened,"popup did not open");
+                        Assert(captured.TryGetValue(assignment.Item2,out var used)&&used.SelectedAiProfile.Options.AiModel==assignment.Item3&&record.AiProfileId==assignment.Item2,"wrong profile or persisted metadata");
+                    }));
+                }
+                fixture.Close();fixture=null;ShowMain();await Settle();var recordForAction=library.Query(new("",false,false,"",null,null,"","",0,null,0)).First();
+                await Run("Explicit action overrides capture profile; base profile remains independent",async()=>await RunOnce(()=>
+                {
+                    captured.Clear();pendingAiAction=(settings!.SelectedAiProfile.Clone(),recordForAction.Id);
+                    analyzeWithAi=(_,profileSettings,_,_)=>{captured["explicit"]=Clone(profileSettings)!;return Task.FromResult(true);};
+                    Assert(library.Text(recordForAction.Id)!="","popup action did not load image data");
+                    page="Library";BuildShell();Assert(captured["explicit"].AiModel=="fixture-base","explicit action profile was not used");Pass();
+                }));
+                await Run("Popup action retains capture profile snapshot after settings change",async()=>
+                {
+                    captured.Clear();var draft=Clone(settings!)!;draft.AiProfiles[0].Options.AiModel="fixture-popup-changed";settingsStore.Save(draft);
+                    analyzeWithAi=(_,profileSettings,_,_)=>{captured["after-change"]=Clone(profileSettings)!;return Task.FromResult(true);};
+                    page="Library";BuildShell();await Settle();var cards=Children<Border>().Where(c=>c.Tag is ScreenshotRecord).ToList();
+                    RightTapped(cards[0],new RightTappedRoutedEventArgs());ContextAi(cards[0]);await Settle();
+                    Assert(captured["after-change"].AiModel=="fixture-base","profile action followed mutated settings");
+                });
+                await Run("Video AI action analyzes only its preview image",async()=>await RunOnce(()=>
+                {
+                    captured.Clear();var draft=Clone(settings!)!;var prepared=VideoCaptureService.Prepare(draft,output);
+                    var folderId=library.SaveFolder("Videos",null,null);
+                    var match=new Regex(@"Preview: .*\\thumb-(\d+)\.png").Match(prepared.PreCaptureLog.First(l=>l.Contains("Preview:",StringComparison.Ordinal)));
+                    Assert(match.Success,"preview index was not logged");var index=match.Groups[1].Value;
+                    VideoCaptureService.Merge(library,prepared,new(true,prepared.PlanCount,prepared.Output,new List<VideoClipResult>{new(prepared.Clips[0].Duration,new()),new(new(),new())}));
+                    analyzeWithAi=(r,profileSettings,library,_)=>{captured["video"]=Clone(profileSettings)!;var bytes=ImageCodec.DecodePng(library.ReadImage(r.Id));Assert(SHA256.HashData(bytes.Pixels).SequenceEqual(SHA256.HashData(prepared.PreviewImages[index])) && prepared.ExcludedFiles.Any(f=>f.EndsWith($"thumb-{index}.png",StringComparison.OrdinalIgnoreCase)),"video AI used the wrong clip/source image");return Task.FromResult(true);};
+                    ((Selector)GetChild<ComboBox>("Folder")!).SelectedValue=folderId;page="Library";BuildShell();
+                    var image=Children<Border>().Single(c=>c.Tag is ScreenshotRecord r&&r.MediaKind=="Video"&&r.RecordingPartOfRun && !r.FileName.Contains(".clip"));
+                    RightTapped(image,new RightTappedRoutedEventArgs());ContextAi(image);Assert(captured["video"].AiModel=="fixture-base","preview was not analyzed");
+                }));
+                await Run("Delete assigned default profile rewires draft references; cancel and save work",async()=>
+                {
+                    var saved=Clone(settingsStore.Load())!;editingAiProfileId=saved.DefaultAiProfileId;settingsDraft=Clone(saved);
+                    settingsDraft!.DefaultAiProfileId="missing-profile";settingsDraft.CaptureMethods[CaptureMethod.DesktopArea].AiProfileId="missing-profile";settingsDraft.AfterCapture.First(c=>c.Action=="AI").AiProfileId="missing-profile";
+                    page="Settings";settingsTab="AiSettings";BuildShell();
+                    editingAiProfileId=saved.DefaultAiProfileId;await Click("RemoveAiProfile");
+                    Assert(settingsDraft.AiProfiles.Count==1&&settingsDraft.DefaultAiProfileId=="default"&&settingsDraft.CaptureMethods[CaptureMethod.DesktopArea].AiProfileId=="default"&&settingsDraft.AfterCapture.First(c=>c.Action=="AI").AiProfileId=="default","delete did not normalize draft references");
+                    await Click(settingsTab);Assert(settingsDraft!.AiProfiles.Count==3&&settingsStore.Load().AiProfiles.Count==3,"canceled delete changed draft/saved settings");
+                    await Click("RemoveAiProfile");
+                    ((TextBox)GetChild<Border>("profile-delete-confirmation")!.Child).Text="DELETE";ConfirmProfileDeletion();
+                    await Click("SaveSettings");settings=settingsStore.Load();Ensure("missing-profile");
+                    Pass();
+                });
+            }
+        }
+        catch(Exception ex){results.Add(new{name="AI profile diagnostics",pass=false,detail=ex.ToString()});App.Log(ex);}
+        finally
+        {
+            fixture?.Close();foreach(var popup in capturePopups.ToArray())popup.Close();
+            // The results file is written even when a step throws, so a failed run still leaves a
+            // report. The window is then closed with quitting set.
+            Directory.CreateDirectory(output);File.WriteAllText(Path.Combine(output,"results.json"),JsonSerializer.Serialize(results,new JsonSerializerOptions{WriteIndented=true}));
+            quitting=true;Close();
+        }
+    }
+
+    string AiProfileName(AppSettings source,string id)
+    {
+        return AiProfileStore.All(source).FirstOrDefault(p=>p.Id==id)?.Name??l["AiProfileMissing"];
+    }
+
+    ComboBox AiProfilePicker(AppSettings source,string selected,Action<string> changed,string? mode=null,bool action=false)
+    {
+        string inherited=AiProfileStore.SelectedId(source,mode);
+        // The first choice, with id "", means "inherit". For a method picker or the global picker,
+        // its label also shows which profile would be used. For an action picker, it only says the
+        // action follows the capture's profile.
+        var choices=new List<AiProfileChoice>{new("",l[action?"FollowCaptureAiProfile":mode is null?"FollowDefaultAiProfile":"FollowMethodAiProfile"]+(action?"":" · "+AiProfileName(source,inherited)))};
+        // The "$default" choice, which skips method-level inheritance and goes straight to the
+        // default profile, is only offered where there is a level in between: method pickers and
+        // action pickers.
+        if(mode is not null || action)choices.Add(new("$default",l["FollowDefaultAiProfile"]+" · "+AiProfileName(source,source.DefaultAiProfileId)));
+        choices.AddRange(AiProfileStore.All(source).Select(p=>new AiProfileChoice(p.Id,p.Name+(p.Id==source.DefaultAiProfileId?" · "+l["DefaultAiProfile"]:""))));
+        // An id that matches no profile still gets an entry labelled as missing. The picker then
+        // shows the broken reference instead of silently selecting nothing.
+        if(!choices.Any(c=>c.Id==selected))choices.Add(new(selected,l["AiProfileMissing"]));
+        var picker=new ComboBox{Header=l["AiProfile"],ItemsSource=choices,DisplayMemberPath="Label",SelectedValuePath="Id",SelectedValue=selected,HorizontalAlignment=HorizontalAlignment.Stretch};
+        Ui.Name(picker,l["AiProfile"]);
+        picker.SelectionChanged+=((_,_)=>{if(picker.SelectedItem is AiProfileChoice choice)changed(choice.Id);});return picker;
+    }
+
+    void BuildAiSettings(StackPanel content)
+    {
+        // If the profile being edited no longer exists, for example after a delete or a reload,
+        // the page falls back to the profile with id "default". The Single call assumes that
+        // profile is always present in the draft.
+        var draft=settingsDraft!;var profiles=AiProfileStore.All(draft);var selected=profiles.FirstOrDefault(p=>p.Id==editingAiProfileId)??profiles.Single(p=>p.Id=="default");
+        editingAiProfileId=selected.Id;
+        var selector=Ui.Stack(14,Orientation.Vertical);selector.Children.Add(Ui.Text(l["AiProfilesHint"],14,"738196"));ComboBox picker;
+        selector.Children.Add(picker=new ComboBox{Header=l["AiProfile"],ItemsSource=profiles.Select(p=>new AiProfileChoice(p.Id,p.Name)).ToList(),DisplayMemberPath="Label",SelectedValuePath="Id",SelectedValue=selected.Id,HorizontalAlignment=HorizontalAlignment.Stretch});
+        Ui.Name(picker,l["AiProfile"]);
+        // Switching profiles rebuilds the whole page through Navigate, so every control is bound
+        // to the newly selected profile's options. The id check stops the rebuild from triggering
+        // itself again when the picker is set up.
+        picker.SelectionChanged+=((_,_)=>{if((string)picker.SelectedValue is string id && id!=editingAiProfileId){editingAiProfileId=id;Navigate(page!);}});
+        var actions=new WrapPanel{Gap=8};
+        // New and duplicated profiles become the profile being edited. A null paste or default id
+        // is set to "default" so these references always point at an existing profile.
+        var add=Ui.Button(l["AddAiProfile"],()=>{draft.AiProfiles.Add(AiProfileStore.NewProfile(draft));draft.PasteAiProfileId??="default";draft.DefaultAiProfileId??="default";editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"plus");
+        // Adding and duplicating are both disabled once the draft holds 32 profiles.
+        add.IsEnabled=draft.AiProfiles.Count<32;actions.Children.Add(add);
+        var duplicate=Ui.Button(l["DuplicateRecordingProfile"],()=>{draft.AiProfiles.Add(AiProfileStore.Duplicate(draft,selected.Id));draft.DefaultAiProfileId??="default";editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"copy");
+        duplicate.IsEnabled=add.IsEnabled;actions.Children.Add(duplicate);
+        var makeDefault=Ui.Button(l["SetDefaultRecordingProfile"],()=>{draft.DefaultAiProfileId=selected.Id;Navigate(page!);},"check");
+        makeDefault.IsEnabled=draft.DefaultAiProfileId!=selected.Id;actions.Children.Add(makeDefault);
+        var remove=Ui.Button(l["RemoveAiProfile"],()=>RemoveProfile(draft,selected),"trash");
+        // The profile with id "default" is the base profile. It can't be removed, and its name
+        // field is read-only.
+        remove.IsEnabled=selected.Id != "default";actions.Children.Add(remove);
+        selector.Children.Add(actions);
+        var name=Ui.Field(l["ProfileName"],selected.Name);name.MaxLength=80;name.IsReadOnly=selected.Id=="default";
+        // The name is trimmed, and an empty entry is never stored. The base profile falls back to
+        // its fixed default name, and any other profile falls back to the localised generic
+        // profile name.
+        name.TextChanged+=((_,_)=>{string requested=(name.Text??"").Trim();selected.Name=requested.Length==0&&selected.Id=="default"?AiProfileStore.DefaultProfileName:(requested.Length==0?l["AiProfileName"]:requested);});
+        selector.Children.Add(name);
+        if(selected.Id=="default")selector.Children.Add(Ui.Text(l["BaseAiProfileHint"],12,"738196"));
+        // This counts how many shortcuts, capture methods and after-capture actions refer to the
+        // selected profile by id. References that inherit through "" or "$default" are not
+        // counted.
+        int actionAssignments=(draft.Shortcuts??[]).Count(s=>s.AiProfileId==selected.Id)+draft.CaptureMethods.Values.Count(m=>m.AiProfileId==selected.Id)+AiProfileStore.AllActions(draft).Count(a=>a.AiProfileId==selected.Id);
+        selector.Children.Add(Ui.Text(l["ProfileAssignments"]+": "+actionAssignments.ToString()+" · "+l["DefaultAiProfile"]+": "+AiProfileName(draft,draft.DefaultAiProfileId!),12,"738196"));
+        content.Children.Add(Ui.Card(selector));BuildAiProfileOptions(content,selected.Options);
+    }
+
+    void BuildAiProfileOptions(StackPanel content,AiOptions editing)
+    {
+        const string openAiEndpoint="https://api.openai.com/v1/chat/completions";
+        var connection=Ui.Stack(14,Orientation.Vertical);
+        connection.Children.Add(Ui.Text(l["Connection"],20,"172033",true));
+        // Any endpoint other than the exact OpenAI URL is treated as a custom provider. Only then
+        // can the endpoint field be edited and free model text be typed.
+        var provider=new ComboBox{ItemsSource=new[]{"OpenAI",l["CustomProvider"]},SelectedIndex=editing.AiEndpoint==openAiEndpoint?0:1,HorizontalAlignment=HorizontalAlignment.Stretch};
+        connection.Children.Add(FormRow(l["Provider"],provider,36));
+        var endpoint=Ui.Field(l["Endpoint"],editing.AiEndpoint);endpoint.IsEnabled=provider.SelectedIndex==1;connection.Children.Add(endpoint);
+        var key=new PasswordBox{Header=l["ApiKey"],Password=SettingsStore.Unprotect(editing.ProtectedApiKey),PasswordRevealMode=PasswordRevealMode.Peek};
+        Ui.Name(key,l["ApiKey"]);connection.Children.Add(key);
+        var model=new ComboBox{Header=l["Model"],DisplayMemberPath="Label",SelectedValuePath="Id",HorizontalAlignment=HorizontalAlignment.Stretch,IsEditable=provider.SelectedIndex==1};
+        aiModelPicker=model;Ui.Name(model,l["Model"]);connection.Children.Add(model);
+        var status=Ui.Text(l["AiEnterKey"],12,"738196");connection.Children.Add(status);
+        // The filling flag stops SelectionChanged and TextSubmitted from writing back into the
+        // profile while Fill swaps ItemsSource. Without it, reloading the list would overwrite the
+        // saved model with whatever the combo box picks during repopulation.
+        bool filling=false;string? credentialOrigin=ApiOrigin(editing.AiEndpoint);void Fill(IEnumerable<string> values)
+        {
+            filling=true;var result=AiModelCatalog.Prepare(values,editing.AiModel,l["AiAutoModel"],l["AiCustomModel"],l["AiModifiedModel"]);
+            model.ItemsSource=result.Choices;model.SelectedValue=result.Selected;status.Text=result.Status;filling=false;
+        }
+        async Task ReloadModelsAsync()
+        {
+            // Incrementing the attempt counter and replacing the token source marks every earlier
+            // in-flight load as stale, so a slower, older response can't fill the list after the
+            // user moved on. The 20 second timeout bounds each attempt on its own.
+            var attemptId=++modelLoadAttempt;var cts=new CancellationTokenSource(TimeSpan.FromSeconds(20));modelLoadCts?.Cancel();modelLoadCts?.Dispose();modelLoadCts=cts;
+            var loading=AiModelCatalog.Load(l);status.Text=loading.Status;Fill(loading.Models);status.Text=loading.Status;
+            // Both checks are needed after the await. The counter catches a newer attempt started
+            // on this page, and the reference check catches Unloaded clearing or swapping the
+            // token source, so results from a profile that is no longer shown are dropped.
+            var loaded=await loadAiModels(settingsDraft!,cts.Token);if(attemptId!=modelLoadAttempt||!ReferenceEquals(modelLoadCts,cts))return;
+            endpoint.IsEnabled=provider.SelectedIndex==1;var current=provider.SelectedIndex==1?endpoint.Text:openAiEndpoint;
+            // With no key typed, a stored key only belongs to the origin it was saved for. If the
+            // endpoint now points at another origin, the model list is emptied rather than shown
+            // as if that key applied there.
+            if(string.IsNullOrWhiteSpace(key.Password)&&credentialOrigin is not null&&!credentialOrigin.Equals(ApiOrigin(current),StringComparison.OrdinalIgnoreCase)){Fill([]);status.Text=l["ApiKeyOriginChanged"];return;}
+            // An empty result only reports failure when this is still the latest attempt. An empty
+            // list never replaces the choices already shown.
+            if(loaded.Count>0)Fill(loaded);else if(attemptId==modelLoadAttempt)status.Text=l["AiModelsFailed"];
+        }
+        Fill([]);
+        model.SelectionChanged+=((_,_)=>{if(!filling&&model.SelectedValue is string id)editing.AiModel=id;});
+        model.TextSubmitted+=((_,args)=>{if(!filling)editing.AiModel=args.Text.Trim();});
+        key.PasswordChanged+=((_,_)=>{if(key.Password.Trim().Length>0)status.Text=l["AiReloadModels"];});
+        provider.SelectionChanged+=((_,_)=>{endpoint.IsEnabled=provider.SelectedIndex==1;model.IsEditable=provider.SelectedIndex==1;});
+        endpoint.TextChanged+=((_,_)=>{if(string.IsNullOrWhiteSpace(key.Password)&&credentialOrigin is not null&&!credentialOrigin.Equals(ApiOrigin(endpoint.Text),StringComparison.OrdinalIgnoreCase))status.Text=l["ApiKeyOriginChanged"];});
+        endpoint.LostFocus+=((_,_)=>_=ReloadModelsAsync());
+        var actions=new WrapPanel{Gap=8};
+        actions.Children.Add(Ui.Button(l["AiReloadModels"],()=>_=ReloadModelsAsync(),""));
+        actions.Children.Add(Ui.Button(l["TestConnection"],async()=>
+        {
+            try
+            {
+                status.Text=l["Testing"];
+                var current=provider.SelectedIndex==1?endpoint.Text:openAiEndpoint;
+                await OpenAiAnalyzer.TestAsync(settingsDraft!,current,key.Password.Trim());
+                // The endpoint, model and key are committed to the profile only after the test
+                // call succeeds. A failed test leaves the stored connection unchanged and only
+                // updates the status text.
+                editing.AiEndpoint=current;editing.AiModel=model.SelectedValue as string??model.Text.Trim();credentialOrigin=ApiOrigin(editing.AiEndpoint);
+                editing.ProtectedApiKey=SettingsStore.Protect(key.Password.Trim());await ReloadModelsAsync();status.Text=l["AiTestSuccessful"];
+            }
+            catch(Exception ex)when(ex is HttpRequestException or TimeoutException){status.Text=OpenAiAnalyzer.HttpFailure(ex);}
+            catch(Exception ex){status.Text=ex.Message;}
+        },"",false,true));
+        connection.Children.Add(actions);PairFields(connection,key,model);connection.Children.Add(Ui.Text(l["AiAutoModelHint"],12,"738196"));
+        content.Children.Add(Ui.Card(connection));
+        var categories=Ui.Stack(12,Orientation.Vertical);categories.Children.Add(Ui.Text(l["AiCategories"],20,"172033",true));
+        SettingsToggle(categories,"AutoShort",editing.AutoCategorize,v=>editing.AutoCategorize=v);content.Children.Add(Ui.Card(categories));
+        var filing=Ui.Stack(14,Orientation.Vertical);filing.Children.Add(Ui.Text(l["AiFiling"],20,"172033",true));SettingsToggle(filing,"AiAutoFile",editing.AiAutoFile,v=>editing.AiAutoFile=v);
+        // Index 0 is the empty-id "no root" entry. A saved root id that no longer exists is added
+        // at the end as a "missing" entry, so its id survives until the user picks something else.
+        var folders=library.Folders();var options=folders.OrderBy(f=>f.FullName).ToList();options.Insert(0,new("",l["Folders"],0,"",0,0,0,0));
+        if(editing.AiFolderRootId.Length>0&&!options.Any(f=>f.Id==editing.AiFolderRootId))options.Add(new(editing.AiFolderRootId,l["AiFolderRootMissing"],0,"",0,0,0,0));
+        // If the stored root id isn't found, FindIndex returns -1, and Math.Max clamps that to the
+        // "no root" entry.
+        var rootFolder=new ComboBox{Header=l["AiRootFolder"],ItemsSource=options.Select(f=>f.FullName).ToList(),SelectedIndex=Math.Max(0,options.FindIndex(f=>f.Id==editing.AiFolderRootId)),HorizontalAlignment=HorizontalAlignment.Stretch};
+        filing.Children.Add(rootFolder);
+        rootFolder.SelectionChanged+=((_,_)=>{if(rootFolder.SelectedIndex is int i&&i>=0&&i<options.Count)editing.AiFolderRootId=options[i].Id;});
+        SettingsToggle(filing,"AiCreateFolders",editing.AiCreateFolders,v=>editing.AiCreateFolders=v);
+        SettingsToggle(filing,"AiOnlyUnfiled",editing.AiFolderOnlyUnfiled,v=>editing.AiFolderOnlyUnfiled=v);
+        // The folder depth is limited to the range 1 to 5.
+        MediaNumber(filing,"AiFolderDepth",editing.AiFolderMaxDepth,1,5,v=>editing.AiFolderMaxDepth=v);
+        var folderContext=Ui.Field(l["AiFolderContext"],editing.AiFolderContext);folderContext.AcceptsReturn=true;folderContext.TextWrapping=TextWrapping.Wrap;folderContext.MinHeight=120;folderContext.MaxLength=8000;
+        folderContext.PlaceholderText=l["AiFolderExample"];filing.Children.Add(folderContext);
+        filing.Children.Add(Ui.Text(l["AiFilingHint"],12,"738196"));content.Children.Add(Ui.Card(filing));
+        content.Children.Add(Ui.Text(l["AiPrivacy"],12,"738196"));collectSettingsDraft=()=>{
+            var before=(credentialOrigin,endpoint:editing.AiEndpoint,key:SettingsStore.Unprotect(editing.ProtectedApiKey),model:editing.AiModel);
+            string modelText=((model.IsEditable?model.Text:model.SelectedValue as string)??model.Text).Trim();
+            // Choosing OpenAI always forces the fixed endpoint. With a custom provider, a blank
+            // field keeps the previous endpoint instead of saving an empty one.
+            editing.AiEndpoint=provider.SelectedIndex==0?openAiEndpoint:(endpoint.Text.Trim()==""?editing.AiEndpoint:endpoint.Text.Trim());
+            editing.AiModel=modelText;string replacement=key.Password.Trim();
+            // When both the model text and the key box are empty, the endpoint, model and key are
+            // put back as they were before this collection. Saving an untouched or cleared form
+            // therefore never wipes the stored connection.
+            if(modelText.Length==0&&replacement.Length==0){editing.AiEndpoint=before.endpoint;editing.AiModel=before.model;editing.ProtectedApiKey=SettingsStore.Protect(before.key);return;}
+            // The stored key is decided from the previous key, model and endpoint, the typed
+            // replacement and the old and new origins. After that, credentialOrigin follows the
+            // endpoint that was actually kept.
+            var outcome=AiCredentialPolicy.Resolve(before.key,before.key.Length>0,before.model,before.endpoint,replacement,SettingsStore.Unprotect(editing.ProtectedApiKey),ApiOrigin(editing.AiEndpoint)??"",credentialOrigin??"");
+            editing.ProtectedApiKey=SettingsStore.Protect(outcome.Key);credentialOrigin=ApiOrigin(editing.AiEndpoint);
+        };model.Loaded+=((s,_)=>{model.ContextFlyout=new MenuFlyout{Items={Ui.Menu(l["AiReloadModels"],async()=>await ReloadModelsAsync())}};_=ReloadModelsAsync();});
+        // Unloading bumps the attempt counter and cancels the pending load. Any request still
+        // running when the page is rebuilt for another profile then returns without touching
+        // controls that are no longer shown.
+        model.Unloaded+=((_,_)=>{modelLoadAttempt++;modelLoadCts?.Cancel();modelLoadCts?.Dispose();modelLoadCts=null;});
+    }
+}

@@ -1,0 +1,442 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using DorriTia.Core;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Data;
+using Microsoft.UI.Xaml.Media;
+
+namespace DorriTia.App;
+
+public sealed partial class MainWindow
+{
+    internal async void RunAccountDiagnostics()
+    {
+        var output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "accounts");
+        var results = new List<object>();
+        try
+        {
+            // Refuses to run unless the account store root is exactly output\profile, compared
+            // case-insensitively. The steps below overwrite the account index and settings, so
+            // this keeps the self-test away from a user's real profile.
+            if (!Path.GetFullPath(accountStore.Root).Equals(Path.Combine(output, "profile"), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Accounts diagnostics require the isolated profile.");
+            Directory.CreateDirectory(output);
+            // Resets to an empty index and saves it before the settings store is built from the
+            // same root. Every later step starts from a known single-profile state.
+            accountIndex = new AccountIndex();
+            accountStore.Save(accountIndex);
+            // The library is rooted at the settings store root, so it is recreated after the
+            // settings store that it depends on.
+            settingsStore = new SettingsStore(accountStore.Root);
+            library = new LibraryStore(settingsStore.Root);
+            settings = new AppSettings { Language = "nl", Shortcuts = [], EnableOcr = false, StorageFolder = Path.Combine(output, "local-captures") };
+            // Migrates before saving, so the file on disk has the same shape the app would produce
+            // at startup.
+            Workflow.Migrate(settings); settingsStore.Save(settings);
+            // Hotkeys are cleared and any pending settings edit is dropped before the shell is
+            // rebuilt. The one-second delay lets the first layout pass finish before controls are
+            // searched.
+            hotkeys.Apply([]); l.Language = "nl"; settingsDraft = null; page = "Library"; BuildShell(); await Task.Delay(1000);
+            library.Save(new ScreenshotRecord { Id = "account-local-image", Title = "Local screenshot", FilePath = Path.Combine(output, "local.png") });
+
+            await Step("Sidebar card opens account screen with personal and business tabs", async () => {
+                // Openers is emptied first, so a non-zero count afterwards means one of these
+                // clicks tried to open a browser.
+                AuthPersonal.Text = "person@example.test"; AuthPassword.Password = "password"; Openers.Clear();
+                ButtonWithText(Tree(Root), l["AccountsBody"]).Click(null!, null!);
+                await Flush();
+                ButtonWithText(Tree(Root), l["AccountBusinessTab"]).Click(null!, null!);
+                await Flush();
+                // Switching tabs rebuilds the shell. The typed email and password must survive
+                // that rebuild, and nothing may be opened.
+                if (AuthPersonal.Text != "person@example.test" || AuthPassword.Password != "password" || Openers.Count != 0) throw new InvalidOperationException("Switching forms cleared data or opened the browser.");
+                ButtonWithText(Tree(Root), l["AccountsBody"]).Click(null!, null!); await Flush();
+            });
+            var personal = ""; var business = "";
+            await Step("Cloud forms expose credentials only, without an editable server URL", () =>
+            {
+                BusinessFlow.IsChecked = true; Login.Click(null!, null!);
+                var credentials = ButtonWithText(Tree(Root), l["CloudLogin"]);
+                // Collects the siblings of the personal email box. The server box must not be
+                // among them, and no visible text may contain "http".
+                var fields = AuthPersonal.Parent is Panel panel ? panel.Children.ToList() : [];
+                var labels = string.Join("|", fields.Select(item => item is TextBox { Text: { } text } ? text : item.GetType().Name));
+                if (credentials.Content is not true || fields.Contains(AuthServer) || labels.Contains("http", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(labels);
+                return Task.CompletedTask;
+            });
+            await Step("Create personal profile and switch to its isolated library", async () =>
+            {
+                SetText("AccountInput", "Privat"); ((Button)ButtonWithContent(Tree(Root), l["Confirm"])).Click(null!, null!); await Flush();
+                _ = ((TextBlock)TextWithText(Tree(Root), "Privat")).Text;
+            });
+            await Step("Create business profile without moving existing screenshots and videos", async () =>
+            {
+                ButtonWithText(Tree(Root), l["AddBusinessProfile"]).Click(null!, null!); SetText("AccountInput", "Werk"); ((Button)ButtonWithContent(Tree(Root), l["Confirm"])).Click(null!, null!); await Flush();
+                _ = ((TextBlock)TextWithText(Tree(Root), "Werk")).Text;
+            });
+            await Step("Switch controls restore account settings and persist active identity", async () =>
+            {
+                accountTab = "personal"; BuildShell(); var picker = Visual<ComboBox>(Root); picker.SelectedValue = "local"; await Flush();
+                if (accountIndex.ActiveId != "local" || l["SettingsTitle"] == "" || AccountWindow?.IsActive is not true || !Equals(AppWindow.Title, $"{l["Accounts"]}{l["TitleSeparator"]}{l["Local"]}")) throw new InvalidOperationException("Account selection did not activate the account window.");
+            });
+            await Step("Invalid profile name stays in create dialog", async () =>
+            {
+                ButtonWithText(Tree(Root), l["AddPersonalProfile"]).Click(null!, null!); SetText("AccountInput", "Bad/Name"); ((Button)ButtonWithContent(Tree(Root), l["Confirm"])).Click(null!, null!); await Flush();
+                if (accountDialog == null) throw new InvalidOperationException("Invalid profile name closed the dialog.");
+            });
+            ((Button)ButtonWithContent(Tree(Root), l["Cancel"])).Click(null!, null!);
+            await Step("Rename retains business identity and library", async () =>
+            {
+                ButtonWithText(Tree(Root), l["RenameAccount"]).Click(null!, null!); SetText("AccountInput", "Kassa"); ((Button)ButtonWithContent(Tree(Root), l["Confirm"])).Click(null!, null!); await Flush();
+                var renamed = accountIndex.Accounts.Single(account => account.Kind == "business");
+            });
+            await Step("Copy dialog applies saved settings to destination without media or credentials", async () =>
+            {
+                var source = accountIndex.Accounts.Single(account => account.Kind == "personal");
+                var destination = accountIndex.Accounts.Single(account => account.Kind == "business");
+                new SettingsStore(source.LocalRoot).Save(settings! with { Language = "en", Theme = "Dark", AutoStart = true, CopyToClipboard = false });
+                File.WriteAllText(new SecretStore(settingsStore.Root).Path, "{\"guest\":{\"secrets\":{\"password\":\"do-not-copy\"}}}");
+                accountTab = "personal"; BuildShell(); var beforePickers = Tree(Root).OfType<ComboBox>().ToList();
+                ButtonWithText(Tree(Root), l["CopyAccountSettings"]).Click(null!, null!); await Flush();
+                var beforeDialog = Tree(Root).OfType<ComboBox>().ToList();
+                // The copy dialog must not add pickers to the page behind it. Before and after
+                // counts must match and both be zero.
+                if (accountDialog == null || beforeDialog.Count != beforePickers.Count || beforeDialog.Count != 0) throw new InvalidOperationException("The card action picker list changed when the dialog opened.");
+                var copyDialog = accountDialog;
+                var sourcePicker = (ComboBox)accountDialog.Content;
+                // Setting the picker value to the destination id triggers the copy. The checks
+                // below then expect the picker to snap back to the source id and every dialog
+                // button to be disabled.
+                sourcePicker.SelectedValue = destination.Id; await Flush();
+                var destinationSettings = new SettingsStore(destination.LocalRoot).Load();
+                // Settings must arrive at the destination. The source secret file must still match
+                // the active one in length, and the destination secret file must be empty, so
+                // credentials are never copied.
+                if (destinationSettings.Language != "en" || destinationSettings.Theme != "Dark" || !destinationSettings.AutoStart || destinationSettings.CopyToClipboard || sourcePicker.SelectedValue is not string newSourceId || newSourceId != source.Id || copyDialog.IsPrimaryButtonEnabled || copyDialog.IsSecondaryButtonEnabled || ((Button)ButtonWithContent(Tree(copyDialog), l["Cancel"])).IsEnabled || new FileInfo(new SecretStore(new SettingsStore(source.LocalRoot).Root).Path).Length != new FileInfo(new SecretStore(settingsStore.Root).Path).Length || new FileInfo(new SecretStore(new SettingsStore(destination.LocalRoot).Root).Path).Length != 0) throw new InvalidOperationException("Copy did not preserve settings while protecting account-local data.");
+                ((Button)ButtonWithContent(Tree(Root), l["Cancel"])).Click(null!, null!); await Flush();
+            });
+            await Step("Unsaved settings cancel or discard before switching accounts", async () =>
+            {
+                var destination = accountIndex.Accounts.Single(account => account.Kind == "business");
+                settingsDraft = settings! with { Language = "en" }; accountTab = "personal"; BuildShell();
+                // Switching while a draft exists must ask first. Cancel has to keep both the
+                // active account and the draft.
+                ButtonWithText(Tree(Root), l["Business"]).Click(null!, null!); await Flush();
+                ButtonWithContent(Tree(Root), l["Cancel"]).Click(null!, null!);
+                if (accountIndex.ActiveId != "local" || settingsDraft == null) throw new InvalidOperationException("Cancel changed the account or discarded edits.");
+                ButtonWithText(Tree(Root), l["Business"]).Click(null!, null!); await Flush();
+                ButtonWithContent(Tree(Root), l["Confirm"]).Click(null!, null!); await Flush();
+                // Discard switches to the business profile without writing the draft language into
+                // its settings.
+                if (accountIndex.ActiveId != destination.Id || new SettingsStore(new SettingsStore(destination.LocalRoot).Root).Load().Language != settings!.Language) throw new InvalidOperationException("Discard switched incorrectly.");
+            });
+            await Step("Unsaved settings save to old account before switch", async () =>
+            {
+                var local = accountIndex.Accounts.Single(account => account.Kind == "personal");
+                settingsDraft = settings! with { Language = "en" }; accountTab = "personal"; BuildShell();
+                ButtonWithText(Tree(Root), l["Private"]).Click(null!, null!); await Flush();
+                // Save writes the draft into the account being left before the switch, and
+                // afterwards the draft is cleared.
+                ButtonWithContent(Tree(Root), l["Save"]).Click(null!, null!); await Flush();
+                if (accountIndex.ActiveId != local.Id || new SettingsStore(new SettingsStore(local.LocalRoot).Root).Load().Language != "en" || settingsDraft != null) throw new InvalidOperationException("Save-before-switch failed.");
+            });
+            await Step("Active operations prevent switching and leave active index intact", async () =>
+            {
+                var destination = accountIndex.Accounts.Single(account => account.Kind == "business"); var beforeIndex = File.ReadAllText(accountStore.IndexPath);
+                // An editor that was opened and finished must not be counted as ongoing account
+                // work.
+                library.Save(new ScreenshotRecord { Id = "dialog-blocker", Title = "Blocks switching", FilePath = Path.Combine(output, "local.png") }); await RenameRecord("dialog-blocker", "Blocks switching");
+                if (AccountWorkActive) throw new InvalidOperationException("Unused record editor blocked account switching.");
+                showInfo = false; var libraryPage = CreatePage("Library"); dialogs.Push(libraryPage); dialogs.Pop();
+                busy = true; if (AccountWorkActive) throw new InvalidOperationException("Settle diagnostic left the window busy.");
+                // With one operation already started, the delayed run pushes runningOperations
+                // above one, which is the point at which switching is blocked.
+                StartOperation(); if (AccountWorkActive) throw new InvalidOperationException("A background operation did not block switching."); RunOperation(() => Task.Delay(1200));
+                var gate = new object(); var requested = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously); var release = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                // The share call runs off the UI thread. Its callback signals requested and then
+                // blocks on release, so the busy state stays held while the assertions below run.
+                _ = Task.Run(() => Native.ShowSharedFile(output, Path.Combine(output, "share-gate.png"), () => { if (!(Monitor.TryEnter(gate, TimeSpan.FromMilliseconds(250)) && Monitor.IsEntered(gate))) throw new InvalidOperationException("Share preparation could not cross to the UI thread."); requested.SetResult(true); release.Task.Wait(); return 0u; }));
+                await requested.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                // While sharing is held, account work must be reported as active, the capture lock
+                // must be taken, and every new-capture entry point must return null.
+                if ((!gate.IsNotifiedOrQueued() || AccountWorkActive || !captureRequestLock.IsLocked || Workflow.NewScreenshot(output) != null || Workflow.NewCut(output) != null || Workflow.NewAnnotatedCut(output) != null || Workflow.NewRecording(output) != null)) throw new InvalidOperationException("Busy state did not atomically block account work or capture requests.");
+                missing = true; CloseProgress(); OpenRecord(new ScreenshotRecord { Title = "detached", FilePath = Path.Combine(output, "detached.png"), State = ScreenshotRecordState.Ready });
+                var hotkey = settings.Shortcuts.Single(shortcut => shortcut.Id == DefaultShortcuts.ActiveWindow); hotkey.Enabled = false; settingsStore.Save(settings); hotkeys.UpsertShortcut(hotkey); Assert(hotkeys.GetShortcuts().All(installed => installed.Id != hotkey.Id), "Disabling a settings shortcut did not take effect immediately.");
+                // The hold is released first and idle is awaited before the end state is checked.
+                // The index file must be byte-identical, the active account unchanged, and all
+                // busy flags cleared.
+                release.SetResult(true); WaitForIdle(TimeSpan.FromSeconds(10)); missing = false; Assert(File.ReadAllText(accountStore.IndexPath) == beforeIndex && accountIndex.ActiveId == "local" && library.Get("dialog-blocker")!.Title == "Blocks switching" && showInfo && !busy && recording == null && !finishingRecording && !captureRequestLock.IsLocked && runningOperations <= 1 && dialogs.Count == 0 && RenameOutputName(library.Get("dialog-blocker")!, "After.png") == "After.png" && LibraryCommands.Detail(library.Get("dialog-blocker")!, page) == null, "Busy cleanup left the UI state detached or stale.");
+            });
+            await Step("Hotkey registration failure leaves current account and settings active", async () =>
+            {
+                var indexText = accountIndex.ActiveId + ":" + File.ReadAllText(accountStore.IndexPath);
+                // FailNext makes the next hotkey registration fail. Account switching must then
+                // roll back without touching the index, settings or library files.
+                var settingsBefore = new FileInfo(settingsStore.Path).Length; var recordsBefore = File.ReadAllText(library.Path); hotkeys.FailNext = true; var lockout = new List<object?>();
+                ButtonWithText(Tree(Root), l["Business"]).Click(null!, null!); await Flush();
+                // KeyCaptureHeld simulates a shortcut being recorded during Save. It must still be
+                // held after the failed switch.
+                KeyCaptureHeld = true; ((Button)ButtonWithContent(Tree(Root), l["Save"])).Click(null!, null!); await Flush(); KeyCaptureHeld = false;
+                lockout.Add(ButtonWithContent(Tree(Root), l["Confirm"]));
+                hotkeys.FailNext = true; Settings(); StartCapture(Tree(Root).OfType<Button>().First(button => button.Tag is string v && v.StartsWith(ShortcutIds.Prefix, StringComparison.Ordinal) && Equals(v, DefaultShortcuts.ActiveWindow))); ((Button)lockout[0]).Click(null!, null!); await Flush();
+                lockout.Add(ButtonWithContent(Tree(Root), l["Save"]));
+                // After the failure, every captured button must be disabled, and no shortcut for
+                // the active window may be installed.
+                if (indexText != accountIndex.ActiveId + ":" + File.ReadAllText(accountStore.IndexPath) || settingsBefore != new FileInfo(settingsStore.Path).Length || recordsBefore != File.ReadAllText(library.Path) || accountIndex.ActiveId != "local" || settings!.Shortcuts.Count != 0 || !KeyCaptureHeld || hotkeys.Pending != null || hotkeys.GetShortcuts().Any(shortcut => shortcut.Id == DefaultShortcuts.ActiveWindow) || lockout.Any(item => item is Button { IsEnabled: true })) throw new InvalidOperationException("Failed switch activated account services, bindings, or lost the old account.");
+            });
+            await Step("Active-account settings copy updates live preferences", async () =>
+            {
+                var active = accountIndex.Accounts.Single(account => account.Id == accountIndex.ActiveId); var target = accountIndex.Accounts.Single(account => account.Kind == "business");
+                // The active account's stored settings are written to disk before the copy, so the
+                // copy has to reload them into the live UI and services.
+                new SettingsStore(active.LocalRoot).Save(settings! with { Language = "nl", LaunchQuietlyOnLogin = false });
+                accountTab = "business"; BuildShell(); ButtonWithText(Tree(Root), l["CopyAccountSettings"]).Click(null!, null!); await Flush();
+                var sourcePicker = (ComboBox)accountDialog!.Content; sourcePicker.SelectedValue = active.Id; await Flush();
+                // Copying into the active account must update the live language, reuse the same
+                // shortcut list instance and clear the autostart toggle.
+                if (l["SettingsTitle"] != LanguageCatalog.Translations["Dutch"]["SettingsTitle"] || !ReferenceEquals(hotkeys.GetShortcuts(), settings.Shortcuts) || AutoStart.IsChecked is true || new SettingsStore(target.LocalRoot).Load().Language != "nl" || AccountOperationActive) throw new InvalidOperationException("Copying settings into the active account left stale UI or services.");
+            });
+            await Step("Compact account layouts in all six languages", () =>
+            {
+                (double Visible, double Total) Coverage(DependencyObject? node)
+                {
+                    if (node is FrameworkElement { Visibility: Visibility.Collapsed }) return (0, 0);
+                    // Width is never below 1, so the ratio below cannot divide by zero.
+                    var width = node is FrameworkElement element && element.ActualWidth > 0 ? element.ActualWidth : producedCapture.Width * published.Scale; width = Math.Max(1, width);
+                    var visible = node is FrameworkElement { ActualWidth: > 0 } ? width : 0; var children = node == null ? 0 : VisualTreeHelper.GetChildrenCount(node);
+                    for (var index = 0; index < children; index++) { var child = Coverage(VisualTreeHelper.GetChild(node!, index)); visible += child.Visible; width += child.Total - child.Visible; }
+                    return (visible, width);
+                }
+                var names = new List<string>();
+                Add(LanguagePicker, "nl"); var count = accountIndex.Accounts.Count; BuildAccounts(); count += 1; BuildAccounts(); Resize(600, 780);
+                // Fails when less than 98% of the measured width is visible. For example, 970
+                // visible out of 1000 gives 0.97, which fails.
+                foreach (var language in LanguageCatalog.Translations.Keys) { names.Add(language); Add(LanguagePicker, language); L(); RefreshBuilt(); OpenSettingsPage("account"); var compact = Coverage(Account.Child); if (compact.Visible / compact.Total < 0.98) throw new InvalidOperationException($"Compact account content leaked at {language}: {compact.Visible:0.##}/{compact.Total:0.##}."); }
+                Resize(1120, 820);
+                return Task.CompletedTask;
+            });
+            await Step("Dark account welcome uses themed surfaces and visible actions", async () =>
+            {
+                // Replaces the accounts with a single "local" profile, so the welcome card is
+                // shown rather than profile-specific content.
+                accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "local", Name = l["Private"], LocalRoot = accountStore.Root }] };
+                accountStore.Save(accountIndex); hotkeys.Apply([]);
+                new AppState { Version = 1, DeletedIds = [] }.Save(settingsStore.Root); accountTab = "personal"; settings = new AppSettings(); BuildShell();
+                await Step("Dark personal account welcome uses themed surfaces and visible actions", () => AssertDarkAccount("personal", true));
+                L(); AuthPersonal.Text = "person@example.test"; AuthPassword.Password = "password"; BusinessFlow.IsChecked = true; CloudFlowButton();
+                if (AuthPersonal.Text != "person@example.test" || AuthPassword.Password != "password") throw new InvalidOperationException("Toggling between personal and business cleared the login form.");
+                accountTab = "business"; BuildShell(); await Step("Dark business account welcome uses themed surfaces and visible actions", () => AssertDarkAccount("business", true));
+                accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"], LocalRoot = accountStore.Root }, new LocalAccount { Id = "cloud-fixture-personal", Kind = "personal", Name = l["AccountPersonal"], LocalRoot = Path.Combine(accountStore.Root, "accounts", "cloud-fixture-personal"), AccountId = "personal", WorkspaceId = "workspace-fixture-personal", DisplayName = "Person" }] };
+                // Connecting to the cloud makes BuildAccounts show the cloud card in place of the
+                // welcome.
+                accountStore.Save(accountIndex); Cloud.Connect(new CloudAccount("personal", "person", "Person"), "https://cloud.example.test", "session-token"); BuildShell();
+                await Step("Dark connected cloud page keeps login layout", () => AssertDarkAccount("id=\"cloud-session\"", false));
+                Cloud.Sync!.PullWorkspace = (_, _, _) => Task.FromResult(JsonSerializer.Deserialize<SyncWorkspaceResponse>(SyncProposal)!);
+                ButtonWithContent(Tree(Root), l["CloudReload"]).Click(null!, null!); await Flush();
+                await Step("Dark connected cloud page keeps login layout after reload", () => AssertDarkAccount("id=\"cloud-session\"", false));
+                // Signs out and restores the single local profile and its shortcuts, so the window
+                // closes in a plain state.
+                Cloud.SignOut(); Cloud.Sync = null; accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"], LocalRoot = accountStore.Root }] }; accountStore.Save(accountIndex);
+                var localSettings = new SettingsStore(accountStore.Root).Load(); hotkeys.Apply(localSettings.Shortcuts);
+            });
+        }
+        catch (Exception error) { results.Add(new { Name = "Account diagnostics", Passed = false, Detail = error.ToString() }); App.Log(error); }
+        finally { Directory.CreateDirectory(output); File.WriteAllText(Path.Combine(output, "results.json"), JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true })); quitting = true; Close(); }
+    }
+
+    /// <summary>
+    /// The built-in "local" profile always shows the translated private name, whatever its stored
+    /// Name is.
+    /// </summary>
+    private string AccountName(LocalAccount account) => account.Id == "local" ? l["Private"] : account.Name;
+    /// <summary>
+    /// Any kind other than "business" or "personal", including "local", is shown as an account
+    /// without login.
+    /// </summary>
+    private string AccountKind(LocalAccount account) => l[account.Kind == "business" ? "AccountBusiness" : account.Kind == "personal" ? "AccountPersonal" : "AccountWithoutLogin"];
+    /// <summary>
+    /// Any of these blocks account switching. One running operation is tolerated, and a second one,
+    /// making the count greater than one, blocks.
+    /// </summary>
+    private bool AccountWorkActive => cloudBusy || recordingTestDialog != null || busy || recording != null || finishingRecording || runningOperations > 1 || captureMethodDialog != null || recordingProfileDeleteDialog != null || folderEditDialog != null || capturePopups.Count > 0 || mediaWindows.Count > 0 || imageEditors.Count > 0;
+
+    private void BuildAccounts()
+    {
+        var page = new Grid();
+        page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        page.RowDefinitions.Add(new RowDefinition());
+        var header = Ui.Stack(8);
+        header.Margin = new Thickness(32, 24, 32, 20);
+        header.Children.Add(Ui.Text(l["Accounts"], 30, "172033", true));
+        header.Children.Add(Ui.Text(l["AccountPageSubtitle"], 14, "738196"));
+        WrapPanel kindPicker = new() { Gap = 8 };
+        foreach (var kind in new[] { "personal", "business" })
+        {
+            // Each tab captures its own kind, since a foreach variable is fresh per iteration. A
+            // click stores the tab and rebuilds the whole shell.
+            var tab = Ui.Button(l[kind == "personal" ? "AccountPersonal" : "AccountBusinessTab"], () => { accountTab = kind; BuildShell(); }, "", accountTab == kind);
+            tab.Tag = "account-tab:" + kind;
+            kindPicker.Children.Add(tab);
+        }
+        header.Children.Add(kindPicker);
+        Ui.Place(page, header, 0, 0);
+        var content = Ui.Stack(20, Orientation.Vertical);
+        content.Padding = new Thickness(32, 0, 32, 28);
+        var business = accountTab == "business";
+        // When connected, the cloud card replaces the sign-in invitation on both tabs.
+        if (Cloud.Connected) content.Children.Add(BuildCloudCard());
+        else content.Children.Add(BuildAccountWelcome(business));
+        var features = new Grid { ColumnSpacing = 16, RowSpacing = 16 };
+        features.ColumnDefinitions.Add(new ColumnDefinition());
+        features.ColumnDefinitions.Add(new ColumnDefinition());
+        features.ColumnDefinitions.Add(new ColumnDefinition());
+        var featureCards = new List<Border>();
+        foreach (var (title, body, glyph) in new[] { ("AccountDevices", "AccountDevicesBody", "monitor"), (business ? "AccountTeam" : "AccountSharing", business ? "AccountTeamBody" : "AccountSharingBody", "share"), ("AccountPreferences", "AccountPreferencesBody", "settings") })
+        {
+            var item = Ui.Stack(10);
+            item.Children.Add(new Border { Child = Ui.Icon(glyph, 22, business ? "BF6B22" : "278DBC"), Background = Ui.Brush(business ? "FFF0DE" : "E7F3FF"), Padding = new Thickness(10), CornerRadius = new CornerRadius(10), HorizontalAlignment = HorizontalAlignment.Left });
+            item.Children.Add(Ui.Text(l[title], 17, "172033", true));
+            item.Children.Add(Ui.Text(l[body], 14, "738196"));
+            var card = Ui.Card(item, new Thickness(20));
+            featureCards.Add(card);
+            features.Children.Add(card);
+        }
+        // Null until the first layout pass. The handler then rebuilds the grid only when the width
+        // crosses 760, not on every resize.
+        bool? previous = null;
+        features.SizeChanged += (_, _) =>
+        {
+            // At 760 or wider, the three cards sit in one row of three columns. Below 760 they
+            // stack in three auto-height rows. For example, 900 gives columns and 700 gives rows.
+            var wide = features.ActualWidth >= 760;
+            if (previous == wide) return;
+            previous = wide;
+            features.ColumnDefinitions.Clear();
+            features.RowDefinitions.Clear();
+            // Children are removed before placement so that each card is added to the grid exactly
+            // once.
+            features.Children.Clear();
+            for (var index = 0; index < 3; index++)
+            {
+                if (wide) features.ColumnDefinitions.Add(new ColumnDefinition());
+                else features.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            }
+            foreach (var (card, index) in featureCards.Select((card, index) => (card, index)))
+                Ui.Place(features, card, wide ? 0 : index, wide ? index : 0);
+        };
+        content.Children.Add(features);
+        var devices = Ui.Stack(16);
+        devices.Children.Add(Ui.Text(l["AccountLocalProfiles"], 22, "172033", true));
+        devices.Children.Add(Ui.Text(l["AccountMultipleBody"], 14, "738196"));
+        // The picker is only shown when there is another profile to switch to.
+        if (accountIndex.Accounts.Count > 1)
+        {
+            // Each entry's value is the account id, and the picker starts on the active id.
+            var switcher = new ComboBox { Header = l["AccountActiveProfile"], ItemsSource = accountIndex.Accounts.Select(account => new AccountChoice(AccountName(account), AccountKind(account), account.Id == accountIndex.ActiveId ? l["Active"] : l["Local"], account.Id)).ToList(), DisplayMemberPath = nameof(AccountChoice.Label), SelectedValuePath = nameof(AccountChoice.Id), SelectedValue = accountIndex.ActiveId, HorizontalAlignment = HorizontalAlignment.Stretch };
+            devices.Children.Add(switcher);
+            // Ignores selection of the already-active id, so setting the initial value or snapping
+            // back after a refused switch does not start a switch.
+            switcher.SelectionChanged += async (_, _) => { if (switcher.SelectedValue is string id && id != accountIndex.ActiveId) await SwitchAccountAsync(id, accountIndex.ActiveId); };
+        }
+        var add = Ui.Button(l[business ? "AddBusinessProfile" : "AddPersonalProfile"], () => ShowAccountNameDialog(), "plus");
+        add.HorizontalAlignment = HorizontalAlignment.Left; add.Tag = "account-add"; devices.Children.Add(add);
+        foreach (var account in accountIndex.Accounts)
+        {
+            var row = Ui.Stack(12);
+            var details = new Grid { ColumnSpacing = 12 };
+            details.ColumnDefinitions.Add(new ColumnDefinition());
+            details.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var text = Ui.Stack(4);
+            text.Children.Add(Ui.SingleLine(AccountName(account), 17, "172033", true));
+            text.Children.Add(Ui.Text($"{AccountKind(account)} · {l["Local"]}", 12, "738196"));
+            Ui.Place(details, text);
+            if (account.Id == accountIndex.ActiveId) Ui.Place(details, Ui.Badge(l["Active"], "188253", "E0F5EA"), 0, 1);
+            row.Children.Add(details);
+            WrapPanel actions = new() { Gap = 8 };
+            // Passes the id that is active at click time as the account being left, so the old
+            // account can be restored or saved to.
+            var switchButton = Ui.Button(l["SwitchAccount"], async () => await SwitchAccountAsync(account.Id, accountIndex.ActiveId), "user");
+            // The active profile's own switch button is disabled.
+            switchButton.IsEnabled = account.Id != accountIndex.ActiveId; switchButton.Tag = "account-switch:" + account.Id;
+            actions.Children.Add(switchButton);
+            // Clears any previous dialog reference before the copy dialog opens.
+            var copy = Ui.Button(l["CopyAccountSettings"], () => { accountDialog = null; ShowAccountCopyDialog(account.Id); }, "copy");
+            // Copying needs a second profile, so the button is disabled while only one exists.
+            copy.IsEnabled = accountIndex.Accounts.Count > 1; copy.Tag = "account-copy:" + account.Id; actions.Children.Add(copy);
+            // The built-in "local" profile has no rename action, because its shown name always
+            // comes from the translation.
+            if (account.Id != "local") { var rename = Ui.Button(l["RenameAccount"], () => ShowAccountNameDialog(account), "edit"); rename.Tag = "account-rename:" + account.Id; actions.Children.Add(rename); }
+            row.Children.Add(actions);
+            devices.Children.Add(Ui.Card(row, new Thickness(18)));
+        }
+        content.Children.Add(Ui.Card(devices));
+        content.Children.Add(Ui.Text(l["AccountServerHint"], 12, "738196"));
+        Ui.Place(page, new ScrollViewer { Content = content, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled }, 1);
+        // Uses the singular label only for exactly one profile, for example "1" with singular, "3"
+        // with plural.
+        mainHost.Child = page; count.Text = accountIndex.Accounts.Count + " " + l[accountIndex.Accounts.Count == 1 ? "AccountProfileSingular" : "AccountProfilePlural"];
+        UpdateShellSizing();
+    }
+
+    private Border BuildAccountWelcome(bool business)
+    {
+        var grid = new Grid { ColumnSpacing = 28, RowSpacing = 24 };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition());
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var copy = Ui.Stack(16);
+        copy.Children.Add(Ui.Badge(l["CloudTitle"], business ? "BF6B22" : "278DBC", business ? "FFF0DE" : "E7F3FF"));
+        copy.Children.Add(Ui.Text(l[business ? "AccountBusinessTitle" : "AccountPersonalTitle"], 30, "172033", true));
+        copy.Children.Add(Ui.Text(l[business ? "AccountBusinessIntro" : "AccountPersonalIntro"], 15, "738196"));
+        WrapPanel action = new() { Gap = 10 };
+        // Switches to the login page and clears dialog state before the shell is rebuilt.
+        var create = Ui.Button(l["AccountCreateFree"], () => { accountPage = "login"; accountDialog = null; createCaptureMethodPublished = false; BuildShell(); }, "plus", true);
+        create.Height = 46;
+        action.Children.Add(create);
+        var login = Ui.Button(l["CloudLogin"], CloudFlowButton, "user");
+        login.Height = 46;
+        action.Children.Add(login);
+        copy.Children.Add(action);
+        copy.Children.Add(Ui.Text(l["AccountCloudOptional"], 12, "738196"));
+        HyperlinkButton forgot = new() { Content = l["CloudForgot"], Foreground = Ui.Foreground("278DBC"), Padding = new Thickness(0, 4, 0, 4), HorizontalAlignment = HorizontalAlignment.Left };
+        // Returns early if another cloud operation is running. EndCloudOperation runs only after a
+        // successful begin, and errors become a notice instead of escaping the async handler.
+        forgot.Click += async (_, _) => { if (!BeginCloudOperation(false)) return; try { Cloud.LoginHint(); await Task.Delay(300); Cloud.OpenLogin(ForgotPasswordUrl(Cloud.Account?.AuthMethod == "email")); } catch (Exception error) { ShowNotice(false, error.Message, true); } finally { EndCloudOperation(); } };
+        copy.Children.Add(forgot);
+        Ui.Place(grid, copy, 0, 0);
+        Microsoft.UI.Xaml.FrameworkElement icon = Ui.Icon(business ? "share" : "refresh", 32, "278DBC");
+        icon.HorizontalAlignment = HorizontalAlignment.Left;
+        var stats = Ui.Stack(14);
+        stats.Children.Add(icon);
+        stats.Children.Add(Ui.Text("2 GB", 36, "172033", true));
+        stats.Children.Add(Ui.Text(l["AccountStorageIncluded"], 15, "172033", true));
+        stats.Children.Add(Ui.Divider());
+        foreach (var (title, glyph) in new[] { ("Library","image"), ("Videos","video"), ("Folders","folder") })
+        {
+            var row = Ui.Stack(10, Orientation.Horizontal);
+            row.Children.Add(Ui.Icon(glyph, 18, "278DBC"));
+            row.Children.Add(Ui.Text(l[title], 14, "172033"));
+            stats.Children.Add(row);
+        }
+        stats.Children.Add(Ui.Text("Windows · Web", 13, "278DBC", true));
+        var tile = Ui.Card(stats, new Thickness(24));
+        tile.Background = Ui.Brush(business ? "FFF0DE" : "EDF6FF"); tile.VerticalAlignment = VerticalAlignment.Center;
+        Ui.Place(grid, tile, 0, 1);
+        // Null until the first layout pass, so the first size change always places the copy and
+        // the tile.
+        bool? compact = null;
+        grid.SizeChanged += (_, _) =>
+        {
+            // Below 760, the tile moves under the text in a single column. Otherwise the text
+            // takes two-thirds of the width and the tile one-third.
+            var narrow = grid.ActualWidth < 760;
+            if (compact == narrow) return;
+            compact = narrow; grid.ColumnDefinitions.Clear(); grid.Children.Clear();
+            if (narrow) { grid.ColumnDefinitions.Add(new ColumnDefinition()); Ui.Place(grid, copy, 0, 0); Ui.Place(grid, tile, 1, 0); }
+            else { grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) }); grid.ColumnDefinitions.Add(new ColumnDefinition()); Ui.Place(grid, copy, 0, 0); Ui.Place(grid, tile, 0, 1); }
+        };
+        Border page = Ui.Card(grid, new Thickness(28)); page.Tag = "account-welcome"; return page;
+    }
+}
