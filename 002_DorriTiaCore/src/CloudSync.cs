@@ -54,7 +54,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 			var offset = 0;
 			while (true)
 			{
-				var records = library.Query(new("", false, trash, "", limit: 100, offset: offset));
+				var records = library.Query(new("", false, trash, "", Limit: 100, Offset: offset));
 				if (records.Count == 0) break;
 				foreach (var record in records)
 				{
@@ -69,7 +69,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 		// Local changes are pushed before pulling, so the pull's conflict check compares against
 		// fingerprints that already include this run's uploads.
 		await PullAsync(ct).ConfigureAwait(false);
-		var storage = await api.SendAsync(HttpMethod.Get, Path("/storage"), cancellationToken: ct).ConfigureAwait(false);
+		var storage = await api.SendAsync(HttpMethod.Get, Path("/storage"), ct: ct).ConfigureAwait(false);
 		connection.UsedBytes = CloudClient.Number(storage, "used_bytes");
 		connection.LimitBytes = CloudClient.Number(storage, "limit_bytes");
 		connection.LastSync = DateTimeOffset.UtcNow;
@@ -87,7 +87,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 			var needed = state.All("folder").Select(m => m.LocalId).ToHashSet();
 			for (var offset = 0; ; offset += 100)
 			{
-				var records = library.Query(new("", false, false, "", limit: 100, offset: offset));
+				var records = library.Query(new("", false, false, "", Limit: 100, Offset: offset));
 				if (records.Count == 0) break;
 				foreach (var record in records)
 					if (state.CanUpload(record.Id) && record.FolderId.Length > 0)
@@ -126,7 +126,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 					var response = await api.SendAsync(mapping is null ? HttpMethod.Post : HttpMethod.Patch, url, body, ct).ConfigureAwait(false);
 					// A folder the server reports as deleted is treated as a conflict instead of
 					// being remapped.
-					if (response["deleted_at"] is not null) throw new CloudException((int)HttpStatusCode.Conflict);
+					if (response["deleted_at"] is not null) throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
 					state.Save(new("folder", f.Id, CloudClient.Text(response, "id"), CloudClient.Number(response, "revision"), fp, false));
 				}
 				pending.Remove(f); progress = true;
@@ -152,7 +152,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 			// A capture that was never uploaded and is now deleted has nothing to delete remotely.
 			if (r.Deleted) throw new InvalidOperationException("CloudInvalidInput");
 			var response = await api.UploadAsync(connection, r, Metadata(r, folder), ct).ConfigureAwait(false);
-			if (response["deleted_at"] is not null) throw new CloudException((int)HttpStatusCode.Conflict);
+			if (response["deleted_at"] is not null) throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
 			mapped = new("media", r.Id, CloudClient.Text(response, "id"), CloudClient.Number(response, "revision"), fp, false);
 			state.Save(mapped);
 			return mapped.RemoteId;
@@ -160,10 +160,10 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 		// An unchanged fingerprint means the metadata and deleted flag match what was last sent,
 		// so no request is made.
 		if (mapped.Fingerprint == fp) return mapped.RemoteId;
-		var remote = await api.SendAsync(HttpMethod.Get, Path("/media/" + mapped.RemoteId), cancellationToken: ct).ConfigureAwait(false);
+		var remote = await api.SendAsync(HttpMethod.Get, Path("/media/" + mapped.RemoteId), ct: ct).ConfigureAwait(false);
 		// Update paths check the remote revision against the last known one before writing. This
 		// way a change made elsewhere surfaces as a conflict instead of being overwritten.
-		if (CloudClient.Number(remote, "revision") != mapped.Revision) throw new CloudException((int)HttpStatusCode.Conflict);
+		if (CloudClient.Number(remote, "revision") != mapped.Revision) throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
 		if (r.Deleted)
 		{
 			await api.SendAsync(HttpMethod.Delete, Path("/media/" + mapped.RemoteId), new { revision = mapped.Revision }, ct).ConfigureAwait(false);
@@ -183,7 +183,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 
 	async Task PullFoldersAsync(CancellationToken ct)
 	{
-		var folders = (await api.SendAsync(HttpMethod.Get, Path("/folders"), cancellationToken: ct).ConfigureAwait(false)).AsArray().Select(f => f!).ToList();
+		var folders = (await api.SendAsync(HttpMethod.Get, Path("/folders"), ct: ct).ConfigureAwait(false)).AsArray().Select(f => f!).ToList();
 		var localById = library.Folders().ToDictionary(f => f.Id);
 		// Remote folders are applied parent-first in up to 33 passes. Any folders left over have a
 		// parent that never appeared, and are reported as a conflict.
@@ -202,13 +202,13 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 				// A local folder edited since its last sync is not silently overwritten by the
 				// remote version.
 				if (mapping is not null && localFolder is not null && Fingerprint(localFolder) != mapping.Fingerprint)
-					throw new CloudException((int)HttpStatusCode.Conflict);
+					throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
 				try { library.SaveFolder(name, lid, parent?.LocalId ?? ""); }
 				catch (ArgumentException e) when (e.Message == "FolderExists") { name = Clip(name, 106) + " (" + rid[..8] + ")"; library.SaveFolder(name, lid, parent?.LocalId ?? ""); }
 				// The fingerprint is built from the name actually saved, which may carry the
 				// suffix, and from the local parent id. The next push then sees no change and does
 				// not rename the folder remotely.
-				state.Save(new("folder", lid, rid, CloudClient.Number(folder, "revision"), Fingerprint(new(lid, name, 0, parent?.LocalId ?? "", 0, 0, 0, 0)), false));
+				state.Save(new("folder", lid, rid, CloudClient.Number(folder, "revision"), Fingerprint(new ScreenshotFolder(lid, name, 0, parent?.LocalId ?? "", 0, 0, 0, 0)), false));
 				folders.Remove(folder);
 			}
 		}
@@ -220,12 +220,12 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 		await PullFoldersAsync(ct).ConfigureAwait(false);
 		do
 		{
-			var result = await api.SendAsync(HttpMethod.Get, Path("/sync?limit=100&cursor=" + state.Cursor), cancellationToken: ct).ConfigureAwait(false);
+			var result = await api.SendAsync(HttpMethod.Get, Path("/sync?limit=100&cursor=" + state.Cursor), ct: ct).ConfigureAwait(false);
 			foreach (var change in result["changes"]!.AsArray())
 			{
 				ct.ThrowIfCancellationRequested();
 				var type = CloudClient.Text(change, "type"); var id = CloudClient.Text(change, "id"); var operation = CloudClient.Text(change, "operation");
-				var mapped = state.Find(type, id, ignoreDeleted: true); var revision = CloudClient.Number(change, "revision");
+				var mapped = state.Find(type, id, remote: true); var revision = CloudClient.Number(change, "revision");
 				if (type == "folder")
 				{
 					if (operation != "upsert" && mapped is not null && !mapped.Deleted)
@@ -238,7 +238,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 				var existing = mapped is null ? null : library.FindById(mapped.LocalId);
 				// Only newer remote revisions are checked. If the local capture changed since the
 				// last sync as well, both sides diverged.
-				if (mapped is not null && existing is not null && revision > mapped.Revision && Fingerprint(existing) != mapped.Fingerprint) throw new CloudException((int)HttpStatusCode.Conflict);
+				if (mapped is not null && existing is not null && revision > mapped.Revision && Fingerprint(existing) != mapped.Fingerprint) throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
 				if (operation != "upsert") { if (existing is not null) { existing.Deleted = true; library.Save(existing); state.Save(mapped! with { Revision = revision, Deleted = true, Fingerprint = Fingerprint(existing) }); } continue; }
 				// An equal or older revision of a capture that still exists locally is already
 				// applied.
@@ -300,7 +300,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 			foreach (var localFolder in selected)
 				for (var offset = 0; ; offset += 100)
 				{
-					var records = library.Query(new("", false, false, "", folderId: localFolder, limit: 100, offset: offset));
+					var records = library.Query(new("", false, false, "", FolderId: localFolder, Limit: 100, Offset: offset));
 					if (records.Count == 0) break;
 					foreach (var r in records) await EnsureMediaAsync(r, ct).ConfigureAwait(false);
 				}

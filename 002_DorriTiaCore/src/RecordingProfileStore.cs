@@ -24,11 +24,11 @@ public static class RecordingProfileStore
     /// The built-in entry wraps s.Recording itself, not a copy, so edits to its Options change the
     /// base settings.
     /// </summary>
-    public static List<RecordingProfile> All(AppSettings s) => new(1 + s.RecordingProfiles.Count)
-    {
+    public static List<RecordingProfile> All(AppSettings s) =>
+    [
         new() { Id = BuiltInId, Name = new Localizer(s.Language)["BaseRecordingProfile"], Options = s.Recording },
         .. s.RecordingProfiles
-    };
+    ];
 
     /// <summary>
     /// Names are trimmed and cut to 70 characters, leaving room for a suffix within the
