@@ -1,3 +1,4 @@
+using Color = System.Drawing.Color;
 using DorriTia.Core;
 using System.Drawing;
 using System.Drawing.Drawing2D;

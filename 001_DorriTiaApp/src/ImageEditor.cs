@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using System.Text.Json;
 using DorriTia.Core;

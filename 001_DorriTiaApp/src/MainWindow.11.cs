@@ -12,6 +12,7 @@ global using System.Runtime.InteropServices;
 global using System.Text;
 global using System.Text.Json;
 global using System.Text.RegularExpressions;
+global using System.Threading;
 global using System.Threading.Tasks;
 global using Windows.Graphics;
 global using Windows.Graphics.DirectX;

@@ -1,3 +1,4 @@
+using Brush = Microsoft.UI.Xaml.Media.Brush;
 using System.Text.Json;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;

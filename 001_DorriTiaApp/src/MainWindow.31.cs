@@ -1,3 +1,4 @@
+using Image = Microsoft.UI.Xaml.Controls.Image;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;

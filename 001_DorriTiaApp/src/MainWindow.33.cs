@@ -4,7 +4,7 @@ using DorriTia.Core;
 
 namespace DorriTia.App;
 
-internal sealed partial class MainWindow
+public sealed partial class MainWindow
 {
     // Per capture mode settings; unchecking "use general settings" stores an override for that mode only.
     private async Task ShowCaptureMethodSettingsAsync(string mode)

@@ -1,3 +1,4 @@
+using Color = System.Drawing.Color;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -140,15 +141,6 @@ public sealed partial class MainWindow : Window
             var createdAt = date.Date is { } selectedDate ? new DateTimeOffset(selectedDate.Year, selectedDate.Month, selectedDate.Day, time.Time.Hours, time.Time.Minutes, time.Time.Seconds, TimeSpan.Zero).ToString("o") : folder.CreatedAt;
             library.UpdateFolder(folder.Id, box.Text.Trim(), parentId ?? "", createdAt); currentFolderId = folder.Id; search.Text = ""; Refresh();
         }
-    }
-    private async Task MoveToFolderAsync(ScreenshotRecord r)
-    {
-        var folders = library.Folders();
-        // The combo items are built from the same list in the same order, so SelectedIndex indexes
-        // straight into folders.
-        var pick = new ComboBox { ItemsSource = folders.Select(f => FolderPath(f, folders)).ToArray(), SelectedIndex = 0, Header = l["Folder"] };
-        var dialog = new ContentDialog { Title = l["MoveTitle"], PrimaryButtonText = l["Move"], CloseButtonText = l["Cancel"], XamlRoot = Content.XamlRoot, Content = pick };
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary && pick.SelectedIndex >= 0) library.Move(new[] { r.Id }, folders[pick.SelectedIndex].Id);
     }
     internal async void RunLayoutDiagnostics()
     {

@@ -93,15 +93,6 @@ public sealed partial class MainWindow : Window
         return channel <= 0.04045 ? channel / 12.92 : Math.Pow((channel + 0.055) / 1.055, 2.4);
     }
 
-    internal static double Luminance(Windows.UI.Color c)
-        => 0.2126 * Linear(c.R) + 0.7152 * Linear(c.G) + 0.0722 * Linear(c.B);
-
-    /// <summary>
-    /// Throws a plain Exception carrying the message when the condition is false; there is no
-    /// return value to check.
-    /// </summary>
-    internal static void Check(bool value, string message) { if (!value) throw new Exception(message); }
-
     internal static IEnumerable<DependencyObject> PlatformSubtree(DependencyObject node)
     {
         yield return node;

@@ -1,3 +1,4 @@
+using Image = Microsoft.UI.Xaml.Controls.Image;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.Json;

@@ -133,23 +133,6 @@ public sealed partial class MainWindow:Window
         content.Children.Add(namingCard);
     }
 
-    private async Task ShowNamingHelpAsync()
-    {
-        var help=Ui.Stack(12,Orientation.Vertical);
-        help.Children.Add(Ui.Text(l["NamingHelpBody"],14,"172033",false));
-        // One row per token, shown in braces as it is typed in a pattern, with its localized
-        // description.
-        foreach(var token in DorriTia.Core.FileNamePolicy.Tokens())
-        {
-            var row=Ui.Stack(2,Orientation.Vertical);
-            row.Children.Add(Ui.Text("{"+token.Token+"}",14,AppTheme.Accent,true));
-            row.Children.Add(Ui.Text(l[token.Description],12,"738196",false));
-            help.Children.Add(row);
-        }
-        // The primary button opens the online naming documentation. Cancel just closes the dialog.
-        var dialog=new ContentDialog{Title=l["NamingHelp"],Content=new ScrollViewer{Content=help,Width=520,Height=440},PrimaryButtonText=l["OpenReleasePage"],CloseButtonText=l["Cancel"],DefaultButton=ContentDialogButton.Primary,XamlRoot=Content.XamlRoot};
-        if(await dialog.ShowAsync()==ContentDialogResult.Primary)await Launcher.LaunchUriAsync(new Uri("https://docs.example/dorritia#file-naming"));
-    }
     /// <summary>
     /// Each check throws InvalidOperationException to report failure. The check delegate records
     /// the result, so one failure does not stop the remaining checks.
@@ -291,10 +274,6 @@ public sealed partial class MainWindow:Window
         });
     }
 
-    private async Task ShowRecordingActivityAsync(DorriTia.Core.ScreenshotRecord record)
-    {
-        await InvokeAsync(()=>new Windows.UI.Popups.MessageDialog(l["VideoToolsBody"],l["RecordingActivity"]).ShowAsync().AsTask());
-    }
     internal async void RunRecordingProfileDiagnostics()
     {
         // All diagnostic output, captures and the results file go under the app's

@@ -1,3 +1,4 @@
+using Image = Microsoft.UI.Xaml.Controls.Image;
 using System;
 using System.IO;
 using System.Linq;

@@ -321,17 +321,13 @@ public sealed partial class MainWindow
     }
     static readonly string[] SettingsTabs = { "General", "Storage", "AiSettings", "TaskbarSettings", "Shortcuts", "AfterCapture", "PopupSettings", "Editors", "RecordingSettings", "ScrollingSettings", "UploadSettings" };
 
-    internal static void Require(bool value,string message){if(!value)throw new Exception(message);}
     internal static IEnumerable<DependencyObject> Descendants(DependencyObject node){yield return node;
         for(var i=0;i<Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(node);i++)foreach(var child in Descendants(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(node,i)))yield return child;}
     internal static void Click(Button button)=>((Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button).GetPattern(Microsoft.UI.Xaml.Automation.Peers.PatternInterface.Invoke)).Invoke();
-    internal static void Expect(bool value,string message){if(!value)throw new Exception(message);}
     internal static IEnumerable<DependencyObject> VisualTree(DependencyObject node){yield return node;
         for(var i=0;i<Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(node);i++)foreach(var child in VisualTree(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(node,i)))yield return child;}
-    internal static void Ensure(bool condition,string message){if(!condition)throw new Exception(message);}
     internal static IEnumerable<DependencyObject> WalkTree(DependencyObject node){yield return node;
         for(var i=0;i<Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(node);i++)foreach(var child in WalkTree(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(node,i)))yield return child;}
-    internal static void Verify(bool condition,string error){if(!condition)throw new Exception(error);}
     internal static IEnumerable<DependencyObject> TreeOf(DependencyObject node){yield return node;
         for(var i=0;i<Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(node);i++)foreach(var child in TreeOf(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(node,i)))yield return child;}
     internal static void Press(Button button)

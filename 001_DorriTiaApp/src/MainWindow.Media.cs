@@ -105,25 +105,6 @@ public sealed partial class MainWindow
         return Task.CompletedTask;
     }
 
-    async Task RenameMediaAsync(ScreenshotRecord record)
-    {
-        var input = new TextBox { Text = record.Title, Width = 360 };
-        var dialog = new ContentDialog
-        {
-            Title = l["RenameMedia"], Content = input,
-            PrimaryButtonText = l["Save"], CloseButtonText = l["Cancel"], XamlRoot = Content.XamlRoot,
-            DefaultButton = ContentDialogButton.Primary,
-            RequestedTheme = settings.Theme == "Dark" ? ElementTheme.Dark : settings.Theme == "Light" ? ElementTheme.Light : ElementTheme.Default
-        };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        // An empty or whitespace-only title is stored as an empty string. There is no validation
-        // beyond trimming.
-        record.Title = input.Text.Trim();
-        library.Save(record);
-        RefreshGallery(true);
-        BuildDetails();
-    }
-
     /// <summary>
     /// Self-test: it builds a Dutch, light-theme gallery around one record whose file does not
     /// exist, renames it through the real button and then probes it. It always closes the window

@@ -1,3 +1,4 @@
+using Color = System.Drawing.Color;
 using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.UI;

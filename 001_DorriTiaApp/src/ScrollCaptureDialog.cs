@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using DorriTia.Core;
 
 namespace DorriTia.App;

@@ -1,3 +1,4 @@
+using Color = Windows.UI.Color;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;

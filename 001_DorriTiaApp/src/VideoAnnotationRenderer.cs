@@ -1,3 +1,4 @@
+using Color = System.Drawing.Color; using Image = System.Drawing.Image;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;

@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
