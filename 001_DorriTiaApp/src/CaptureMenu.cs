@@ -1,4 +1,9 @@
 using System.Windows.Forms;
+using Color = System.Drawing.Color;
+using Control = System.Windows.Forms.Control;
+using ComboBox = System.Windows.Forms.ComboBox;
+using ListBox = System.Windows.Forms.ListBox;
+using Button = System.Windows.Forms.Button;
 using System.Drawing;
 
 namespace DorriTia.App;

@@ -274,9 +274,9 @@ internal sealed class CaptureService
         // Integer halving, so a 5-pixel-wide area at x=10 has centre x=12.
         Point center=new(area.Left+area.Width/2,area.Top+area.Height/2);
 
-        var candidate=Native.Windows(IntPtr.Zero,false).FirstOrDefault(w=>Native.Bounds(w.Handle).Contains(center));
+        var candidate=Native.Windows(IntPtr.Zero,false).FirstOrDefault(w=>Native.Bounds(w.Hwnd).Contains(center));
 
-        return candidate.Handle==IntPtr.Zero?fallback:candidate.Handle;
+        return candidate.Hwnd==IntPtr.Zero?fallback:candidate.Hwnd;
     }
 }
 

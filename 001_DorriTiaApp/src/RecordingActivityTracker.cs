@@ -35,12 +35,12 @@ internal sealed class RecordingActivityTracker
         this.paused = paused;
         this.saveTitle = saveTitle;
         this.saveUrl = saveUrl;
-        this.foreground = foreground ?? (() =>
+        this.foreground = foreground ?? (Func<Source>)(() =>
         {
             var handle = Native.GetForegroundWindow();
             return new Source(handle, Native.ProcessName(handle), Native.Title(handle));
         });
-        this.readUrl = readUrl ?? (source => BrowserUrlReader.ReadAsync(source.Handle, source.Title, source.App));
+        this.readUrl = readUrl ?? (Func<Source, Task<string>>)(source => BrowserUrlReader.ReadAsync(source.Handle, source.Title, source.App));
         timer.Tick += async (_, _) => await SampleAsync();
     }
 

@@ -1,4 +1,6 @@
 using System.Windows.Forms;
+using Button = System.Windows.Forms.Button;
+using Color = System.Drawing.Color;
 using DorriTia.Core;
 
 namespace DorriTia.App;

@@ -69,7 +69,7 @@ sealed class VideoRecorder : IDisposable
         }
         else
         {
-            var screen = Screen.FromRectangle(region);
+            var screen = System.Windows.Forms.Screen.FromRectangle(region);
             if (!screen.Bounds.Contains(region) || region.Width < 2 || region.Height < 2) throw new InvalidOperationException("RecordingOneMonitor");
             width = region.Width;
             height = region.Height;

@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using Color = System.Drawing.Color;
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;

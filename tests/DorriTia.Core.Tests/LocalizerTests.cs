@@ -1,0 +1,33 @@
+using System.Text.RegularExpressions;
+using DorriTia.Core;
+
+namespace DorriTia.Core.Tests;
+
+public class LocalizerTests
+{
+    [Fact]
+    public void ReturnsTheTextOfTheChosenLanguage()
+    {
+        Assert.Equal("Settings", new Localizer("en")["Settings"]);
+        Assert.Equal("Einstellungen", new Localizer("de")["Settings"]);
+    }
+
+    [Fact]
+    public void EveryLiteralKeyInTheSourcesIsTranslated()
+    {
+        // The sources sit beside the core project, so the test walks up from its output folder
+        // to the folder that holds 002_DorriTiaCore.
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (root is not null && !Directory.Exists(Path.Combine(root.FullName, "002_DorriTiaCore"))) root = root.Parent;
+        Assert.NotNull(root);
+        // Only literal lookups: l["Key"], owner.l["Key"], localizer["Key"], loc["Key"] and
+        // new Localizer(...)["Key"].
+        var lookup = new Regex(@"(?:\b(?:l|localizer|loc)|\bLocalizer\s*\([^()]*\))\[""(\w+)""\]");
+        var used = new[] { "001_DorriTiaApp/src", "002_DorriTiaCore/src" }
+            .SelectMany(folder => Directory.EnumerateFiles(Path.Combine(root.FullName, folder), "*.cs", SearchOption.AllDirectories))
+            .SelectMany(file => lookup.Matches(File.ReadAllText(file)).Select(m => m.Groups[1].Value))
+            .ToHashSet();
+        Assert.NotEmpty(used);
+        Assert.Empty(used.Except(new Localizer("en").Keys).Order());
+    }
+}
