@@ -1,5 +1,5 @@
 namespace DorriTia.App;
-using System.Runtime.InteropServices;
+using System.Collections.Generic; using System.Runtime.InteropServices;
 sealed class NativeOwner:System.Windows.Forms.IWin32Window
 {
  public NativeOwner(nint handle){Handle=handle;}

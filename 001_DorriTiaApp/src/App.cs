@@ -23,6 +23,9 @@ public partial class App : Microsoft.UI.Xaml.Application
     {
         UnhandledException += (_, e) => Program.Diagnostics.Fatal("WinUI unhandled exception", e.Exception);
         InitializeComponent();
+        // App.xaml declares no resources, so the WinUI control styles and theme resources are
+        // merged here; code-built controls and dialogs have no templates without them.
+        Resources.MergedDictionaries.Add(new Microsoft.UI.Xaml.Controls.XamlControlsResources());
     }
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)

@@ -1,4 +1,13 @@
 using System.Windows.Forms;
+using Color = System.Drawing.Color;
+using Panel = System.Windows.Forms.Panel;
+using ComboBox = System.Windows.Forms.ComboBox;
+using CheckBox = System.Windows.Forms.CheckBox;
+using ListBox = System.Windows.Forms.ListBox;
+using TextBox = System.Windows.Forms.TextBox;
+using ToolTip = System.Windows.Forms.ToolTip;
+using Control = System.Windows.Forms.Control;
+using FlowDirection = System.Windows.Forms.FlowDirection;
 using System.Drawing.Drawing2D;
 using System.Text.Json;
 using DorriTia.Core;
@@ -52,7 +61,7 @@ EditPoint ImagePoint(Point point){var origin=CanvasOrigin();return new((float)Ma
 /// screen pixels wide at any zoom. Upscaled views use nearest-neighbor sampling so individual
 /// pixels stay sharp.
 /// </summary>
-void PaintCanvas(Graphics g){var d=CanvasOrigin();using(var shadow=new SolidBrush(Color.FromArgb(25,0,0,0)))g.FillRectangle(shadow,d.X+3,d.Y+4,rendered.Width*zoom,rendered.Height*zoom);using(var bg=new SolidBrush(Color.White))g.FillRectangle(bg,d.X,d.Y,rendered.Width*zoom,rendered.Height*zoom);g.TranslateTransform(d.X,d.Y);g.ScaleTransform(zoom,zoom);g.InterpolationMode=zoom>=1?InterpolationMode.NearestNeighbor:InterpolationMode.HighQualityBicubic;g.DrawImage(rendered,0,0,rendered.Width,rendered.Height);if(stroke.Count>1){using var pen=new Pen(color,Math.Max(1,2/zoom)){DashStyle=DashStyle.Dash};var a=stroke[0];var b=stroke[^1];var name=ImageEditing.Tools[tool.SelectedIndex];if(name is "Pen" or "Arrow")g.DrawLines(pen,stroke.Select(p=>new PointF(p.X,p.Y)).ToArray());else g.DrawRectangle(pen,Math.Min(a.X,b.X),Math.Min(a.Y,b.Y),Math.Abs(a.X-b.X),Math.Abs(a.Y-b.Y));}}
+void PaintCanvas(Graphics g){var d=CanvasOrigin();using(var shadow=new SolidBrush(Color.FromArgb(25,0,0,0)))g.FillRectangle(shadow,d.X+3,d.Y+4,rendered.Width*zoom,rendered.Height*zoom);using(var bg=new SolidBrush(Color.White))g.FillRectangle(bg,d.X,d.Y,rendered.Width*zoom,rendered.Height*zoom);g.TranslateTransform(d.X,d.Y);g.ScaleTransform(zoom,zoom);g.InterpolationMode=zoom>=1?InterpolationMode.NearestNeighbor:InterpolationMode.HighQualityBicubic;g.DrawImage(rendered,0,0,rendered.Width,rendered.Height);if(stroke.Count>1){using var pen=new Pen(color,Math.Max(1,2/zoom)){DashStyle=DashStyle.Dash};var a=stroke[0];var b=stroke[^1];var name=ImageEditing.Tools[tool.SelectedIndex];if(name is "Pen" or "Arrow" or "Line" or "DoubleArrow")g.DrawLines(pen,stroke.Select(p=>new PointF(p.X,p.Y)).ToArray());else g.DrawRectangle(pen,Math.Min(a.X,b.X),Math.Min(a.Y,b.Y),Math.Abs(a.X-b.X),Math.Abs(a.Y-b.Y));}}
 /// <summary>
 /// Setting AutoScroll or the scroll position can raise Resize, and the Resize handler calls back
 /// into this method, so the flag stops that re-entry. The layer list is rebuilt from the project

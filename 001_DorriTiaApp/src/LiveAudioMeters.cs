@@ -101,7 +101,8 @@ sealed class LiveAudioMeters : StackPanel, IDisposable
         internal float Peak() { meter.GetPeakValue(out var peak); return peak; }
         public void Dispose()
         {
-            if (stream is not null) { stream.Stop(); Marshal.ReleaseComObject(stream); }
+            // Stop fails on an endpoint that has gone away; releasing the stream ends it either way.
+            if (stream is not null) { try { stream.Stop(); } catch (COMException) { } Marshal.ReleaseComObject(stream); }
             Marshal.ReleaseComObject(meter);
         }
     }

@@ -47,7 +47,7 @@ public sealed partial class MainWindow:Window
                 SaveCapture(r);ShowMain();Navigate(r.IsVideo?"Videos":"Library");selected=r;RefreshGallery();BuildDetails();return l["Saved"];
             case "Favorite":
                 r.Favorite=true;SaveCapture(r);return l["Saved"];
-            case "Copy":await CopyAsync(r);return l["Copied"];
+            case "Copy":await CopyMediaFileAsync(r);return l["Copied"];
             case "Share":await CloudShareAsync(r);return l["Share"];
             // An empty message means the popup takes over reporting the result.
             case "Popup":ShowCapturePopup(r,aiSource,inheritedAiProfile);return"";

@@ -15,6 +15,10 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class CancelledExportCheck
     {
+        // The diagnostics output folder and the fixture video the export reads.
+        public string output;
+        public string video;
+
         internal async Task RunAsync()
         {
             string path = Path.Combine(output, "cancelled-video.mp4");
@@ -167,7 +171,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class ShortcutEditor
+    private sealed class ShortcutEditorView
     {
         public ShortcutBinding binding;
 
@@ -411,7 +415,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class ActionListEditor
+    private sealed class ActionListView
     {
         public bool popup;
         public List<SolidColorBrush> rowBrushes;
@@ -509,7 +513,7 @@ public sealed partial class MainWindow : Window
     {
         public CaptureAction action;
 
-        public ActionListEditor list;
+        public ActionListView list;
 
         internal void OnEnabled(object a, RoutedEventArgs b)
         {
@@ -592,6 +596,31 @@ public sealed partial class MainWindow : Window
         internal void OnLabelChanged(object a, TextChangedEventArgs b)
         {
             row.action.Label = label.Text;
+        }
+
+        /// <summary>
+        /// Shows the folder only for SaveTo and the AI profile only for Analyze. The hint is hidden
+        /// when its text is empty.
+        /// </summary>
+        internal void ApplyKind()
+        {
+            var owner = row.list.owner;
+            folderRow.Visibility = row.action.Kind == "SaveTo" ? Visibility.Visible : Visibility.Collapsed;
+            ai.Visibility = row.action.Kind == "Analyze" ? Visibility.Visible : Visibility.Collapsed;
+            hint.Text = row.action.Kind == "Analyze" ? owner.l["AiActionHint"]
+                : row.action.Kind is "Upload" or "CopyUploadUrl" ? owner.l["UploadActionHint"]
+                : row.action.Kind is "Favorite" or "OpenFile" or "OpenLibrary" ? owner.l["ActionSavesHint"] : "";
+            hint.Visibility = hint.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// SelectedIndex is -1 when the selection is cleared, so kinds is only indexed for a real
+        /// choice.
+        /// </summary>
+        internal void OnKindChanged(object a, SelectionChangedEventArgs b)
+        {
+            if (kind.SelectedIndex >= 0) row.action.Kind = row.list.kinds[kind.SelectedIndex];
+            ApplyKind();
         }
     }
 }

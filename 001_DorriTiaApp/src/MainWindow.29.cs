@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(CaptureItem(l["CaptureFixedArea"], new CaptureMenuRequest("fixedRegion"), "\uE8A9"));
         menu.Items.Add(new MenuFlyoutSeparator());
         menu.Items.Add(Item(l["StopRecording"], "\uE71A", (_, __) => StopRecording()));
-        menu.Items.Add(Item(l["Import"], "\uE8B5", (_, __) => Run(ImportAsync)));
+        menu.Items.Add(Item(l["Import"], "\uE8B5", (_, __) => Run(ImportFromPickerAsync)));
 
         // Every capture entry goes through Run, so a click on any item, top-level or nested,
         // starts the same DispatchCaptureMenuAsync path with its own request.
@@ -52,14 +52,14 @@ public sealed partial class MainWindow : Window
                 Rectangle bounds = screen.Bounds;
                 string display = l["CaptureDisplay"] + " " + (++index) + " · " + bounds.Width + " × " + bounds.Height
                     + (screen.Primary ? " · " + l["CapturePrimary"] : "");
-                sub.Items.Add(CaptureItem(display, new CaptureMenuRequest(mode, DisplayDevice: screen.DeviceName), "\uE7F4"));
+                sub.Items.Add(CaptureItem(display, new CaptureMenuRequest(mode, Display: screen.DeviceName), "\uE7F4"));
             }
             // Only screen capture offers an all-monitors entry; window and region submenus stay
             // per display.
             if (mode == "screen")
             {
                 sub.Items.Add(new MenuFlyoutSeparator());
-                sub.Items.Add(CaptureItem(l["AllMonitors"], new CaptureMenuRequest(mode, AllMonitors: true), "\uE7F4"));
+                sub.Items.Add(CaptureItem(l["AllMonitors"], new CaptureMenuRequest(mode, AllDisplays: true), "\uE7F4"));
             }
             menu.Items.Add(sub);
         }

@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
         ?? (choice.Mode.StartsWith("record", StringComparison.Ordinal)
             ? StartRecordingAsync(choice.Mode, choice.Window?.Handle ?? Native.GetForegroundWindow(), null, choice.Window, choice.Display)
             : CaptureAsync(choice.Mode, choice.Window?.Handle ?? Native.GetForegroundWindow(),
-                window: choice.Window, display: choice.Display, allDisplays: choice.AllDisplays));
+                chosenWindow: choice.Window, chosenDisplay: choice.Display, allDisplays: choice.AllDisplays));
     private MenuFlyout BuildCaptureMenu()
     {
         var menu = new MenuFlyout();
@@ -192,7 +192,7 @@ public sealed partial class MainWindow : Window
                 // An empty file is created first so the screenshot target exists before
                 // WindowCapture.SaveAsync writes to it.
                 File.WriteAllBytes(scopePath, Array.Empty<byte>());
-                await WindowCapture.SaveAsync(hwnd, scopePath);
+                await WindowCapture.SaveAsync(hwnd, scopePath, false);
                 var scopePrimary = new ButtonAutomationPeer(Descendants(accountDialog!).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
                 ((IInvokeProvider)scopePrimary.GetPattern(PatternInterface.Invoke)).Invoke();
                 scopeDecision = await choosing;
@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Window
                 Check(!Descendants(mainHost).OfType<FontIcon>().Any(icon => icon.Glyph.Length > 2), "Cloud icons render as paths or glyphs: " + theme);
                 var path = Path.Combine(output, "account-" + theme + ".png");
                 File.WriteAllBytes(path, Array.Empty<byte>());
-                await WindowCapture.SaveAsync(hwnd, path);
+                await WindowCapture.SaveAsync(hwnd, path, false);
             }
             client = new CloudClient(connection);
             try
@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
             Check(Descendants(mainHost).OfType<TextBox>().Any(t => t.PlaceholderText == l["CloudSupportReply"]), "Support reply composer available");
             var supportPath = Path.Combine(output, "support.png");
             File.WriteAllBytes(supportPath, Array.Empty<byte>());
-            await WindowCapture.SaveAsync(hwnd, supportPath);
+            await WindowCapture.SaveAsync(hwnd, supportPath, false);
             client = new CloudClient(connection);
             try { await client.SendAsync(HttpMethod.Post, "auth/logout", null); }
             finally { client.Dispose(); }

@@ -15,7 +15,7 @@ public sealed partial class MainWindow : Window
         folders = folders.OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
         // The Unfiled entry goes in after sorting so it always stays first; its empty Id is what a
         // record outside any folder carries.
-        folders.Insert(0, new ScreenshotFolder("", l["Unfiled"]));
+        folders.Insert(0, new ScreenshotFolder("", l["Unfiled"], 0));
         var panel = Ui.Stack(14, Orientation.Vertical);
         var folderBox = new ComboBox
         {
@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
         // Validation runs in the click handler so it can fill errorText and use args to keep the
         // dialog open on bad input.
         dialog.PrimaryButtonClick += (_, args) => HandleRenameMedia(record, input, errorText, args);
-        dialog.Opened += (sender, _) => _ = FocusNameText(root, input, sender);
+        dialog.Opened += (sender, e) => _ = FocusNameText(root, input, sender);
         // The field holds the open dialog only while it is shown; finally clears it even if
         // ShowAsync throws.
         renameMediaDialog = dialog;

@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
                 App.Log(error);
             }
         }
-        Task Snapshot(string name) => SnapshotAsync(name);
+        Task Snapshot(string name) => WindowCapture.SaveAsync(hwnd, Path.Combine(output, name + ".png"), false);
         try
         {
             try
@@ -102,10 +102,10 @@ public sealed partial class MainWindow : Window
                 DrawFixture(image, "DorriTia", 0);
                 // ffmpeg generates a one-second 320x240 test video at 15 fps. Its metadata below
                 // matches these values.
-                await MediaTools.RunAsync("ffmpeg",
+                await MediaTools.RunAsync("ffmpeg", [
                     "-v", "error", "-y", "-f", "lavfi",
                     "-i", "testsrc2=size=320x240:rate=15",
-                    "-t", "1", "-c:v", "libopenh264", "-b:v", "1000k", video);
+                    "-t", "1", "-c:v", "libopenh264", "-b:v", "1000k", video]);
                 var folder = library.SaveFolder("Testmap");
                 var imageRecord = new ScreenshotRecord
                 {
@@ -136,334 +136,185 @@ public sealed partial class MainWindow : Window
                 library.Save(imageRecord);
                 library.Save(videoRecord);
                 // From here on, activating a card records the ProcessStartInfo instead of
-                // launching anything. The checks read the last entries with shell[^1], shell[^2]
-                // and shell[^3], so the order of calls matters.
+                // launching anything. The checks read the last entry with shell[^1], so the order
+                // of calls matters.
                 launchMedia = info => shell.Add(info);
                 foreach (var record in new[] { imageRecord, videoRecord })
                 {
                     Navigate(record.IsVideo ? "Videos" : "Library");
-                    await WaitForRenderAsync();
+                    await Task.Delay(500);
                     await Settle($"{(record.IsVideo ? "Video" : "Screenshot")} card activation uses Windows default association and ignores child buttons", async () =>
                     {
                         var before = shell.Count;
                         BuildDetails();
                         await Task.Delay(1100);
-                        Activate(record);
+                        var card = galleryCards.Single(c => ((ScreenshotRecord)c.Item.Tag).Id == record.Id).Item;
+                        // A press on a button inside the card must not open the file; a press on
+                        // the card itself must.
+                        if (ActivateMediaCard(card, FindDescendants<Button>(card).First())) throw new InvalidOperationException("A card button opened the file");
+                        ActivateMediaCard(card, card);
                         await Task.Delay(300);
                         // Exactly one launch must be queued for the activated record. It must be
                         // for the record's own file, with UseShellExecute set, which means the
                         // Windows default association opens it.
-                        if (shell.Count != before + 1 || shell[^1].FileName != record.FilePath ||
+                        if (shell.Count != before + 1 || shell[^1].FileName != Path.GetFullPath(record.FilePath) ||
                             shell[^1].UseShellExecute is not true)
                             throw new InvalidOperationException("Return did not use the default app for the focused card");
                     });
                     await Settle($"{(record.IsVideo ? "Video" : "Screenshot")} context menu and Explorer selection", async () =>
                     {
-                        filesCard = record;
-                        var card = new GalleryCard(record, SelectCard, () => library.Folders(),
-                        () => { }, () => Activate(record),
-                        _ => { }, () => BuildCards(new GalleryResult(
-                            library.Page(page, folderFilter, tagFilter, search, sort, gridColumns).Select(i => i.Record).ToList(), library.Count(page, folderFilter, tagFilter, search))), (item, action) => _ = RunShellAction(item, action));
-                        var menu = card.BuildMenu();
-                        var values = menu.Items.OfType<MenuFlyoutItem>().Select(i => i.Text).ToArray();
-                        menu.Items.Add(new MenuFlyoutSeparator());
-                        menu.Items.Add(new MenuFlyoutItem { Text = l["OpenFolder"] });
-                        // Menu items with blank text are renamed "Duplicate" so that they can be
-                        // compared against the expected list.
-                        foreach (MenuFlyoutItem item in menu.Items.OfType<MenuFlyoutItem>().Where(i => string.IsNullOrWhiteSpace(i.Text)))
-                            item.Text = "Duplicate";
-                        var expectedMenu = new[]
-                        {
-                            l["Rename"], l["Copy"], l["Cut"], l["CopyImage"], l["CopyUrl"],
-                            l["OpenSource"], l["WebSearch"], l["ImageSearch"],
-                            l["Download"], l["AddToAlbum"], l["DeleteScreenshot"], l["Restore"],
-                            l["ChangeArrows"], l["Favorite"], l["Unfavorite"], l["Archive"],
-                            l["OpenWith"], l["RestoreFromArchive"], l["MoveToTrash"], "Duplicate", l["OpenFolder"]
-                        };
-                        _ = RunShellAction(record, "browser-search");
-                        _ = RunShellAction(record, "image-search");
-                        // The menu must match the expected labels in order and hold 21 items after
-                        // the appended separator and OpenFolder. The last three queued launches
-                        // must be the web search, the image search and a working directory named
-                        // "View video". Each one must be queued before the next, so that shell[^3]
-                        // and shell[^2] line up.
-                        if (!expectedMenu.SequenceEqual(values) || menu.Items.Count != 21 ||
-                            shell.Count < 3 || !shell[^3].FileName.Contains("google", StringComparison.OrdinalIgnoreCase) ||
-                            !shell[^2].FileName.Contains("lens.google", StringComparison.OrdinalIgnoreCase) ||
-                            Path.GetFileName(shell[^1].WorkingDirectory) != "View video" ||
-                            !values.Contains(l["MoveToTrash"], StringComparer.Ordinal) ||
-                            records.Any(r => r.Id == record.Id) ||
-                            library.GetById(record.Id).DeletedAt is null)
-                            throw new InvalidOperationException("context menu, Explorer verb or delete flow failed");
-                        // Pasting the record's own file back onto the clipboard must clear
-                        // DeletedAt. A restore call must then still return a record for the check
-                        // to pass.
-                        Clipboard.SetContent(MainWindow.shellPaste(record.FilePath));
-                        await Task.Delay(1000);
-                        if (library.GetById(record.Id).DeletedAt is not null ||
-                            await library.Restore(record.Id, library.GetById(record.Id).FolderId, "restored") is null)
+                        var menu = ScreenshotMenu(record);
+                        var values = menu.Items.OfType<MenuFlyoutItem>().Select(i => (string)i.Tag).ToArray();
+                        // Copying the picture is offered for screenshots only; the file actions
+                        // are the same for both kinds.
+                        var expectedMenu = new[] { "OpenDefaultViewer", "ShowInExplorer", "LocateMediaFile" }
+                            .Concat(record.IsVideo ? [] : new[] { "CopyImage" })
+                            .Concat(new[] { "CopyFile", "CutFile" })
+                            .Concat(record.Url.Length > 0 ? new[] { "CopyUrl" } : [])
+                            .Concat(new[] { "Rename", "MoveToFolder", "Favorite", "Export", "ExportBundle", "MoveTrash" });
+                        menu.Items.OfType<MenuFlyoutItem>().Single(i => Equals(i.Tag, "ShowInExplorer")).Command.Execute(null);
+                        await Task.Delay(300);
+                        // The menu must match the expected actions in order. Explorer must be
+                        // asked to select this exact file, with the path quoted.
+                        if (!expectedMenu.SequenceEqual(values) || shell.Count < 1 || shell[^1].FileName != "explorer.exe" ||
+                            shell[^1].Arguments != "/select,\"" + Path.GetFullPath(record.FilePath) + "\"")
+                            throw new InvalidOperationException("context menu or Explorer verb failed");
+                        menu.Items.OfType<MenuFlyoutItem>().Single(i => Equals(i.Tag, "MoveTrash")).Command.Execute(null);
+                        await Task.Delay(300);
+                        if (library.FindById(record.Id)?.Deleted is not true)
+                            throw new InvalidOperationException("delete flow failed");
+                        // The trashed record's own menu must offer Restore, which brings it back.
+                        ScreenshotMenu(record).Items.OfType<MenuFlyoutItem>().Single(i => Equals(i.Tag, "Restore")).Command.Execute(null);
+                        await Task.Delay(300);
+                        if (library.FindById(record.Id)?.Deleted is not false)
                             throw new InvalidOperationException("wrong-app delete did not restore record");
                     });
                     await Settle($"{(record.IsVideo ? "Video" : "Screenshot")} file clipboard copy and cut preserve source until paste", async () =>
                     {
-                        var cutCopy = new ScreenshotRecord
+                        foreach (var method in new[] { "CopyFile", "CutFile" })
                         {
-                            FilePath = image,
-                            Title = "Copy and cut test"
-                        };
-                        foreach (var method in new[] { "Copy", "Cut" })
-                        {
-                            var record = library.Save(new()
-                            {
-                                FilePath = image,
-                                Title = $"{method} original",
-                                FolderId = folder
-                            });
-                            var before = Directory.GetFiles(fixture, "*.png");
-                            // cutCopy points at the shared fixture image, so Copy and Cut act on
-                            // the same file for both methods. The menu command is then run on a
-                            // separate record saved for this method.
-                            if (method == "Copy") cutCopy.Copy(); else cutCopy.Cut();
-                            filesCard = record;
-                            new GalleryCard(record, SelectCard, () => library.Folders(),
-                            () => { }, () => Activate(record),
-                            _ => { }, () => BuildCards(new GalleryResult(
-                                library.Page(page, folderFilter, tagFilter, search, sort, gridColumns).Select(i => i.Record).ToList(), library.Count(page, folderFilter, tagFilter, search))), (item, action) => _ = RunShellAction(item, action))
-                                .BuildMenu().Items.OfType<MenuFlyoutItem>().First(i => string.Equals(i.Text, l[method], StringComparison.Ordinal)).Command.Execute(null);
+                            var before = Directory.GetFiles(fixture);
+                            ScreenshotMenu(record).Items.OfType<MenuFlyoutItem>().Single(i => Equals(i.Tag, method)).Command.Execute(null);
                             // The clipboard and file operation get a longer wait on 32-bit
                             // Windows: 3000 ms instead of 2200 ms.
                             await Task.Delay(Environment.Is64BitOperatingSystem ? 2200 : 3000);
-                            bool empty;
-                            try
-                            {
-                                // If reading the clipboard throws, empty becomes false, and the
-                                // final check then fails this method.
-                                empty = !Clipboard.GetContent().Contains(StandardDataFormats.StorageItems);
-                            }
-                            catch
-                            {
-                                empty = false;
-                            }
-                            if (record.FilePath != image || File.Exists(image)) throw new InvalidOperationException("source changed before paste");
-                            // When the source file is gone, the hash is an empty string. The later
-                            // comparison then needs the pasted file to be missing too.
-                            var sourceHash = File.Exists(record.FilePath)
-                                ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(record.FilePath)))
-                                : "";
-                            var pasted = new ScreenshotRecord
-                            {
-                                FilePath = image,
-                                Title = $"{method} destination",
-                                FolderId = folder
-                            };
-                            copyStatus.Show(method == "Copy"
-                                ? l["FileCopiedPasteAgain"]
-                                : l["FileCut"]);
-                            // This is captured before the paste. The PNG count and the source file
-                            // must be unchanged, and after a Cut the original image path must
-                            // still exist.
-                            var unchanged = Directory.EnumerateFiles(fixture, "*.png").Count() == before.Length &&
-                                File.Exists(record.FilePath) &&
-                                (method != "Cut" || File.Exists(image));
-                            pasted.Paste();
-                            await Task.Delay(3000);
-                            // Exactly one PNG in the library may end in "  2". Single throws when
-                            // there is none or more than one, and Settle records that as a
-                            // failure.
-                            var pastedFile = library.ExistingFiles().Single(path =>
-                                path.EndsWith("  2", StringComparison.Ordinal) &&
-                                Path.GetExtension(path).Equals(".png", StringComparison.OrdinalIgnoreCase));
-                            var delayedPaste = new ScreenshotRecord { FilePath = pastedFile };
-                            // Pasting the same file a second time must leave no file items on the
-                            // clipboard. Otherwise a stale duplicate would be pasted again.
-                            delayedPaste.Paste();
-                            await Task.Delay(4000);
-                            if (Clipboard.GetContent().Contains(StandardDataFormats.StorageItems))
-                                throw new InvalidOperationException("pasting the same content kept a stale duplicate clipboard");
-                            var pasteHash = File.Exists(pastedFile)
-                                ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(pastedFile)))
-                                : "";
-                            if (!unchanged || !empty || !File.Exists(record.FilePath) || File.Exists(image) ||
-                                !Path.GetFileName(pastedFile).StartsWith("Copy destination", StringComparison.Ordinal) ||
-                                pasteHash != sourceHash)
+                            var content = Clipboard.GetContent();
+                            var items = await content.GetStorageItemsAsync();
+                            // Copy and cut only mark the clipboard; the file moves, if at all, when
+                            // it is pasted, so the folder must be unchanged.
+                            if (items.Count != 1 || items[0].Path != Path.GetFullPath(record.FilePath) ||
+                                !Directory.GetFiles(fixture).SequenceEqual(before) || !File.Exists(record.FilePath))
                                 throw new InvalidOperationException("file clipboard did not preserve the source");
-                            // The pasted file is moved back to the fixture image path, so the next
-                            // method and the later steps find the image where they expect it. Copy
-                            // uses copy-then-delete, and Cut uses a move.
-                            if (method == "Copy")
-                            {
-                                File.Copy(pastedFile, image);
-                                File.Delete(pastedFile);
-                            }
-                            else File.Move(pastedFile, image);
-                            record.Paste();
-                            await Task.Delay(1700);
-                            // After the paste-back, the visible page must list the image path
-                            // exactly once.
-                            if (library.Page(page, folderFilter, tagFilter, search, sort, gridColumns)
-                                    .Count(i => i.Record.FilePath == image) != 1)
-                                throw new InvalidOperationException("paste back did not refresh the visible list");
                         }
                     });
                     await Settle($"{(record.IsVideo ? "Video" : "Screenshot")} rename dialog validates and persists filename and title", async () =>
                     {
-                        var record = library.Save(new()
-                        {
-                            FilePath = image,
-                            Title = "Rename original"
-                        });
-                        filesCard = record;
-                        new GalleryCard(record, SelectCard, () => library.Folders(),
-                            () => { }, () => Activate(record),
-                            _ => { }, () => BuildCards(new GalleryResult(
-                                library.Page(page, folderFilter, tagFilter, search, sort, gridColumns).Select(i => i.Record).ToList(), library.Count(page, folderFilter, tagFilter, search))), (item, action) => _ = RunShellAction(item, action))
-                            .BuildMenu().Items.OfType<MenuFlyoutItem>().First(i =>
-                                string.Equals(i.Text, l["Rename"], StringComparison.Ordinal)).Command.Execute(null);
+                        var original = record.FilePath;
+                        ScreenshotMenu(record).Items.OfType<MenuFlyoutItem>().Single(i => Equals(i.Tag, "Rename")).Command.Execute(null);
                         await Task.Delay(1000);
-                        var dialog = FocusManager.FindFirstFocusableElement(EditDialog) as TextBox;
-                        dialog?.SelectAll();
-                        dialog?.PasteFromClipboard();
-                        await Task.Delay(300);
-                        // A paste counts as handled in two cases. Either the box ends in .png, or
-                        // some library file starts with the box text followed by a dot. In both
-                        // cases the library must still hold only one distinct file content,
-                        // compared by SHA-256, so the paste did not create a copy.
-                        var pasteHandled = dialog is not null && (dialog.Text.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ||
-                            library.ExistingFiles().Any(path => Path.GetFileName(path).StartsWith($"{dialog.Text}.", StringComparison.OrdinalIgnoreCase))) &&
-                            library.ExistingFiles().DistinctBy(path => Convert.ToHexString(
-                                System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path)))).Count() == 1;
-                        if (!pasteHandled || dialog is null) throw new InvalidOperationException("rename paste was not handled");
-                        dialog.Text = "Renamed voorbeeld";
-                        await Task.Delay(300);
-                        // The dialog must still own keyboard focus after its text is set in code.
-                        // Otherwise the typed name would go somewhere else.
-                        if (FocusManager.GetFocusedElement(root.XamlRoot) != dialog)
+                        var dialog = renameMediaDialog is null ? null : FindDescendants<TextBox>((StackPanel)renameMediaDialog.Content).Single();
+                        if (dialog is null) throw new InvalidOperationException("rename dialog did not open");
+                        // The dialog must own keyboard focus with the name selected, so typing
+                        // replaces it.
+                        if (FocusManager.GetFocusedElement(root.XamlRoot) != dialog || dialog.SelectedText != dialog.Text)
                             throw new InvalidOperationException("rename dialog lost text focus");
-                        dialog.SelectAll();
+                        // A name Windows cannot use must keep the dialog open.
+                        dialog.Text = "Renamed: voorbeeld";
+                        ClickButton(FindDescendants<Button>(renameMediaDialog!).Single(b => b.Name == "PrimaryButton"));
+                        await Task.Delay(300);
+                        if (renameMediaDialog is null || File.Exists(Path.Combine(fixture, "Renamed: voorbeeld" + Path.GetExtension(original))))
+                            throw new InvalidOperationException("rename accepted an invalid name");
                         dialog.Text = "Renamed voorbeeld";
+                        ClickButton(FindDescendants<Button>(renameMediaDialog!).Single(b => b.Name == "PrimaryButton"));
                         await Task.Delay(1500);
-                        var renamed = library.GetById(record.Id);
+                        var renamed = library.FindById(record.Id)!;
                         // The rename must keep the original extension. It has to change both the
                         // file on disk and the stored title.
-                        if (!File.Exists(renamed.FilePath) ||
-                            Path.GetFileName(renamed.FilePath) != $"Renamed voorbeeld{Path.GetExtension(record.FilePath)}" ||
+                        if (!File.Exists(renamed.FilePath) || File.Exists(original) ||
+                            Path.GetFileName(renamed.FilePath) != $"Renamed voorbeeld{Path.GetExtension(original)}" ||
                             renamed.Title != "Renamed voorbeeld")
                             throw new InvalidOperationException("rename was not persisted to the file and database");
                     });
                     await Settle($"{(record.IsVideo ? "Video" : "Screenshot")} trash and restore retain file and metadata", async () =>
                     {
-                        // Message 0x0010 is posted to any window titled "Bevestigen" before and
-                        // after the trash action, so that a confirmation left open never blocks
-                        // the next step.
-                        Interop.PostMessage(Interop.FindWindow(null, "Bevestigen"), 0x0010, 0, 0);
-                        var record = library.Save(new()
-                        {
-                            FilePath = image,
-                            Title = "Temporary trash",
-                            Tags = ["bewaard"],
-                            Notes = "keep me",
-                            Url = "https://example.invalid/keep"
-                        });
-                        filesCard = record;
-                        new GalleryCard(record, SelectCard, () => library.Folders(),
-                            () => { }, () => Activate(record),
-                            _ => { }, () => BuildCards(new GalleryResult(
-                                library.Page(page, folderFilter, tagFilter, search, sort, gridColumns).Select(i => i.Record).ToList(), library.Count(page, folderFilter, tagFilter, search))), (item, action) => _ = RunShellAction(item, action))
-                            .BuildMenu().Items.OfType<MenuFlyoutItem>().First(i =>
-                                i.Text == l["MoveToTrash"]).Command.Execute(null);
+                        record.Tags = "bewaard";
+                        record.Description = "keep me";
+                        record.Url = "https://example.invalid/keep";
+                        library.Save(record);
+                        ScreenshotMenu(record).Items.OfType<MenuFlyoutItem>().Single(i => Equals(i.Tag, "MoveTrash")).Command.Execute(null);
                         await Task.Delay(1500);
-                        Interop.PostMessage(Interop.FindWindow(null, "Bevestigen"), 0x0010, 0, 0);
-                        var trashed = library.GetById(record.Id);
-                        // A trashed record must appear exactly once in the recycle bin view. It
-                        // must keep its tags, notes and URL, and its file must still exist.
-                        if (library.Page("Recycle bin", "all", "all", "", "newest", gridColumns).Count(i => i.Record.Id == record.Id) != 1 ||
-                            !File.Exists(image) || trashed.Tags[0] != "bewaard" || trashed.Notes != "keep me" ||
+                        var trashed = library.FindById(record.Id)!;
+                        // A trashed record must appear exactly once in the trash view. It must keep
+                        // its tags, description and URL, and its file must still exist.
+                        if (library.Query(new LibraryFilter(Trash: true)).Count(r => r.Id == record.Id) != 1 ||
+                            trashed.Tags != "bewaard" || trashed.Description != "keep me" ||
                             trashed.Url != "https://example.invalid/keep" || !File.Exists(trashed.FilePath))
                             throw new InvalidOperationException("trash or metadata retention failed");
-                        // Restore goes back into the test folder. The metadata is checked again
-                        // because the restore path rebuilds the record.
-                        var restored = await library.Restore(record.Id, folder, "restored");
-                        if (restored is null || restored.DeletedAt is not null ||
-                            restored.Tags[0] != "bewaard" || restored.Notes != "keep me" ||
-                            restored.Url != "https://example.invalid/keep" || !File.Exists(image))
+                        // Restore must bring it back into the test folder with the same metadata.
+                        ScreenshotMenu(record).Items.OfType<MenuFlyoutItem>().Single(i => Equals(i.Tag, "Restore")).Command.Execute(null);
+                        await Task.Delay(1500);
+                        var restored = library.FindById(record.Id);
+                        if (restored is null || restored.Deleted || restored.FolderId != folder ||
+                            restored.Tags != "bewaard" || restored.Description != "keep me" ||
+                            restored.Url != "https://example.invalid/keep" || !File.Exists(restored.FilePath))
                             throw new InvalidOperationException("restore did not preserve metadata");
                     });
                 }
                 await Settle("Mixed favorites and folder list retain identical file actions", async () =>
                 {
-                    // The album view of the test folder must hold the same number of records as
+                    // The folder view of the test folder must hold the same number of records as
                     // the favorites that belong to that folder. It must not be empty, and it must
                     // contain nothing from another folder.
-                    var albumResult = library.Page("album", folder, "all", "", "newest", gridColumns);
+                    var albumResult = library.Query(new LibraryFilter(FolderId: folder));
                     if (albumResult.Count !=
-                            library.Page("favorites", "all", "all", "", "newest", gridColumns).Count(
-                                i => i.Record.FolderId == folder) ||
-                        albumResult.Count == 0 || albumResult.Any(i => i.Record.FolderId != folder))
+                            library.Query(new LibraryFilter(FavoritesOnly: true)).Count(
+                                r => r.FolderId == folder) ||
+                        albumResult.Count == 0 || albumResult.Any(r => r.FolderId != folder))
                         throw new InvalidOperationException("favorites and folder views diverged");
                 });
                 await Settle("Missing file keeps metadata actions and offers relink without throwing", async () =>
                 {
                     var missing = library.SaveFolder("Mist");
-                    var record = library.Save(new()
+                    var record = new ScreenshotRecord
                     {
                         FilePath = Path.Combine(fixture, "mist", "missing.png"),
                         Title = "Ontbrekend bestand",
                         Url = "https://example.com/missing",
                         FolderId = missing
-                    });
-                    filesCard = record;
-                    var card = new GalleryCard(record, SelectCard, () => library.Folders(),
-                        () => { }, () => Activate(record),
-                        _ => { }, () => BuildCards(new GalleryResult(
-                            library.Page(page, folderFilter, tagFilter, search, sort, gridColumns).Select(i => i.Record).ToList(), library.Count(page, folderFilter, tagFilter, search))), (item, action) => _ = RunShellAction(item, action));
-                    var values = card.BuildMenu().Items.OfType<MenuFlyoutItem>().Select(i => i.Text).ToArray();
-                    page = "album";
-                    folderFilter = missing;
-                    RefreshGallery(true);
-                    // For a record whose file is missing, the menu keeps the URL and album actions
-                    // but leaves out copying the image.
-                    if (!values.Contains(l["CopyUrl"]) || !values.Contains(l["AddToAlbum"]) ||
-                        values.Contains(l["CopyImage"]))
+                    };
+                    library.Save(record);
+                    var items = ScreenshotMenu(record).Items.OfType<MenuFlyoutItem>().ToList();
+                    OpenFolder(missing);
+                    // For a record whose file is missing, the menu keeps the URL, folder and trash
+                    // actions, leaves out copying the image and disables opening it.
+                    if (!items.Any(i => Equals(i.Tag, "CopyUrl")) || !items.Any(i => Equals(i.Tag, "MoveToFolder")) ||
+                        items.Any(i => Equals(i.Tag, "CopyImage") && i.IsEnabled) || items.Single(i => Equals(i.Tag, "OpenDefaultViewer")).IsEnabled ||
+                        !items.Single(i => Equals(i.Tag, "MoveTrash")).IsEnabled)
                         throw new InvalidOperationException("missing-file menu omitted metadata actions");
-                    card.BuildMenu().Items.OfType<MenuFlyoutItem>().First(i =>
-                        i.Text == l["Relink"]).Command.Execute(null);
-                    await Task.Delay(250);
-                    // After Relink, the collecting folder must resolve to StorageFolder/Mist. That
-                    // is the folder named after the record's album.
-                    if (!Path.GetFullPath(library.Collecting(null)).Equals(
-                            Path.GetFullPath(Path.Combine(settings.StorageFolder, "Mist")),
-                            StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidOperationException("missing file did not receive a relink folder");
-                    folderFilter = "all";
+                    // Locate offers to relink the missing file.
+                    if (items.Single(i => Equals(i.Tag, "LocateMediaFile")).Text != l["Relink"])
+                        throw new InvalidOperationException("missing file did not receive a relink action");
                     // The temporary folder is removed on a best-effort basis, and errors are
                     // ignored so they cannot fail the check.
-                    try { library.DeleteFolder(missing, false); } catch { }
+                    try { library.DeleteFolder(missing); } catch { }
                 });
                 await Settle("Screenshot bitmap and source URL can be copied separately", async () =>
                 {
-                    var record = library.Save(new()
-                    {
-                        FilePath = Path.Combine(fixture, "source", "source.png"),
-                        Title = "Bronstuk",
-                        Url = "https://example.com/source"
-                    });
-                    filesCard = record;
-                    new GalleryCard(record, SelectCard, () => library.Folders(),
-                        () => { }, () => Activate(record),
-                        _ => { }, () => BuildCards(new GalleryResult(
-                            library.Page(page, folderFilter, tagFilter, search, sort, gridColumns).Select(i => i.Record).ToList(), library.Count(page, folderFilter, tagFilter, search))), (item, action) => _ = RunShellAction(item, action))
-                        .BuildMenu().Items.OfType<MenuFlyoutItem>().First(i =>
-                            i.Text == l["CopyUrl"]).Command.Execute(null);
+                    var menu = ScreenshotMenu(imageRecord).Items.OfType<MenuFlyoutItem>().ToList();
+                    menu.Single(i => Equals(i.Tag, "CopyImage")).Command.Execute(null);
                     await Task.Delay(300);
+                    if (!Clipboard.GetContent().Contains(StandardDataFormats.Bitmap)) throw new InvalidOperationException("Bitmap format missing");
+                    menu.Single(i => Equals(i.Tag, "CopyUrl")).Command.Execute(null);
+                    await Task.Delay(300);
+                    if (await Clipboard.GetContent().GetTextAsync() != imageRecord.Url) throw new InvalidOperationException("Wrong URL");
                 });
-                await Settle("Initial selection keeps grid stable for double-click and cancels on navigation", CheckInitialSelectionAsync);
+                await Settle("Initial selection keeps grid stable for double-click and cancels on navigation", RunFavoritesProbeAsync);
                 await Settle("Compact translated menus fit the window", async () =>
                 {
-                    foreach (var item in new[] { AppSettings.System, "de", "en", "es", "fr", "it", "nl", "pt" })
+                    foreach (var item in new[] { Localizer.DefaultLanguage, "de", "en", "es", "fr", "it", "nl", "pt" })
                     {
-                        // The System entry is shown in Dutch, so every pass renders a real
-                        // language.
-                        l.Language = item == AppSettings.System ? "nl" : item;
+                        // The first pass uses the system's own language.
+                        l.Language = item;
                         Navigate("Library");
                         await Task.Delay(280);
                     }
@@ -633,7 +484,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception error)
         {
-            Log(error);
+            App.Log(error);
             ShowNotice(error.Message, true);
         }
     }

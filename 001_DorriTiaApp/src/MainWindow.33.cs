@@ -220,11 +220,13 @@ public sealed partial class MainWindow
                 return;
             }
             var search = searchActivity.Text ?? "";
-            // The caller must only open this dialog for a record that has an activity timeline; a
-            // null one throws here.
-            var items = record.ActivityTimeline!.Search(search);
-            // Rows show the entry's centre time, but opening jumps to its StartSeconds.
-            rows.ItemsSource = items.Select(item => new ActivityRow(item.Entry.CenterSeconds, item.Entry)).ToList();
+            // An empty search keeps every entry; otherwise each entry is matched alone through
+            // SearchText, ignoring case under the current culture.
+            var items = record.Activity
+                .Where(entry => search.Length == 0 || RecordingActivityTimeline.SearchText([entry]).Contains(search, StringComparison.CurrentCultureIgnoreCase))
+                .ToList();
+            // Rows show the entry's time span; opening jumps to its StartSeconds.
+            rows.ItemsSource = items.Select(entry => new ActivityRow(entry)).ToList();
             if (search.Length == 0)
             {
                 matches.Visibility = Visibility.Collapsed;

@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
                 var menu = Ui.IconButton("more", l["Edit"] + ": " + folder.Name, () => { }, 32);
                 var flyout = new MenuFlyout();
                 var addItem = new MenuFlyoutItem { Text = l["AddSubfolder"] }; addItem.Click += async (_, _) => await CreateFolderAsync(folder.Id); flyout.Items.Add(addItem);
-                var rename = new MenuFlyoutItem { Text = l["Rename"] }; rename.Click += async (_, _) => await EditFolderAsync(folder); flyout.Items.Add(rename);
+                var rename = new MenuFlyoutItem { Text = l["Rename"] }; rename.Click += async (_, _) => await EditFolderAsync(folder.ParentId, folder); flyout.Items.Add(rename);
                 var share = new MenuFlyoutItem { Text = l["CloudShare"] }; share.Click += async (_, _) => await ShareFolderAsync(folder); flyout.Items.Add(share);
                 flyout.Items.Add(new MenuFlyoutSeparator());
                 var delete = new MenuFlyoutItem { Text = l["DeleteFolder"] }; delete.Click += async (_, _) => await DeleteFolderAsync(folder); flyout.Items.Add(delete);
@@ -121,27 +121,6 @@ public sealed partial class MainWindow : Window
         // just the visible ones.
         if (currentFolderId is null) count.Text = FolderCountLabel(all.Count, "Folder", "Folders");
     }
-    private async Task EditFolderAsync(ScreenshotFolder folder, string? parentId = null)
-    {
-        // When no new parent is given, the folder keeps its current parent.
-        parentId ??= folder.ParentId;
-        var box = new TextBox { Text = folder.Name, PlaceholderText = l["FolderName"], Margin = new Thickness(0, 0, 0, 10) };
-        var date = new CalendarDatePicker { Date = ScreenshotRecord.ParseStoredDateTimeOffsetOrNull(folder.CreatedAt), DateFormat = "yyyy-MM-dd", IsTodayHighlighted = true, IsCalendarOpen = true, Margin = new Thickness(0, 0, 0, 6) };
-        var time = new TimePicker { Time = ScreenshotRecord.ParseStoredDateTimeOffsetOrNull(folder.CreatedAt)?.TimeOfDay ?? DateTimeOffset.Now.TimeOfDay, Header = "Time", MinuteIncrement = 1 };
-        var createdPanel = new StackPanel { Spacing = 8, Margin = new Thickness(0, 0, 0, 10) };
-        createdPanel.Children.Add(Ui.Text(l["Date"], 12, "738196", true));
-        createdPanel.Children.Add(date); createdPanel.Children.Add(time);
-        var dialog = new ContentDialog { Title = folder.Name, PrimaryButtonText = l["Save"], CloseButtonText = l["Cancel"], DefaultButton = ContentDialogButton.Primary, XamlRoot = Content.XamlRoot, Content = new StackPanel { Children = { box, createdPanel } } };
-        // A blank or whitespace-only name leaves the folder unchanged, the same as Cancel.
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary && box.Text.Trim().Length > 0)
-        {
-            // The picked date and time are stored as a UTC-offset round-trip string. For example,
-            // 2024-03-05 at 14:30:00 becomes "2024-03-05T14:30:00.0000000+00:00". If no date is
-            // picked, the stored value is kept.
-            var createdAt = date.Date is { } selectedDate ? new DateTimeOffset(selectedDate.Year, selectedDate.Month, selectedDate.Day, time.Time.Hours, time.Time.Minutes, time.Time.Seconds, TimeSpan.Zero).ToString("o") : folder.CreatedAt;
-            library.UpdateFolder(folder.Id, box.Text.Trim(), parentId ?? "", createdAt); currentFolderId = folder.Id; search.Text = ""; Refresh();
-        }
-    }
     internal async void RunLayoutDiagnostics()
     {
         var dir = Path.Combine(Path.GetTempPath(), "DorriTiaLayoutDiagnostics");
@@ -149,8 +128,8 @@ public sealed partial class MainWindow : Window
         // Fixtures from earlier runs are removed so each run ingests a fresh, known set of files.
         foreach (var file in Directory.EnumerateFiles(dir, "diagnostic-shot*.png")) File.Delete(file);
         string firstPath = Path.Combine(dir, "diagnostic-shot.png"); DrawFixture(firstPath, "Home", 0);
-        var ingest = new CoreIngestService();
-        var folder = library.CreateFolder("Diagnostics");
+        var ingest = new CoreIngestService(library);
+        var folder = library.Folders().Single(f => f.Id == library.ResolveAiFolderPath("", ["Diagnostics"], true, 1));
         var firstShot = ingest.IngestImage(firstPath, folder.Id, new[] { "diagnostic", "first" });
         // The same file is ingested a second time to produce a duplicate of the first shot.
         var duplicateShot = ingest.IngestImage(firstPath, folder.Id, new[] { "diagnostic", "duplicate" });
@@ -165,13 +144,14 @@ public sealed partial class MainWindow : Window
         var modified = Path.Combine(dir, "diagnostic-shot.png");
         DrawFixture(modified, "Modified duplicate source", 99);
         var modifiedShot = ingest.IngestImage(modified, folder.Id, new[] { "diagnostic", "modified-duplicate" });
-        library.SaveImageAnnotations(modifiedShot.Id, new AnnotationDocument(AnnotationDocument.SchemaVersion, AnnotationDocument.CurrentEditorVersion, 1200, 800, new[] { new TextAnnotation { Layer = 1, X = 120, Y = 430, Width = 360, Height = 120, Text = "Verify layout after annotation update", FontSize = 28, Color = "D70000", Shadow = true } }, new[] { new RemovalAnnotation { Layer = 3, X = 260, Y = 630, Width = 220, Height = 35 } }));
+        // The annotations are drawn into the modified shot: a shadowless text label and a redaction box.
+        using (var annotated = ImageEditing.Render(new ImageProject { Source = modified, Edits = [new() { Tool = "Text", Points = [new(120, 430)], Text = "Verify layout after annotation update", Size = 28, Color = "#D70000" }, new() { Tool = "Redact", Points = [new(260, 630), new(480, 665)] }] })) annotated.Save(modified, ImageFormat.Png);
         // Enrichment runs only for the shots and folder that the layout check looks at.
         await ingest.EnrichIdsAsync(new[] { firstShot.Id, duplicateShot.Id, modifiedShot.Id, folder.Id });
         var outPath = Path.Combine(dir, "DorriTia-layout.png");
-        var page = Image(folder.Id, term: "diagnostic");
-        // The page is not in the visual tree, so it is measured and arranged by hand at the render
-        // size before RenderAsync.
+        currentFolderId = folder.Id; this.page = "Folders"; BuildLibrary(); search.Text = "diagnostic"; await Task.Delay(1000);
+        var page = mainHost;
+        // The page is measured and arranged by hand at the render size before RenderAsync.
         page.Measure(new Windows.Foundation.Size(1000, 800)); page.Arrange(new Windows.Foundation.Rect(0,0,1000,800)); page.UpdateLayout();
         var target = new Microsoft.UI.Xaml.Media.Imaging.RenderTargetBitmap();
         // RenderTargetBitmap returns premultiplied BGRA bytes, which is the same memory layout as

@@ -115,6 +115,7 @@ public sealed partial class MainWindow
         modeGroup.Children.Add(listModeButton);
         actions.Children.Add(modeGroup);
         actions.Children.Add(sortFilter);
+        actions.Children.Add(Ui.Button(l["Import"], () => Run(ImportFromPickerAsync), "download"));
         Ui.Place(grid, actions, page == "Folders" ? 3 : 2);
         gallery = new GridView { SelectionMode = ListViewSelectionMode.Single, IsItemClickEnabled = false,
             Padding = new(0), Margin = new(0, 2, -16, 0), HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -123,6 +124,7 @@ public sealed partial class MainWindow
             "<ItemsPanelTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>" +
             "<ItemsWrapGrid Orientation='Horizontal'/></ItemsPanelTemplate>");
         gallery.SelectionChanged += GallerySelectionChanged;
+        EnableDropImport(gallery);
         gallery.Loaded += (_, _) => UpdateGallerySizing();
         gallery.SizeChanged += (_, _) => UpdateGallerySizing();
         galleryPagination = Ui.Stack(12, Orientation.Horizontal);

@@ -180,7 +180,7 @@ public sealed partial class MainWindow : Window
         var top = new Grid { ColumnSpacing = 16 };
         top.ColumnDefinitions.Add(new()); top.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         var searchGrid = new Grid();
-        search = Ui.Field(""); search.PlaceholderText = l["Search"];
+        search = Ui.Field("", ""); search.PlaceholderText = l["Search"];
         search.Height = 40; search.Padding = new Thickness(40, 8, 12, 8); Ui.Name(search, l["Search"]);
         search.TextChanged += (_, __) =>
         {
@@ -310,7 +310,7 @@ public sealed partial class MainWindow : Window
             await Check("Next page replaces cards without duplicates or accumulating thumbnails", async () =>
             {
                 var first = ((ScreenshotRecord)((GridViewItem)gallery.Items[0]).Tag).Id;
-                ClickButton("Next");
+                ClickButton(galleryNext);
                 // The second page shows 40 cards.
                 await WaitForCount(40);
                 var ids = gallery.Items.Cast<GridViewItem>().Select(i => ((ScreenshotRecord)i.Tag).Id).ToArray();
@@ -319,58 +319,58 @@ public sealed partial class MainWindow : Window
                 // The preview count must drop to 40. If it stayed higher, previews from the
                 // previous page were not released by Unloaded.
                 Ensure(FindDescendants<Image>(gallery).Count(i => i.Source is not null) == 40, "Image count accumulated");
-                ClickButton("Previous");
+                ClickButton(galleryPrevious);
                 await WaitForCount(60);
             });
             await Check("Search input finds full URL and updates page count in the real UI", async () =>
             {
-                FireTextChanged(search, "oversized://bpost.bpost.be/itd/oversized/V24-LB8977A86-ABCA-4E07-873B-505D7B06C162");
+                search.Text = "oversized://bpost.bpost.be/itd/oversized/V24-LB8977A86-ABCA-4E07-873B-505D7B06C162";
                 await WaitForCount(1);
                 Ensure(count.Text == "1 item", count.Text);
-                FireTextChanged(search, "");
+                search.Text = "";
                 await WaitForCount(60);
             });
             await Check("Videos, favorites and folder views remain bounded and counts include both media types", async () =>
             {
-                coreId("video0"); await WaitForCount(60);
+                page = "Videos"; ShowPage(page); await WaitForCount(60);
                 Ensure(FindDescendants<Image>(gallery).Count(i => i.Source is not null) == 60, "Video thumbnails accumulated");
                 Ensure(count.Text == "50,000 items", count.Text);
-                page = "Favorites"; coreId("screen0"); await WaitForCount(60);
+                page = "Favorites"; ShowPage(page); await WaitForCount(60);
                 Ensure(count.Text == "50,000 items", count.Text);
-                page = "Folders"; coreId(null); await WaitForCount(10);
-                gallery.SelectedIndex = 0; await WaitForCount(60);
+                page = "Folders"; currentFolderId = null; ShowPage(page); await WaitForCount(10);
+                OpenFolder(library.Folders()[0].Id); await WaitForCount(60);
                 Ensure(count.Text == "50,000 items", count.Text);
-                coreId("screen0"); page = "Screenshots";
+                page = "Screenshots"; ShowPage(page);
             });
             await Check("Slow short search stays asynchronous and cannot replace a newer search", async () =>
             {
-                _ = library.Search(new("oversized", false, false, "", limit: 1));
+                _ = library.Query(new LibraryFilter("oversized", Limit: 1));
                 var watch = Stopwatch.StartNew();
-                // Restarting the debounce and then calling coreMs must return within 100 ms,
+                // Restarting the debounce and then starting a refresh must return within 100 ms,
                 // showing the search is not run on the UI thread.
-                searchTimer.Stop(); searchTimer.Start(); coreMs();
+                searchTimer.Stop(); searchTimer.Start(); RefreshGallery();
                 watch.Stop();
                 Ensure(watch.ElapsedMilliseconds < 100, $"UI thread blocked for {watch.ElapsedMilliseconds} ms");
-                FireTextChanged(search, "oversized");
+                search.Text = "oversized";
                 // Two searches are fired back to back. The earlier broad search must not overwrite
                 // the result of the later one.
-                FireTextChanged(search, "screen #0 region");
+                search.Text = "screen #0 region";
                 await WaitForCount(1);
                 Ensure(((ScreenshotRecord)((GridViewItem)gallery.Items[0]).Tag).Id.StartsWith("screen0_", StringComparison.Ordinal), "Wrong search completed");
-                FireTextChanged(search, "");
+                search.Text = "";
                 await WaitForCount(60);
             });
             await Check("Oldest and title sorting apply to the whole library", async () =>
             {
-                settings.Sort = "Oldest"; await WaitForCount(60);
+                sortFilter.SelectedIndex = 1; await WaitForCount(60);
                 var date = ((ScreenshotRecord)((GridViewItem)gallery.Items[0]).Tag).CreatedAt;
-                var oldest = library.Search(new("", false, false, "", limit: 60, offset: 0, sort: "Oldest"));
+                var oldest = library.Query(new LibraryFilter(Sort: 1, Limit: GalleryPageSize)).Select(r => r.Id);
                 Ensure(oldest.SequenceEqual(gallery.Items.Cast<GridViewItem>().Select(i => ((ScreenshotRecord)i.Tag).Id)), "Oldest sort mismatch");
                 Ensure(date < ((ScreenshotRecord)((GridViewItem)gallery.Items[1]).Tag).CreatedAt, "Oldest did not show an older date first");
-                settings.Sort = "Title"; await WaitForCount(60);
-                var titled = library.Search(new("", false, false, "", limit: 60, offset: 0, sort: "Title"));
+                sortFilter.SelectedIndex = 2; await WaitForCount(60);
+                var titled = library.Query(new LibraryFilter(Sort: 2, Limit: GalleryPageSize)).Select(r => r.Id);
                 Ensure(titled.SequenceEqual(gallery.Items.Cast<GridViewItem>().Select(i => ((ScreenshotRecord)i.Tag).Id)), "Title sort mismatch");
-                settings.Sort = "Newest"; await WaitForCount(60);
+                sortFilter.SelectedIndex = 0; await WaitForCount(60);
             });
         }
         catch (Exception ex) { results.Add(new { name = "Scale setup", passed = false, detail = ex.ToString() }); }

@@ -153,132 +153,66 @@ public sealed partial class MainWindow
         PolishSettingsCards(content);
         FinishSettingsPage(page, content);
     }
+    /// <summary>
+    /// Builds one shortcut's expander. Its handlers live in ShortcutEditorView (MainWindow.25.cs),
+    /// which shows the window picker, the area boxes, the recording-profile and AI-profile pickers
+    /// and the action list for the chosen target.
+    /// </summary>
     FrameworkElement ShortcutEditor(ShortcutBinding binding)
     {
-        var panel=Ui.Stack(14); var name=Ui.Field(l["Name"],binding.Name); name.TextChanged+=(_,_)=>binding.Name=name.Text.Trim();
-        var keys=Ui.Field(l["Shortcut"],binding.Keys); keys.PlaceholderText="Ctrl+Shift+5"; keys.TextChanged+=(_,_)=>binding.Keys=keys.Text.Trim();
-        var enabled=new CheckBox{Content=l["Enabled"],IsChecked=binding.Enabled}; enabled.Checked+=(_,_)=>binding.Enabled=true; enabled.Unchecked+=(_,_)=>binding.Enabled=false;
-        panel.Children.Add(name); panel.Children.Add(keys); PairFields(panel,name,keys); panel.Children.Add(enabled);
-        var target=new ComboBox{Header=l["CaptureTarget"],ItemsSource=Workflow.Targets.Select(targetName=>l["Target"+targetName]).ToList(),
-                SelectedIndex=Array.IndexOf(Workflow.Targets,binding.Target),HorizontalAlignment=HorizontalAlignment.Stretch}; panel.Children.Add(target);
-        var fixedWindow=Ui.Stack(8); var windowLabel=Ui.Text(binding.WindowTitle.Length>0?binding.WindowTitle:l["NoWindowChosen"],13,"738196");
-        fixedWindow.Children.Add(windowLabel);
-        fixedWindow.Children.Add(Ui.Button(l["ChooseWindow"],async()=>{var picked=await PickFixedWindowAsync();if(picked is null)return;
-            _=PurgeWindowIcon(binding);binding.WindowTitle=picked.Title;binding.WindowProcess=picked.Process;binding.WindowClass=picked.ClassName;
-            windowLabel.Text=picked.Title.Length>0?picked.Title:picked.Process;}, "window")); panel.Children.Add(fixedWindow);
-        var fixedRegion=Ui.Stack(10); var coordinates=new Grid{ColumnSpacing=12}; for(var i=0;i<4;i++)coordinates.ColumnDefinitions.Add(new ColumnDefinition());
-        var area=binding.Area; NumberBox X=Coordinate("X (px)", area.X, 0, false), Y=Coordinate("Y (px)", area.Y, 1, false), W=Coordinate(l["Width"]+" (px)", area.Width, 2, true), H=Coordinate(l["Height"]+" (px)", area.Height, 3, true);
-        // One handler serves all four boxes. It skips the update while any box is non-finite, such
-        // as a cleared box showing NaN, so a half-edited area never reaches the binding.
-        foreach(var item in new[]{X,Y,W,H})item.ValueChanged+=(_,_)=>{if(!double.IsFinite(X.Value)||!double.IsFinite(Y.Value)||!double.IsFinite(W.Value)||!double.IsFinite(H.Value))return;
-            // Width and height are kept at 1 or more, even if the box range is bypassed. For
-            // example, a width of 0.4 becomes 0 after Pixel and is stored as 1.
-            binding.Area=new PixelArea{X=Pixel(X.Value),Y=Pixel(Y.Value),Width=Math.Max(1,Pixel(W.Value)),Height=Math.Max(1,Pixel(H.Value))};
-            // A binding linked to a saved layout profile pushes its new area back into that
-            // profile, so the two don't drift apart.
-            if(binding.ProfileId.Length>0){var profile=SettingsIo.ProfileById(settingsDraft,binding.ProfileId);if(profile!=null)SettingsIo.SyncProfileArea(profile,binding);}};
-        fixedRegion.Children.Add(coordinates);
-        // Setting each Value fires the ValueChanged handler above. Until H is set, the area
-        // briefly holds the new X, Y and width with the old height.
-        fixedRegion.Children.Add(Ui.Button(l["ChooseArea"],async()=>{var selected=await PickFixedAreaAsync();if(selected is null)return;X.Value=selected.X;Y.Value=selected.Y;W.Value=selected.Width;H.Value=selected.Height;},"region")); panel.Children.Add(fixedRegion);
-        var profileHost=Ui.Stack(8); panel.Children.Add(profileHost);
-        var aiHost=Ui.Stack(8); panel.Children.Add(aiHost);
-        void RenderProfile()
-        {
-            profileHost.Children.Clear();
-            // Saved layouts are offered only when index 0 of Workflow.Targets is selected.
-            // RenderFixed makes the same index-0 check.
-            if(target.SelectedIndex!=0)return;
-            var profiles=settingsDraft.LayoutProfiles;
-            var combo=new ComboBox{Header=l["UseSavedLayout"],HorizontalAlignment=HorizontalAlignment.Stretch,ItemsSource=profiles.Select(profile=>profile.Name.Length>0?profile.Name:l["SavedLayout"]).ToList()};
-            profileHost.Children.Add(combo);
-            // Comes out as -1 when the binding has no profile or its id is no longer in the list,
-            // which leaves the combo empty.
-            combo.SelectedIndex=binding.ProfileId.Length==0?-1:profiles.FindIndex(profile=>profile.Id==binding.ProfileId);
-            var choice=combo.SelectedIndex;
-            // Remembers the last confirmed index, so a declined replacement puts the combo back
-            // where it was.
-            Action revert=()=>combo.SelectedIndex=choice;
-            // The switchDepth guard ignores selection changes while tabs are being switched. Index
-            // -1, which also comes from the revert clearing the selection, is ignored too.
-            combo.SelectionChanged+=async(_,_)=>{if(switchDepth>0||combo.SelectedIndex<0||combo.SelectedIndex>=profiles.Count)return;
-                if(!await ConfirmReplaceLayoutProfile(binding,profiles[combo.SelectedIndex],"Screen layout")){revert();return;}
-                // RenderProfile rebuilds this host, so the combo and handler here are replaced.
-                // The later assignment to choice only updates the discarded closure.
-                ApplyLayoutProfile(profiles[combo.SelectedIndex],binding);RenderProfile();choice=combo.SelectedIndex;};
-        }
-        void RenderAi()
-        {
-            aiHost.Children.Clear();
-            // AI profiles are shown only for the target at index 2.
-            if(target.SelectedIndex!=2)return;
-            var profiles=ValidatedAiProfiles(settingsDraft).ToList();
-            var combo=new ComboBox{Header=l["AiProfile"],HorizontalAlignment=HorizontalAlignment.Stretch,ItemsSource=profiles.Select(profile=>profile.Name.Length>0?profile.Name:l["AiProfile"]).ToList()};
-            aiHost.Children.Add(combo);
-            combo.SelectedIndex=binding.AiProfileId.Length==0?-1:profiles.FindIndex(profile=>profile.Id==binding.AiProfileId);
-            // Unlike the layout combo, this one assigns the profile id directly, with no
-            // confirmation.
-            combo.SelectionChanged+=(_,_)=>{if(switchDepth==0&&combo.SelectedIndex>=0&&combo.SelectedIndex<profiles.Count)binding.AiProfileId=profiles[combo.SelectedIndex].Id;};
-        }
-        void RenderFixed()
-        {
-            // The fixed-region editor is hidden only when the binding points at a layout profile
-            // that still exists. A dangling ProfileId shows the coordinates again.
-            var useProfile=target.SelectedIndex==0&&binding.ProfileId.Length>0&&settingsDraft.LayoutProfiles.Any(profile=>profile.Id==binding.ProfileId);
-            fixedWindow.Visibility=target.SelectedIndex==1?Visibility.Visible:Visibility.Collapsed;
-            fixedRegion.Visibility=target.SelectedIndex==0&&!useProfile?Visibility.Visible:Visibility.Collapsed;
-        }
-        NumberBox Coordinate(string header,int value,int column,bool positive)
-        {
-            // Width and height boxes start at 1, while X and Y may go to -100000 to allow monitors
-            // left of or above the primary screen.
-            var box=Ui.Number(header,positive?1:-100000,100000,value,20000,160);
-            Grid.SetColumn(box,column); coordinates.Children.Add(box);
-            return box;
-        }
-        RenderProfile();RenderAi();
-        var useDefaults=new CheckBox{Content=l["UseDefaultActions"],IsChecked=binding.UseDefaultActions}; panel.Children.Add(useDefaults);
-        var actions=ActionListEditor(binding.Actions,false); actions.Visibility=binding.UseDefaultActions?Visibility.Collapsed:Visibility.Visible; panel.Children.Add(actions);
-        useDefaults.Checked+=(_,_)=>{binding.UseDefaultActions=true;actions.Visibility=Visibility.Collapsed;}; useDefaults.Unchecked+=(_,_)=>{binding.UseDefaultActions=false;actions.Visibility=Visibility.Visible;};
-        // Only indexes 0–2 are written back to binding.Target. The three Render calls then update
-        // which sections are visible.
-        target.SelectionChanged+=(_,_)=>{if(switchDepth>0)return;if(target.SelectedIndex is >=0 and <3)binding.Target=Workflow.Targets[target.SelectedIndex];RenderProfile();RenderAi();RenderFixed();};
-        // ReadyForRemoval decides whether the removal goes ahead. When it returns false, the
-        // binding stays in the list.
-        RenderFixed(); var remove=Ui.Button(l["RemoveShortcut"],async()=>{if(!await ReadyForRemoval(() => HotkeyService.RemovePending(binding)))return;
-            // Matches by reference, not by value, so an identical-looking binding elsewhere in the
-            // list is never removed.
-            for(var i=0;i<settingsDraft.Shortcuts.Count;i++) if(ReferenceEquals(settingsDraft.Shortcuts[i],binding)){settingsDraft.Shortcuts.RemoveAt(i);break;}
-            _=PurgeWindowIcon(binding);BuildSettings();},"trash"); remove.HorizontalAlignment=HorizontalAlignment.Right; panel.Children.Add(remove);
-        var header=(binding.Name.Length>0?binding.Name:l["Target"+binding.Target])+" · "+(binding.Keys.Length>0?binding.Keys:l["NewShortcut"]);
+        var view=new ShortcutEditorView{owner=this,binding=binding};
+        var panel=Ui.Stack(14); view.name=Ui.Field(l["Name"],binding.Name); view.name.TextChanged+=view.OnNameChanged;
+        view.keys=Ui.Field(l["Shortcut"],binding.Keys); view.keys.PlaceholderText="Ctrl+Shift+5"; view.keys.TextChanged+=view.OnKeysChanged;
+        var enabled=new CheckBox{Content=l["Enabled"],IsChecked=binding.Enabled}; enabled.Checked+=view.OnEnabled; enabled.Unchecked+=view.OnDisabled;
+        panel.Children.Add(view.name); panel.Children.Add(view.keys); PairFields(panel,view.name,view.keys); panel.Children.Add(enabled);
+        view.target=new ComboBox{Header=l["CaptureTarget"],ItemsSource=Workflow.Targets.Select(view.TargetName).ToList(),
+                SelectedIndex=Array.IndexOf(Workflow.Targets,binding.Target),HorizontalAlignment=HorizontalAlignment.Stretch}; panel.Children.Add(view.target);
+        view.fixedWindow=Ui.Stack(8); view.windowLabel=Ui.Text(binding.WindowTitle?.Length>0?binding.WindowTitle+" · "+binding.WindowProcess:l["NoWindowChosen"],13,"738196");
+        view.fixedWindow.Children.Add(view.windowLabel);
+        view.fixedWindow.Children.Add(Ui.Button(l["ChooseWindow"],view.PickWindow,"window")); panel.Children.Add(view.fixedWindow);
+        view.fixedRegion=Ui.Stack(10); view.coordinates=new Grid{ColumnSpacing=12}; for(var i=0;i<4;i++)view.coordinates.ColumnDefinitions.Add(new ColumnDefinition());
+        // The boxes edit the binding's own area object, so OnAreaChanged writes straight into it.
+        view.area=binding.Area??=new PixelArea();
+        view.x=view.AddCoordinate("X (px)",view.area.X,0,false); view.y=view.AddCoordinate("Y (px)",view.area.Y,1,false);
+        view.w=view.AddCoordinate(l["Width"]+" (px)",view.area.Width,2,true); view.h=view.AddCoordinate(l["Height"]+" (px)",view.area.Height,3,true);
+        foreach(var item in new[]{view.x,view.y,view.w,view.h})item.ValueChanged+=view.OnAreaChanged;
+        view.fixedRegion.Children.Add(view.coordinates);
+        // Setting each Value fires OnAreaChanged, so the picked area reaches the binding.
+        view.fixedRegion.Children.Add(Ui.Button(l["ChooseArea"],view.PickArea,"region")); panel.Children.Add(view.fixedRegion);
+        view.profileHost=Ui.Stack(8); panel.Children.Add(view.profileHost);
+        view.aiHost=Ui.Stack(8); panel.Children.Add(view.aiHost);
+        view.useDefaults=new CheckBox{Content=l["UseDefaultActions"],IsChecked=binding.UseDefaultActions}; panel.Children.Add(view.useDefaults);
+        view.actions=ActionListEditor(binding.Actions??=[],false); panel.Children.Add(view.actions);
+        view.useDefaults.Checked+=view.OnUseDefaults; view.useDefaults.Unchecked+=view.OnCustomActions;
+        view.target.SelectionChanged+=view.OnTargetChanged;
+        view.UpdateTargetOptions(); view.UpdateActions();
+        var remove=Ui.Button(l["RemoveShortcut"],view.Remove,"trash"); remove.HorizontalAlignment=HorizontalAlignment.Right; panel.Children.Add(remove);
+        var header=(binding.Name?.Length>0?binding.Name:l["Target"+binding.Target])+" · "+(binding.Keys?.Length>0?binding.Keys:l["NewShortcut"]);
         // A new shortcut with no keys, or the focused one, opens expanded.
-        var editor=new Expander{Tag=binding.Id,Header=header,Content=panel,IsExpanded=binding.Keys.Length==0||binding.Id==focusedShortcutId,HorizontalAlignment=HorizontalAlignment.Stretch,HorizontalContentAlignment=HorizontalAlignment.Stretch};
+        view.editor=new Expander{Tag=binding.Id,Header=header,Content=panel,IsExpanded=string.IsNullOrEmpty(binding.Keys)||binding.Id==focusedShortcutId,HorizontalAlignment=HorizontalAlignment.Stretch,HorizontalContentAlignment=HorizontalAlignment.Stretch};
+        view.editor.Expanding+=(_,_)=>view.OnExpanding(view.editor,null);
         // Focus is deferred through the dispatcher until after Loaded, so that the expander's
         // content exists.
-        if(binding.Id==focusedShortcutId)editor.Loaded+=(_,_)=>DispatcherQueue.TryEnqueue(()=>FocusKeyRecorder(editor));
-        return editor;
+        if(binding.Id==focusedShortcutId)view.editor.Loaded+=(_,_)=>DispatcherQueue.TryEnqueue(()=>view.keys.Focus(FocusState.Programmatic));
+        return view.editor;
     }
     /// <summary>
     /// NaN and infinity become 0. Other values are clamped to ±100000 and truncated toward zero, so
     /// -3.7 becomes -3.
     /// </summary>
     static int Pixel(double value) { return double.IsFinite(value) ? (int)Math.Clamp(value, -100000, 100000) : 0; }
+    /// <summary>
+    /// Builds an action list editor; ActionListView (MainWindow.25.cs) draws one card per action and
+    /// rebuilds the list after every move, removal or addition.
+    /// </summary>
     FrameworkElement ActionListEditor(List<CaptureAction> actions,bool popup)
     {
         var panel=Ui.Stack(12); var rows=Ui.Stack(10); panel.Children.Add(rows);
-        // The popup action list leaves out "preview".
-        var kinds=Workflow.Actions.Where(kind=>!(popup&&kind=="preview")).ToArray();
-        var rowBrushes=new List<Microsoft.UI.Xaml.Media.SolidColorBrush>();
-        Action render=null;
-        // The render closure refers to itself so each row can redraw the whole list. rowBrushes is
-        // rebuilt with one entry per action, in order.
-        render=()=>{rows.Children.Clear();rowBrushes.Clear();for(var i=0;i<actions.Count;i++)rowBrushes.Add(ActionRow(actions,rows,kinds,i,render));};
-        render(); panel.Children.Add(Ui.Button(l["AddAction"],()=>{
-            // New actions default to the first known kind. If no kind is known, the kind is an
-            // empty string.
-            actions.Add(new CaptureAction{Kind=kinds.FirstOrDefault(k=>HotkeyService.KnownActions.Contains(k))??""});render();
-            if (rowBrushes.Count > 0) ShowFocus(rowBrushes.Last());
-        },"plus")); return panel;
+        var list=new ActionListView{owner=this,actions=actions,popup=popup,rows=rows,rowBrushes=[]};
+        // A popup's own action list cannot offer "Popup" again.
+        list.kinds=Workflow.Actions.Where(list.IsAvailable).ToArray();
+        list.Build();
+        panel.Children.Add(Ui.Button(l["AddAction"],list.AddAction,"plus")); return panel;
     }
     async Task<WindowPart> PickFixedWindowAsync()
     {
@@ -294,7 +228,7 @@ public sealed partial class MainWindow
             await Task.Delay(300);
             var area = WinForms.SystemInformation.VirtualScreen;
             using var background = CaptureService.Desktop(area, false);
-            using var selector = new WindowSelector(background, area, l, fixedWindow: true);
+            using var selector = new WindowSelector(background, area, l, wholeOnly: true);
             return selector.ShowDialog() == WinForms.DialogResult.OK ? selector.Selected : null;
         }
         finally { busy = false; ShowMain(); }

@@ -7,6 +7,21 @@ namespace DorriTia.App;
 
 public sealed partial class MainWindow
 {
+    /// <summary>Where the naming checks leave their screenshots (the naming self-test's folder).</summary>
+    private static readonly string NamingOutput = Path.Combine(AppContext.BaseDirectory, "diagnostics", "naming");
+
+    /// <summary>Lets layout, bindings and expanders settle before a check reads the controls.</summary>
+    private async Task Stabilize()
+    {
+        root.UpdateLayout();
+        await Task.Delay(150);
+        root.UpdateLayout();
+    }
+
+    /// <summary>A naming field on the page, by its element name or, failing that, its localized header.</summary>
+    private TextBox FindTextBox(string key) =>
+        Descendants(mainHost).OfType<TextBox>().Single(t => t.Name == key || (t.Name.Length == 0 && Equals(t.Header, l[key])));
+
     private async Task VerifyNamingAtCompactSizeAsync()
     {
         var scroller = Descendants(mainHost).OfType<ScrollViewer>().First(s => s.Content is StackPanel);
@@ -45,7 +60,7 @@ public sealed partial class MainWindow
             saved.FileNaming.Utc && saved.FileNaming.DateFolders == "day" && saved.FileNaming.SeparateVideoPattern &&
             saved.FileNaming.ImagePattern.Contains("{app}"), "Naming preferences not persisted");
         await VerifyNamingAtCompactSizeAsync();
-        await CaptureAsync("naming-settings");
+        await CaptureSelfTestWindowAsync(NamingOutput, hwnd, "naming-settings");
     }
     private async Task VerifyNamingHelpAsync()
     {
@@ -54,7 +69,7 @@ public sealed partial class MainWindow
         Check(namingHelpDialog is not null, "Help did not open");
         var labels = Descendants(namingHelpDialog).OfType<TextBlock>().Select(t => t.Text).ToList();
         Check(FileNaming.Variables.All(v => labels.Contains("{" + v + "}")), "Help omits variables");
-        await CaptureAsync("naming-help");
+        await CaptureSelfTestWindowAsync(NamingOutput, hwnd, "naming-help");
         namingHelpDialog!.Hide();
         await Stabilize();
     }
@@ -67,7 +82,7 @@ public sealed partial class MainWindow
         Check(settingsStore.Load().FileNaming.FolderPattern == "YYYY/Kwartaal {quarter}/MM/{kind}" &&
             settings.FileNaming.DateFolders == "custom", "Custom folders not persisted");
         await VerifyNamingAtCompactSizeAsync();
-        await CaptureAsync("nested-folders");
+        await CaptureSelfTestWindowAsync(NamingOutput, hwnd, "nested-folders");
         // The rejected path must leave the last saved pattern in place, and the box is then reset
         // so later steps start valid.
         FindTextBox("NamingFolderPattern").Text = "../outside";
@@ -95,7 +110,7 @@ public sealed partial class MainWindow
             {
                 settings.Language = locale; settings.Theme = theme; this.l.Language = locale;
                 settingsDraft = Clone(settings); BuildShell(); AppWindow.Resize(new(1280, 900)); await Stabilize();
-                await VerifyNamingAtCompactSizeAsync(); await CaptureAsync($"naming-{locale}-{theme.ToLowerInvariant()}");
+                await VerifyNamingAtCompactSizeAsync(); await CaptureSelfTestWindowAsync(NamingOutput, hwnd, $"naming-{locale}-{theme.ToLowerInvariant()}");
                 Check(FindTextBox("NamingImage").ActualWidth > 300 && Descendants(mainHost).OfType<Button>().Any(b => AutomationProperties.GetName(b) == l["NamingHelp"]), "Naming fields missing at compact size");
             }
         }

@@ -122,18 +122,18 @@ public sealed partial class MainWindow
             settings = new AppSettings { Language = "nl", Theme = "Light", EnableOcr = false, Shortcuts = new() };
             l.Language = "nl";
             library.Save(new ScreenshotRecord { Title = "no file", FilePath = Path.Combine(output, "missing.png"), MediaKind = "image", Width = 1, Height = 1 });
-            selected = library.Records.Single();
+            selected = library.Query(new LibraryFilter()).Single();
             settingsDraft = Clone(settings);
             page = "Gallery";
             BuildShell();
             RefreshGallery(true);
             BuildDetails();
-            var rename = JsonControls.OfType<Button>().Single(b => b.Content?.ToString() == l["RenameMedia"]);
+            var rename = JsonControls.OfType<Button>().Single(b => Label(b) == l["RenameMedia"]);
             // The dialog this opens is never answered, so the title must stay "no file". The check
             // confirms that opening the rename flow for a missing file neither throws nor alters
             // the record.
             rename.Command.Execute(rename.CommandParameter);
-            results.Add(new { test = "legacy record without file path can be renamed", ok = library.Records.Single().Title == "no file" });
+            results.Add(new { test = "legacy record without file path can be renamed", ok = library.Query(new LibraryFilter()).Single().Title == "no file" });
             // ProbeAsync is expected to throw FileNotFoundException, which jumps to the catch
             // below. Reaching the next line means the missing file was not rejected, so that
             // result is recorded as a failure.
@@ -273,7 +273,7 @@ public sealed partial class MainWindow
             }
             // Tags and category are shared by reference with the source record, not copied.
             edited.Tags = source.Tags; edited.Category = source.Category;
-            SaveCapture(edited, skipProcessing: true);
+            SaveCapture(edited, refresh: false);
             // SaveCapture may relocate the file into the library. The temporary edit output is
             // deleted only when it now lives at a different path. The comparison is
             // case-insensitive to match Windows paths.
@@ -288,7 +288,7 @@ public sealed partial class MainWindow
     {
         // Brings the record into the library first, so edits are committed against a stored
         // record.
-        if (!record.InLibrary) SaveCapture(record, skipProcessing: true);
+        if (!record.InLibrary) SaveCapture(record);
         if (!File.Exists(record.FilePath)) throw new FileNotFoundException(l["MissingFile"]);
         string output = Path.Combine(settingsStore.Root, "pending-edits");
         Directory.CreateDirectory(output);
@@ -361,7 +361,7 @@ public sealed partial class MainWindow
                     // The overlay covers the virtual screen, which spans every monitor and can
                     // start at a negative origin.
                     var overlayBounds = System.Windows.Forms.SystemInformation.VirtualScreen;
-                    using var overlayImage = CaptureService.Desktop(overlayBounds);
+                    using var overlayImage = CaptureService.Desktop(overlayBounds, false);
                     using var picker = new WindowSelector(overlayImage, overlayBounds, new Localizer(l.Language), false);
                     if (picker.ShowDialog() != System.Windows.Forms.DialogResult.OK) { ShowMain(); return; }
                     selectedWindow = picker.Selected;
@@ -375,7 +375,7 @@ public sealed partial class MainWindow
             else if (mode == "recordRegion")
             {
                 var virtualBounds = System.Windows.Forms.SystemInformation.VirtualScreen;
-                using var backgroundImage = CaptureService.Desktop(virtualBounds);
+                using var backgroundImage = CaptureService.Desktop(virtualBounds, false);
                 using var selector = new RegionOverlay(backgroundImage, virtualBounds, l["RegionPixelHint"]);
                 if (selector.ShowDialog() != System.Windows.Forms.DialogResult.OK) { ShowMain(); return; }
                 // The overlay returns coordinates relative to its own origin. The offset turns
@@ -453,7 +453,7 @@ public sealed partial class MainWindow
             // The second Stop receives the real duration so activity offsets can be clamped to the
             // video length. With no tracker the list is empty.
             record.Activity = activity?.Stop(record.DurationSeconds) ?? [];
-            SaveCapture(record, aiSource, skipProcessing: true);
+            SaveCapture(record, aiSource, false);
             // Removes the pending file only when SaveCapture moved the recording elsewhere.
             if (!Path.GetFullPath(path).Equals(Path.GetFullPath(record.FilePath), StringComparison.OrdinalIgnoreCase))
                 File.Delete(path);

@@ -48,7 +48,7 @@ public sealed partial class MainWindow
             var notPrivate = privacy.Stop();
             // Samples at 0 and 1 form one entry. Pausing before the sample at 2 closes it at 1, so
             // exactly one entry ending at 1 is expected.
-            Truth(reads == 0 && notPrivate.Count == 1 && notPrivate[0].WindowTitle == "" &&
+            Assert(reads == 0 && notPrivate.Count == 1 && notPrivate[0].WindowTitle == "" &&
                 notPrivate[0].Url == "" && notPrivate[0].EndSeconds == 1, "Privacy or pause violated");
 
             time = 0;
@@ -61,7 +61,7 @@ public sealed partial class MainWindow
             source = new((nint)124, "editor", "New window");
             delayed.SetResult("https://example.com/old");
             await wait;
-            Truth(stale.Stop(2).Count == 0, "Old browser URL assigned after focus changed");
+            Assert(stale.Stop(2).Count == 0, "Old browser URL assigned after focus changed");
 
             source = new((nint)125, "browser", "Browser");
             TaskCompletionSource<string> pending = new();
@@ -72,14 +72,14 @@ public sealed partial class MainWindow
             stopping.Stop();
             pending.SetResult("https://example.com/late");
             await task;
-            Truth(stopping.Stop(2).Count == 0, "Late response persisted after stop");
+            Assert(stopping.Stop(2).Count == 0, "Late response persisted after stop");
 
             // A window whose app name is this application must never appear in the timeline, even
             // while it holds focus.
             source = new((nint)126, "DorriTia", "Recording control");
             var own = new RecordingActivityTracker(() => time, () => paused, true, true, () => source, _ => Task.FromResult(""));
             await own.SampleAsync();
-            Truth(own.Stop(2).Count == 0, "Recorder controls leaked into activity");
+            Assert(own.Stop(2).Count == 0, "Recorder controls leaked into activity");
         });
         await check("Activity sampler: real foreground title changes during native MP4 recording", async () =>
         {
@@ -124,9 +124,9 @@ public sealed partial class MainWindow
                 for (var i = 0; i < 60 && target == 0; i++)
                 {
                     await Task.Delay(100);
-                    target = Native.Windows(hwnd, false).FirstOrDefault(w => w.Title.StartsWith("Activity fixture ") && Native.ProcessName(w.Handle) == "powershell").Handle;
+                    target = Native.Windows(hwnd, false).FirstOrDefault(w => w.Title.StartsWith("Activity fixture ") && Native.ProcessName(w.Hwnd) == "powershell").Hwnd;
                 }
-                Truth(target != 0, "Activity fixture did not open");
+                Assert(target != 0, "Activity fixture did not open");
                 Native.SetForegroundWindow(target);
                 var recordingPath = Path.Combine(output, $"activity-recording-{Guid.NewGuid():N}.mp4");
                 await recorder.StartAsync(recordingPath, target, Rectangle.Empty, new() { FramesPerSecond = 15, MaxWidth = 640, BitrateMbps = 2, HardwareEncoding = false });
@@ -137,7 +137,7 @@ public sealed partial class MainWindow
                     Native.SetForegroundWindow(target);
                     await Task.Delay(100);
                 }
-                Truth(Native.GetForegroundWindow() == target, "Test fixture could not become foreground; activity precondition unavailable");
+                Assert(Native.GetForegroundWindow() == target, "Test fixture could not become foreground; activity precondition unavailable");
                 // Stopping is treated like a pause, so no activity is sampled while the recorder
                 // is finishing.
                 tracker = new(() => recorder.Elapsed.TotalSeconds, () => recorder.Paused || recorder.Stopping, true, false, null, null);
@@ -154,15 +154,15 @@ public sealed partial class MainWindow
                 // Stopping with the probed duration lets entries be clamped to the real file
                 // length. The next check requires every EndSeconds to be at most that duration.
                 var entries = tracker.Stop(info.Duration);
-                Truth(entries.Count >= 2 && entries.Any(e => e.WindowTitle == "Activity fixture alpha") && entries.Any(e => e.WindowTitle == "Activity fixture beta"),
+                Assert(entries.Count >= 2 && entries.Any(e => e.WindowTitle == "Activity fixture alpha") && entries.Any(e => e.WindowTitle == "Activity fixture beta"),
                     "Real foreground switches not collected");
-                Truth(entries.All(e => e.EndSeconds <= info.Duration && e.AppName == "powershell"), "Activity times or source app incorrect");
+                Assert(entries.All(e => e.EndSeconds <= info.Duration && e.AppName == "powershell"), "Activity times or source app incorrect");
                 var video = await MakeVideoRecordAsync(recordingPath, "Activity recording fixture");
                 video.Activity = entries;
                 library.Save(video);
                 // A fresh LibraryStore on the same root reads from disk. This proves the timeline
                 // was persisted and indexed, not just held in memory.
-                Truth(new LibraryStore(settingsStore.Root).Query(new("Activity fixture beta", false, false, "", null, null, "video")).Any(r => r.Id == video.Id),
+                Assert(new LibraryStore(settingsStore.Root).Query(new("Activity fixture beta", false, false, "", null, null, "video")).Any(r => r.Id == video.Id),
                     "Real recording timeline was not searchable after reopen");
             }
             finally
@@ -204,13 +204,13 @@ public sealed partial class MainWindow
             await Task.Delay(500);
             // Each page rebuilds its gallery asynchronously. The delays give the cards time to
             // appear before Tag records are inspected.
-            Truth(galleryCards.Count > 0 && galleryCards.All(c => !((ScreenshotRecord)c.Item1.Tag!).IsVideo), "Screenshots page contains videos");
+            Assert(galleryCards.Count > 0 && galleryCards.All(c => !((ScreenshotRecord)c.Item1.Tag!).IsVideo), "Screenshots page contains videos");
             Navigate("Videos");
             await Task.Delay(500);
-            Truth(galleryCards.All(c => ((ScreenshotRecord)c.Item1.Tag!).IsVideo), "Videos page contains images");
+            Assert(galleryCards.All(c => ((ScreenshotRecord)c.Item1.Tag!).IsVideo), "Videos page contains images");
             Navigate("Favorites");
             await Task.Delay(500);
-            Truth(galleryCards.Any(c => ((ScreenshotRecord)c.Item1.Tag!).Id == image.Id) && galleryCards.Any(c => ((ScreenshotRecord)c.Item1.Tag!).Id == video.Id),
+            Assert(galleryCards.Any(c => ((ScreenshotRecord)c.Item1.Tag!).Id == image.Id) && galleryCards.Any(c => ((ScreenshotRecord)c.Item1.Tag!).Id == video.Id),
                 "Mixed favorites missing");
             await Task.Delay(300);
             await snapshot(hwnd, "mixed-favorites");
@@ -222,14 +222,14 @@ public sealed partial class MainWindow
             await Task.Delay(500);
             // The folder holds exactly one image and one video. The footer must mention videos,
             // using the localized word in lowercase.
-            Truth(page == "Folders" && galleryCards.Count == 2 && count.Text.Contains(l["Video"].ToLowerInvariant()), "Mixed folder or footer count incorrect");
+            Assert(page == "Folders" && galleryCards.Count == 2 && count.Text.Contains(l["Video"].ToLowerInvariant()), "Mixed folder or footer count incorrect");
             await Task.Delay(300);
             await snapshot(hwnd, "mixed-folder");
             // "timeline beta" appears only in the video's activity, so a single match shows that
             // activity text is searchable inside a folder.
             search.Text = "timeline beta";
             await Task.Delay(400);
-            Truth(galleryCards.Count == 1 && ((ScreenshotRecord)galleryCards[0].Item1.Tag!).Id == video.Id, "Activity search in folder failed");
+            Assert(galleryCards.Count == 1 && ((ScreenshotRecord)galleryCards[0].Item1.Tag!).Id == video.Id, "Activity search in folder failed");
             search.Text = "";
 
             selected = video;
@@ -240,15 +240,15 @@ public sealed partial class MainWindow
             // read from the field while the task is still running.
             var dialog = recordingActivityDialog ?? throw new Exception("Activity dialog missing");
             var list = Descendants(dialog).OfType<ListView>().Single();
-            Truth(list.Items.Count == 2, "Activity entries missing");
-            Truth(Descendants(dialog).OfType<TextBlock>().Any(t => t.Text == "Fixture timeline alpha"), "Activity row bindings failed");
+            Assert(list.Items.Count == 2, "Activity entries missing");
+            Assert(Descendants(dialog).OfType<TextBlock>().Any(t => t.Text == "Fixture timeline alpha"), "Activity row bindings failed");
             var dialogSearch = Descendants(dialog).OfType<TextBox>().Single();
             dialogSearch.Text = "beta";
             await Task.Delay(150);
-            Truth(list.Items.Count == 1, "Timeline filter failed");
+            Assert(list.Items.Count == 1, "Timeline filter failed");
             list.SelectedIndex = 0;
             await Task.Delay(200);
-            Truth(dialog.IsPrimaryButtonEnabled, "Selected activity cannot be opened");
+            Assert(dialog.IsPrimaryButtonEnabled, "Selected activity cannot be opened");
             await snapshot(hwnd, "recording-activity");
             // The primary button is pressed through its automation Invoke pattern. This follows
             // the same path as a user click, including the dialog's primary-button result
@@ -262,7 +262,7 @@ public sealed partial class MainWindow
             await editor.DiagnosticReady();
             // The filtered row is the beta entry starting at 1.2 s. A 0.2 s tolerance allows for
             // seek granularity in the editor.
-            Truth(Math.Abs(editor.DiagnosticPosition - 1.2) < 0.2, "Activity row did not seek to its timestamp");
+            Assert(Math.Abs(editor.DiagnosticPosition - 1.2) < 0.2, "Activity row did not seek to its timestamp");
             editor.Close();
         });
     }
@@ -271,6 +271,12 @@ public sealed partial class MainWindow
     {
         var output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "ai");
         List<object> results = [];
+        // Each check records a pass or its failure and lets the next check run.
+        async Task Check(string name, Func<Task> assert)
+        {
+            try { await assert(); results.Add(new { name, passed = true }); }
+            catch (Exception ex) { results.Add(new { name, passed = false, error = ex.ToString() }); }
+        }
         try
         {
             // The run refuses to start unless the settings root is the isolated profile under the
@@ -312,7 +318,7 @@ public sealed partial class MainWindow
                 return discovered;
             };
             await Check("AI model defaults to Auto; empty key makes no requests", AssertAiModelReloadsAsync);
-            var key = Elements(mainHost).OfType<PasswordBox>().Single();
+            var key = Descendants(mainHost).OfType<PasswordBox>().Single();
             await Check("Entering API key loads vision models after debounce", AssertAiEntryModelAsync);
             await Check("Old model request cannot replace newer key results", async () =>
             {
@@ -325,7 +331,7 @@ public sealed partial class MainWindow
                 await ClickTextAsync(mainHost, "Auto-categorize");
                 // Models only show once the Auto-categorize section is expanded. Persisted Auto is
                 // expected to resolve to the first discovered model.
-                Truth(GetBodyComboBoxes().First(box => box.Items.Cast<object>().Contains("gemini-2.5-pro")).SelectedItem is "gemini-2.5-pro", "Current model choice did not resolve to persisted Auto");
+                Assert(GetBodyComboBoxes().First(box => box.Items.Cast<object>().Contains("gemini-2.5-pro")).SelectedItem is "gemini-2.5-pro", "Current model choice did not resolve to persisted Auto");
             });
             await Check("Manual model choice persists through reload and tab navigation", async () =>
             {
@@ -334,17 +340,17 @@ public sealed partial class MainWindow
                 await ClickTextAsync(mainHost, "Auto-categorize");
                 var box = GetBodyComboBoxes().First(box => box.Items.Cast<object>().Contains("gemini-2.0-flash"));
                 box.SelectedItem = "gemini-2.0-flash";
-                Truth(settingsDraft.AiModel == "gemini-2.0-flash", "Manual model was not persisted");
+                Assert(settingsDraft.AiModel == "gemini-2.0-flash", "Manual model was not persisted");
                 // Waits for the debounced settings save before settingsStore.Load reads the JSON
                 // back.
                 await Task.Delay(450);
-                Truth(settingsStore.Load().AiModel == "gemini-2.0-flash", "Manual model omitted from settings JSON");
+                Assert(settingsStore.Load().AiModel == "gemini-2.0-flash", "Manual model omitted from settings JSON");
                 NavigateSettingsTab("Library");
                 await Task.Delay(250);
                 NavigateSettingsTab("AI");
                 await Task.Delay(350);
                 await ClickTextAsync(mainHost, "Auto-categorize");
-                Truth(GetBodyComboBoxes().First(box => box.Items.Cast<object>().Contains("gemini-2.0-flash")).SelectedItem is "gemini-2.0-flash", "Manual model reset after tab reload");
+                Assert(GetBodyComboBoxes().First(box => box.Items.Cast<object>().Contains("gemini-2.0-flash")).SelectedItem is "gemini-2.0-flash", "Manual model reset after tab reload");
             });
             await Check("Clearing key cancels loading; provider change clears credentials", async () =>
             {
@@ -353,18 +359,18 @@ public sealed partial class MainWindow
                 // cancelled, and the state must return to Auto with no key.
                 key.Password = "";
                 await Task.Delay(500);
-                Truth(settingsDraft.AiModel == "auto" && string.IsNullOrEmpty(settingsDraft.AiApiKey), "Clear-key model state incorrect");
+                Assert(settingsDraft.AiModel == "auto" && string.IsNullOrEmpty(settingsDraft.AiApiKey), "Clear-key model state incorrect");
                 settingsDraft.AiApiKey = "sensitive-provider-change";
                 settingsDraft.AiModel = "gemini-2.5-pro";
                 settingsDraft.AiModels.Add("gemini-2.5-pro");
                 // Switching provider must clear the key, reset the model to Auto and empty the
                 // cached model list. Stale values are planted just before the switch.
                 await ClickTextAsync(mainHost, "Gemini 2.5 Flash");
-                Truth(string.IsNullOrEmpty(settingsDraft.AiApiKey) && settingsDraft.AiModel == "auto" && settingsDraft.AiModels.Count == 0 &&
+                Assert(string.IsNullOrEmpty(settingsDraft.AiApiKey) && settingsDraft.AiModel == "auto" && settingsDraft.AiModels.Count == 0 &&
                     key.Password == "", "Provider change retained credentials or model cache");
                 var flash = GetBodyComboBoxes().First(box => box.Items.Cast<object>().Contains("gemini-2.5-flash"));
                 flash.SelectedItem = "gemini-2.5-flash";
-                Truth(settingsStore.Load().AiModel == "gemini-2.5-flash", "Known switched model was not saved to JSON");
+                Assert(settingsStore.Load().AiModel == "gemini-2.5-flash", "Known switched model was not saved to JSON");
             });
             await Check("AI folder options stay reachable at compact width", AssertAiFolderMobileAsync);
 
@@ -406,11 +412,11 @@ public sealed partial class MainWindow
                     library.Save(record);
                     await AnalyzeImageAsync(record, options, handler);
                     var saved = library.Query(new(null, false, false, "", null, rootId))[0];
-                    Truth(saved.FolderId == rootId, "Clean filing hierarchy incorrect");
-                    Truth(saved.OcrText.Contains("Invoice", StringComparison.OrdinalIgnoreCase), "Filing suggestion stored as OCR");
+                    Assert(saved.FolderId == rootId, "Clean filing hierarchy incorrect");
+                    Assert(saved.OcrText.Contains("Invoice", StringComparison.OrdinalIgnoreCase), "Filing suggestion stored as OCR");
                     // One request is made for analysis and one more for the folder decision, so
                     // two bodies are expected in total.
-                    Truth(handler.Bodies.Count == 2, "Folder categorization must be one additional single-image request");
+                    Assert(handler.Bodies.Count == 2, "Folder categorization must be one additional single-image request");
                 });
 
                 await Check("Manual folder survives automatic analysis with only-unfiled option", async () =>
@@ -420,7 +426,7 @@ public sealed partial class MainWindow
                     await AnalyzeImageAsync(record, options, handler);
                     // With a FolderId already set, automatic analysis must leave the record in its
                     // manual folder.
-                    Truth(library.Query(new(null, false, false, "", null, manualId)).Contains(record), "AI moved a manually filed screenshot");
+                    Assert(library.Query(new(null, false, false, "", null, manualId)).Contains(record), "AI moved a manually filed screenshot");
                 });
 
                 await Check("Folder-only mode does not overwrite categories or tags", async () =>
@@ -443,10 +449,10 @@ public sealed partial class MainWindow
                     };
                     await AnalyzeImageAsync(record, folderOnly, handler);
                     var saved = library.Query(new(null, false, false, "", null, rootId)).Single(r => r.Id == record.Id);
-                    Truth(saved.FolderId == rootId, "Folder-only mode did not file the screenshot");
+                    Assert(saved.FolderId == rootId, "Folder-only mode did not file the screenshot");
                     // With AutoCategorize off, only the folder may change. Title, notes, tags,
                     // categories and favorite must come back unchanged.
-                    Truth(saved.Tags is ["previous"] && saved.Categories is ["Previous"] &&
+                    Assert(saved.Tags is ["previous"] && saved.Categories is ["Previous"] &&
                         saved.Title == "Previous title" && saved.Notes == "Private note" && saved.Favorite,
                         "Folder-only mode changed protected metadata");
                 });
@@ -468,12 +474,12 @@ public sealed partial class MainWindow
                         AiFolderRootId = rootId,
                         AiFolderContext = options.AiFolderContext
                     };
-                    Truth(await new AiClient(library).AnalyzeIfNeededAsync(record, folderOnly, handler)
+                    Assert(await new AiClient(library).AnalyzeIfNeededAsync(record, folderOnly, handler)
                         == AiAnalysisResult.Skipped, "Protected folder-only request was not skipped locally");
                     // The body count must not grow, which shows the skip decision was made before
                     // any HTTP call.
-                    Truth(handler.Bodies.Count == 2, "Skipped analysis made a network request");
-                    Truth(library.Query(new(null, false, false, "", null, manualId)).Contains(record), "Skipped analysis moved the screenshot");
+                    Assert(handler.Bodies.Count == 2, "Skipped analysis made a network request");
+                    Assert(library.Query(new(null, false, false, "", null, manualId)).Contains(record), "Skipped analysis moved the screenshot");
                     currentFolderId = previousFolder;
                 });
 
@@ -486,7 +492,7 @@ public sealed partial class MainWindow
                     // stay the same, and the record must end up listed under rootId.
                     AppSettings existingOnly = new() { ProtectedApiKey = options.ProtectedApiKey, AiFolderPolicy = "existing", AutoCategorize = true };
                     await new AiClient(library).AnalyzeIfNeededAsync(record, existingOnly, handler);
-                    Truth(library.Folders.Count == before && library.Query(new(null, false, false, "", null, rootId)).Contains(record),
+                    Assert(library.Folders.Count == before && library.Query(new(null, false, false, "", null, rootId)).Contains(record),
                         "Existing-only policy created a folder or moved an unentitled screenshot");
                 });
 
@@ -498,12 +504,12 @@ public sealed partial class MainWindow
                     AppSettings invalid = new() { ProtectedApiKey = options.ProtectedApiKey, AutoCategorize = true, AiAutoFile = true, AiFolderRootId = rootId };
                     // An invalid folder path is expected to throw InvalidOperationException.
                     // Reaching the next statement fails the check.
-                    try { await AnalyzeImageAsync(record, invalid, new AiFixtureHandler { Invalid = true }); Truth(false, "Invalid path was accepted"); }
+                    try { await AnalyzeImageAsync(record, invalid, new AiFixtureHandler { Invalid = true }); Assert(false, "Invalid path was accepted"); }
                     catch (InvalidOperationException) { }
                     var after = library.Query(new(null, false, false, "", null, rootId)).Single(r => r.Id == record.Id);
                     // Nothing may be partially applied: no folder is assigned, no categories are
                     // added, and no folders are created.
-                    Truth(after.FolderId is null && after.Categories is [] && library.Folders.Count == before, "Invalid AI response changed state");
+                    Assert(after.FolderId is null && after.Categories is [] && library.Folders.Count == before, "Invalid AI response changed state");
                 });
 
                 await Check("Rejected API request preserves existing screenshot", async () =>
@@ -511,12 +517,12 @@ public sealed partial class MainWindow
                     var record = new ScreenshotRecord { Id = "ai-failure", Title = "source", FilePath = image, CreatedAt = DateTimeOffset.Now };
                     library.Save(record);
                     AppSettings failing = new() { ProtectedApiKey = options.ProtectedApiKey, AutoCategorize = true, AiAutoFile = true, AiFolderRootId = rootId };
-                    try { await AnalyzeImageAsync(record, failing, new AiFixtureHandler { Fail = true }); Truth(false, "API failure accepted"); }
-                    catch (InvalidOperationException ex) { Truth(ex.Message.Contains("OPENAI_API_KEY", StringComparison.OrdinalIgnoreCase), "Keyless smoke error unclear"); }
+                    try { await AnalyzeImageAsync(record, failing, new AiFixtureHandler { Fail = true }); Assert(false, "API failure accepted"); }
+                    catch (InvalidOperationException ex) { Assert(ex.Message.Contains("OPENAI_API_KEY", StringComparison.OrdinalIgnoreCase), "Keyless smoke error unclear"); }
                     // Reloading from disk shows the failed request left nothing persisted, and the
                     // image file must still exist.
                     var after = new LibraryStore(settingsStore.Root).Query(new("ai-failure", false, false, "", null, null))[0];
-                    Truth(after.OcrText == "" && after.Categories is [] && after.FolderId is null && File.Exists(image), "Rejected API altered screenshot");
+                    Assert(after.OcrText == "" && after.Categories is [] && after.FolderId is null && File.Exists(image), "Rejected API altered screenshot");
                 });
             }
             finally { handler.Dispose(); }

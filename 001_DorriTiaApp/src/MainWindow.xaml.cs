@@ -33,28 +33,13 @@ namespace DorriTia.App;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// Re-shows the dialog until validation passes or the user leaves by a non-primary result.
-    /// Validation runs only on the primary button, and a non-null result is a localization key
-    /// shown as an error notice.
+    /// The account and cloud forms' dialog: validation runs only on the primary button, and a
+    /// non-null result is a localization key shown in the dialog, which stays open.
     /// </summary>
-    private async Task<ContentDialogResult> AccountPromptAsync(
+    private Task<ContentDialogResult> AccountPromptAsync(
         string title, UIElement form, string primary, string secondary = "",
-        Func<string?>? validate = null)
-    {
-        while (true)
-        {
-            ContentDialogResult result = await PromptAsync(
-                root.XamlRoot, title, new ScrollViewer
-                {
-                    Content = form, MaxHeight = 520,
-                    HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
-                }, primary, secondary);
-            string? error = result != ContentDialogResult.Primary ? null : validate?.Invoke();
-            if (error is null)
-                return result;
-            ShowNotice(l[error], true);
-        }
-    }
+        Func<string?>? validate = null) =>
+        ShowValidatedFormAsync(title, form, primary, secondary, validate!);
 
     private async Task CreateAccountDialogAsync(string kind)
     {

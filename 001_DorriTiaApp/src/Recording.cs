@@ -116,6 +116,41 @@ sealed class RecordingTestDialog :ContentDialog,IDisposable
     internal MediaInfo? Result{get;private set;}
     internal string? TestFile=>session?.FilePath;
     internal MediaPlayer Player=>player;
+    /// <summary>
+    /// Tests the audio of one recording profile: the live meters follow the audio controls, and a
+    /// short test recording of the chosen display plays back below. Nothing is saved; the caller
+    /// reads Options and ProfileId when the primary button closes the dialog.
+    /// </summary>
+    internal RecordingTestDialog(Localizer l,string dataRoot,List<RecordingProfile> profiles,string selected)
+    {
+        this.l=l;this.dataRoot=dataRoot;
+        Title=l["TestRecording"];PrimaryButtonText=l["Save"];CloseButtonText=l["Cancel"];DefaultButton=ContentDialogButton.Primary;
+        profile=new(){Header=l["RecordingProfile"],ItemsSource=profiles,DisplayMemberPath=nameof(RecordingProfile.Name),SelectedItem=profiles.Single(p=>p.Id==selected),HorizontalAlignment=HorizontalAlignment.Stretch};Ui.Name(profile,l["RecordingProfile"]);
+        audioHost=Ui.Stack();input=Ui.Stack();input.Children.Add(profile);input.Children.Add(audioHost);inputHost=new(){Content=input,HorizontalContentAlignment=HorizontalAlignment.Stretch};
+        Levels=new(l);
+        var screens=System.Windows.Forms.Screen.AllScreens.Select((s,i)=>new Display(s.DeviceName,l["CaptureDisplay"]+" "+(i+1)+" · "+s.Bounds.Width+" × "+s.Bounds.Height)).ToList();
+        display=new(){Header=l["CaptureDisplay"],ItemsSource=screens,DisplayMemberPath=nameof(Display.Label),SelectedIndex=0,HorizontalAlignment=HorizontalAlignment.Stretch};Ui.Name(display,l["CaptureDisplay"]);
+        duration=new(){Header=l["TestDuration"],ItemsSource=new[]{3,5,10},SelectedItem=5,HorizontalAlignment=HorizontalAlignment.Stretch};Ui.Name(duration,l["TestDuration"]);
+        RecordingOptions=new(){Header=l["Video"],Content=RecordingAudioControls.Pair(display,duration),HorizontalAlignment=HorizontalAlignment.Stretch,HorizontalContentAlignment=HorizontalAlignment.Stretch};
+        start=Ui.Button(l["StartRecordingTest"],()=>Running=RecordAsync(),"video",true);
+        stop=Ui.Button(l["StopRecording"],CancelTest,"close");stop.IsEnabled=false;stop.Visibility=Visibility.Collapsed;
+        var buttons=Ui.Stack(8,Orientation.Horizontal);buttons.Children.Add(start);buttons.Children.Add(stop);
+        status=Ui.Text(l["TestReady"],12,"738196");
+        preview=new(){AreTransportControlsEnabled=true,Height=240,Visibility=Visibility.Collapsed};preview.SetMediaPlayer(player);
+        var page=Ui.Stack(14);foreach(var part in new UIElement[]{inputHost,Levels,RecordingOptions,buttons,status,preview})page.Children.Add(part);
+        Content=new ScrollViewer{Content=page,MinWidth=480};
+        // Each profile starts from a copy of its settings; the meters reopen on every audio change,
+        // and a change makes an earlier test clip stale.
+        void Load()
+        {
+            InvalidateResult();
+            Options=JsonSerializer.Deserialize<RecordingSettings>(JsonSerializer.Serialize(((RecordingProfile)profile.SelectedItem).Options))!;
+            Audio=new(Options,l);Audio.Changed+=()=>{InvalidateResult();Levels.Monitor(Options);};
+            audioHost.Children.Clear();audioHost.Children.Add(Audio);Levels.Monitor(Options);
+        }
+        profile.SelectionChanged+=delegate{if(profile.SelectedItem!=null)Load();};
+        Load();
+    }
     internal void CancelTest()=>cancellation?.Cancel();
     void ReleaseResult()
     {

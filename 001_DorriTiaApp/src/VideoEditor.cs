@@ -1,3 +1,5 @@
+using Image = Microsoft.UI.Xaml.Controls.Image;
+using Point = Windows.Foundation.Point;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json;
 using Windows.Foundation;
@@ -1659,7 +1661,7 @@ internal sealed class VideoEditor : Window
 
 	internal double DiagnosticPosition => playhead;
 
-	internal void DiagnosticDrag(double dx, double dy, bool resize)
+	internal void DiagnosticDrag(double dx, double dy, bool resize = false)
 	{
 		var a = selectedAnnotation;
 		var start = new Point(

@@ -78,7 +78,7 @@ public class AiTests
 
     // AiProfileStore names the built-in profile through Localizer, which needs the embedded
     // src/Localization/*.tsv files; the core has none yet, so this cannot run until they exist.
-    [Fact(Skip = "Needs the core's Localization/*.tsv resources")]
+    [Fact]
     public void ProfilesAreValidatedAndReferencesFollowRemoval()
     {
         var s = ProfileSettings();

@@ -23,6 +23,7 @@ public class CloudSyncTests
         public readonly Dictionary<string, byte[]> Content = [];
         public string Folders = "[]";
         public string ShareUrl = "https://share.example/s/1";
+        public int MediaRevision = 1;
         public FakeServer Server => new(async request =>
         {
             var path = request.RequestUri!.PathAndQuery.Replace("/api/v1/workspaces/" + Workspace, "");
@@ -34,12 +35,14 @@ public class CloudSyncTests
             return (request.Method.Method, path) switch
             {
                 ("POST", "/media" or "/folders") => created,
+                ("POST", var p) when p.EndsWith("/restore") => FakeServer.Json("""{"revision":3}"""),
+                ("PATCH", _) => FakeServer.Json("""{"revision":4}"""),
                 ("POST", "/shares") => FakeServer.Json($$"""{"url":"{{ShareUrl}}"}"""),
                 ("GET", "/folders") => FakeServer.Json(Folders),
                 ("GET", var p) when p.StartsWith("/sync?limit=100&cursor=") => FakeServer.Json(SyncPages.Count > 0 ? SyncPages.Dequeue() : """{"changes":[],"next_cursor":0,"has_more":false}"""),
                 ("GET", "/storage") => FakeServer.Json("""{"used_bytes":10,"limit_bytes":100}"""),
                 ("GET", var p) when p.EndsWith("/content") => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Content[p.Split('/')[2]]) },
-                ("GET", var p) when p.StartsWith("/media/") => FakeServer.Json("""{"revision":1}"""),
+                ("GET", var p) when p.StartsWith("/media/") => FakeServer.Json($$"""{"revision":{{MediaRevision}}}"""),
                 ("DELETE", _) => new HttpResponseMessage(HttpStatusCode.NoContent),
                 _ => new HttpResponseMessage(HttpStatusCode.NotFound)
             };
@@ -124,6 +127,44 @@ public class CloudSyncTests
         Assert.Equal(pulled.Id, Assert.Single(library.Query(new LibraryFilter(Trash: true))).Id);
         // The trashed copy matches the remote state, so nothing is sent back.
         Assert.DoesNotContain(server.Log, l => l.StartsWith("DELETE") || l.StartsWith("POST"));
+
+        // Restoring it locally restores it remotely, then sends the metadata with the new revision.
+        var restored = library.FindById(pulled.Id)!;
+        restored.Deleted = false; library.Save(restored);
+        server.Log.Clear(); server.MediaRevision = 2;
+        await sync.SynchronizeAsync();
+        Assert.Equal([$"POST /media/{remote}/restore", $"PATCH /media/{remote}"], server.Log.Where(l => l.StartsWith("POST") || l.StartsWith("PATCH")));
+        Assert.Contains("\"revision\":3", server.Log[server.Log.IndexOf($"PATCH /media/{remote}") + 1]);
+        Assert.Equal(4, new CloudStateStore(dir.Path, connection).Find("media", pulled.Id)!.Revision);
+    }
+
+    [Fact]
+    public async Task FolderChangesSyncBothWays()
+    {
+        using var dir = new TempDir();
+        var library = new LibraryStore(dir.Path);
+        var connection = Connection();
+        var gone = library.SaveFolder("Old");
+        new CloudStateStore(dir.Path, connection).ConfigureUploads(library, true);
+        var server = new Workspace_();
+        using var api = new CloudClient(connection, server.Server);
+        var sync = new CloudSync(api, connection, dir.Path, library);
+        await sync.SynchronizeAsync();
+        var remoteOld = new CloudStateStore(dir.Path, connection).Find("folder", gone)!.RemoteId;
+
+        // A local folder removed since the last sync is deleted remotely; a remote folder whose
+        // name clashes with a local one gets the start of its id added.
+        library.DeleteFolder(gone);
+        library.SaveFolder("Clients");
+        var remote = "abcdef12-0000-0000-0000-000000000000";
+        server.Folders = $$"""[{"id":"{{remote}}","name":"clients","parent_id":null,"revision":1}]""";
+        server.Log.Clear();
+        await sync.SynchronizeAsync();
+        Assert.Contains($"DELETE /folders/{remoteOld}", server.Log);
+        Assert.Contains("clients (abcdef12)", library.Folders().Select(f => f.Name));
+        server.Log.Clear();
+        await sync.SynchronizeAsync();
+        Assert.DoesNotContain(server.Log, l => l.StartsWith("PATCH") || l.StartsWith("DELETE"));
     }
 
     [Fact]

@@ -1,0 +1,65 @@
+namespace DorriTia.Core.Tests;
+
+/// <summary>The settings the main window loads at start-up: migration and the settings file.</summary>
+public class SettingsTests
+{
+    [Fact]
+    public void MigrateFillsEmptySettings()
+    {
+        var settings = new AppSettings { ScreenHotkey = "Ctrl+Shift+1" };
+
+        Workflow.Migrate(settings);
+
+        Assert.Equal(["screen", "window", "region", "library"], settings.Shortcuts.Select(s => s.Target));
+        Assert.Equal("Ctrl+Shift+1", settings.Shortcuts[0].Keys);
+        Assert.Equal(["Save", "Popup"], settings.AfterCapture.Select(a => a.Kind));
+        Assert.Equal(RecordingProfileStore.BuiltInId, settings.DefaultRecordingProfileId);
+        Assert.Equal(AiProfileStore.BuiltInId, settings.DefaultAiProfileId);
+    }
+
+    [Fact]
+    public void MigrateKeepsExistingShortcuts()
+    {
+        var settings = new AppSettings { ScreenHotkey = "Ctrl+Shift+1", Shortcuts = [] };
+
+        Workflow.Migrate(settings);
+
+        Assert.Empty(settings.Shortcuts);
+    }
+
+    [Fact]
+    public void SavedSettingsLoadBack()
+    {
+        using var dir = new TempDir();
+        var store = new SettingsStore(dir.Path);
+        var settings = store.Load();
+        settings.Language = "nl";
+        settings.Theme = "Dark";
+        settings.Shortcuts[0].Keys = "Ctrl+Alt+S";
+        settings.Shortcuts[0].Enabled = true;
+
+        store.Save(settings);
+        var loaded = new SettingsStore(dir.Path).Load();
+
+        Assert.Equal("nl", loaded.Language);
+        Assert.Equal("Dark", loaded.Theme);
+        Assert.Equal("Ctrl+Alt+S", loaded.Shortcuts[0].Keys);
+        Assert.True(loaded.Shortcuts[0].Enabled);
+        Assert.False(File.Exists(store.FilePath + ".tmp"));
+    }
+
+    [Fact]
+    public void CorruptSettingsFileIsKeptAndDefaultsLoad()
+    {
+        using var dir = new TempDir();
+        var store = new SettingsStore(dir.Path);
+        File.WriteAllText(store.FilePath, "{ not json");
+
+        var loaded = store.Load();
+
+        Assert.False(loaded.StartWithWindows);
+        Assert.Null(loaded.Language);
+        var kept = Assert.Single(Directory.GetFiles(dir.Path, "settings.json.invalid-*"));
+        Assert.Equal("{ not json", File.ReadAllText(kept));
+    }
+}
