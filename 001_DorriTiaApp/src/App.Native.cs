@@ -58,4 +58,14 @@ static class Native
   EnumWindows((h,_)=>{var title=Title(h);if(h!=exclude&&IsWindowVisible(h)&&(includeMinimized||!IsIconic(h))&&IsSelectable(h)&&title.Length>0&&ProcessName(h)!="DorriTia")list.Add((h,title));return true;},0);
   return list;
  }
+ internal const uint WM_CLOSE=0x0010;internal const int SW_MINIMIZE=6;
+ [DllImport("user32.dll")]internal static extern bool SetCursorPos(int x,int y);[DllImport("user32.dll",EntryPoint="ReleaseCapture")]internal static extern bool ReleaseMouseCapture();[DllImport("user32.dll")]static extern void mouse_event(int flags,int dx,int dy,int data,nint extra);[DllImport("user32.dll")]static extern nint WindowFromPoint(Point point);[DllImport("user32.dll")]static extern nint GetAncestor(nint hwnd,uint flags);
+ /// <summary>
+ /// One mouse button event at the cursor position, e.g. 0x0002 left down, 0x0004 left up.
+ /// </summary>
+ internal static void SendMouse(int flags)=>mouse_event(flags,0,0,0,0);
+ /// <summary>
+ /// Top-level window (GA_ROOT of the window hit) under a screen point; 0 when there is none.
+ /// </summary>
+ internal static nint FromPoint(System.Drawing.Point point){var hit=WindowFromPoint(new Point{X=point.X,Y=point.Y});return hit==0?0:GetAncestor(hit,2);}
 }

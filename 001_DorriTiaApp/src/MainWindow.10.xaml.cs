@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
                 .OfType<System.Windows.Forms.ToolStripDropDownButton>()
                 .SelectMany(
                     d => d.DropDownItems.OfType<System.Windows.Forms.ToolStripMenuItem>())
-                .Single(m => m.Text == this.localizer["Resize"]);
+                .Single(m => m.Text == this.l["Resize"]);
 
         // Posted with BeginInvoke because the resize dialog may block until it closes. The wait
         // lets the dialog open before it is searched for by name.

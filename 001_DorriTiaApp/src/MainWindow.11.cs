@@ -1,38 +1,3 @@
-global using System;
-global using System.Collections.Generic;
-global using System.Drawing;
-global using System.Drawing.Drawing2D;
-global using System.Drawing.Imaging;
-global using System.Drawing.Text;
-global using System.IO;
-global using System.Linq;
-global using System.Net;
-global using System.Net.Http;
-global using System.Runtime.InteropServices;
-global using System.Text;
-global using System.Text.Json;
-global using System.Text.RegularExpressions;
-global using System.Threading;
-global using System.Threading.Tasks;
-global using Windows.Graphics;
-global using Windows.Graphics.DirectX;
-global using Windows.UI;
-global using Microsoft.UI;
-global using Microsoft.UI.Composition;
-global using Microsoft.UI.Composition.SystemBackdrops;
-global using Microsoft.UI.Dispatching;
-global using Microsoft.UI.Windowing;
-global using Microsoft.UI.Xaml;
-global using Microsoft.UI.Xaml.Controls;
-global using Microsoft.UI.Xaml.Controls.Primitives;
-global using Microsoft.UI.Xaml.Media;
-global using Windows.Win32;
-global using Windows.Win32.Foundation;
-global using Windows.Win32.Graphics.Gdi;
-global using Windows.Win32.UI.Shell;
-global using DorriTia.Core;
-global using WForms = System.Windows.Forms;
-global using SDraw = System.Drawing;
 namespace DorriTia.App;
 
 public sealed partial class MainWindow : Window

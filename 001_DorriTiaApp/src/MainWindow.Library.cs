@@ -177,6 +177,33 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
+    /// Moves a folder with its subfolders under another folder or to the top level. The folder
+    /// itself and its own subfolders are not offered; the store refuses them as well.
+    /// </summary>
+    async Task MoveFolderAsync(ScreenshotFolder folder)
+    {
+        var all = library.Folders();
+        var inside = new HashSet<string> { folder.Id };
+        for (var grown = true; grown;)
+        {
+            grown = false;
+            foreach (var f in all) if (inside.Contains(f.ParentId) && inside.Add(f.Id)) grown = true;
+        }
+        var targets = all.Where(f => !inside.Contains(f.Id)).OrderBy(f => FolderPath(f, all), StringComparer.CurrentCultureIgnoreCase).ToList();
+        targets.Insert(0, new ScreenshotFolder("", l["Folders"], 0));
+        var box = new ComboBox
+        {
+            ItemsSource = targets.Select(f => f.Id.Length == 0 ? f.Name : FolderPath(f, all)).ToList(),
+            SelectedIndex = Math.Max(0, targets.FindIndex(f => f.Id == folder.ParentId)),
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+        var dialog = new ThemedContentDialog { XamlRoot = root.XamlRoot, Title = l["MoveFolder"] + ": " + folder.Name, Content = box, PrimaryButtonText = l["Save"], CloseButtonText = l["Cancel"], DefaultButton = ContentDialogButton.Primary };
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
+        library.SaveFolder(folder.Name, folder.Id, targets[box.SelectedIndex].Id);
+        RefreshGallery(true);
+    }
+
+    /// <summary>
     /// Shares the folder with its subfolders through the cloud account and copies the link.
     /// </summary>
     async Task ShareFolderAsync(ScreenshotFolder folder)
