@@ -3,7 +3,7 @@ using MediaBrush=Microsoft.UI.Xaml.Media.Brush;using MediaColor=Windows.UI.Color
 namespace DorriTia.App;
 public sealed partial class MainWindow:Window
 {
-    private async Task<string> RunCaptureActionAsync(CaptureAction action,ScreenshotRecord r,AppSettings? aiSource,nint owner,string? inheritedAiProfile)
+    private async Task<string> ExecuteCaptureActionAsync(ScreenshotRecord r,CaptureAction action,nint owner,AppSettings? aiSource=null,string? inheritedAiProfile=null)
     {
         switch(action.Kind)
         {

@@ -44,8 +44,65 @@ public sealed partial class MainWindow
         public Bitmap source;
     }
 
+    /// <summary>
+    /// Synchronizes the active profile with its cloud workspace; visible is false for the
+    /// automatic sync of the cloud timer, which never opens the scope picker.
+    /// </summary>
+    [AsyncStateMachine(typeof(ox))]
+    private Task SyncCloudAsync(bool visible)
+    {
+        ox machine = new ox
+        {
+            ekp = AsyncTaskMethodBuilder.Create(), ekq = this, visible = visible, eko = -1
+        };
+        machine.ekp.Start(ref machine);
+        return machine.ekp.Task;
+    }
+
+    /// <summary>
+    /// The sync run's window and the connection it loaded.
+    /// </summary>
+    private sealed class kk
+    {
+        public MainWindow ddn = null!;
+        public CloudConnection c = null!;
+
+        /// <summary>
+        /// The account reply's entry for the stored workspace.
+        /// </summary>
+        internal bool ddo(JsonNode? workspace) => string.Equals(CloudClient.Text(workspace, "id"), c.WorkspaceId, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Shows how many items the running sync has handled.
+        /// </summary>
+        internal void ddp(string count) => ddn.ShowNotice(ddn.l["CloudSyncNow"] + " · " + count, false);
+    }
+
+    /// <summary>
+    /// The sync client and its progress reporter for one run.
+    /// </summary>
+    private sealed class kl
+    {
+        public kk ddq = null!;
+        public CloudClient api = null!;
+        public Progress<string> progress = null!;
+
+        internal Task ddr() => new CloudSync(api, ddq.c, ddq.ddn.settingsStore.Root, ddq.ddn.library).SynchronizeAsync(progress);
+    }
+
     private partial struct ox : IAsyncStateMachine
     {
+        public int eko;
+        public AsyncTaskMethodBuilder ekp;
+        public MainWindow ekq;
+        public bool visible;
+        private kl? ekr;
+        private kk? eks;
+        private TaskAwaiter<bool> ekt;
+        private CloudClient? eku;
+        private TaskAwaiter<JsonNode> ekv;
+        private TaskAwaiter ekw;
+
         /// <summary>
         /// Resumes the cloud sync at the await it stopped on: state 0 is the scope picker, 1 the
         /// identity check, 2 the background sync; any other state is a fresh start.
@@ -250,8 +307,8 @@ public sealed partial class MainWindow
 
                                     awaiter3.GetResult();
                                     // Only the page on screen is redrawn: the Accounts page when
-                                    // the window is visible, otherwise the gallery pages with a
-                                    // forced reload.
+                                    // the window is visible, otherwise the gallery pages,
+                                    // reloaded on the page they show.
                                     if (visible && mainWindow.page == "Accounts")
                                     {
                                         mainWindow.BuildAccounts();
@@ -261,7 +318,7 @@ public sealed partial class MainWindow
                                         var value = mainWindow.page;
                                         if (value == "Library" || value == "Videos" || value == "Folders" || value == "Favorites")
                                         {
-                                            mainWindow.RefreshGallery(forceReload: true);
+                                            mainWindow.RefreshGallery(resetPage: false);
                                         }
                                     }
 

@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
                 var flyout = new MenuFlyout();
                 var addItem = new MenuFlyoutItem { Text = l["AddSubfolder"] }; addItem.Click += async (_, _) => await CreateFolderAsync(folder.Id); flyout.Items.Add(addItem);
                 var rename = new MenuFlyoutItem { Text = l["Rename"] }; rename.Click += async (_, _) => await EditFolderAsync(folder.ParentId, folder); flyout.Items.Add(rename);
-                var move = new MenuFlyoutItem { Text = l["MoveFolder"] }; move.Click += (_, _) => Run(() => MoveFolderAsync(folder)); flyout.Items.Add(move);
+                var move = new MenuFlyoutItem { Text = l["MoveToFolder"] }; move.Click += (_, _) => Run(() => MoveFolderAsync(folder)); flyout.Items.Add(move);
                 var share = new MenuFlyoutItem { Text = l["CloudShare"] }; share.Click += async (_, _) => await ShareFolderAsync(folder); flyout.Items.Add(share);
                 flyout.Items.Add(new MenuFlyoutSeparator());
                 var delete = new MenuFlyoutItem { Text = l["DeleteFolder"] }; delete.Click += async (_, _) => await DeleteFolderAsync(folder); flyout.Items.Add(delete);

@@ -244,6 +244,55 @@ public sealed partial class MainWindow
         finally { cloudBusy = false; }
     }
 
+    /// <summary>
+    /// Ends the session on the server, then forgets the token and turns automatic sync off. The
+    /// server logout is best effort, so an unreachable server still lets the profile disconnect.
+    /// </summary>
+    private async Task DisconnectCloudAsyncCore()
+    {
+        var connection = Cloud;
+        if (connection.ProtectedToken.Length > 0)
+        {
+            using CloudClient api = new(connection);
+            try { await api.SendAsync(HttpMethod.Post, "auth/logout"); } catch (Exception error) when (error is HttpRequestException or CloudException or TaskCanceledException) { }
+        }
+        connection.ProtectedToken = "";
+        connection.AutoSync = false;
+        connection.Save(settingsStore.Root);
+        BuildNav();
+        BuildAccounts();
+    }
+
+    /// <summary>
+    /// Applies the cloud card's preferences: turning automatic sync on syncs at once instead of
+    /// waiting for the timer.
+    /// </summary>
+    private async Task ApplyCloudPreferencesAsync()
+    {
+        if (Cloud.AutoSync) await SyncCloudAsync(true);
+    }
+
+    /// <summary>
+    /// Loads the open ticket's messages into the support page, in the server's order. A reply that
+    /// arrives after the page was rebuilt is dropped.
+    /// </summary>
+    private async Task RefreshSupportMessagesAsync()
+    {
+        if (supportTicket is null || supportMessages is null) return;
+        var target = supportMessages;
+        using var api = new CloudClient(Cloud);
+        var thread = await api.SendAsync(HttpMethod.Get, "support/tickets/" + CloudClient.Id(supportTicket) + "/messages");
+        if (!ReferenceEquals(target, supportMessages)) return;
+        target.Children.Clear();
+        foreach (var message in thread["data"]?.AsArray() ?? [])
+        {
+            var item = Ui.Stack(4);
+            item.Children.Add(Ui.Text(CloudClient.Text(message, "message"), 14, "172033"));
+            item.Children.Add(Ui.Text(CloudClient.Text(message, "created_at"), 11, "738196"));
+            target.Children.Add(Ui.Card(item, new Thickness(14)));
+        }
+    }
+
     private async Task CloudSettingsAsync(bool download)
     {
         if (cloudBusy) throw new InvalidOperationException("CloudSyncing");
@@ -314,7 +363,7 @@ public sealed partial class MainWindow
             }
             if (supportTicket is not null) await RefreshSupportMessagesAsync();
         });
-        var reply = new TextBox { Header = l["CloudReply"], AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, MaxLength = 10000 };
+        var reply = new TextBox { Header = l["CloudReply"], PlaceholderText = l["CloudSupportReply"], AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, MaxLength = 10000 };
         panel.Children.Add(reply);
         panel.Children.Add(Ui.Button(l["Send"], () => Run(async () =>
         {

@@ -79,13 +79,13 @@ public sealed partial class MainWindow
         => count.ToString("N0", CultureInfo.CurrentCulture) + " " + l[count == 1 ? singularKey : pluralKey];
 
     /// <summary>
-    /// A mix of screenshots and videos names both kinds; otherwise the count is of items, and the
-    /// Videos page counts only its videos.
+    /// Names each kind that is there, screenshots first; an empty view counts its screenshots, and
+    /// the Videos page only its videos.
     /// </summary>
     string MediaCountLabel(int images, int videos, bool videosOnly)
-        => !videosOnly && images > 0 && videos > 0
-            ? (FolderCountLabel(images, "Screenshot", "Screenshots") + " · " + FolderCountLabel(videos, "Video", "Videos")).ToLower(CultureInfo.CurrentCulture)
-            : FolderCountLabel(videosOnly ? videos : images + videos, "Item", "Items");
+        => videosOnly || images == 0 && videos > 0 ? FolderCountLabel(videos, "Video", "Videos")
+            : videos == 0 ? FolderCountLabel(images, "Screenshot", "Screenshots")
+            : FolderCountLabel(images, "Screenshot", "Screenshots") + " · " + FolderCountLabel(videos, "Video", "Videos");
 
     /// <summary>
     /// Rebuilds the current page, for example after the open folder changed.
@@ -197,7 +197,7 @@ public sealed partial class MainWindow
             SelectedIndex = Math.Max(0, targets.FindIndex(f => f.Id == folder.ParentId)),
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
-        var dialog = new ThemedContentDialog { XamlRoot = root.XamlRoot, Title = l["MoveFolder"] + ": " + folder.Name, Content = box, PrimaryButtonText = l["Save"], CloseButtonText = l["Cancel"], DefaultButton = ContentDialogButton.Primary };
+        var dialog = new ThemedContentDialog { XamlRoot = root.XamlRoot, Title = l["MoveToFolder"] + ": " + folder.Name, Content = box, PrimaryButtonText = l["Save"], CloseButtonText = l["Cancel"], DefaultButton = ContentDialogButton.Primary };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         library.SaveFolder(folder.Name, folder.Id, targets[box.SelectedIndex].Id);
         RefreshGallery(true);
@@ -283,16 +283,16 @@ public sealed partial class MainWindow
             command.ExecuteRequested += (_, _) => Run(action);
             menu.Items.Add(new MenuFlyoutItem { Text = l[key], Tag = tag, IsEnabled = enabled, Icon = new FontIcon { Glyph = icon }, Command = command });
         }
-        Add("OpenDefaultViewer", "Open", "\uE8A7", () => { OpenMedia(r); return Task.CompletedTask; }, exists);
-        if (settings.ShowEditorInContextMenu) Add("EditMedia", "EditMedia", "\uE70F", () => EditMediaAsync(r), exists);
-        Add("ShowInExplorer", "ShowInExplorer", "\uE838", () => { OpenMedia(r, true); return Task.CompletedTask; }, exists);
-        Add("LocateMediaFile", exists ? "LocateMediaFile" : "Relink", "\uE71E", () => exists ? LocateMediaAsync(r) : RelinkFileAsync(r));
+        Add("OpenDefaultViewer", "ActionOpenFile", "\uE8A7", () => { OpenMedia(r); return Task.CompletedTask; }, exists);
+        if (settings.ShowEditorInContextMenu) Add("EditMedia", "ActionEditMedia", "\uE70F", () => EditMediaAsync(r), exists);
+        Add("ShowInExplorer", "OpenFolder", "\uE838", () => { OpenMedia(r, true); return Task.CompletedTask; }, exists);
+        Add("LocateMediaFile", "Relink", "\uE71E", () => RelinkFileAsync(r));
         menu.Items.Add(new MenuFlyoutSeparator());
         if (!r.IsVideo) Add("CopyImage", "CopyImage", "\uE8C8", () => CopyMediaFileAsync(r), exists);
-        Add("CopyFile", "CopyFile", "\uE8C8", () => CopyMediaFileAsync(r, false), exists);
-        Add("CutFile", "CutFile", "\uE8C6", () => CopyMediaFileAsync(r, true), exists);
+        Add("CopyFile", "Copy", "\uE8C8", () => CopyMediaFileAsync(r, false), exists);
+        Add("CutFile", "Cut", "\uE8C6", () => CopyMediaFileAsync(r, true), exists);
         if (r.Url.Length > 0) Add("CopyUrl", "CopyUrl", "\uE71B", () => CopyMediaTextAsync(r.Url));
-        if (r.OcrText.Length > 0) Add("CopyText", "CopyText", "\uE8C8", () => CopyMediaTextAsync(r.OcrText));
+        if (r.OcrText.Length > 0) Add("CopyText", "ActionCopyText", "\uE8C8", () => CopyMediaTextAsync(r.OcrText));
         menu.Items.Add(new MenuFlyoutSeparator());
         Add("Rename", "Rename", "\uE8AC", () => RenameMediaAsync(r), exists);
         Add("MoveToFolder", "MoveToFolder", "\uE8DE", () => MoveToFolderAsync(r));
@@ -353,6 +353,7 @@ public sealed partial class MainWindow
         Ui.Place(titleRow, favorite, 0, 1);
         panel.Children.Add(titleRow);
         panel.Children.Add(CategoryBadge(r.Category));
+        if (r.Description.Length > 0) panel.Children.Add(Ui.Text(r.Description, 13, "738196"));
         void Field(string key, string value)
         {
             if (value.Length == 0) return;
@@ -365,22 +366,20 @@ public sealed partial class MainWindow
         }
         var folders = library.Folders();
         var folder = folders.FirstOrDefault(f => f.Id == r.FolderId);
-        Field("Date", r.CreatedAt.ToLocalTime().ToString("g", CultureInfo.CurrentCulture));
-        Field("Dimensions", r.Width + " × " + r.Height);
-        if (r.IsVideo) Field("Duration", TimeSpan.FromSeconds(r.DurationSeconds).ToString(@"hh\:mm\:ss"));
+        Field("Date", r.CreatedAt.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) + "  ·  " + r.Width + " × " + r.Height
+            + (r.IsVideo ? "  ·  " + TimeSpan.FromSeconds(r.DurationSeconds).ToString(@"hh\:mm\:ss") : ""));
         Field("FileName", Path.GetFileName(r.FilePath));
         Field("Folder", folder is null ? l["Unfiled"] : FolderPath(folder, folders));
         Field("App", r.AppName);
         Field("WindowTitle", r.WindowTitle);
         Field("SourceUrl", r.Url);
         Field("Tags", r.Tags);
-        Field("Description", r.Description);
-        Field("UploadUrl", r.UploadUrl);
+        Field("ActionUpload", r.UploadUrl);
         if (r.OcrText.Length > 0)
         {
             var text = Ui.Text(r.OcrText, 12, "172033");
             text.IsTextSelectionEnabled = true;
-            panel.Children.Add(new Expander { Header = l["RecognizedText"], Content = text, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch });
+            panel.Children.Add(new Expander { Header = l["Text"], Content = text, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch });
         }
         var actions = new WrapPanel { Gap = 8 };
         void Action(string key, string icon, Func<Task> action, bool enabled = true)
@@ -390,17 +389,17 @@ public sealed partial class MainWindow
             button.IsEnabled = enabled;
             actions.Children.Add(button);
         }
-        Action("Open", "external", () => OpenRecordAsync(r), exists);
-        Action("EditMedia", "edit", () => EditMediaAsync(r), exists);
+        Action("ActionOpenFile", "external", () => OpenRecordAsync(r), exists);
+        Action("ActionEditMedia", "edit", () => EditMediaAsync(r), exists);
         Action("Edit", "tag", () => EditRecord(r));
         Action("RenameMedia", "edit", () => RenameMediaAsync(r), exists);
         Action("MoveToFolder", "folder", () => MoveToFolderAsync(r));
-        Action(r.IsVideo ? "CopyFile" : "CopyImage", "copy", () => CopyMediaFileAsync(r), exists);
-        if (r.OcrText.Length > 0) Action("CopyText", "copy", () => CopyMediaTextAsync(r.OcrText));
-        if (!r.IsVideo && r.OcrText.Length == 0) Action("Ocr", "search", () => OcrAsync(r), exists);
+        Action(r.IsVideo ? "Copy" : "CopyImage", "copy", () => CopyMediaFileAsync(r), exists);
+        if (r.OcrText.Length > 0) Action("ActionCopyText", "copy", () => CopyMediaTextAsync(r.OcrText));
+        if (!r.IsVideo && r.OcrText.Length == 0) Action("ActionOcr", "search", () => OcrAsync(r), exists);
         if (r.IsVideo && r.Activity.Count > 0) Action("RecordingActivity", "video", () => ShowRecordingActivityAsync(r));
         Action("Export", "download", () => ExportRecordAsync(r, false), exists);
-        Action("LocateMediaFile", "folder", () => exists ? LocateMediaAsync(r) : RelinkFileAsync(r));
+        Action("OpenFolder", "folder", () => LocateMediaAsync(r), exists);
         Action(r.Deleted ? "Restore" : "DeleteMedia", "trash", () => ToggleMediaTrashAsync(r));
         panel.Children.Add(actions);
         detailsHost.Child = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };

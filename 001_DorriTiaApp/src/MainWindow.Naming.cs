@@ -177,7 +177,7 @@ public sealed partial class MainWindow
             // With MaxWidth 320 on a 3:2 source, the expected size is 320×213 at most.
             Require(video.Width <= 320 && video.Width > 0 && video.Height > 0, "Video dimensions did not retain their actual aspect ratio");
             RefreshGallery(true); BuildDetails(); await Step();
-            Require(!FindDescendants<Button>(detailsHost).Select(Label).Any(label => label == l["CopyImage"] || label == l["Ocr"]), "Video actions exposed unsupported image commands");
+            Require(!FindDescendants<Button>(detailsHost).Select(Label).Any(label => label == l["CopyImage"] || label == l["ActionOcr"]), "Video actions exposed unsupported image commands");
         }
 
         async Task SaveImportAsync()

@@ -204,7 +204,10 @@ internal static partial class Ui
             BorderThickness = new Thickness(1)
         };
         ButtonStates(button, accent);
-        button.Click += (_, _) => action();
+        // A command rather than a Click handler, so self-tests can run the button without a click.
+        var command = new Microsoft.UI.Xaml.Input.XamlUICommand();
+        command.ExecuteRequested += (_, _) => action();
+        button.Command = command;
         // The label doubles as the automation name and the tooltip. It should therefore be unique
         // and readable on its own.
         Name(button, text);
@@ -357,7 +360,7 @@ internal static partial class Ui
     /// <summary>
     /// The element is always given a row span of 1. Only the column span can be set here.
     /// </summary>
-    public static void Place(Grid grid, FrameworkElement element, int row, int column = 0, int span = 1)
+    public static void Place(Grid grid, FrameworkElement element, int row = 0, int column = 0, int span = 1)
     {
         Grid.SetRow(element, row);
         Grid.SetColumn(element, column);
