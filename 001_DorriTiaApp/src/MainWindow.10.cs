@@ -348,7 +348,7 @@ public sealed partial class MainWindow : Window
             string path = Path.Combine(output, name + ".png");
             File.WriteAllBytes(path, []);
             await WindowCapture.SaveAsync(owner.hwnd, path, false);
-            results.Add(new an<string, bool, double, double>(name, true, owner.root.ActualWidth, owner.root.ActualHeight));
+            results.Add(new { name, ok = true, width = owner.root.ActualWidth, height = owner.root.ActualHeight });
         }
         internal async Task CaptureAsync(string name)
         {
@@ -357,7 +357,7 @@ public sealed partial class MainWindow : Window
             string path = Path.Combine(output, name + ".png");
             File.WriteAllBytes(path, []);
             await WindowCapture.SaveAsync(owner.hwnd, path, false);
-            results.Add(new ab<string, bool>(name, true));
+            results.Add(new { name, ok = true });
         }
     }
     private sealed class CategoryMatch
@@ -425,13 +425,13 @@ public sealed partial class MainWindow : Window
             try
             {
                 await test();
-                results.Add(new ao<string, bool, double>(name, true, timer.Elapsed.TotalMilliseconds));
+                results.Add(new { name, passed = true, milliseconds = timer.Elapsed.TotalMilliseconds });
             }
             catch (Exception ex)
             {
                 // Failures are recorded rather than rethrown, so one failing check does not stop
                 // the remaining ones.
-                results.Add(new j<string, bool, string>(name, false, ex.ToString()));
+                results.Add(new { name, passed = false, detail = ex.ToString() });
             }
         }
         internal async Task SettleAsync()
@@ -481,19 +481,19 @@ public sealed partial class MainWindow : Window
             await SettleAsync();
             // The first page must hold exactly GalleryPageSize cards, with the next button
             // enabled, so a large library stays paged.
-            MainWindow.ajx(owner.galleryCards.Count == GalleryPageSize && owner.gallery.Items.Count == GalleryPageSize && owner.galleryNext.IsEnabled, "Gallery is unbounded or next page missing");
-            MainWindow.ajx(owner.galleryCards.All(c => !(c.Item1.Tag as ScreenshotRecord).IsVideo), "Screenshots page contains videos");
+            Require(owner.galleryCards.Count == GalleryPageSize && owner.gallery.Items.Count == GalleryPageSize && owner.galleryNext.IsEnabled, "Gallery is unbounded or next page missing");
+            Require(owner.galleryCards.All(c => !(c.Item1.Tag as ScreenshotRecord).IsVideo), "Screenshots page contains videos");
             await CaptureVerifiedAsync("library-100k");
         }
-        [AsyncStateMachine(typeof(vq))]
-        internal Task SecondCheckAsync()
+        internal async Task SecondCheckAsync()
         {
-            vq machine = new vq
-            {
-                fqj = AsyncTaskMethodBuilder.Create(), fqk = this, fqi = -1
-            };
-            machine.fqj.Start(ref machine);
-            return machine.fqj.Task;
+            // The next page must be full, share no card with the first page, and enable the
+            // "previous" button.
+            HashSet<string> first = owner.galleryCards.Select(c => ((ScreenshotRecord)c.Item1.Tag).Id).ToHashSet();
+            ClickButton(owner.galleryNext);
+            await SettleAsync();
+            Require(owner.galleryCards.Count == GalleryPageSize && owner.galleryCards.All(c => !first.Contains(((ScreenshotRecord)c.Item1.Tag).Id)) && owner.galleryPrevious.IsEnabled, "Paging lost items or leaked old cards");
+            await CaptureVerifiedAsync("paging-100k");
         }
         internal async Task UrlSearchCheckAsync()
         {
@@ -501,56 +501,64 @@ public sealed partial class MainWindow : Window
             // finds the record.
             owner.search.Text = "oject-9876?view";
             await SettleAsync();
-            MainWindow.ajx(owner.galleryCards.Count == 1 && ((ScreenshotRecord)owner.galleryCards[0].Item1.Tag).Id == "scale-009876" && !owner.galleryNext.IsEnabled, "URL search failed");
+            Require(owner.galleryCards.Count == 1 && ((ScreenshotRecord)owner.galleryCards[0].Item1.Tag).Id == "scale-009876" && !owner.galleryNext.IsEnabled, "URL search failed");
             owner.gallery.SelectedItem = owner.galleryCards[0].Item1;
             await SettleAsync();
             // Selecting the result must carry the full URL, including its query and fragment, into
             // the details.
-            MainWindow.ajx(owner.selected?.Url == "https://example.com/customer/project-9876?view=overview#details", "Details lost the exact URL");
+            Require(owner.selected?.Url == "https://example.com/customer/project-9876?view=overview#details", "Details lost the exact URL");
             await CaptureVerifiedAsync("url-search-100k");
         }
-        [AsyncStateMachine(typeof(vs))]
-        internal Task FourthCheckAsync()
+        internal async Task FourthCheckAsync()
         {
-            vs machine = new vs
-            {
-                fqs = AsyncTaskMethodBuilder.Create(), fqt = this, fqr = -1
-            };
-            machine.fqs.Start(ref machine);
-            return machine.fqs.Task;
+            // Videos, favorites and the one folder each stay paged to a full first page holding
+            // only their own records.
+            owner.search.Text = "";
+            owner.Navigate("Videos");
+            await SettleAsync();
+            Require(owner.galleryCards.Count == GalleryPageSize && owner.galleryCards.All(c => ((ScreenshotRecord)c.Item1.Tag).IsVideo), "Video page failed");
+            owner.Navigate("Favorites");
+            await SettleAsync();
+            Require(owner.galleryCards.Count == GalleryPageSize && owner.galleryCards.All(c => ((ScreenshotRecord)c.Item1.Tag).Favorite), "Favorites failed");
+            owner.page = "Folders";
+            owner.currentFolderId = owner.library.Folders().Single().Id;
+            owner.BuildShell();
+            await SettleAsync();
+            Require(owner.galleryCards.Count == GalleryPageSize && owner.galleryCards.All(inCurrentFolder ??= IsInCurrentFolder), "Folder paging failed");
+            await CaptureVerifiedAsync("folder-100k");
         }
         internal bool IsInCurrentFolder(ValueTuple<GridViewItem, Microsoft.UI.Xaml.Controls.Grid, Border> card)
         {
             return ((ScreenshotRecord)card.Item1.Tag).FolderId == owner.currentFolderId;
         }
-        [AsyncStateMachine(typeof(vt))]
-        internal Task FifthCheckAsync()
+        internal async Task FifthCheckAsync()
         {
-            vt machine = new vt
-            {
-                fqw = AsyncTaskMethodBuilder.Create(), fqx = this, fqv = -1
-            };
-            machine.fqw.Start(ref machine);
-            return machine.fqw.Task;
+            owner.Navigate("Library");
+            await SettleAsync();
+            // The short query starts first and the longer one replaces it 260 ms later, before the
+            // first can finish. A late result of the older search must never overwrite the newer
+            // query's single match.
+            owner.search.Text = "pt";
+            await Task.Delay(260);
+            owner.search.Text = "oject-8765?view";
+            await Task.Delay(1200);
+            Require(owner.galleryCards.Count == 1 && ((ScreenshotRecord)owner.galleryCards[0].Item1.Tag).Id == "scale-008765", "Older slow search overwrote newer results");
+            owner.search.Text = "";
+            await SettleAsync();
         }
-        [AsyncStateMachine(typeof(vu))]
-        internal Task SixthCheckAsync()
+        internal async Task SixthCheckAsync()
         {
-            vu machine = new vu
-            {
-                fra = AsyncTaskMethodBuilder.Create(), frb = this, fqz = -1
-            };
-            machine.fra.Start(ref machine);
-            return machine.fra.Task;
-        }
-        [StructLayout(LayoutKind.Auto)]
-        internal partial struct vq : IAsyncStateMachine
-        {
-            public int fqi;
-            public AsyncTaskMethodBuilder fqj;
-            public dm fqk;
-            private dn fql;
-            private TaskAwaiter fqm;
+            owner.Navigate("Library");
+            owner.sortFilter.SelectedIndex = 1;
+            await SettleAsync();
+            // With oldest-first sorting the very first record must lead, which proves the sort
+            // covers the whole library and not just the loaded page.
+            Require(((ScreenshotRecord)owner.galleryCards[0].Item1.Tag).Id == "scale-000001", "Oldest sort applied only to a page");
+            owner.sortFilter.SelectedIndex = 2;
+            await SettleAsync();
+            Require(((ScreenshotRecord)owner.galleryCards[0].Item1.Tag).Title == "Capture 000001", "Title sort failed");
+            owner.sortFilter.SelectedIndex = 0;
+            await CaptureVerifiedAsync("sorting-100k");
         }
     }
 }

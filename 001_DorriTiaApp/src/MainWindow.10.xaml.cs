@@ -15,9 +15,9 @@ public sealed partial class MainWindow : Window
     /// Drives the editor only through its own controls and checks the resulting bitmap after each
     /// step: arrow, crop, undo, redo, resize, then undo and save. Any failed Require ends the run.
     /// </summary>
-    private async Task RunEditorValidationAsync(byte[] png)
+    private async Task RunEditorValidationAsync(string png)
     {
-        ImageEditorHarness harness = new()
+        AreaSelectionForm harness = new()
         {
             saved = new TaskCompletionSource<string>()
         };
@@ -26,13 +26,13 @@ public sealed partial class MainWindow : Window
             png,
             this.config.output,
             new Localizer("nl"),
-            harness.SaveExternallyAsync);
+            harness.SaveAsync);
 
         editor.Show();
         // Gives the form time to lay out, so the canvas ClientSize used for origin is final.
         await Task.Delay(250);
 
-        List<System.Windows.Forms.Control> controls = EnumerateControls(editor).ToList();
+        List<System.Windows.Forms.Control> controls = WinFormsControls(editor).ToList();
 
         harness.surface = controls.Single(c => c.Name == "EditorCanvas");
 
@@ -50,9 +50,9 @@ public sealed partial class MainWindow : Window
         // All the points below are offsets from it.
         controls.OfType<EditorButton>().Single(b => b.Name == "ToolArrow").PerformClick();
 
-        harness.Invoke("OnMouseDown", new System.Drawing.Point(origin.X + 40, origin.Y + 40));
-        harness.Invoke("OnMouseMove", new System.Drawing.Point(origin.X + 240, origin.Y + 140));
-        harness.Invoke("OnMouseUp", new System.Drawing.Point(origin.X + 240, origin.Y + 140));
+        harness.Mouse("OnMouseDown", new System.Drawing.Point(origin.X + 40, origin.Y + 40));
+        harness.Mouse("OnMouseMove", new System.Drawing.Point(origin.X + 240, origin.Y + 140));
+        harness.Mouse("OnMouseUp", new System.Drawing.Point(origin.X + 240, origin.Y + 140));
 
         Require(
             controls.OfType<System.Windows.Forms.ListBox>().Single().Items.Count == 1,
@@ -70,10 +70,10 @@ public sealed partial class MainWindow : Window
         // Crop.
         controls.OfType<EditorButton>().Single(b => b.Name == "ToolCrop").PerformClick();
 
-        harness.Invoke("OnMouseDown", new System.Drawing.Point(origin.X + 20, origin.Y + 20));
+        harness.Mouse("OnMouseDown", new System.Drawing.Point(origin.X + 20, origin.Y + 20));
         // Dragging from +20 to +320 and +220 selects 300x200 pixels, the size checked next.
-        harness.Invoke("OnMouseMove", new System.Drawing.Point(origin.X + 320, origin.Y + 220));
-        harness.Invoke("OnMouseUp", new System.Drawing.Point(origin.X + 320, origin.Y + 220));
+        harness.Mouse("OnMouseMove", new System.Drawing.Point(origin.X + 320, origin.Y + 220));
+        harness.Mouse("OnMouseUp", new System.Drawing.Point(origin.X + 320, origin.Y + 220));
 
         using (Bitmap cropped = editor.DiagnosticImage())
         {
@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
                 .Single(f => f.Name == "EditorResize");
 
         List<System.Windows.Forms.NumericUpDown> inputs =
-            EnumerateControls(resize)
+            WinFormsControls(resize)
                 .OfType<System.Windows.Forms.NumericUpDown>()
                 .ToList();
 
@@ -126,9 +126,9 @@ public sealed partial class MainWindow : Window
             inputs.Single(n => n.Name == "ResizeHeight").Value == 300,
             "Resize aspect ratio not maintained");
 
-        await CaptureValidationScreenshotAsync(resize.Handle, "image-resize");
+        await Screenshot(resize.Handle, "image-resize");
 
-        EnumerateControls(resize)
+        WinFormsControls(resize)
             .OfType<System.Windows.Forms.Button>()
             .Single(b => b.Name == "ResizeApply")
             .PerformClick();

@@ -48,8 +48,8 @@ private sealed class VideoEditorTestHost
         mediaWindows.Single().Close();
         settingsTab = "Editors";
         Navigate("Settings");
-        await Loaded(hwnd, "editor-settings");
-        Assert(Children(root).OfType<ToggleSwitch>().Any(t => Equals(t.Header, l["EditorMenuOption"])), "Editor settings missing");
+        await Screenshot(hwnd, "editor-settings");
+        Assert(Descendants(root).OfType<ToggleSwitch>().Any(t => Equals(t.Header, l["EditorMenuOption"])), "Editor settings missing");
     }
 
     private async Task VideoEditorRecorded(string video, string outputDir)
@@ -65,32 +65,32 @@ private sealed class VideoEditorTestHost
         // The finally block closes the editor even when an assertion throws.
         try
         {
-            var trim = Children(root).OfType<Slider>().Where(s => s.Minimum == 0 && s.Maximum > 0).ToList();
+            var trim = Descendants(root).OfType<Slider>().Where(s => s.Minimum == 0 && s.Maximum > 0).ToList();
             Assert(trim.Count == 2, "Trim sliders missing");
             // The start slider is the one below its maximum. The end slider is the one above its
             // minimum. Setting them to 0.5 and 1.5 keeps a 1.0 second window, which the export
             // check below relies on.
             trim.Single(s => s.Value < s.Maximum).Value = .5;
             trim.Single(s => s.Value > s.Minimum).Value = 1.5;
-            Assert(Children(root).OfType<ListView>().Single().Items[0].ToString()!.Contains("00:00:01.50"), "Timeline label did not update");
-            Children(root).OfType<Expander>().Single(x => x.Header == l["Resize"]).IsExpanded = true;
+            Assert(Descendants(root).OfType<ListView>().Single().Items[0].ToString()!.Contains("00:00:01.50"), "Timeline label did not update");
+            Descendants(root).OfType<Expander>().Single(x => x.Header == l["Resize"]).IsExpanded = true;
             await Task.Delay(200);
-            Children(root).OfType<ComboBox>().Single(c => ((TextBlock)c.Header!).Text.Contains("Default size")).SelectedIndex = 2;
+            Descendants(root).OfType<ComboBox>().Single(c => ((TextBlock)c.Header!).Text.Contains("Default size")).SelectedIndex = 2;
             // Preset index 2 is expected to fill the width with 1280.
-            Assert(Children(root).OfType<NumberBox>().Single(n => n.Header!.ToString()!.Contains("Width")).Value == 1280, "Preset ignored");
-            Children(root).OfType<NumberBox>().Single(n => n.Header!.ToString()!.Contains("Width")).Value = 320;
+            Assert(Descendants(root).OfType<NumberBox>().Single(n => n.Header!.ToString()!.Contains("Width")).Value == 1280, "Preset ignored");
+            Descendants(root).OfType<NumberBox>().Single(n => n.Header!.ToString()!.Contains("Width")).Value = 320;
             // With the aspect ratio kept, a width of 320 gives 320 × 180/1280... i.e. 320 × 9/16 =
             // 180 for the 1280-wide preset.
-            Assert(Children(root).OfType<NumberBox>().Single(n => n.Header!.ToString()!.Contains("Height")).Value == 180, "Aspect ratio not retained");
+            Assert(Descendants(root).OfType<NumberBox>().Single(n => n.Header!.ToString()!.Contains("Height")).Value == 180, "Aspect ratio not retained");
             // A manual size edit must reset the preset picker to index 0 so it no longer shows a
             // preset that doesn't match.
-            Assert(Children(root).OfType<ComboBox>().Single(c => ((TextBlock)c.Header!).Text.Contains("Default size")).SelectedIndex == 0, "Manual size retained misleading preset");
-            await Loaded(WindowNative.GetWindowHandle(editor), "video-editor");
-            var scroll = Children(root).OfType<ScrollViewer>().First(s => Children(s).OfType<Border>().Any(b => b.Tag is string t && t.Contains("video-trim")));
+            Assert(Descendants(root).OfType<ComboBox>().Single(c => ((TextBlock)c.Header!).Text.Contains("Default size")).SelectedIndex == 0, "Manual size retained misleading preset");
+            await Screenshot(WindowNative.GetWindowHandle(editor), "video-editor");
+            var scroll = Descendants(root).OfType<ScrollViewer>().First(s => Descendants(s).OfType<Border>().Any(b => b.Tag is string t && t.Contains("video-trim")));
             // Scrolling to 420 brings the format section into view before it is checked as loaded.
             scroll.ChangeView(null, 420, null, true);
-            await Loaded(WindowNative.GetWindowHandle(editor), "video-format");
-            var format = Children(root).OfType<Expander>().Single(x => x.Header == l["Format"]);
+            await Screenshot(WindowNative.GetWindowHandle(editor), "video-format");
+            var format = Descendants(root).OfType<Expander>().Single(x => x.Header == l["Format"]);
             format.IsExpanded = true;
             await Task.Delay(200);
             var panel = (StackPanel)format.Content!;
@@ -103,8 +103,8 @@ private sealed class VideoEditorTestHost
             ((ColorPicker)color.Content!).Color = Windows.UI.Color.FromArgb(255, 0, 255, 0);
             await Task.Delay(200);
             scroll.ChangeView(null, scroll.ScrollableHeight, null, true);
-            await Loaded(WindowNative.GetWindowHandle(editor), "video-caption");
-            Click(Children(root).OfType<Button>().Single(b => b.Content is string s && s.Contains("Done")));
+            await Screenshot(WindowNative.GetWindowHandle(editor), "video-caption");
+            Click(Descendants(root).OfType<Button>().Single(b => b.Content is string s && s.Contains("Done")));
             // The export is awaited through the save callback. The timeout makes a stalled export
             // fail the check instead of hanging it.
             var output = await h.saved.Task.WaitAsync(TimeSpan.FromSeconds(60));

@@ -16,13 +16,28 @@ public sealed partial class MainWindow : H::Window
 {
     private sealed partial class ef
     {
+        public MainWindow bxb;
+        public string output;
+        public string videoPath;
+        public string imagePath;
+
+        /// <summary>
+        /// Saves a capture of the window into the run's output folder, after a short pause so the
+        /// window has rendered.
+        /// </summary>
+        internal async Task bxi(nint handle, string name)
+        {
+            await Task.Delay(500);
+            await CaptureSelfTestWindowAsync(output, handle, name);
+        }
+
         /// <summary>
         /// Self-check for scroll stitching: three overlapping slices of one noise image must join
         /// into a single strip with no repeated or missing rows.
         /// </summary>
         internal Task bxl()
         {
-            eh slices = default;
+            FixtureView slices = default;
             slices.source = new Bitmap(240, 500);
             try
             {
@@ -47,9 +62,9 @@ public sealed partial class MainWindow : H::Window
                     }
                 }
 
-                using Bitmap top = ake(0, ref slices);
-                using Bitmap middle = ake(100, ref slices);
-                using Bitmap bottom = ake(200, ref slices);
+                using Bitmap top = FixtureFrame(0, ref slices);
+                using Bitmap middle = FixtureFrame(100, ref slices);
+                using Bitmap bottom = FixtureFrame(200, ref slices);
                 using ScrollStitcher stitcher = new ScrollStitcher();
                 // Each slice starts 100 rows below the previous one. The checks below expect each
                 // added segment to grow the height by 100, so three segments give 400.
@@ -57,13 +72,13 @@ public sealed partial class MainWindow : H::Window
                 stitcher.Add(middle, 30000, 0);
                 stitcher.Add(bottom, 30000, 0);
 
-                akd(
+                Require(
                     stitcher.Count == 3 && stitcher.Height == 400,
                     "Incorrect stitched height");
 
                 // Adding the same bitmap twice must return false and leave Count unchanged.
                 // Otherwise an idle scroll would stack duplicate content.
-                akd(
+                Require(
                     !stitcher.Add(bottom, 30000, 0),
                     "Unchanged frame was appended");
 
@@ -71,7 +86,7 @@ public sealed partial class MainWindow : H::Window
 
                 // Row 250 of the output lies past the first seam. It must equal source row 230, so
                 // any extra or dropped rows at the joins shift this pixel and fail the check.
-                akd(
+                Require(
                     rendered.GetPixel(80, 250) == slices.source.GetPixel(80, 230),
                     "Seam lost or duplicated content");
 
@@ -81,7 +96,7 @@ public sealed partial class MainWindow : H::Window
                 // Undo must remove the last segment whole: back to two segments and 300 rows.
                 stitcher.Undo();
 
-                akd(
+                Require(
                     stitcher.Count == 2 && stitcher.Height == 300,
                     "Undo did not remove the last segment");
 
@@ -113,7 +128,7 @@ public sealed partial class MainWindow : H::Window
                 CancellationToken.None);
 
             // The duration check allows 0.1 s below the requested 3 s for encoder rounding.
-            akd(
+            Require(
                 info.Width == 320 &&
                 info.Height == 240 &&
                 info.HasAudio &&
@@ -156,13 +171,13 @@ public sealed partial class MainWindow : H::Window
             // Expected length comes from project.Duration rather than a constant, so it follows
             // the clip ranges and the 1.25 speed. The 0.25 s tolerance absorbs frame rounding at
             // 15 fps.
-            akd(
+            Require(
                 info.Width == 240 &&
                 info.Height == 180 &&
                 Math.Abs(info.Duration - project.Duration) < .25,
                 "Export size/duration incorrect");
 
-            akd(
+            Require(
                 SHA256.HashData(File.ReadAllBytes(videoPath))
                     .AsSpan()
                     .SequenceEqual(hash),
@@ -176,7 +191,7 @@ public sealed partial class MainWindow : H::Window
             // near black.
             Color pixel = image.GetPixel(40, 40);
 
-            akd(
+            Require(
                 pixel.R < 20 && pixel.G < 20 && pixel.B < 20,
                 "Video redaction was not applied");
         }
@@ -205,7 +220,7 @@ public sealed partial class MainWindow : H::Window
                 string path = Path.Combine(output, "format" + extension);
                 await MediaTools.ExportAsync(project, path, CancellationToken.None);
 
-                akd(
+                Require(
                     File.Exists(path) && new FileInfo(path).Length > 100,
                     "Empty " + extension + " export");
             }
@@ -238,7 +253,7 @@ public sealed partial class MainWindow : H::Window
             try { await MediaTools.ExportAsync(project, destination, cancel.Token); }
             catch (OperationCanceledException) { cancelled = true; }
 
-            akd(
+            Require(
                 cancelled &&
                 File.ReadAllText(destination) == "keep previous file",
                 "Cancellation replaced existing destination");
@@ -255,7 +270,7 @@ public sealed partial class MainWindow : H::Window
             when(exception.Message == "KeepOriginal")
             { refused = true; }
             
-            akd(
+            Require(
                 refused,
                 "Source overwrite allowed");
         }
@@ -301,13 +316,13 @@ public sealed partial class MainWindow : H::Window
                 // After undo, the width must be back to 480, the width before the crop. After redo
                 // it must be 200, the crop width.
                 using (Bitmap afterUndo = editor.DiagnosticImage())
-                { akd(afterUndo.Width == 480, "Undo failed"); }
+                { Require(afterUndo.Width == 480, "Undo failed"); }
 
                 toolbar.Items.OfType<ToolStripButton>()
                     .First(b => b.Text == bxb.l["Redo"]).PerformClick();
 
                 using (Bitmap afterRedo = editor.DiagnosticImage())
-                { akd(afterRedo.Width == 200, "Redo failed"); }
+                { Require(afterRedo.Width == 200, "Redo failed"); }
 
                 await bxi(editor.Handle, "image-editor");
 
@@ -315,7 +330,7 @@ public sealed partial class MainWindow : H::Window
                     .First(b => b.Text == bxb.l["SaveCopy"]).PerformClick();
 
                 using Bitmap savedImage = new Bitmap(await saved.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-                akd(
+                Require(
                     savedImage.Width == 200 &&
                     savedImage.Height == 150,
                     "Save-copy did not export edited dimensions");
@@ -352,7 +367,7 @@ public sealed partial class MainWindow : H::Window
 
                 ((Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)
                     new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(
-                        MainWindow.akf((H::Controls.Grid)editor.Content)
+                        MainWindow.Descendants((H::Controls.Grid)editor.Content)
                             .OfType<H::Controls.Button>()
                             .Single(
                                 (H::Controls.Button b) =>
@@ -371,7 +386,7 @@ public sealed partial class MainWindow : H::Window
                     savedPath,
                     CancellationToken.None);
 
-                akd(savedInfo.Duration > 2.8, "Editor save-copy lost clip content");
+                Require(savedInfo.Duration > 2.8, "Editor save-copy lost clip content");
             }
             finally
             {
@@ -388,7 +403,7 @@ public sealed partial class MainWindow : H::Window
             await Task.Delay(500);
 
             // Count > 0 is required as well, since All is true on an empty list.
-            akd(
+            Require(
                 bxb.galleryCards.Count > 0 &&
                 bxb.galleryCards.All(
                     c => ((DorriTia.Core.ScreenshotRecord)c.Item1.Tag).IsVideo),
@@ -414,6 +429,18 @@ public sealed partial class MainWindow : H::Window
 
     private sealed partial class eg
     {
+        /// <summary>The scroll dialog of the automatic scroll check and the target it scrolls.</summary>
+        private sealed class em
+        {
+            public ScrollTarget? target;
+            public ScrollCaptureDialog dialog;
+
+            /// <summary>Waits until the dialog has finished its current capture work.</summary>
+            internal Task byl() => WaitForUiAsync(() => !dialog.DiagnosticBusy, 30_000);
+
+            internal double bym() => target!.Pattern.Current.VerticalScrollPercent;
+        }
+
         public nint fixtureHandle;
 
         public Microsoft.UI.Xaml.Controls.StackPanel? scrollContent;
@@ -439,7 +466,7 @@ public sealed partial class MainWindow : H::Window
                 Path.Combine(bxy.output, "fixture-state.txt"),
                 $"visible={Native.IsWindowVisible(fixtureHandle)} iconic={Native.IsIconic(fixtureHandle)} bounds={Native.Bounds(fixtureHandle)} foreground={Native.GetForegroundWindow()} fixture={fixtureHandle}");
 
-            akd(Native.IsWindowVisible(fixtureHandle), "Fixture hidden");
+            Require(Native.IsWindowVisible(fixtureHandle), "Fixture hidden");
 
             ScrollTarget? target = await ScrollingCapture.FindAsync(
                 fixtureHandle,
@@ -452,13 +479,13 @@ public sealed partial class MainWindow : H::Window
                 string uiaDiagnostic = await Task.Run(
                     describeTree ?? (describeTree = delegate ()
                     {
-                        el tree = default;
+                        DumpState tree = default;
 
                         tree.lines = new List<string>();
 
                         tree.walker = AccessibilityApi.TreeWalker.RawViewWalker;
 
-                        MainWindow.akg(
+                        MainWindow.DumpAutomation(
                             AccessibilityApi.AutomationElement.FromHandle(fixtureHandle),
                             0,
                             ref tree);
@@ -471,7 +498,7 @@ public sealed partial class MainWindow : H::Window
                     uiaDiagnostic);
             }
 
-            akd(target is not null, "No native scrollbar detected");
+            Require(target is not null, "No native scrollbar detected");
 
             await Task.Run(delegate ()
             {
@@ -486,7 +513,7 @@ public sealed partial class MainWindow : H::Window
             { return target!.Pattern.Current.VerticalScrollPercent; });
 
             // Asked for 40%; more than 30 allows the control to snap.
-            akd(afterScroll > 30, "Automatic scroll did not move content");
+            Require(afterScroll > 30, "Automatic scroll did not move content");
 
             await Task.Run(
                 delegate ()
@@ -510,7 +537,7 @@ public sealed partial class MainWindow : H::Window
                 Native.Bounds(fixtureHandle));
             nativeScroll.target = scrollTarget;
 
-            akd(
+            Require(
                 nativeScroll.target is not null,
                 "Scroll target missing");
 
@@ -554,7 +581,7 @@ public sealed partial class MainWindow : H::Window
 
                     await nativeScroll.byl();
 
-                    akd(
+                    Require(
                         nativeScroll.dialog.DiagnosticFrameCount >= 3,
                         "Automatic capture did not collect enough frames");
 
@@ -566,7 +593,7 @@ public sealed partial class MainWindow : H::Window
                     await Task.Delay(300);
                     await nativeScroll.byl();
 
-                    akd(
+                    Require(
                         nativeScroll.dialog.Output is not null &&
                         nativeScroll.dialog.Output.Height >
                         (area.Height * 1.5),
@@ -584,7 +611,7 @@ public sealed partial class MainWindow : H::Window
                     double afterScrollSave = await Task.Run<double>(
                         nativeScroll.bym);
 
-                    akd(
+                    Require(
                         Math.Abs(
                             afterScrollSave -
                             nativeScroll.target.OriginalPosition) < 1,
@@ -652,7 +679,7 @@ public sealed partial class MainWindow : H::Window
 
                 // MaxWidth 640 is above the 320 width, so the output must keep the region's exact
                 // size.
-                akd(
+                Require(
                     info.Width == 320 && info.Height == 240,
                     "Region recorded incorrect dimensions");
 
@@ -681,7 +708,7 @@ public sealed partial class MainWindow : H::Window
                     catch (InvalidOperationException)
                     { refused = true; }
 
-                    akd(
+                    Require(
                         refused,
                         "Offscreen recording was accepted");
                 }

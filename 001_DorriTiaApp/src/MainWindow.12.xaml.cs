@@ -91,15 +91,15 @@ public sealed partial class MainWindow : Window
             var owner = library.Folders().Single(f => f.Id == parent);
             OpenFolder(owner.ParentId.Length == 0 ? null : owner.ParentId);
             await Task.Delay(200);
-            InvokeClick(AllElements(folderRows).OfType<Button>().Single(b => Equals(b.Tag, "add-subfolder:" + parent)));
+            Click(Descendants(folderRows).OfType<Button>().Single(b => Equals(b.Tag, "add-subfolder:" + parent)));
             await Task.Delay(250);
             var dialog = folderEditDialog ?? throw new Exception("Folder plus did not open create dialog");
             var content = (StackPanel)dialog.Content;
-            Expect(AllElements(content).OfType<TextBlock>()
+            Expect(Descendants(content).OfType<TextBlock>()
                 .Any(t => t.Text.Contains(FolderPath(owner, library.Folders()))), "Create dialog lost parent path");
             var name = "Nested UI " + depth;
-            AllElements(content).OfType<TextBox>().Single().Text = name;
-            InvokeClick(AllElements(dialog).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
+            Descendants(content).OfType<TextBox>().Single().Text = name;
+            Click(Descendants(dialog).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
             await Task.Delay(300);
             Expect(folderEditDialog is null, "Create folder did not close");
             // A fresh store reads from disk, proving the folder was persisted rather than only
@@ -108,15 +108,15 @@ public sealed partial class MainWindow : Window
             OpenFolder(parent);
             await Task.Delay(200);
             var card = folderRows.Children.OfType<Border>()
-                .Single(b => AllElements(b).OfType<TextBlock>().Any(t => t.Text == name));
-            InvokeClick((Button)((Grid)card.Child).Children[0]);
+                .Single(b => Descendants(b).OfType<TextBlock>().Any(t => t.Text == name));
+            Click((Button)((Grid)card.Child).Children[0]);
             await Task.Delay(200);
             Expect(page == "Folders" && currentFolderId == created.Id, "Subfolder card opened wrong level");
             // The breadcrumb button count is expected to be depth plus two.
             Expect(folderBreadcrumbs.Children.OfType<Button>().Count() == depth + 2, "Breadcrumb omitted ancestor");
-            var addSubfolder = AllElements(mainHost).OfType<Button>().Any(b =>
+            var addSubfolder = Descendants(mainHost).OfType<Button>().Any(b =>
                     Equals(b.Content is StackPanel p ? p.Children.OfType<TextBlock>().FirstOrDefault()?.Text : b.Content, l["AddSubfolder"]))
-                || AllElements(mainHost).OfType<TextBlock>().Any(t => t.Text == l["AddSubfolder"]);
+                || Descendants(mainHost).OfType<TextBlock>().Any(t => t.Text == l["AddSubfolder"]);
             Expect(addSubfolder, "Add subfolder missing at depth");
             await snapshot("folder-create-depth-" + depth);
             // Each pass creates its folder inside the previous one, producing a chain four levels
@@ -126,9 +126,9 @@ public sealed partial class MainWindow : Window
         var crumbs = folderBreadcrumbs.Children.OfType<Button>().ToList();
         // The second-to-last crumb is the parent of the deepest folder, whose card must still be
         // listed.
-        InvokeClick(crumbs[crumbs.Count - 2]);
+        Click(crumbs[crumbs.Count - 2]);
         await Task.Delay(200);
-        Expect(folderRows.Children.OfType<Border>().Any(b => AllElements(b).OfType<TextBlock>().Any(t => t.Text == "Nested UI 4")),
+        Expect(folderRows.Children.OfType<Border>().Any(b => Descendants(b).OfType<TextBlock>().Any(t => t.Text == "Nested UI 4")),
             "Deep child absent after navigating back");
         await snapshot("folder-deep-child-card");
         // Switching pages first checks that opening a folder does not depend on already being on

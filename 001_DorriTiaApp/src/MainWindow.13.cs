@@ -16,28 +16,31 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class MediaTestScope
     {
+        public MediaFolderScope folderScope;
+        public ScreenshotRecord record;
+
         internal async Task RenameTestAsync()
         {
             MainWindow window = folderScope.testScope.window;
             // Not awaited here: the dialog has to be driven while the rename is still pending, and
             // the task completes only after a valid name is accepted.
             Task rename = window.RenameMediaAsync(record);
-            await window.SettleAsync();
+            await window.WaitLayoutAsync();
 
-            TextBox nameBox = DialogTree(window.renameMediaDialog).OfType<TextBox>().Single();
+            TextBox nameBox = Descendants(window.renameMediaDialog).OfType<TextBox>().Single();
             // A reserved Windows device name, so the rename must be rejected while the dialog
             // stays open and the file stays in place.
             nameBox.Text = "CON";
-            Press(DialogTree(window.renameMediaDialog).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
-            await window.SettleAsync();
+            Click(Descendants(window.renameMediaDialog).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
+            await window.WaitLayoutAsync();
             Require(window.renameMediaDialog != null && File.Exists(record.FilePath), "Invalid rename dismissed dialog");
 
             nameBox.Text = record.IsVideo ? "Video hernoemd" : "Screenshot hernoemd";
-            Press(DialogTree(window.renameMediaDialog).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
+            Click(Descendants(window.renameMediaDialog).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
             // Awaited only after the valid name is submitted, since the rejected name leaves the
             // rename pending.
             await rename;
-            await window.SettleAsync();
+            await window.WaitLayoutAsync();
 
             bool saved = File.Exists(record.FilePath)
                 && window.library.Query(new LibraryFilter("", false, false, "", default(DateTimeOffset?), null, "", "", 0, default(int?), 0))
@@ -63,6 +66,18 @@ public sealed partial class MainWindow : Window
             List<ScreenshotRecord> restored = window.library.Query(new LibraryFilter("", false, false, "", default(DateTimeOffset?), null, "", "", 0, default(int?), 0));
             Require(restored.Any(r => r.Id == record.Id) && record.Favorite && record.FolderId == folderScope.folder, "Restore lost metadata");
         }
+    }
+
+    /// <summary>The folder a media test works in, inside the run that owns the window.</summary>
+    private sealed class MediaFolderScope
+    {
+        public MediaRunScope testScope;
+        public string folder;
+    }
+
+    private sealed class MediaRunScope
+    {
+        public MainWindow window;
     }
 
     private sealed class MenuScope

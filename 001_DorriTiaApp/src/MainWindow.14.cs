@@ -29,7 +29,7 @@ public sealed partial class MainWindow {
             this.sample=sample;
             this.previous=previous;
             // A clone, so typing in the fields never changes the source options before Apply.
-            o=FileNaming.Clone(source);
+            o=Clone(source);
             separate.IsOn=o.SeparateVideoPattern;lowercase.IsOn=o.Lowercase;utc.IsOn=o.Utc;
             folderPattern.Text=o.FolderPattern;
             image.Text=o.ImagePattern;video.Text=o.VideoPattern;prefix.Text=o.Prefix;suffix.Text=o.Suffix;length.Value=o.MaxLength;

@@ -16,6 +16,9 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class gi
     {
+        public gg ciq;
+        public (string, string, string) assignment;
+
         internal async Task VerifyAssignedCaptureAsync()
         {
             ciq.chp.fixture.Activate();
@@ -42,12 +45,12 @@ public sealed partial class MainWindow : Window
             // assignment.Item1, so both must name the same profile for the folder and connection
             // checks to pass.
             var profile = ciq.chp.cgc.settings.AiProfiles.Single(p => p.Id == assignment.Item2);
-            ahp(record.Category == assignment.Item3
+            Require(record.Category == assignment.Item3
                 && ciq.chp.cgc.library.Folders().Single(f => f.Id == record.FolderId).ParentId == profile.Options.AiFolderRootId,
                 "Capture used wrong model/folder");
             // The stored key is compared after SettingsStore.Unprotect, so the handler must
             // receive the plain token, not the protected form.
-            ahp(ciq.handler.Endpoint == profile.Options.AiEndpoint
+            Require(ciq.handler.Endpoint == profile.Options.AiEndpoint
                 && ciq.handler.Token == SettingsStore.Unprotect(profile.Options.ProtectedApiKey)
                 && ciq.handler.Body.Contains(profile.Options.AiFolderContext),
                 "Capture used wrong connection/key/context");
@@ -110,9 +113,9 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal Button FindButton(string key) => aku(window.mainHost).OfType<Button>().Single(b => AutomationProperties.GetName(b) == window.l[key]);
+        internal Button FindButton(string key) => Descendants(window.mainHost).OfType<Button>().Single(b => AutomationProperties.GetName(b) == window.l[key]);
 
-        internal ComboBox RecordingProfileSelector() => aku(window.mainHost).OfType<ComboBox>().Single(c => Equals(c.Header, window.l["RecordingProfile"]));
+        internal ComboBox RecordingProfileSelector() => Descendants(window.mainHost).OfType<ComboBox>().Single(c => Equals(c.Header, window.l["RecordingProfile"]));
 
         internal async Task SettleAsync()
         {
@@ -127,7 +130,7 @@ public sealed partial class MainWindow : Window
             // ready() call decides pass or fail, so a condition met just at the deadline still
             // passes.
             while (!ready() && DateTime.UtcNow < deadline) { await Task.Delay(100); window.root.UpdateLayout(); }
-            akt(ready(), error);
+            Require(ready(), error);
         }
 
         internal async Task SaveScreenshotAsync(string name, nint handle = 0)
@@ -143,22 +146,22 @@ public sealed partial class MainWindow : Window
         internal async Task CheckBaseProfileAsync()
         {
             // The base profile uses the id "default" and can be neither removed nor made default.
-            akt(RecordingProfileSelector().SelectedValue?.ToString() == "default", "Default profile not selected");
-            akt(!FindButton("RemoveRecordingProfile").IsEnabled && !FindButton("SetDefaultRecordingProfile").IsEnabled, "Base deletion/default state incorrect");
+            Require(RecordingProfileSelector().SelectedValue?.ToString() == "default", "Default profile not selected");
+            Require(!FindButton("RemoveRecordingProfile").IsEnabled && !FindButton("SetDefaultRecordingProfile").IsEnabled, "Base deletion/default state incorrect");
             await SaveScreenshotAsync("profiles-base");
         }
 
         internal async Task CheckShortcutProfileVisibilityAsync()
         {
-            var target = aku(window.mainHost).OfType<ComboBox>().Single(c => Equals(c.Header, window.l["CaptureTarget"]));
+            var target = Descendants(window.mainHost).OfType<ComboBox>().Single(c => Equals(c.Header, window.l["CaptureTarget"]));
             target.SelectedIndex = Array.IndexOf(Workflow.Targets, "recordStop");
             await SettleAsync();
             // A selector counts as visible only when it has nonzero ActualWidth, since a collapsed
             // ComboBox stays in the tree with zero width.
-            akt(!aku(window.mainHost).OfType<ComboBox>().Any(c => Equals(c.Header, window.l["RecordingProfile"]) && c.ActualWidth > 0), "Stop shortcut shows profile");
+            Require(!Descendants(window.mainHost).OfType<ComboBox>().Any(c => Equals(c.Header, window.l["RecordingProfile"]) && c.ActualWidth > 0), "Stop shortcut shows profile");
             target.SelectedIndex = Array.IndexOf(Workflow.Targets, "screen");
             await SettleAsync();
-            akt(!aku(window.mainHost).OfType<ComboBox>().Any(c => Equals(c.Header, window.l["RecordingProfile"]) && c.ActualWidth > 0), "Screenshot shortcut shows profile");
+            Require(!Descendants(window.mainHost).OfType<ComboBox>().Any(c => Equals(c.Header, window.l["RecordingProfile"]) && c.ActualWidth > 0), "Screenshot shortcut shows profile");
             // Leaves a recording target selected so later checks find the profile selector.
             target.SelectedIndex = Array.IndexOf(Workflow.Targets, "recordScreen");
             await SettleAsync();
@@ -178,8 +181,8 @@ public sealed partial class MainWindow : Window
                 await SettleAsync();
                 // Wider than 300 and narrower than the host means the selector is neither squeezed
                 // nor overflowing in the longer translated labels.
-                akt(RecordingProfileSelector().ActualWidth > 300 && RecordingProfileSelector().ActualWidth < window.mainHost.ActualWidth, "Profile selector clipped");
-                akt(FindButton("AddRecordingProfile").ActualWidth < window.mainHost.ActualWidth, "Profile action clipped");
+                Require(RecordingProfileSelector().ActualWidth > 300 && RecordingProfileSelector().ActualWidth < window.mainHost.ActualWidth, "Profile selector clipped");
+                Require(FindButton("AddRecordingProfile").ActualWidth < window.mainHost.ActualWidth, "Profile action clipped");
                 await SaveScreenshotAsync($"profiles-compact-{language}");
             }
             // Restores Dutch after the loop so later checks read labels in one known language.
@@ -196,22 +199,23 @@ public sealed partial class MainWindow : Window
         public nint fixtureHandle;
         public RecordingProfile small;
         public VisualQaRun run;
+        public MainWindow settings;
 
         internal async Task CheckCustomProfileAsync()
         {
-            akv(run.FindButton("AddRecordingProfile"));
+            Click(run.FindButton("AddRecordingProfile"));
             await run.SettleAsync();
             profileId = run.window.editingRecordingProfileId;
-            aku(run.window.mainHost).OfType<TextBox>().Single(t => Equals(t.Header, run.window.l["ProfileName"])).Text = "Tutorial compact";
-            aku(run.window.mainHost).OfType<NumberBox>().Single(n => Equals(n.Header, run.window.l["FramesPerSecond"])).Value = 24;
-            aku(run.window.mainHost).OfType<NumberBox>().Single(n => Equals(n.Header, run.window.l["MaximumWidth"])).Value = 1280;
+            Descendants(run.window.mainHost).OfType<TextBox>().Single(t => Equals(t.Header, run.window.l["ProfileName"])).Text = "Tutorial compact";
+            Descendants(run.window.mainHost).OfType<NumberBox>().Single(n => Equals(n.Header, run.window.l["FramesPerSecond"])).Value = 24;
+            Descendants(run.window.mainHost).OfType<NumberBox>().Single(n => Equals(n.Header, run.window.l["MaximumWidth"])).Value = 1280;
             await run.SettleAsync();
             var profile = run.window.settingsDraft.RecordingProfiles.Single(p => p.Id == profileId);
             await run.WaitUntilAsync(() => profile.Name == "Tutorial compact" && profile.Options.FramesPerSecond == 24, "Profile edits did not reach the draft");
             // The base recording settings must keep 30 fps while the custom profile gets 24,
             // proving profile edits do not leak into the base.
-            akt(run.window.settingsDraft.Recording.FramesPerSecond == 30, "Editing profile changed base");
-            akv(run.FindButton("SetDefaultRecordingProfile"));
+            Require(run.window.settingsDraft.Recording.FramesPerSecond == 30, "Editing profile changed base");
+            Click(run.FindButton("SetDefaultRecordingProfile"));
             // The default id is checked in settingsDraft, so the change is verified before
             // anything is saved.
             await run.WaitUntilAsync(() => run.window.settingsDraft.DefaultRecordingProfileId == profileId, "Default button did not update draft");

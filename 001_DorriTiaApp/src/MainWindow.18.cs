@@ -18,19 +18,19 @@ public sealed partial class MainWindow : Window
         page = "Settings";
         BuildShell();
         await Task.Delay(400);
-        Pressed(FindButton(mainHost, "TestRecording"));
+        Click(FindButton(mainHost, "TestRecording"));
         await Until(() => recordingTestDialog?.IsLoaded ?? false, 15000);
         var d = recordingTestDialog;
         d.Audio.Mode.SelectedIndex = 1;
-        Pressed(Descendants(d).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
+        Click(Descendants(d).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
         await Until(() => recordingTestDialog == null, 15000);
         // Pressing the dialog's primary button updates only the draft; the stored settings must
         // still show system audio off until the settings page saves.
-        Require(settingsDraft.Recording.AudioMode == RecordingAudioMode.SystemAudio &&
+        Require(settingsDraft.Recording.AudioMode == RecordingAudioMode.System &&
                 !settingsStore.Load().Recording.SystemAudio,
             "Draft save escaped settings page");
         await SaveSettingsDraftAsync();
-        Require(settingsStore.Load().Recording.AudioMode == RecordingAudioMode.SystemAudio,
+        Require(settingsStore.Load().Recording.AudioMode == RecordingAudioMode.System,
             "Settings save lost tested audio");
     }
 
@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
         await Task.Delay(150);
         d.Audio.Mode.SelectedIndex = (int)RecordingAudioMode.Both;
         await Until(() => d.Options.AudioMode == RecordingAudioMode.Both, 15000);
-        Pressed(Descendants(d).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
+        Click(Descendants(d).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
         await Until(() => recordingTestDialog == null, 15000);
         var reloaded = settingsStore.Load();
         // Only the custom profile's audio mode may change; its frame rate and the global
@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
             await OpenRecordingTestAsync();
             var d = recordingTestDialog;
             await SettleDialogAsync(d, 10);
-            Pressed(FindButton(d, "StartRecordingTest"));
+            Click(FindButton(d, "StartRecordingTest"));
             await Task.Delay(delay);
             // The file path is read before hiding because the dialog may clear it on close; the
             // check afterwards needs the original path.
@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
 
     private async Task OpenRecordingTestAsync()
     {
-        ShowRecordingTestAsync(null);
+        TestRecordingAsync(null);
         await Until(() => recordingTestDialog?.IsLoaded ?? false, 15000);
         // Extra wait after load lets the dialog finish populating before tests interact with it.
         await Task.Delay(250);
@@ -132,12 +132,12 @@ public sealed partial class MainWindow : Window
             Require(d.Levels.SystemAudio.Source!.DeviceId == AudioDevices.DefaultId(false),
                 "System meter uses a different device than recording");
         var previous = d.Levels.Microphone.Source;
-        Pressed(d.Audio.Refresh);
+        Click(d.Audio.Refresh);
         await Until(() => inputDevices.Length != 0 ? d.Levels.Microphone.Source != null : d.Levels.Microphone.Failed,
             15000);
         if (inputDevices.Length > 0)
             Require(!ReferenceEquals(previous, d.Levels.Microphone.Source), "Refresh did not restart device meters");
-        d.Audio.Mode.SelectedIndex = (int)RecordingAudioMode.SystemAudio;
+        d.Audio.Mode.SelectedIndex = (int)RecordingAudioMode.System;
         await Until(() => d.Levels.Microphone.Source == null, 15000);
         // Disabling the microphone resets its meter to zero with a dash, while the system meter
         // keeps its state.
@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window
                 // the recording runs; the finally block stops it even when the recording throws.
                 tone.PlayLooping();
             }
-            Pressed(FindButton(d, "StartRecordingTest"));
+            Click(FindButton(d, "StartRecordingTest"));
             await d.Running;
         }
         finally
@@ -197,7 +197,7 @@ public sealed partial class MainWindow : Window
         d.Player.Play();
         await Until(() => d.Player.PlaybackSession.Position.TotalMilliseconds > 150, 15000);
         d.Player.Pause();
-        if (mode == RecordingAudioMode.SystemAudio)
+        if (mode == RecordingAudioMode.System)
         {
             string pcm = Path.Combine(output, "loopback.pcm");
             await MediaTools.RunAsync("ffmpeg",

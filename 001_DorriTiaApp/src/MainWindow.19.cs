@@ -49,6 +49,9 @@ namespace DorriTia.App {
     }
 
     private sealed partial class SettingsSelfTest {
+      public MainWindow mainWindow;
+      public string output;
+
       private async Task CheckRevert() {
         mainWindow.settings.Theme = "Light";
         mainWindow.settings.Language = "nl";
@@ -58,19 +61,19 @@ namespace DorriTia.App {
         mainWindow.settingsDraft = null;
         mainWindow.BuildShell();
         mainWindow.SwitchSettingsTab("Storage");
-        await Settle();
+        await mainWindow.Settle();
         Descendants(mainWindow.mainHost).OfType<TextBox>().Single(c => object.Equals(c.Header, mainWindow.l["StorageFolder"])).Text = Path.Combine(output, "changed");
         // The upload field is edited on a different tab so that switching back proves both tabs'
         // edits live in one shared draft.
         mainWindow.SwitchSettingsTab("UploadSettings");
-        await Settle();
+        await mainWindow.Settle();
         Descendants(mainWindow.mainHost).OfType<TextBox>().Single(c => object.Equals(c.Header, mainWindow.l["UploadEndpoint"])).Text = "https://uploads.example.com/api";
         mainWindow.SwitchSettingsTab("Storage");
-        await Settle();
+        await mainWindow.Settle();
         Expect(Descendants(mainWindow.mainHost).OfType<TextBox>().Single(c => object.Equals(c.Header, mainWindow.l["StorageFolder"])).Text.EndsWith("changed"), "Tab switch discarded draft");
         Expect(mainWindow.settingsDraft.Upload.Endpoint == "https://uploads.example.com/api", "Upload collector lost draft");
         Press(Descendants(mainWindow.mainHost).OfType<Button>().Single(b => object.Equals(b.Tag, "settings-revert")));
-        await Settle();
+        await mainWindow.Settle();
         // After revert, the draft has to equal the saved settings again in both the storage and
         // the upload fields.
         Expect(mainWindow.settingsDraft.StorageFolder == mainWindow.settings.StorageFolder && mainWindow.settingsDraft.Upload.Endpoint == mainWindow.settings.Upload.Endpoint, "Revert failed");
@@ -78,26 +81,26 @@ namespace DorriTia.App {
 
       private async Task CheckScrollPositionKept() {
         mainWindow.SwitchSettingsTab("Storage");
-        await Settle();
+        await mainWindow.Settle();
         mainWindow.settingsScroll.ChangeView(null, 200, null, true);
-        await Settle();
+        await mainWindow.Settle();
         var before = mainWindow.settingsScroll.VerticalOffset;
         // If the view cannot scroll past 100, the offset comparison further down would prove
         // nothing, so that case fails here.
         Expect(before > 100, "Fixture not scrollable");
         mainWindow.SwitchSettingsTab("General");
-        await Settle();
+        await mainWindow.Settle();
         mainWindow.SwitchSettingsTab("Storage");
-        await Settle();
+        await mainWindow.Settle();
         Expect(Math.Abs(mainWindow.settingsScroll.VerticalOffset - before) < 2, "Tab scroll position lost");
       }
 
       private async Task CheckSavePersists() {
         mainWindow.SwitchSettingsTab("ScrollingSettings");
-        await Settle();
+        await mainWindow.Settle();
         Descendants(mainWindow.mainHost).OfType<NumberBox>().Single(n => object.Equals(n.Header, mainWindow.l["ScrollDelay"])).Value = 650;
         Press(Descendants(mainWindow.mainHost).OfType<Button>().Single(b => object.Equals(b.Tag, "settings-save")));
-        await Settle();
+        await mainWindow.Settle();
         // A fresh store over the same root reads from disk, so this checks what was persisted
         // rather than what is held in memory.
         Expect(new SettingsStore(mainWindow.settingsStore.Root).Load().Scrolling.DelayMilliseconds == 650, "Save did not persist");
@@ -105,12 +108,12 @@ namespace DorriTia.App {
 
       private async Task CheckTab(string tab, string theme, string language) {
         mainWindow.SwitchSettingsTab(tab);
-        await Settle();
+        await mainWindow.Settle();
         if (tab == "Shortcuts") {
           // The first expander is opened so its content is part of the fit checks and the
           // captures.
           Descendants(mainWindow.mainHost).OfType<Expander>().First().IsExpanded = true;
-          await Settle();
+          await mainWindow.Settle();
         }
         Expect(mainWindow.settingsScroll.ViewportHeight > 190, "Too little room for settings");
         Expect(mainWindow.settingsScroll.ScrollableWidth < 1, "Horizontal settings overflow");
@@ -125,12 +128,12 @@ namespace DorriTia.App {
           Expect(origin.X >= -1 && origin.X + field.ActualWidth <= mainWindow.mainHost.ActualWidth + 1, "Field clipped horizontally: " + field.GetType().Name);
           Expect(field.ActualWidth >= 75, "Field too narrow");
         }
-        await Capture(tab + "-" + theme + "-" + language);
+        await mainWindow.Capture(output, tab + "-" + theme + "-" + language);
         // A second capture at the bottom of the scroll range records the fields that start out of
         // view.
         mainWindow.settingsScroll.ChangeView(null, mainWindow.settingsScroll.ScrollableHeight, null, true);
-        await Settle();
-        await Capture(tab + "-bottom-" + theme + "-" + language);
+        await mainWindow.Settle();
+        await mainWindow.Capture(output, tab + "-bottom-" + theme + "-" + language);
       }
     }
   }

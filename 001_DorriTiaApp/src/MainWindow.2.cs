@@ -268,25 +268,25 @@ internal async void RunAiProfileDiagnostics()
         // itself again when the picker is set up.
         picker.SelectionChanged+=((_,_)=>{if((string)picker.SelectedValue is string id && id!=editingAiProfileId){editingAiProfileId=id;Navigate(page!);}});
         var actions=new WrapPanel{Gap=8};
-        // New and duplicated profiles become the profile being edited. A null paste or default id
-        // is set to "default" so these references always point at an existing profile.
-        var add=Ui.Button(l["AddAiProfile"],()=>{draft.AiProfiles.Add(AiProfileStore.NewProfile(draft));draft.PasteAiProfileId??="default";draft.DefaultAiProfileId??="default";editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"plus");
+        // New and duplicated profiles become the profile being edited. A null default id is set
+        // to "default" so the reference always points at an existing profile.
+        var add=Ui.Button(l["AddAiProfile"],()=>{AiProfileStore.Add(draft,l["AiProfileName"]);draft.DefaultAiProfileId??="default";editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"plus");
         // Adding and duplicating are both disabled once the draft holds 32 profiles.
         add.IsEnabled=draft.AiProfiles.Count<32;actions.Children.Add(add);
-        var duplicate=Ui.Button(l["DuplicateRecordingProfile"],()=>{draft.AiProfiles.Add(AiProfileStore.Duplicate(draft,selected.Id));draft.DefaultAiProfileId??="default";editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"copy");
+        var duplicate=Ui.Button(l["DuplicateRecordingProfile"],()=>{AiProfileStore.Add(draft,selected.Name,selected.Options);draft.DefaultAiProfileId??="default";editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"copy");
         duplicate.IsEnabled=add.IsEnabled;actions.Children.Add(duplicate);
         var makeDefault=Ui.Button(l["SetDefaultRecordingProfile"],()=>{draft.DefaultAiProfileId=selected.Id;Navigate(page!);},"check");
         makeDefault.IsEnabled=draft.DefaultAiProfileId!=selected.Id;actions.Children.Add(makeDefault);
-        var remove=Ui.Button(l["RemoveAiProfile"],()=>RemoveProfile(draft,selected),"trash");
+        var remove=Ui.Button(l["RemoveAiProfile"],()=>{AiProfileStore.Remove(draft,selected.Id);editingAiProfileId=null;Navigate(page!);},"trash");
         // The profile with id "default" is the base profile. It can't be removed, and its name
         // field is read-only.
         remove.IsEnabled=selected.Id != "default";actions.Children.Add(remove);
         selector.Children.Add(actions);
         var name=Ui.Field(l["ProfileName"],selected.Name);name.MaxLength=80;name.IsReadOnly=selected.Id=="default";
         // The name is trimmed, and an empty entry is never stored. The base profile falls back to
-        // its fixed default name, and any other profile falls back to the localised generic
-        // profile name.
-        name.TextChanged+=((_,_)=>{string requested=(name.Text??"").Trim();selected.Name=requested.Length==0&&selected.Id=="default"?AiProfileStore.DefaultProfileName:(requested.Length==0?l["AiProfileName"]:requested);});
+        // its localised name, and any other profile falls back to the localised generic profile
+        // name.
+        name.TextChanged+=((_,_)=>{string requested=(name.Text??"").Trim();selected.Name=requested.Length==0&&selected.Id=="default"?l["BaseAiProfile"]:(requested.Length==0?l["AiProfileName"]:requested);});
         selector.Children.Add(name);
         if(selected.Id=="default")selector.Children.Add(Ui.Text(l["BaseAiProfileHint"],12,"738196"));
         // This counts how many shortcuts, capture methods and after-capture actions refer to the
@@ -318,7 +318,8 @@ internal async void RunAiProfileDiagnostics()
         bool filling=false;string? credentialOrigin=ApiOrigin(editing.AiEndpoint);void Fill(IEnumerable<string> values)
         {
             filling=true;var result=AiModelCatalog.Prepare(values,editing.AiModel,l["AiAutoModel"],l["AiCustomModel"],l["AiModifiedModel"]);
-            model.ItemsSource=result.Choices;model.SelectedValue=result.Selected;status.Text=result.Status;filling=false;
+            // An empty list has no status of its own, so the current hint stays.
+            model.ItemsSource=result.Choices;model.SelectedValue=result.Selected;if(result.Status.Length>0)status.Text=result.Status;filling=false;
         }
         async Task ReloadModelsAsync()
         {
@@ -326,16 +327,25 @@ internal async void RunAiProfileDiagnostics()
             // in-flight load as stale, so a slower, older response can't fill the list after the
             // user moved on. The 20 second timeout bounds each attempt on its own.
             var attemptId=++modelLoadAttempt;var cts=new CancellationTokenSource(TimeSpan.FromSeconds(20));modelLoadCts?.Cancel();modelLoadCts?.Dispose();modelLoadCts=cts;
+            endpoint.IsEnabled=provider.SelectedIndex==1;var current=provider.SelectedIndex==1?endpoint.Text:openAiEndpoint;
+            // With no key at all nothing is requested.
+            if(string.IsNullOrWhiteSpace(key.Password)&&SettingsStore.Unprotect(editing.ProtectedApiKey).Length==0){Fill([]);status.Text=l["AiEnterKey"];return;}
+            // With no key typed, a stored key only belongs to the origin it was saved for. If the
+            // endpoint now points at another origin, the model list is emptied and no request
+            // carries that key there.
+            if(string.IsNullOrWhiteSpace(key.Password)&&credentialOrigin is not null&&!credentialOrigin.Equals(ApiOrigin(current),StringComparison.OrdinalIgnoreCase)){Fill([]);status.Text=l["ApiKeyOriginChanged"];return;}
             var loading=AiModelCatalog.Load(l);status.Text=loading.Status;Fill(loading.Models);status.Text=loading.Status;
+            // The list is asked for with the endpoint on screen and the typed key, or else the
+            // profile's stored key.
+            var probe=AiProfileStore.Apply(settingsDraft!,editing);probe.AiEndpoint=current;if(key.Password.Trim().Length>0)probe.ProtectedApiKey=SettingsStore.Protect(key.Password.Trim());
+            List<string> loaded;
+            try{loaded=await loadAiModels(probe,cts.Token);}
+            catch(Exception ex)when(ex is HttpRequestException or TimeoutException or InvalidOperationException){loaded=[];if(attemptId==modelLoadAttempt&&ReferenceEquals(modelLoadCts,cts))status.Text=l["AiLoadFailed"]+" · "+(ex is InvalidOperationException?l[ex.Message]:OpenAiAnalyzer.HttpFailure(ex));return;}
+            catch(OperationCanceledException){return;}
             // Both checks are needed after the await. The counter catches a newer attempt started
             // on this page, and the reference check catches Unloaded clearing or swapping the
             // token source, so results from a profile that is no longer shown are dropped.
-            var loaded=await loadAiModels(settingsDraft!,cts.Token);if(attemptId!=modelLoadAttempt||!ReferenceEquals(modelLoadCts,cts))return;
-            endpoint.IsEnabled=provider.SelectedIndex==1;var current=provider.SelectedIndex==1?endpoint.Text:openAiEndpoint;
-            // With no key typed, a stored key only belongs to the origin it was saved for. If the
-            // endpoint now points at another origin, the model list is emptied rather than shown
-            // as if that key applied there.
-            if(string.IsNullOrWhiteSpace(key.Password)&&credentialOrigin is not null&&!credentialOrigin.Equals(ApiOrigin(current),StringComparison.OrdinalIgnoreCase)){Fill([]);status.Text=l["ApiKeyOriginChanged"];return;}
+            if(attemptId!=modelLoadAttempt||!ReferenceEquals(modelLoadCts,cts))return;
             // An empty result only reports failure when this is still the latest attempt. An empty
             // list never replaces the choices already shown.
             if(loaded.Count>0)Fill(loaded);else if(attemptId==modelLoadAttempt)status.Text=l["AiModelsFailed"];
@@ -355,12 +365,12 @@ internal async void RunAiProfileDiagnostics()
             {
                 status.Text=l["Testing"];
                 var current=provider.SelectedIndex==1?endpoint.Text:openAiEndpoint;
-                await OpenAiAnalyzer.TestAsync(settingsDraft!,current,key.Password.Trim());
+                var typed=key.Password.Trim();await OpenAiAnalyzer.TestAsync(editing,current,typed.Length>0?typed:SettingsStore.Unprotect(editing.ProtectedApiKey));
                 // The endpoint, model and key are committed to the profile only after the test
                 // call succeeds. A failed test leaves the stored connection unchanged and only
                 // updates the status text.
                 editing.AiEndpoint=current;editing.AiModel=model.SelectedValue as string??model.Text.Trim();credentialOrigin=ApiOrigin(editing.AiEndpoint);
-                editing.ProtectedApiKey=SettingsStore.Protect(key.Password.Trim());await ReloadModelsAsync();status.Text=l["AiTestSuccessful"];
+                if(typed.Length>0)editing.ProtectedApiKey=SettingsStore.Protect(typed);await ReloadModelsAsync();status.Text=l["AiTestSuccessful"];
             }
             catch(Exception ex)when(ex is HttpRequestException or TimeoutException){status.Text=OpenAiAnalyzer.HttpFailure(ex);}
             catch(Exception ex){status.Text=ex.Message;}
@@ -372,11 +382,11 @@ internal async void RunAiProfileDiagnostics()
         var filing=Ui.Stack(14,Orientation.Vertical);filing.Children.Add(Ui.Text(l["AiFiling"],20,"172033",true));SettingsToggle(filing,"AiAutoFile",editing.AiAutoFile,v=>editing.AiAutoFile=v);
         // Index 0 is the empty-id "no root" entry. A saved root id that no longer exists is added
         // at the end as a "missing" entry, so its id survives until the user picks something else.
-        var folders=library.Folders();var options=folders.OrderBy(f=>f.FullName).ToList();options.Insert(0,new("",l["Folders"],0,"",0,0,0,0));
+        var folders=library.Folders();var options=folders.OrderBy(f=>FolderPath(f,folders)).ToList();options.Insert(0,new("",l["Folders"],0,"",0,0,0,0));
         if(editing.AiFolderRootId.Length>0&&!options.Any(f=>f.Id==editing.AiFolderRootId))options.Add(new(editing.AiFolderRootId,l["AiFolderRootMissing"],0,"",0,0,0,0));
         // If the stored root id isn't found, FindIndex returns -1, and Math.Max clamps that to the
         // "no root" entry.
-        var rootFolder=new ComboBox{Header=l["AiRootFolder"],ItemsSource=options.Select(f=>f.FullName).ToList(),SelectedIndex=Math.Max(0,options.FindIndex(f=>f.Id==editing.AiFolderRootId)),HorizontalAlignment=HorizontalAlignment.Stretch};
+        var rootFolder=new ComboBox{Header=l["AiRootFolder"],ItemsSource=options.Select(f=>FolderPath(f,folders)).ToList(),SelectedIndex=Math.Max(0,options.FindIndex(f=>f.Id==editing.AiFolderRootId)),HorizontalAlignment=HorizontalAlignment.Stretch};
         filing.Children.Add(rootFolder);
         rootFolder.SelectionChanged+=((_,_)=>{if(rootFolder.SelectedIndex is int i&&i>=0&&i<options.Count)editing.AiFolderRootId=options[i].Id;});
         SettingsToggle(filing,"AiCreateFolders",editing.AiCreateFolders,v=>editing.AiCreateFolders=v);
@@ -397,12 +407,12 @@ internal async void RunAiProfileDiagnostics()
             // put back as they were before this collection. Saving an untouched or cleared form
             // therefore never wipes the stored connection.
             if(modelText.Length==0&&replacement.Length==0){editing.AiEndpoint=before.endpoint;editing.AiModel=before.model;editing.ProtectedApiKey=SettingsStore.Protect(before.key);return;}
-            // The stored key is decided from the previous key, model and endpoint, the typed
-            // replacement and the old and new origins. After that, credentialOrigin follows the
-            // endpoint that was actually kept.
-            var outcome=AiCredentialPolicy.Resolve(before.key,before.key.Length>0,before.model,before.endpoint,replacement,SettingsStore.Unprotect(editing.ProtectedApiKey),ApiOrigin(editing.AiEndpoint)??"",credentialOrigin??"");
-            editing.ProtectedApiKey=SettingsStore.Protect(outcome.Key);credentialOrigin=ApiOrigin(editing.AiEndpoint);
-        };model.Loaded+=((s,_)=>{model.ContextFlyout=new MenuFlyout{Items={Ui.Menu(l["AiReloadModels"],async()=>await ReloadModelsAsync())}};_=ReloadModelsAsync();});
+            // A typed key replaces the stored one. With none typed, the stored key stays only while
+            // the kept endpoint has the origin it was saved for. After that, credentialOrigin
+            // follows the endpoint that was actually kept.
+            var sameOrigin=(ApiOrigin(editing.AiEndpoint)??"").Equals(credentialOrigin??"",StringComparison.OrdinalIgnoreCase);
+            editing.ProtectedApiKey=SettingsStore.Protect(replacement.Length>0?replacement:sameOrigin?before.key:"");credentialOrigin=ApiOrigin(editing.AiEndpoint);
+        };model.Loaded+=((_,_)=>{var reload=new MenuFlyoutItem{Text=l["AiReloadModels"]};reload.Click+=(_,_)=>_=ReloadModelsAsync();model.ContextFlyout=new MenuFlyout{Items={reload}};_=ReloadModelsAsync();});
         // Unloading bumps the attempt counter and cancels the pending load. Any request still
         // running when the page is rebuilt for another profile then returns without touching
         // controls that are no longer shown.

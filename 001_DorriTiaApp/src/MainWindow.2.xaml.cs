@@ -84,6 +84,12 @@ public sealed partial class MainWindow : Window
         var output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "taskbar");
         Directory.CreateDirectory(output);
         var results = new List<object>();
+        // Runs one check and records its outcome; a failing check does not stop the others.
+        async Task Check(string name, Func<Task> check)
+        {
+            try { await check(); results.Add(new { name, passed = true }); }
+            catch (Exception ex) { App.Log(ex); results.Add(new { name, passed = false, detail = ex.ToString() }); }
+        }
         try
         {
             // The tests rewrite presence settings and persist them, so they refuse to run unless
@@ -234,6 +240,12 @@ public sealed partial class MainWindow : Window
     internal async void RunThemeDiagnostics()
     {
         var output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "theme"); var results = new List<object>();
+        // Runs one check and records its outcome; a failing check does not stop the others.
+        async Task Check(string name, Func<Task> check)
+        {
+            try { await check(); results.Add(new { name, passed = true }); }
+            catch (Exception ex) { App.Log(ex); results.Add(new { name, passed = false, detail = ex.ToString() }); }
+        }
         try
         {
             // Unlike the taskbar run, this assertion goes through the catch, so a wrong profile is
@@ -308,32 +320,14 @@ public sealed partial class MainWindow : Window
     }
     async Task CheckVideoWorkspaceAsync(string video, string output, Func<string, Func<Task>, Task> check)
     {
-        await check("Video annotation renderer: every tool, alpha, opaque redaction and image watermark", async () =>
-        {
-            // These checks compare exact RGBA values from the renderer. The half-opacity case
-            // expects roughly half of each full channel, for example 17 becomes 9 and 255 becomes
-            // 127.
-            var A = VideoEditor.AnnotationPixels(video, 0, 0, 160, 120, Path.Combine(output, "annotation.png")); Assert(A[0] == 17 && A[1] == 204 && A[2] == 68 && A[3] == 255, "Every video tool, alpha and screen-relative size");
-            var B = VideoEditor.AnnotationPixels(video, 0, 0, 160, 120, Path.Combine(output, "annotation-half.png"), .5); Assert(B[0] == 9 && B[1] == 102 && B[2] == 34 && B[3] == 127, "Spoiler preview export opacity renderer");
-            var C = VideoEditor.AnnotationPixels(video, 0, 0, 160, 120, Path.Combine(output, "annotation-redaction.png"), firstText: "Hidden redaction sample"); Assert(C is [0, 0, 0, 255], "Hidden text pixels; permanent opaque redaction");
-        });
-        await check("Video timed overlays: exported MP4, exact edited frame and seeked playback segment agree", async () =>
-        {
-            var A = VideoEditor.ExportMarkPixels(video, Path.Combine(output, "overlay-preview.mp4")); Assert(A != null && A[0] == 17 && A[1] == 204 && A[2] == 68 && A[3] == 255, "Encoded overlay and edited preview frame agree using export opacity and time");
-            // The held-frame export must reproduce exactly the pixels of the first export.
-            var B = VideoEditor.ExportMarkPixels(video, Path.Combine(output, "overlay-static.mp4"), holdFrames: 120, holdDurationSeconds: .2); Assert(B?.SequenceEqual(A!) == true, "Seek preview kept source frames, segment max and the same annotation pixels");
-        });
-        await check("Video project layers survive JSON; trim, speed, fade and logo export together", async () =>
-        {
-            // The first frame must be fully bright and the last nearly black. That means the
-            // fade-out reaches the end of the sped-up timeline.
-            var A = VideoEditor.ExportAdjustments(video, Path.Combine(output, "export-adjustments.mp4"), new VideoEditor.Clip { Id = "a", In = .5, Out = 1.1, Speed = 2 }, new VideoEditor.Clip { Id = "b", In = .5, Out = 1.1, Speed = 4 }); Assert(A is var (width, height, count, first, last) && width > 0 && height > 0 && count > 1 && first >= 255 && last <= 4, "Timeline frame count and fade-out");
-            var B = Path.Combine(output, "logo.png"); Assert(VideoEditor.LogoPixels(video, B, Path.Combine(output, "export-logo.mp4")) == 0, "Logo watermark pixel position and transparency");
-            var C = VideoEditor.ProjectRoundTripPixels(video, output); Assert(C is [> 0, > 0, _], "Project JSON keeps all object classes");
-        });
-        await check("Preview seek across trimmed clips preserves source frames, slow motion and global annotation time", async () => { await DoneAsync(VideoExportPreviewSeekAsync, VideoEditor.VideoExportPreviewSeek); });
-        await check("Video workspace: real tool buttons, properties, undo/redo, live timing, themes and save-copy", async () => { await DoneAsync(VideoWorkspaceActionsAsync, VideoEditor.VideoWorkspaceActions); });
-        await check("Video cancelled export leaves original and destination intact", async () => { await DoneAsync(VideoExportCancellationAsync, VideoEditor.VideoExportCancellationAsync); });
+        // The video checks live in MainWindow.24.cs and MainWindow.25.cs and drive the editor,
+        // the annotation renderer and MediaTools directly.
+        await check("Video annotation renderer: every tool, alpha, opaque redaction and image watermark", () => VideoToolPreviewDiagnosticAsync(output));
+        await check("Video timed overlays: exported MP4, exact edited frame and seeked playback segment agree", () => VideoExportRenderDiagnostic(video, output));
+        await check("Video project layers survive JSON; trim, speed, fade and logo export together", () => VideoLogoSpeedProjectDiagnostic(video, output));
+        await check("Preview seek across trimmed clips preserves source frames, slow motion and global annotation time", () => VideoEditorCrossClipTimingDiagnostic(video, output));
+        await check("Video workspace: real tool buttons, properties, undo/redo, live timing, themes and save-copy", () => VideoEditorPublicBehaviourDiagnostic(video, output));
+        await check("Video cancelled export leaves original and destination intact", () => new CancelledExportCheck { video = video, output = output }.RunAsync());
     }
     void InitializeWindowPresence()
     {
@@ -421,7 +415,7 @@ public sealed partial class MainWindow : Window
         content.Children.Add(Ui.Text(l["TaskbarHint"], 14, "738196"));
         var icons = Ui.Stack(16);
         ToggleSwitch taskbar = null!, trayOption = null!, keep = null!, minimize = null!;
-        ToggleSwitch Option(StackPanel card, string nameKey, bool value, Action<bool> changed) => Unsaved(Toggle(card, nameKey, value, changed));
+        ToggleSwitch Option(StackPanel card, string nameKey, bool value, Action<bool> changed) => SettingsToggle(card, nameKey, value, changed);
         // At least one of the taskbar or tray icons must stay on, otherwise a backgrounded window
         // could not be reached. Turning the taskbar icon off forces the tray icon back on.
         void SyncIcons() { if (!taskbar.IsOn && !trayOption.IsOn) trayOption.IsOn = true; }

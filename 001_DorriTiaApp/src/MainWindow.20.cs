@@ -14,6 +14,7 @@ public sealed partial class MainWindow:Window
 {
  private sealed partial class SectionColumns
  {
+ public StackPanel content;
  /// <summary>
  /// The new grid is inserted at the lowest former index of the moved controls, so it takes their
  /// place in the content order. Below 1000 pixels wide, the right stack drops to row 1 and both
@@ -71,7 +72,7 @@ public sealed partial class MainWindow:Window
  }
  private sealed partial class SmokeRun
  {
- public List<object> results;public string output;public MainWindow owner;
+ public List<object> results;public string output;public MainWindow owner;public Func<Task> prepare;
  /// <summary>
  /// Results are rewritten to the file after every step, so the file reflects each completed step
  /// even if a later one stops the run. A failing step is logged and recorded, and the run moves on

@@ -16,20 +16,6 @@ namespace DorriTia.App;
 
 public sealed partial class MainWindow : Window
 {
-    sealed partial class iu
-    {
-        /// <summary>
-        /// The hint is hidden when its text is empty.
-        /// </summary>
-        internal void cvu() { folderRow.Visibility = cvq.action.Kind == "SaveTo" ? Visibility.Visible : Visibility.Collapsed; ai.Visibility = cvq.action.Kind == "Analyze" ? Visibility.Visible : Visibility.Collapsed; hint.Text = cvq.action.Kind == "Analyze" ? cvq.cvj.cvd.l["AiActionHint"] : cvq.action.Kind is "Upload" or "CopyUploadUrl" ? cvq.cvj.cvd.l["UploadActionHint"] : cvq.action.Kind is "Favorite" or "OpenFile" or "OpenLibrary" ? cvq.cvj.cvd.l["ActionSavesHint"] : ""; hint.Visibility = hint.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed; }
-
-        /// <summary>
-        /// SelectedIndex is -1 when the selection is cleared, so kinds is only indexed for a real
-        /// choice.
-        /// </summary>
-        internal void cvv(object a, SelectionChangedEventArgs b) { if (kind.SelectedIndex >= 0) cvq.action.Kind = cvq.cvj.kinds[kind.SelectedIndex]; cvu(); }
-    }
-
     sealed class iw
     {
         public MainWindow cwa;
@@ -209,7 +195,7 @@ public sealed partial class MainWindow : Window
         /// <summary>
         /// Remembers which origin the key was entered for, then loads models after a debounce.
         /// </summary>
-        internal void cwy(object a, RoutedEventArgs b) { if (key.Password.Length > 0) credentialOrigin = MainWindow.aht(cws()); cwx(true); }
+        internal void cwy(object a, RoutedEventArgs b) { if (key.Password.Length > 0) credentialOrigin = ApiOrigin(cws()); cwx(true); }
 
         internal void cwz(object a, SelectionChangedEventArgs b)
         {
@@ -231,7 +217,7 @@ public sealed partial class MainWindow : Window
         /// A key typed for one endpoint origin is cleared when the endpoint moves to another
         /// origin, so it is not sent to the new host.
         /// </summary>
-        internal void cxb(object a, RoutedEventArgs b) { if (key.Password.Length > 0 && MainWindow.aht(cws()) != credentialOrigin) key.Password = ""; cwx(false); }
+        internal void cxb(object a, RoutedEventArgs b) { if (key.Password.Length > 0 && ApiOrigin(cws()) != credentialOrigin) key.Password = ""; cwx(false); }
 
         internal void cxc() { cwx(false); }
 
@@ -241,7 +227,8 @@ public sealed partial class MainWindow : Window
         async Task cxe()
         {
             cwt();
-            _ = await AnalysisService.TestAsync(AiProfileStore.Apply(cwq.settingsDraft, editing));
+            var options = AiProfileStore.Apply(cwq.settingsDraft, editing);
+            _ = await OpenAiAnalyzer.TestAsync(options, options.AiEndpoint, SettingsStore.Unprotect(options.ProtectedApiKey));
             cwq.ShowNotice(cwq.l["Connected"]);
         }
 
@@ -392,7 +379,7 @@ public sealed partial class MainWindow : Window
             await Task.Delay(300);
             var screenshot = Path.Combine(output, name + ".png");
             File.WriteAllBytes(screenshot, Array.Empty<byte>());
-            await WindowCapture.SaveAsync(handle, screenshot);
+            await WindowCapture.SaveAsync(handle, screenshot, false);
         }
 
         internal bool cyl(Button b) { return AutomationProperties.GetName(b) == cyi.l["NewScreenshot"]; }
@@ -409,8 +396,8 @@ public sealed partial class MainWindow : Window
         public jh cym;
         internal async Task cyn()
         {
-            await MainWindow.aia(legacy, "PointerOver");
-            var before = MainWindow.ahw(Colors.White, MainWindow.ahv(legacy));
+            await MainWindow.MoveToStateAsync(legacy, "PointerOver");
+            var before = MainWindow.Contrast(Colors.White, MainWindow.ButtonStateBackground(legacy));
             // 4.5 is the WCAG contrast minimum for normal text; this check expects the legacy
             // style against white to fall below it.
             if (before >= 4.5) throw new Exception("Legacy failure was not reproduced");
@@ -422,7 +409,7 @@ public sealed partial class MainWindow : Window
             missing.IsEnabled = true;
             missing.Background = Ui.Brush("DEEDF9");
             // After each other state, returning to Normal must restore the custom background.
-            foreach (var state in new[] { "PointerOver", "Pressed", "Disabled" }) { await MainWindow.aia(missing, state); await MainWindow.aia(missing, "Normal"); if (MainWindow.ahv(missing) != Ui.Brush("DEEDF9").Color) throw new Exception("Normal state lost selected background"); }
+            foreach (var state in new[] { "PointerOver", "Pressed", "Disabled" }) { await MainWindow.MoveToStateAsync(missing, state); await MainWindow.MoveToStateAsync(missing, "Normal"); if (MainWindow.ButtonStateBackground(missing) != Ui.Brush("DEEDF9").Color) throw new Exception("Normal state lost selected background"); }
         }
     }
 
@@ -433,8 +420,8 @@ public sealed partial class MainWindow : Window
         public ji cyp;
         internal async Task cyq()
         {
-            await MainWindow.aia(cyp.capture, state);
-            MainWindow.ahz(cyp.capture);
+            await MainWindow.MoveToStateAsync(cyp.capture, state);
+            MainWindow.AssertStateChromeContrast(cyp.capture);
             if (state == "PointerOver") await cyp.cym.cyk(cyp.cym.cyi.hwnd, "toolbar-hover");
         }
     }
@@ -446,9 +433,9 @@ public sealed partial class MainWindow : Window
         public ji cyt;
         internal async Task cyu()
         {
-            await MainWindow.aia(cyt.nativeAccent, state);
+            await MainWindow.MoveToStateAsync(cyt.nativeAccent, state);
             // Disabled is excluded from the contrast check.
-            if (state != "Disabled") MainWindow.ahz(cyt.nativeAccent);
+            if (state != "Disabled") MainWindow.AssertStateChromeContrast(cyt.nativeAccent);
         }
     }
 
@@ -459,7 +446,7 @@ public sealed partial class MainWindow : Window
         public ji cyv;
         internal async Task cyw()
         {
-            foreach (var button in cyv.popup.ActionButtons) { await MainWindow.aia(button, state); MainWindow.ahz(button); }
+            foreach (var button in cyv.popup.ActionButtons) { await MainWindow.MoveToStateAsync(button, state); MainWindow.AssertStateChromeContrast(button); }
             if (state == "PointerOver") await cyv.cym.cyk(cyv.popup.Handle, "popup-hover");
         }
     }

@@ -323,8 +323,8 @@ public sealed partial class MainWindow : Window
         preferences.Children.Add(Ui.Text(l[c.SyncSelectionConfirmed ? (c.IncludeExistingCaptures ? "CloudAllLocal" : "CloudNewOnly") : "CloudChooseScope"], 13, "738196", false));
         preferences.Children.Add(Ui.Divider());
         var prefButtons = new WrapPanel { Gap = 8 };
-        prefButtons.Children.Add(Ui.Button(l["CloudSaveSettings"], () => Run(SaveCloudSettingsAsync), "upload"));
-        prefButtons.Children.Add(Ui.Button(l["CloudLoadSettings"], () => Run(LoadCloudSettingsAsync), "download"));
+        prefButtons.Children.Add(Ui.Button(l["CloudSaveSettings"], () => Run(() => CloudSettingsAsync(false)), "upload"));
+        prefButtons.Children.Add(Ui.Button(l["CloudLoadSettings"], () => Run(() => CloudSettingsAsync(true)), "download"));
         preferences.Children.Add(prefButtons);
         preferences.Children.Add(Ui.Text(l["CloudSafeSettings"], 12, "738196", false));
         Ui.Place(columns, preferences, 0, 1);
@@ -343,7 +343,7 @@ public sealed partial class MainWindow : Window
         var actions = new WrapPanel { Gap = 8 };
         actions.Children.Add(Ui.Button(l["CloudProfile"], () => OpenCloudWeb(""), "settings"));
         actions.Children.Add(Ui.Button(l["CloudSupport"], () => Navigate("CloudSupport"), "help"));
-        actions.Children.Add(Ui.Button(l["CloudLogout"], () => Run(CloudLogoutAsync), "user"));
+        actions.Children.Add(Ui.Button(l["CloudLogout"], () => Run(DisconnectCloudAsync), "user"));
         panel.Children.Add(actions);
         return Ui.Card(panel, new Thickness(24));
     }

@@ -281,6 +281,10 @@ public sealed partial class MainWindow : Window
         if (!value) throw new Exception(message);
     }
 
+    private struct FixtureView { public Bitmap source; }
+
+    private struct DumpState { public List<string> lines; public TreeWalker walker; }
+
     /// <summary>
     /// Builds a 240×200 frame: a navy band across the top 20 px, then a 164 px slice of the source
     /// taken from row offset and drawn at y = 20, then a light-grey strip from y = 184 to 200.

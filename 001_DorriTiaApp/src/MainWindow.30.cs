@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
             var popupImage = Path.Combine(output, "capture-popup-result.png");
             // An empty file is written before the capture is saved to that path.
             File.WriteAllBytes(popupImage, []);
-            await WindowCapture.SaveAsync(popup.Handle, popupImage);
+            await WindowCapture.SaveAsync(popup.Handle, popupImage, false);
             var withdrawal = popup.RunActionAsync(2);
             popup.RequestClose();
             // RequestClose is called while the upload is still awaiting its result, so the popup
@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
                 throw new Exception("Many actions exceeded the bounded popup or were lost");
             var image = Path.Combine(output, "capture-popup-many-actions.png");
             File.WriteAllBytes(image, []);
-            await WindowCapture.SaveAsync(compact.Handle, image);
+            await WindowCapture.SaveAsync(compact.Handle, image, false);
         }
         finally { compact.Close(); }
     }
@@ -115,9 +115,9 @@ public sealed partial class MainWindow : Window
         var record = new ScreenshotRecord { FilePath = temporary, Title = "Workflow test", Width = 800, Height = 600 };
         await ExecuteCaptureActionAsync(record, new CaptureAction("Save"), hwnd);
         // Save must move the temporary capture out of the pending folder, mark the record as in
-        // the library and keep it findable with the InLibrary: false filter.
+        // the library and keep it findable outside the trash.
         if (!record.InLibrary || !File.Exists(record.FilePath) || File.Exists(temporary) ||
-            !library.Query(new LibraryFilter(InLibrary: false)).Any(x => x.Id == record.Id)) throw new Exception("Save did not persist the capture");
+            !library.Query(new LibraryFilter(Trash: false)).Any(x => x.Id == record.Id)) throw new Exception("Save did not persist the capture");
         var exportFolder = Path.Combine(output, "action-exports");
         await ExecuteCaptureActionAsync(record, new CaptureAction("SaveTo") { Folder = exportFolder }, hwnd);
         if (!Directory.EnumerateFiles(exportFolder, "*.png").Any()) throw new Exception("Save-to did not export");
@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window
         await Task.Delay(300);
         var popupImage = Path.Combine(output, "capture-popup.png");
         File.WriteAllBytes(popupImage, []);
-        await WindowCapture.SaveAsync(WinRT.Interop.WindowNative.GetWindowHandle(popup), popupImage);
+        await WindowCapture.SaveAsync(WinRT.Interop.WindowNative.GetWindowHandle(popup), popupImage, false);
         popup.Close();
         // Closing a popup for a capture that was never saved must delete its temporary file and
         // drop its record from the open popup records.
@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
             await Task.Delay(400);
             var file = Path.Combine(output, name + ".png");
             File.WriteAllBytes(file, []);
-            await WindowCapture.SaveAsync(handle, file);
+            await WindowCapture.SaveAsync(handle, file, false);
         }
         await Check("multi-panel-workspace-actions", async () =>
         {

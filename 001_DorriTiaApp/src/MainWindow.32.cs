@@ -358,7 +358,7 @@ public sealed partial class MainWindow : Window
             }
         }
     }
-    private async Task SaveAsync()
+    private async Task SaveSettingsDraftAsync()
     {
         try
         {
@@ -371,7 +371,7 @@ public sealed partial class MainWindow : Window
                 ShowNotice(l[error], true);
                 return;
             }
-            if (!AnalysisService.ValidEndpoint(draft.AiEndpoint))
+            if (!AiModels.ValidEndpoint(draft.AiEndpoint))
             {
                 ShowNotice(l["InvalidEndpoint"], true);
                 return;

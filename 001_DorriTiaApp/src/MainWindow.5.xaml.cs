@@ -30,11 +30,36 @@ namespace DorriTia.App;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>
+    /// State shared by the file-menu checks: the window under test, the shell launches it asked
+    /// for (recorded instead of run) and the folder its screenshots go to.
+    /// </summary>
+    private sealed partial class ey
+    {
+        public MainWindow bzt;
+        public List<System.Diagnostics.ProcessStartInfo> shell = [];
+        public string output;
+
+        /// <summary>
+        /// Saves the main window as name.png in the output folder.
+        /// </summary>
+        internal async Task bzv(string name)
+        {
+            Directory.CreateDirectory(output);
+            await WindowCapture.SaveAsync(bzt.hwnd, Path.Combine(output, name + ".png"), false);
+        }
+    }
+
     private sealed partial class ez
     {
+        public ey bzy;
+        public ScreenshotRecord image;
+        public string folder;
+        public string fixture;
+
         internal async Task VerifyCopyImageAsync()
         {
-            await this.bzy.bzt.CopyAsync(this.image);
+            await this.bzy.bzt.CopyMediaFileAsync(this.image);
             // Copying an image must put bitmap data on the clipboard; the link is then copied as
             // plain text and must match the URL exactly.
             MainWindow.akh(Clipboard.GetContent().Contains(StandardDataFormats.Bitmap), "Bitmap format missing");
@@ -59,7 +84,7 @@ public sealed partial class MainWindow : Window
                 }
                 this.bzy.bzt.listMode = true;
                 this.bzy.bzt.RefreshGallery(true);
-                await this.bzy.bzt.akl();
+                await this.bzy.bzt.WaitLayoutAsync();
                 // Each tab must show exactly the two fixture records in list mode, and every card
                 // must carry a MenuFlyout as its context menu.
                 MainWindow.akh(this.bzy.bzt.galleryCards.Count == 2
@@ -126,7 +151,7 @@ public sealed partial class MainWindow : Window
                 "Wrong shell launch");
             // Activating through a button inside the card must return false and add no shell
             // launch, so the count stays at the earlier value plus one.
-            MainWindow.akh(!this.cac.bzy.bzt.ActivateMediaCard(card, MainWindow.aki(card).OfType<Button>().First()) && this.cac.bzy.shell.Count == count + 1, "Button activated external viewer");
+            MainWindow.akh(!this.cac.bzy.bzt.ActivateMediaCard(card, MainWindow.Visual(card).OfType<Button>().First()) && this.cac.bzy.shell.Count == count + 1, "Button activated external viewer");
             return Task.CompletedTask;
         }
 
@@ -135,14 +160,14 @@ public sealed partial class MainWindow : Window
             GridViewItem card4 = this.cac.bzy.bzt.galleryCards.Single().Item1;
             MenuFlyout menu2 = (MenuFlyout)card4.ContextFlyout;
             menu2.ShowAt(card4);
-            await this.cac.bzy.bzt.akl();
+            await this.cac.bzy.bzt.WaitLayoutAsync();
             MainWindow.akh(new[] { "OpenDefaultViewer", "ShowInExplorer", "CutFile", "CopyFile", "Rename", "MoveToFolder", "MoveTrash" }
                 .All(t => menu2.Items.OfType<MenuFlyoutItem>().Any(i => object.Equals(i.Tag, t))), "Missing menu action");
             // The Copy Image action must appear for screenshots and be absent for videos.
             MainWindow.akh(menu2.Items.OfType<MenuFlyoutItem>().Any(i => object.Equals(i.Tag, "CopyImage")) == !this.record.IsVideo, "Incorrect image-only action");
             await this.cac.bzy.bzv(this.record.IsVideo ? "video-menu" : "screenshot-menu");
-            MainWindow.akk(menu2.Items.OfType<MenuFlyoutItem>().Single(i => object.Equals(i.Tag, "ShowInExplorer")));
-            await this.cac.bzy.bzt.akl();
+            MainWindow.InvokeMenuItem(menu2.Items.OfType<MenuFlyoutItem>().Single(i => object.Equals(i.Tag, "ShowInExplorer")));
+            await this.cac.bzy.bzt.WaitLayoutAsync();
             // Both the program and the argument are checked: with /select and the path quoted,
             // Explorer highlights this exact file even when the path contains spaces, rather than
             // only opening its folder.

@@ -94,7 +94,7 @@ public sealed partial class MainWindow
         var off = Clone(options); off.AiCreateFolders = false; handler.Path = ["Not created"]; var count = library.Folders().Count; var r = AiRecord();
         // With AiCreateFolders off, the suggested path must leave the record unfiled and the
         // folder count unchanged.
-        await AnalysisService.AnalyzeAsync(r, off, handler, library, true); AiAssert(r.FolderId == "" && library.Folders().Count == count, "Unexpected folder creation");
+        await OpenAiAnalyzer.AnalyzeAsync(r, off, handler, library, true); AiAssert(r.FolderId == "" && library.Folders().Count == count, "Unexpected folder creation");
     }
     private async Task TestAiManualFolderProtectedAsync()
     {

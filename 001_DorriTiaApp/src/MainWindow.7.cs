@@ -43,11 +43,11 @@ public sealed partial class MainWindow : Window {
             var actions = Clone(binding is { UseDefaultActions: false } ? binding.Actions : settings.AfterCapture);
             if (mode == "fixedWindow") {
                 var matches = Native.Windows(hwnd, false)
-                    .Where(w => w.title == binding!.WindowTitle && Native.ProcessName(w.hwnd).Equals(binding.WindowProcess!, StringComparison.OrdinalIgnoreCase)).ToList();
+                    .Where(w => w.Title == binding!.WindowTitle && Native.ProcessName(w.Hwnd).Equals(binding.WindowProcess!, StringComparison.OrdinalIgnoreCase)).ToList();
                 // A fixed-window binding needs exactly one window whose title and process both
                 // match; with none or several it throws, and the message is a localization key.
                 if (matches.Count != 1) throw new InvalidOperationException(matches.Count == 0 ? "FixedWindowMissing" : "FixedWindowAmbiguous");
-                target = matches[0].hwnd;
+                target = matches[0].Hwnd;
             }
             SendMainToBackground();
             chosenWindow?.Activate();
@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window {
         }
         if (aiOptions.AutoCategorize || aiOptions.AiAutoFile) try { await ApplyAutomaticAiAsync(r, aiOptions); } catch (Exception e) { App.Log(e); ShowNotice(l["CaptureSaved"] + " · " + e.Message, true); }
         if (selected?.Id == r.Id) { selected = r; BuildDetails(); }
-        RefreshGallery(preserveScroll: true);
+        RefreshGallery(resetPage: false);
     }
     async Task OcrAsync(ScreenshotRecord r) { r.OcrText = await AnalysisService.ReadTextAsync(r.FilePath); library.Save(r); BuildDetails(); ShowNotice(l["Saved"], false); }
     async Task ApplyAutomaticAiAsync(ScreenshotRecord record, AppSettings options, HttpMessageHandler? handler = null) {
@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window {
         // enabled but limited to unfiled items and the record already has a folder.
         if (!options.AutoCategorize && (!options.AiAutoFile || (options.AiFolderOnlyUnfiled && record.FolderId.Length > 0))) return;
         var completeLabels = await (handler is null ? analyzeWithAi(record, options, library, options.AutoCategorize)
-            : AnalysisService.AnalyzeAsync(record, options, handler, library, options.AutoCategorize));
+            : OpenAiAnalyzer.AnalyzeAsync(record, options, handler, library, options.AutoCategorize));
         // A capture that is still pending is saved once analysis reports complete labels. A
         // library record is saved again either way so that its new labels are stored.
         if (completeLabels && !record.InLibrary) SaveCapture(record, options, true);
@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window {
         // Stays on the open folder page when importing into it; otherwise switches to Videos or
         // Library depending on the type of the last imported item.
         if (page != "Folders" || currentFolderId is null) Navigate(imported?.IsVideo == true ? "Videos" : "Library");
-        selected = imported; RefreshGallery(preserveScroll: true); BuildDetails(); ShowNotice(l["Imported"], false);
+        selected = imported; RefreshGallery(resetPage: false); BuildDetails(); ShowNotice(l["Imported"], false);
     }
 
     internal void HandleArguments(string[] args) {
@@ -205,6 +205,16 @@ public sealed partial class MainWindow : Window {
         var output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "media"); Directory.CreateDirectory(output);
         var results = new List<object>(); Window? fixture = null; nint fixtureHandle = 0;
         string imagePath = Path.Combine(output, "image-source.png"), videoPath = Path.Combine(output, "video-source.mp4");
+        // The media checks' shared state (closure ef of MainWindow.12.cs); the fixture-window checks
+        // get theirs (closure eg) once the fixture window exists.
+        var media = new ef { bxb = this, output = output, videoPath = videoPath, imagePath = imagePath };
+        eg? shown = null;
+        // Runs one named check and records it as passed or failed with the exception; a failing
+        // check does not stop the checks after it.
+        async Task RunDiagnosticAsync(string name, Func<Task> check) {
+            try { await check(); results.Add(new { name, ok = true, detail = "" }); }
+            catch (Exception e) { App.Log(e); results.Add(new { name, ok = false, detail = e.ToString() }); }
+        }
         try {
             // Refuses to run unless the settings root is the isolated diagnostics profile, because
             // the steps below overwrite the storage folder, language and analysis settings.
@@ -246,6 +256,64 @@ public sealed partial class MainWindow : Window {
             ShowMain();
             await RunDiagnosticAsync("Library: video import, poster, media filter, folders and editor settings layouts", VideoLibraryUiAsync);
             await CheckActivityAsync(RunDiagnosticAsync, RecordWindowActivityAsync, output, videoPath, imagePath);
+
+            // Where each check's body lives: the image checks of MainWindow.11.cs and the methods of
+            // the closures ef and eg (MainWindow.12.cs); the two window recordings are here.
+            Task EditImageAsync() => VerifyImageAnnotations(imagePath, output);
+            Task CropImageAsync() => VerifyImageTransforms(imagePath, output);
+            Task ScrollingVisionAsync() => media.bxl();
+            Task CreateVideoFixtureAsync() => media.bxm();
+            Task EditVideoAsync() => media.bxn();
+            Task ExportVideoFormatsAsync() => media.bxo();
+            Task VideoExportFailureAsync() => media.bxp();
+            Task ImageWindowUiAsync() => media.bxq();
+            Task VideoWindowUiAsync() => media.bxu();
+            Task VideoLibraryUiAsync() => media.bxx();
+            Task RecordWindowActivityAsync(nint handle, string name) => media.bxi(handle, name);
+            eg Shown() => shown ??= new eg { bxy = media, fixtureHandle = fixtureHandle, scrollContent = scrollContent };
+            Task ScrollingNativeAsync() => Shown().bya();
+            Task ScrollingDialogAsync() => Shown().byc();
+            Task RecordFixedRegionAsync() => Shown().bye();
+            // Records the fixture window for about 2.4 s with a 1 s pause in the middle: the
+            // recorder's clock must stand still while paused, and the finished MP4 must open with
+            // the window's size and a duration without the pause.
+            async Task RecordWindowAsync() {
+                var path = Path.Combine(output, "record-window.mp4");
+                using var recorder = new VideoRecorder();
+                await recorder.StartAsync(path, fixtureHandle, Drawing.Rectangle.Empty, new() { CountdownSeconds = 0, FramesPerSecond = 15, MaxWidth = 1920, HardwareEncoding = false });
+                await Task.Delay(1200);
+                recorder.TogglePause();
+                var atPause = recorder.Elapsed;
+                await Task.Delay(1000);
+                if (!recorder.Paused || recorder.Elapsed != atPause) throw new Exception("Pause did not hold the recording clock");
+                recorder.TogglePause();
+                await Task.Delay(1200);
+                recorder.Stop();
+                await recorder.Completion.WaitAsync(TimeSpan.FromSeconds(30));
+                var info = await MediaTools.ProbeAsync(path);
+                var bounds = Native.Bounds(fixtureHandle);
+                if (info.Width != bounds.Width / 2 * 2 || info.Height != bounds.Height / 2 * 2) throw new Exception($"Window recording is {info.Width}x{info.Height}, window is {bounds.Width}x{bounds.Height}");
+                if (info.Duration < 1.8 || info.Duration > 3.2) throw new Exception($"Recording lasts {info.Duration:F1} s, expected about 2.4 s without the pause");
+            }
+            // Records a 400x300 crop of the fixture window and then the whole monitor it is on,
+            // with system audio when the PC has an output device; both files must open with the
+            // recorded size, and audio must be present when it was recorded.
+            async Task RecordScreenAsync() {
+                var bounds = Native.Bounds(fixtureHandle);
+                var monitor = WinForms.Screen.FromHandle(fixtureHandle).Bounds;
+                bool audio = AudioDevices.DefaultId(false) is not null;
+                foreach (var (name, window, region) in new[] { ("record-window-crop.mp4", fixtureHandle, new Drawing.Rectangle(bounds.X + 20, bounds.Y + 40, 400, 300)), ("record-screen.mp4", (nint)0, monitor) }) {
+                    var path = Path.Combine(output, name);
+                    using var recorder = new VideoRecorder();
+                    await recorder.StartAsync(path, window, region, new() { CountdownSeconds = 0, FramesPerSecond = 15, MaxWidth = 4096, HardwareEncoding = false, SystemAudio = audio });
+                    await Task.Delay(1500);
+                    recorder.Stop();
+                    await recorder.Completion.WaitAsync(TimeSpan.FromSeconds(30));
+                    var info = await MediaTools.ProbeAsync(path);
+                    if (info.Width != region.Width / 2 * 2 || info.Height != region.Height / 2 * 2) throw new Exception($"{name}: {info.Width}x{info.Height}, expected {region.Width}x{region.Height}");
+                    if (audio && !info.HasAudio) throw new Exception(name + ": system audio missing");
+                }
+            }
         } catch (Exception e) { results.Add(new { name = "Media harness", ok = false, detail = e.ToString() }); App.Log(e); }
         finally {
             // Results are always written and the app always quits, even when the harness itself

@@ -75,6 +75,6 @@ public sealed partial class MainWindow : Window {
         Assert(imported.Count==2 && imported.All(r=>Path.GetDirectoryName(r.FilePath)==FileNaming.Folder(settings.StorageFolder,settings.FileNaming,r))
             && original.All(r=>File.Exists(r.FilePath)),"Imports ignored folders or modified originals");
     }
-    private async Task ShowAt(string name){ShowMain();await Task.Delay(2000);await WindowCapture.SaveAsync(hwnd,Path.Combine(output,name+".png"));}
+    private async Task ShowAt(string name){ShowMain();await Task.Delay(2000);await WindowCapture.SaveAsync(hwnd,Path.Combine(output,name+".png"),false);}
     private ScreenshotRecord TimerRecord(bool saved=true)=>new(){FilePath=capture,Title="Timer test",Width=800,Height=600,InLibrary=saved};
 }

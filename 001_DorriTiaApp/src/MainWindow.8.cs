@@ -50,6 +50,13 @@ public sealed partial class MainWindow:Window
         suffix.MaxLength=80;
         details.Children.Add(prefix);details.Children.Add(suffix);
         PairFields(details,prefix,suffix);
+        // A choice keeps its ids in Tag; a selection of -1 reads as the first id.
+        ComboBox Choice(string key,string[] ids,string[] labels,string value)
+        {
+            var box=new ComboBox{Header=l[key],Tag=ids,ItemsSource=labels.Select(k=>l[k]).ToArray(),SelectedIndex=Math.Max(0,Array.IndexOf(ids,value)),HorizontalAlignment=HorizontalAlignment.Stretch};
+            Ui.Name(box,l[key]);details.Children.Add(box);return box;
+        }
+        static string ChoiceValue(ComboBox box)=>((string[])box.Tag)[Math.Max(0,box.SelectedIndex)];
         var spaces=Choice("NamingSpaces",new []{"keep","underscore","hyphen"},new []{"NamingSpacesKeep","NamingSpacesUnderscore","NamingSpacesHyphen"},settingsDraft.FileNaming.Spaces);
         var collision=Choice("NamingCollision",new []{"number","id"},new []{"NamingCollisionNumber","NamingCollisionId"},settingsDraft.FileNaming.Collision);
         var folders=Choice("NamingFolders",new []{"none","year","month","day","custom"},new []{"NamingFolderNone","NamingFolderYear","NamingFolderMonth","NamingFolderDay","NamingFolderCustom"},settingsDraft.FileNaming.DateFolders);
@@ -85,7 +92,8 @@ public sealed partial class MainWindow:Window
         var previous=collectSettingsDraft;
         var sample=new DorriTia.Core.ScreenshotRecord{Id="a1b2c3d4e5f6478899aabbccddeeff00",Title="Dashboard",WindowTitle="Dashboard - Microsoft Edge",AppName="msedge",Url="https://example.com/dashboard",Category="Work",Width=1920,Height=1080};
         refreshNamingPreview=()=>{
-            var options=settings.FileNaming;options.ImagePattern=image.Text;options.VideoPattern=video.Text;options.Prefix=prefix.Text;options.Suffix=suffix.Text;options.FolderPattern=folderPattern.Text;
+            // The preview works on a copy, so the saved naming options stay untouched until Save.
+            var options=Clone(settingsDraft.FileNaming);options.ImagePattern=image.Text;options.VideoPattern=video.Text;options.Prefix=prefix.Text;options.Suffix=suffix.Text;options.FolderPattern=folderPattern.Text;
             // A cleared NumberBox reports NaN, so the length falls back to 110. Otherwise the
             // NumberBox keeps it within 40–180.
             options.SeparateVideoPattern=separate.IsOn;options.Spaces=ChoiceValue(spaces);options.Collision=ChoiceValue(collision);options.DateFolders=ChoiceValue(folders);options.Lowercase=lowercase.IsOn;options.Utc=utc.IsOn;options.MaxLength=double.IsNaN(length.Value)?110:(int)length.Value;
@@ -100,7 +108,11 @@ public sealed partial class MainWindow:Window
             replay.Category=sample.Category;
             replay.Width=sample.Width;
             replay.Height=sample.Height;
-            examples.Text=DorriTia.Core.FileNamePolicy.Preview(options,replay);
+            // The example is the full path under the storage folder; options the naming rules
+            // refuse show the reason instead.
+            var root=Path.GetFullPath(string.IsNullOrWhiteSpace(settingsDraft.StorageFolder)?SettingsStore.DefaultRoot:settingsDraft.StorageFolder);
+            try{examples.Text=Path.Combine(FileNaming.Folder(root,options,replay),FileNaming.Stem(options,replay)+".png");}
+            catch(Exception ex)when(ex is InvalidOperationException or IOException){examples.Text=l[ex.Message];}
         };
         // Every input refreshes the preview, so the example always reflects the unsaved values.
         foreach(var box in new []{image,video,prefix,suffix,folderPattern})box.TextChanged+=(_,_)=>refreshNamingPreview();
@@ -438,6 +450,16 @@ public sealed partial class MainWindow:Window
         picker.SelectionChanged+=(_,_)=>{if(picker.SelectedItem is RecordingProfileChoice selectedProfile)changed(selectedProfile.Id);};
         return picker;
     }
+    /// <summary>
+    /// Opens another recording profile for editing; the page is rebuilt around it after the
+    /// fields on screen are collected into the draft.
+    /// </summary>
+    private void SelectRecordingProfile(string id)
+    {
+        if(id==editingRecordingProfileId)return;
+        collectSettingsDraft?.Invoke();editingRecordingProfileId=id;BuildShell();
+    }
+    private void SelectRecordingProfile(object sender,SelectionChangedEventArgs e){if(((ComboBox)sender).SelectedValue is string id)SelectRecordingProfile(id);}
     private void BuildRecordingProfiles(StackPanel content)
     {
         var profiles=DorriTia.Core.RecordingProfileStore.All(settingsDraft);
@@ -451,19 +473,19 @@ public sealed partial class MainWindow:Window
         var actions=new WrapPanel{Gap=8};
         // Add and Duplicate are disabled at 32 profiles. A null result from the store leaves the
         // page unchanged.
-        var add=Ui.Button(l["AddRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Add(settingsDraft,l["NewRecordingProfileName"],settingsDraft.Video)is{} profile){editingRecordingProfileId=profile.Id;BuildShell();}},"plus",false,false);add.IsEnabled=settingsDraft.RecordingProfiles.Count<32;actions.Children.Add(add);
-        var duplicate=Ui.Button(l["DuplicateRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Duplicate(settingsDraft,selectedProfile.Id)is{} copy){editingRecordingProfileId=copy.Id;BuildShell();}},"copy",false,false);duplicate.IsEnabled=add.IsEnabled;actions.Children.Add(duplicate);
+        var add=Ui.Button(l["AddRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Add(settingsDraft,l["NewRecordingProfileName"],settingsDraft.Recording)is{} profile){editingRecordingProfileId=profile.Id;BuildShell();}},"plus",false,false);add.IsEnabled=settingsDraft.RecordingProfiles.Count<32;actions.Children.Add(add);
+        var duplicate=Ui.Button(l["DuplicateRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Add(settingsDraft,selectedProfile.Name,selectedProfile.Options)is{} copy){editingRecordingProfileId=copy.Id;BuildShell();}},"copy",false,false);duplicate.IsEnabled=add.IsEnabled;actions.Children.Add(duplicate);
         // Disabled when the profile is already the default.
         var makeDefault=Ui.Button(l["SetDefaultRecordingProfile"],()=>{settingsDraft.DefaultRecordingProfileId=selectedProfile.Id;BuildShell();},"check",false,false);makeDefault.IsEnabled=settingsDraft.DefaultRecordingProfileId!=selectedProfile.Id;actions.Children.Add(makeDefault);
         // The base "default" profile can never be removed. On success the page is rebuilt on the
         // recording settings tab.
-        var remove=Ui.Button(l["RemoveRecordingProfile"],()=>{if(RemoveRecordingProfile(editingRecordingProfileId)){settingsTab="RecordingSettings";BuildShell();}},"trash",false,false);remove.IsEnabled=editingRecordingProfileId!="default";actions.Children.Add(remove);
+        var remove=Ui.Button(l["RemoveRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Remove(settingsDraft,editingRecordingProfileId)){settingsTab="RecordingSettings";BuildShell();}},"trash",false,false);remove.IsEnabled=editingRecordingProfileId!="default";actions.Children.Add(remove);
         panel.Children.Add(actions);
         // The base profile's name is read-only. The handler below also skips base profiles.
         var name=Ui.Field(l["ProfileName"],selectedProfile.Name);name.MaxLength=80;name.IsReadOnly=selectedProfile.Id=="default";
         // Names are stored trimmed. The target is looked up again by id, so a rebuilt page edits
         // the current draft entry.
-        name.TextChanged+=(_,_)=>{var profile=settingsDraft.RecordingProfiles.FirstOrDefault(item=>item.Id==editingRecordingProfileId);if(profile is not null&&!profile.IsBase)profile.Name=name.Text.Trim();};
+        name.TextChanged+=(_,_)=>{var profile=settingsDraft.RecordingProfiles.FirstOrDefault(item=>item.Id==editingRecordingProfileId);if(profile is not null&&profile.Id!=DorriTia.Core.RecordingProfileStore.BuiltInId)profile.Name=name.Text.Trim();};
         panel.Children.Add(name);
         if(selectedProfile.Id=="default")panel.Children.Add(Ui.Text(l["BaseRecordingProfileHint"],12,"738196",false));
         // Counts recording shortcuts and recording methods that point at this profile. Bindings

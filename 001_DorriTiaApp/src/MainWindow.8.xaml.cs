@@ -21,14 +21,14 @@ public sealed partial class MainWindow : Window
         // Start the save without awaiting it, because the save stays pending while the consent
         // dialog is open. Awaiting here would never return, since nothing would close the dialog.
         var saving = SaveSettingsDraftAsync();
-        await WaitUntilAsync(() => aiConsentDialog != null);
+        await WaitForUiAsync(() => aiConsentDialog != null);
         // Hiding the dialog counts as cancel. After the save finishes, the profile must still have
         // automatic categorizing turned off.
         aiConsentDialog!.Hide();
         await saving;
         Check(!settings.AiProfiles.Single(p => p.Id == workId).Options.AutoCategorize, "Cancel enabled automatic AI");
         saving = SaveSettingsDraftAsync();
-        await WaitUntilAsync(() => aiConsentDialog != null);
+        await WaitForUiAsync(() => aiConsentDialog != null);
         // Let the dialog's visual tree settle before searching it. Otherwise its primary button
         // may not be found yet.
         await settleAsync();
@@ -37,7 +37,7 @@ public sealed partial class MainWindow : Window
         Check(settings.AiProfiles.Single(p => p.Id == workId).Options.AutoCategorize, "Consent did not save");
     }
 
-    private async Task VerifyExplicitBaseProfileActionAsync(ScreenshotRecord recordForAction, string workId, AiRequestRecorder handler)
+    private async Task VerifyExplicitBaseProfileActionAsync(ScreenshotRecord recordForAction, string workId, AiProfileFixtureHandler handler)
     {
         await ExecuteCaptureActionAsync(recordForAction, new CaptureAction("Analyze") { AiProfileId = "default" }, hwnd, Clone<AppSettings>(settings), workId);
         // The action names "default" explicitly, so the request has to use the base endpoint and
@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         Check(handler.Endpoint == ((AiOptions)settings).AiEndpoint && handler.Body.Contains("fixture-base") && recordForAction.Category == "fixture-base", "Action inherited capture profile instead of explicit base");
     }
 
-    private async Task VerifyPopupCaptureSnapshotAsync(ScreenshotRecord recordForAction, AiProfile work, string workId, AiRequestRecorder handler, Func<Task> settleAsync)
+    private async Task VerifyPopupCaptureSnapshotAsync(ScreenshotRecord recordForAction, AiProfile work, string workId, AiProfileFixtureHandler handler, Func<Task> settleAsync)
     {
         var snapshot = Clone<AppSettings>(settings);
         // Only the snapshot gets the popup action, so the popup can only run it through the
@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task VerifyVideoActionUsesThumbnailAsync(string output, ScreenshotRecord recordForAction, string copyId, AiRequestRecorder handler)
+    private async Task VerifyVideoActionUsesThumbnailAsync(string output, ScreenshotRecord recordForAction, string copyId, AiProfileFixtureHandler handler)
     {
         var videoPath = Path.Combine(output, "not-uploaded.mp4");
         await MediaTools.RunAsync("ffmpeg", ["-v", "error", "-y", "-f", "lavfi", "-i", "color=blue:size=320x180:rate=10", "-t", "1", "-c:v", "libopenh264", videoPath], default, null);
@@ -98,15 +98,15 @@ public sealed partial class MainWindow : Window
         BuildShell();
         await settleAsync();
         ClickButton(findButton("RemoveAiProfile"));
-        await WaitUntilAsync(() => aiProfileDeleteDialog != null);
+        await WaitForUiAsync(() => aiProfileDeleteDialog != null);
         aiProfileDeleteDialog!.Hide();
-        await WaitUntilAsync(() => aiProfileDeleteDialog == null);
+        await WaitForUiAsync(() => aiProfileDeleteDialog == null);
         Check(settingsDraft!.AiProfiles.Any(p => p.Id == copyId), "Cancel deleted profile");
         ClickButton(findButton("RemoveAiProfile"));
-        await WaitUntilAsync(() => aiProfileDeleteDialog != null);
+        await WaitForUiAsync(() => aiProfileDeleteDialog != null);
         await settleAsync();
         ClickButton(Descendants(aiProfileDeleteDialog!).OfType<Button>().Single(b => b.Name == "PrimaryButton"));
-        await WaitUntilAsync(() => aiProfileDeleteDialog == null);
+        await WaitForUiAsync(() => aiProfileDeleteDialog == null);
         await settleAsync();
         // Deleting the profile resets references to it in the draft. The stored settings keep the
         // profile until the draft is saved.

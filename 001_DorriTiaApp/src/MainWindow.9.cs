@@ -18,15 +18,15 @@ public sealed partial class MainWindow : Window
         foreach (var card in cards) { card.Padding = new Thickness(22); card.VerticalAlignment = VerticalAlignment.Top; }
         switch (settingsTab)
         {
-            case "Storage": CardHeading(cards, 0, "StorageFolder", "folder"); break;
-            case "AiSettings": CardHeading(cards, 0, "AiProfile", "sparkles"); break;
+            case "Storage": SetCardHeading(cards, 0, "StorageFolder", "folder"); break;
+            case "AiSettings": SetCardHeading(cards, 0, "AiProfile", "sparkles"); break;
             case "RecordingSettings":
-                CardHeading(cards, 0, "RecordingProfile", "video"); CardHeading(cards, 1, "SettingsVideoQuality", "video"); CardHeading(cards, 2, "TrackRecordingActivity", "list"); break;
-            case "TaskbarSettings": CardHeading(cards, 0, "SettingsVisibility", "window"); CardHeading(cards, 1, "SettingsWindowBehavior", "settings"); break;
-            case "PopupSettings": CardHeading(cards, 0, "PopupSettings", "window"); break;
-            case "Editors": CardHeading(cards, 0, "Editors", "edit"); break;
-            case "ScrollingSettings": CardHeading(cards, 0, "ScrollingSettings", "list"); break;
-            case "UploadSettings": CardHeading(cards, 0, "UploadSettings", "share"); break;
+                SetCardHeading(cards, 0, "RecordingProfile", "video"); SetCardHeading(cards, 1, "SettingsVideoQuality", "video"); SetCardHeading(cards, 2, "TrackRecordingActivity", "list"); break;
+            case "TaskbarSettings": SetCardHeading(cards, 0, "SettingsVisibility", "window"); SetCardHeading(cards, 1, "SettingsWindowBehavior", "settings"); break;
+            case "PopupSettings": SetCardHeading(cards, 0, "PopupSettings", "window"); break;
+            case "Editors": SetCardHeading(cards, 0, "Editors", "edit"); break;
+            case "ScrollingSettings": SetCardHeading(cards, 0, "ScrollingSettings", "list"); break;
+            case "UploadSettings": SetCardHeading(cards, 0, "UploadSettings", "share"); break;
         }
         if (settingsTab is "AiSettings" or "RecordingSettings")
         {
@@ -53,6 +53,7 @@ public sealed partial class MainWindow : Window
         }
         // The card-pairing layouts apply only when the card count matches exactly; any other count
         // keeps the default stacking.
+        void Pair(FrameworkElement[] first, FrameworkElement[] second) => new SectionColumns { content = content }.question(first, second);
         if (settingsTab == "AiSettings" && cards.Length == 4) Pair([cards[1], cards[2]], [cards[3]]);
         if (settingsTab == "RecordingSettings" && cards.Length == 5) Pair([cards[1], cards[2]], [cards[3], cards[4]]);
         if (settingsTab == "TaskbarSettings" && cards.Length == 2) Pair([cards[0]], [cards[1]]);
@@ -85,6 +86,8 @@ public sealed partial class MainWindow : Window
         settingsCards = new Grid { ColumnSpacing = 20, RowSpacing = 20 };
         settingsCards.ColumnDefinitions.Add(new());
         settingsCards.ColumnDefinitions.Add(new());
+        var sections = new SettingsPage { owner = this, editing = editing, content = content };
+        StackPanel Card(string title, string icon) => sections.card(title, icon);
         var appearance = Card("General", "settings");
         // Math.Max falls back to the first language when the saved code is not in Localizer.Codes,
         // because IndexOf returns -1.
@@ -93,74 +96,63 @@ public sealed partial class MainWindow : Window
         language.SelectionChanged += (_, _) =>
         {
             editing.Language = Localizer.Codes[language.SelectedIndex];
-            // Each change saves and then reloads the settings, so the settings field is replaced
-            // by a freshly loaded object after every edit.
-            Settings.Save(settings); settings = Settings.Load();
+            // Each change saves the draft and then reloads the settings, so the settings field is
+            // replaced by a freshly loaded object after every edit.
+            settingsStore.Save(editing); settings = settingsStore.Load();
             // Changing language rebuilds the whole shell, because every label was read from l when
             // it was created.
-            Ui.Apply(root); BuildShell(); }; var themes = new[] { "Auto", "Light", "Dark" };
+            l.Language = settings.Language; Ui.UseTheme(root); BuildShell(); }; var themes = new[] { "Auto", "Light", "Dark" };
         var theme = new ComboBox { ItemsSource = themes.Select(t => l[t]).ToList(), SelectedIndex = Array.IndexOf(themes, ThemePreference.Normalize(editing.Theme)), HorizontalAlignment = HorizontalAlignment.Stretch };
         appearance.Children.Add(FormRow(l["Theme"], theme));
         appearance.Children.Add(Ui.Text(l["ThemeHint"], 12, "738196"));
         theme.SelectionChanged += (_, _) =>
         {
             editing.Theme = themes[theme.SelectedIndex];
-            Settings.Save(settings); settings = Settings.Load();
+            settingsStore.Save(editing); settings = settingsStore.Load();
             // The theme is applied before the shell is rebuilt, so the new controls pick it up as
             // they are created.
-            Ui.SetTheme(settings.Theme); Ui.Apply(root); BuildShell();
+            Ui.SetTheme(settings.Theme); Ui.UseTheme(root); BuildShell();
         };
         SettingsToggle(appearance, "Startup", editing.StartWithWindows,
-            value => { editing.StartWithWindows = value; SetStartup(value); Settings.Save(settings); settings = Settings.Load(); });
+            value => { editing.StartWithWindows = value; SetStartup(value); settingsStore.Save(editing); settings = settingsStore.Load(); });
         SettingsToggle(appearance, "AllMonitors", editing.AllMonitors,
-            value => { editing.AllMonitors = value; Settings.Save(settings); settings = Settings.Load(); });
+            value => { editing.AllMonitors = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         var delay = new NumberBox { Value = editing.CaptureDelaySeconds, Minimum = 0, Maximum = 10, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
         appearance.Children.Add(FormRow(l["Delay"], delay));
         // NumberBox values are doubles; rounding stores whole seconds, within the 0 to 10 range
         // set above.
-        delay.ValueChanged += (_, _) => { editing.CaptureDelaySeconds = (int)Math.Round(delay.Value); Settings.Save(settings); settings = Settings.Load(); };
+        delay.ValueChanged += (_, _) => { editing.CaptureDelaySeconds = (int)Math.Round(delay.Value); settingsStore.Save(editing); settings = settingsStore.Load(); };
         var privacy = Card("Privacy", "lock");
         SettingsToggle(privacy, "SaveTitle", editing.SaveWindowTitle,
-            value => { editing.SaveWindowTitle = value; Settings.Save(settings); settings = Settings.Load(); });
+            value => { editing.SaveWindowTitle = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         SettingsToggle(privacy, "SaveUrlShort", editing.SaveBrowserUrl,
-            value => { editing.SaveBrowserUrl = value; Settings.Save(settings); settings = Settings.Load(); });
+            value => { editing.SaveBrowserUrl = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         SettingsToggle(privacy, "Cursor", editing.IncludeCursor,
-            value => { editing.IncludeCursor = value; Settings.Save(settings); settings = Settings.Load(); });
+            value => { editing.IncludeCursor = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         SettingsToggle(privacy, "OcrShort", editing.EnableOcr,
-            value => { editing.EnableOcr = value; Settings.Save(settings); settings = Settings.Load(); });
+            value => { editing.EnableOcr = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         privacy.Children.Add(Ui.Text(l["LocalOcrHint"], 12, "738196"));
         privacy.Children.Add(Ui.Text(l["BrowserHint"], 12, "738196"));
         var workflow = Card("AfterCapture", "camera");
         workflow.Children.Add(Ui.Text(l["WorkflowIntro"], 14, "738196"));
         foreach (var (tab, icon) in new[] { ("AfterCapture", "camera"), ("Shortcuts", "keyboard"), ("PopupSettings", "window") })
-            workflow.Children.Add(Ui.Button(l[tab], () => ShowPage("Settings", tab), icon, flat: false));
+            workflow.Children.Add(Ui.Button(l[tab], () => SwitchSettingsTab(tab), icon));
         var sharing = Card("Sharing", "user");
         sharing.Children.Add(FormRow(l["NoAccount"], Ui.Badge(l["Active"], "188253", "E0F5EA")));
         sharing.Children.Add(Ui.Text(l["AccountInfo"], 12, "738196"));
-        sharing.Children.Add(Ui.Button(l["Storage"], () => ShowPage("Settings", "Storage"), "folder", flat: false));
-        sharing.Children.Add(Ui.Button(l["AiSettings"], () => ShowPage("Settings", "AiSettings"), "sparkles", flat: false));
-        sharing.Children.Add(Ui.Button(l["Accounts"], () => ShowPage("Accounts"), "user", flat: false));
+        sharing.Children.Add(Ui.Button(l["Storage"], () => SwitchSettingsTab("Storage"), "folder"));
+        sharing.Children.Add(Ui.Button(l["AiSettings"], () => SwitchSettingsTab("AiSettings"), "sparkles"));
+        sharing.Children.Add(Ui.Button(l["Accounts"], () => Navigate("Accounts"), "user"));
         var diagnostics = Card("Diagnostics", "folder");
         diagnostics.Children.Add(Ui.Text(l["CrashLogsHint"], 13, "738196"));
         var folder = Ui.Text(Program.Diagnostics.Folder, 12, "738196");
         folder.IsTextSelectionEnabled = true;
         diagnostics.Children.Add(folder);
-        diagnostics.Children.Add(Ui.Button(l["OpenLogFolder"], () =>
-        {
-            Options.TryOpenPath(Program.Diagnostics.Folder);
-        }, "folder", flat: false));
+        diagnostics.Children.Add(Ui.Button(l["OpenLogFolder"], () => Run(sections.openDiagnosticsFolder), "folder"));
         content.Children.Add(settingsCards);
-        // Starts as null so the first SizeChanged always triggers a reflow, whichever width the
-        // page opens at.
-        bool? previousSingle = null;
-        content.SizeChanged += (_, _) =>
-        {
-            // Reflow only happens when the layout crosses the 900 pixel threshold, so ordinary
-            // resizes don't rebuild the card arrangement. The 64 subtracted matches the 32 pixel
-            // left and right padding set on content.
-            var single = content.ActualWidth < 900;
-            if (previousSingle != single) { previousSingle = single; ReflowGeneralSettings(content.ActualWidth - 64); }
-        };
+        // The sections reflow between one and two columns only when the width crosses the
+        // threshold, so ordinary resizes don't rebuild the card arrangement.
+        content.SizeChanged += sections.layout;
         FinishSettingsPage(shell, content);
     }
     void BuildStorageSettings(StackPanel content)
@@ -169,18 +161,18 @@ public sealed partial class MainWindow : Window
         var card = Ui.Stack(16);
         var storage = Ui.Field(l["StorageFolder"], editing.StorageFolder);
         card.Children.Add(storage);
-        var actions = Ui.Stack(8, horizontal: true);
-        actions.Children.Add(Ui.Button(l["Browse"], () => ChooseFolder(storage), "folder", flat: false));
+        var actions = Ui.Stack(8, Orientation.Horizontal);
+        actions.Children.Add(Ui.Button(l["Browse"], () => ChooseFolder(storage), "folder"));
         // The folder is created first so that opening a storage path that does not exist yet still
         // works.
-        actions.Children.Add(Ui.Button(l["OpenFolder"], () => Run(() => { Directory.CreateDirectory(storage.Text); OpenFile(storage.Text); return Task.CompletedTask; }), "external", flat: false));
+        actions.Children.Add(Ui.Button(l["OpenFolder"], () => Run(() => { Directory.CreateDirectory(storage.Text); OpenFile(storage.Text); return Task.CompletedTask; }), "external"));
         card.Children.Add(actions);
         card.Children.Add(Ui.Text(l["StorageInfo"], 12, "738196"));
         var export = Ui.Field(l["ExportFolder"], editing.ExportFolder);
         export.PlaceholderText = l["ChooseFolder"];
         card.Children.Add(Ui.Divider());
         card.Children.Add(export);
-        var browseExport = Ui.Button(l["Browse"], () => ChooseFolder(export), "folder", flat: false);
+        var browseExport = Ui.Button(l["Browse"], () => ChooseFolder(export), "folder");
         browseExport.HorizontalAlignment = HorizontalAlignment.Left;
         card.Children.Add(browseExport);
         content.Children.Add(Ui.Card(card));
@@ -239,7 +231,9 @@ public sealed partial class MainWindow : Window
 
     async void ChooseFolder(TextBox field)
     {
-        var picker = WindowsFolderPicker();
+        var picker = new Windows.Storage.Pickers.FolderPicker();
+        picker.FileTypeFilter.Add("*");
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, hwnd);
         var folder = await picker.PickSingleFolderAsync();
         if (folder is not null) field.Text = folder.Path;
     }
@@ -265,7 +259,7 @@ public sealed partial class MainWindow : Window
         root.RowDefinitions.Add(new() { Height = new GridLength(1, GridUnitType.Star) });
         root.RowDefinitions.Add(new() { Height = GridLength.Auto });
         root.RowDefinitions.Add(new() { Height = new GridLength(30) });
-        var topBrand = Ui.Stack(12, horizontal: true);
+        var topBrand = Ui.Stack(12, Orientation.Horizontal);
         // The 140 pixel right margin keeps the brand clear of the caption buttons drawn over the
         // extended title bar.
         topBrand.Margin = new(20, 0, 140, 0);
@@ -294,7 +288,7 @@ public sealed partial class MainWindow : Window
         var status = new Grid { Padding = new(20, 0, 20, 0), BorderBrush = Ui.Brush("E2E8F0"), BorderThickness = new(0, 1, 0, 0) };
         status.ColumnDefinitions.Add(new()); status.ColumnDefinitions.Add(new());
         count = Ui.Text("", 11, "738196");
-        var savedStatus = Ui.Stack(7, horizontal: true);
+        var savedStatus = Ui.Stack(7, Orientation.Horizontal);
         savedStatus.HorizontalAlignment = HorizontalAlignment.Right;
         savedStatus.Children.Add(Ui.Icon("check", 13, "248647"));
         footer = Ui.SingleLine(l["Saved"], 11, "738196");

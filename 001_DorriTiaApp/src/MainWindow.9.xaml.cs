@@ -91,9 +91,9 @@ public sealed partial class MainWindow : Window
       await Task.Delay(500);
       editor.DiagnosticEdit(new(){Tool="Rectangle",Filled=true,Color="#FF0000",Points=[new(20,20),new(180,130)]});
       // Selects the rectangle layer, so the style inspector acts on it.
-      AllControls(editor).OfType<ListBox>().Single().SelectedIndex=0;
-      AllControls(editor).OfType<NumericUpDown>().Single(c=>c.Name=="Opacity").Value=25;
-      AllControls(editor).OfType<Button>().Single(b=>b.Text==l["ApplyStyle"]).PerformClick();
+      WinFormsControls(editor).OfType<ListBox>().Single().SelectedIndex=0;
+      WinFormsControls(editor).OfType<NumericUpDown>().Single(c=>c.Name=="Opacity").Value=25;
+      WinFormsControls(editor).OfType<Button>().Single(b=>b.Text==l["ApplyStyle"]).PerformClick();
       using(Bitmap styled=editor.DiagnosticImage())
       {
         Color c=styled.GetPixel(GalleryPageSize,GalleryPageSize);
@@ -101,15 +101,15 @@ public sealed partial class MainWindow : Window
         // inspector value reached the layer.
         Assert(c.G is >=190 and <=193,"Style inspector did not apply opacity");
       }
-      AllControls(editor).OfType<Button>().Single(b=>b.Text==l["DuplicateLayer"]).PerformClick();
-      Assert(AllControls(editor).OfType<ListBox>().Single().Items.Count==2,"Duplicate missing");
-      ToolStrip toolbar=AllControls(editor).OfType<ToolStrip>().First(t=>t is not StatusStrip);
+      WinFormsControls(editor).OfType<Button>().Single(b=>b.Text==l["DuplicateLayer"]).PerformClick();
+      Assert(WinFormsControls(editor).OfType<ListBox>().Single().Items.Count==2,"Duplicate missing");
+      ToolStrip toolbar=WinFormsControls(editor).OfType<ToolStrip>().First(t=>t is not StatusStrip);
       toolbar.Items.OfType<ToolStripButton>().Single(b=>b.Text==l["Undo"]).PerformClick();
-      Assert(AllControls(editor).OfType<ListBox>().Single().Items.Count==1,"Undo failed");
+      Assert(WinFormsControls(editor).OfType<ListBox>().Single().Items.Count==1,"Undo failed");
       editor.DiagnosticEdit(new(){Tool="Text",Text="Editor",Bold=true,Size=48,Points=[new(30,200)]});
       // Index 1 is the text layer added just above, after undo left only the rectangle.
-      AllControls(editor).OfType<ListBox>().Single().SelectedIndex=1;AllControls(editor).OfType<ComboBox>().Single(c=>c.Name=="FontFamily").SelectedItem="Consolas";
-      AllControls(editor).OfType<Button>().Single(b=>b.Text==l["ApplyStyle"]).PerformClick();
+      WinFormsControls(editor).OfType<ListBox>().Single().SelectedIndex=1;WinFormsControls(editor).OfType<ComboBox>().Single(c=>c.Name=="FontFamily").SelectedItem="Consolas";
+      WinFormsControls(editor).OfType<Button>().Single(b=>b.Text==l["ApplyStyle"]).PerformClick();
       await Screenshot(editor.Handle,"image-editor");
       toolbar.Items.OfType<ToolStripButton>().Single(b=>b.Text==l["SaveCopy"]).PerformClick();
       // WaitAsync throws after 10 s if the save callback never runs, so the check cannot hang.

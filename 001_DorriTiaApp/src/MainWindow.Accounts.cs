@@ -333,13 +333,14 @@ public sealed partial class MainWindow
         if (accountIndex.Accounts.Count > 1)
         {
             // Each entry's value is the account id, and the picker starts on the active id.
-            var switcher = new ComboBox { Header = l["AccountActiveProfile"], ItemsSource = accountIndex.Accounts.Select(account => new AccountChoice(AccountName(account), AccountKind(account), account.Id == accountIndex.ActiveId ? l["Active"] : l["Local"], account.Id)).ToList(), DisplayMemberPath = nameof(AccountChoice.Label), SelectedValuePath = nameof(AccountChoice.Id), SelectedValue = accountIndex.ActiveId, HorizontalAlignment = HorizontalAlignment.Stretch };
+            var switcher = new ComboBox { Header = l["AccountActiveProfile"], ItemsSource = accountIndex.Accounts.Select(account => new AccountChoice(account.Id, AccountName(account) + " · " + AccountKind(account))).ToList(), DisplayMemberPath = nameof(AccountChoice.Label), SelectedValuePath = nameof(AccountChoice.Id), SelectedValue = accountIndex.ActiveId, HorizontalAlignment = HorizontalAlignment.Stretch };
             devices.Children.Add(switcher);
             // Ignores selection of the already-active id, so setting the initial value or snapping
-            // back after a refused switch does not start a switch.
-            switcher.SelectionChanged += async (_, _) => { if (switcher.SelectedValue is string id && id != accountIndex.ActiveId) await SwitchAccountAsync(id, accountIndex.ActiveId); };
+            // back after a refused switch does not start a switch. The picker is put back to the
+            // active profile after a refused or cancelled switch.
+            switcher.SelectionChanged += (_, _) => { if (switcher.SelectedValue is string id && id != accountIndex.ActiveId) Run(async () => { try { await SwitchAccountAsync(id); } finally { switcher.SelectedValue = accountIndex.ActiveId; } }); };
         }
-        var add = Ui.Button(l[business ? "AddBusinessProfile" : "AddPersonalProfile"], () => ShowAccountNameDialog(), "plus");
+        var add = Ui.Button(l[business ? "AddBusinessProfile" : "AddPersonalProfile"], () => Run(() => CreateAccountDialogAsync(accountTab)), "plus");
         add.HorizontalAlignment = HorizontalAlignment.Left; add.Tag = "account-add"; devices.Children.Add(add);
         foreach (var account in accountIndex.Accounts)
         {
@@ -350,23 +351,22 @@ public sealed partial class MainWindow
             var text = Ui.Stack(4);
             text.Children.Add(Ui.SingleLine(AccountName(account), 17, "172033", true));
             text.Children.Add(Ui.Text($"{AccountKind(account)} · {l["Local"]}", 12, "738196"));
-            Ui.Place(details, text);
+            Ui.Place(details, text, 0);
             if (account.Id == accountIndex.ActiveId) Ui.Place(details, Ui.Badge(l["Active"], "188253", "E0F5EA"), 0, 1);
             row.Children.Add(details);
             WrapPanel actions = new() { Gap = 8 };
-            // Passes the id that is active at click time as the account being left, so the old
-            // account can be restored or saved to.
-            var switchButton = Ui.Button(l["SwitchAccount"], async () => await SwitchAccountAsync(account.Id, accountIndex.ActiveId), "user");
+            // A refused switch (work still running, invalid settings) is reported as a notice.
+            var switchButton = Ui.Button(l["SwitchAccount"], () => Run(() => SwitchAccountAsync(account.Id)), "user");
             // The active profile's own switch button is disabled.
             switchButton.IsEnabled = account.Id != accountIndex.ActiveId; switchButton.Tag = "account-switch:" + account.Id;
             actions.Children.Add(switchButton);
             // Clears any previous dialog reference before the copy dialog opens.
-            var copy = Ui.Button(l["CopyAccountSettings"], () => { accountDialog = null; ShowAccountCopyDialog(account.Id); }, "copy");
+            var copy = Ui.Button(l["CopyAccountSettings"], () => { accountDialog = null; Run(() => CopyAccountDialogAsync(account)); }, "copy");
             // Copying needs a second profile, so the button is disabled while only one exists.
             copy.IsEnabled = accountIndex.Accounts.Count > 1; copy.Tag = "account-copy:" + account.Id; actions.Children.Add(copy);
             // The built-in "local" profile has no rename action, because its shown name always
             // comes from the translation.
-            if (account.Id != "local") { var rename = Ui.Button(l["RenameAccount"], () => ShowAccountNameDialog(account), "edit"); rename.Tag = "account-rename:" + account.Id; actions.Children.Add(rename); }
+            if (account.Id != "local") { var rename = Ui.Button(l["RenameAccount"], () => Run(() => RenameAccountDialogAsync(account)), "edit"); rename.Tag = "account-rename:" + account.Id; actions.Children.Add(rename); }
             row.Children.Add(actions);
             devices.Children.Add(Ui.Card(row, new Thickness(18)));
         }
@@ -391,19 +391,19 @@ public sealed partial class MainWindow
         copy.Children.Add(Ui.Text(l[business ? "AccountBusinessTitle" : "AccountPersonalTitle"], 30, "172033", true));
         copy.Children.Add(Ui.Text(l[business ? "AccountBusinessIntro" : "AccountPersonalIntro"], 15, "738196"));
         WrapPanel action = new() { Gap = 10 };
-        // Switches to the login page and clears dialog state before the shell is rebuilt.
-        var create = Ui.Button(l["AccountCreateFree"], () => { accountPage = "login"; accountDialog = null; createCaptureMethodPublished = false; BuildShell(); }, "plus", true);
+        // Opens the registration form after clearing dialog state.
+        var create = Ui.Button(l["AccountCreateFree"], () => { accountDialog = null; Run(CloudRegisterAsync); }, "plus", true);
         create.Height = 46;
         action.Children.Add(create);
-        var login = Ui.Button(l["CloudLogin"], CloudFlowButton, "user");
+        var login = Ui.Button(l["CloudLogin"], () => Run(CloudLoginAsync), "user");
         login.Height = 46;
         action.Children.Add(login);
         copy.Children.Add(action);
         copy.Children.Add(Ui.Text(l["AccountCloudOptional"], 12, "738196"));
         HyperlinkButton forgot = new() { Content = l["CloudForgot"], Foreground = Ui.Foreground("278DBC"), Padding = new Thickness(0, 4, 0, 4), HorizontalAlignment = HorizontalAlignment.Left };
-        // Returns early if another cloud operation is running. EndCloudOperation runs only after a
-        // successful begin, and errors become a notice instead of escaping the async handler.
-        forgot.Click += async (_, _) => { if (!BeginCloudOperation(false)) return; try { Cloud.LoginHint(); await Task.Delay(300); Cloud.OpenLogin(ForgotPasswordUrl(Cloud.Account?.AuthMethod == "email")); } catch (Exception error) { ShowNotice(false, error.Message, true); } finally { EndCloudOperation(); } };
+        // Refused while another cloud operation runs; errors become a notice instead of escaping
+        // the handler.
+        forgot.Click += (_, _) => Run(CloudForgotAsync);
         copy.Children.Add(forgot);
         Ui.Place(grid, copy, 0, 0);
         Microsoft.UI.Xaml.FrameworkElement icon = Ui.Icon(business ? "share" : "refresh", 32, "278DBC");

@@ -122,7 +122,7 @@ async Task CheckBrowserUrlsAsync(string output)
             {
                 for (var i = 0; i < 60; i++)
                 {
-                    target = Native.Windows(0).FirstOrDefault(window => Native.Title(window.Window).Contains(title, StringComparison.OrdinalIgnoreCase)).Window;
+                    target = Native.Windows(0).FirstOrDefault(window => Native.Title(window.Hwnd).Contains(title, StringComparison.OrdinalIgnoreCase)).Hwnd;
                     if (target != 0) break;
                     await Task.Delay(250);
                 }
@@ -147,7 +147,7 @@ async Task CheckBrowserUrlsAsync(string output)
                 if (found != url)
                 {
                     var trace = new ConcurrentQueue<string>();
-                    try { await Task.Run(() => BrowserStorage.WriteUrlTrace(target, Native.Title(target), app, trace)).WaitAsync(TimeSpan.FromSeconds(5)); } catch (Exception exception) { trace.Enqueue(exception.Message); }
+                    try { await Task.Run(() => BrowserUrlReader.Diagnose(target, Native.Title(target), app, trace)).WaitAsync(TimeSpan.FromSeconds(5)); } catch (Exception exception) { trace.Enqueue(exception.Message); }
                     File.WriteAllLines(Path.Combine(output, "url-test-" + app + "-trace.txt"), trace);
                     var screenshot = Path.Combine(output, "url-test-" + app + "-failed.png");
                     // An empty file is written first so the screenshot path exists even if the
@@ -187,7 +187,7 @@ async Task CheckBrowserUrlsAsync(string output)
                 // The largest part over 100x80 pixels is taken so the capture targets a content
                 // area rather than a small toolbar element; the 5 second limit bounds a slow
                 // accessibility tree walk.
-                var selectedPart = (await Task.Run(() => BrowserParts.Descendants(root)).WaitAsync(TimeSpan.FromSeconds(5))).Where(part => part.Bounds.Width > 100 && part.Bounds.Height > 80).OrderByDescending(part => part.Bounds.Width * part.Bounds.Height).FirstOrDefault();
+                var selectedPart = (await Task.Run(() => WindowSelector.ReadParts(root)).WaitAsync(TimeSpan.FromSeconds(5))).Where(part => part.Bounds.Width > 100 && part.Bounds.Height > 80).OrderByDescending(part => part.Bounds.Width * part.Bounds.Height).FirstOrDefault();
                 if (selectedPart == null) throw new Exception(app + ": no selectable browser part");
                 var part = await CaptureService.CaptureAsync("window", hwnd, captureSettings, "", null, selectedPart);
                 try
@@ -210,7 +210,7 @@ async Task CheckBrowserUrlsAsync(string output)
                     var secondWindow = nint.Zero;
                     for (var i = 0; i < 40; i++)
                     {
-                        secondWindow = Native.Windows(0).FirstOrDefault(window => window.Window != target && Native.Title(window.Window).Contains(title, StringComparison.OrdinalIgnoreCase)).Window;
+                        secondWindow = Native.Windows(0).FirstOrDefault(window => window.Hwnd != target && Native.Title(window.Hwnd).Contains(title, StringComparison.OrdinalIgnoreCase)).Hwnd;
                         if (secondWindow != 0) break;
                         await Task.Delay(250);
                     }
@@ -289,7 +289,7 @@ internal async void RunButtonDiagnostics()
         await Task.Delay(900);
         // Single throws if the capture button is missing or duplicated, which ends the run with a
         // recorded failure.
-        var capture = RecursiveChildren(root).OfType<Button>().Single(button => AutomationProperties.GetName(button) == Tr("Capture screenshot"));
+        var capture = VisualDescendants(root).OfType<Button>().Single(button => AutomationProperties.GetName(button) == Tr("Capture screenshot"));
         foreach (var state in new[] { "Normal", "PointerOver", "Pressed", "Disabled" })
             await Capture("Screenshot toolbar: " + state, async () =>
             {
@@ -357,8 +357,8 @@ internal async void RunButtonDiagnostics()
         foreach (var sample in samples)
             await Capture(sample.Name + ": " + sample.State, async () =>
             {
-                await ShowState(sample.Button, sample.State);
-                HoverLabels(sample.Button);
+                await MoveToStateAsync(sample.Button, sample.State);
+                AssertStateChromeContrast(sample.Button);
             });
         await SavePanel(hwnd, "button-states");
         foreach (var theme in new[] { "Light", "Dark" })
@@ -368,11 +368,11 @@ internal async void RunButtonDiagnostics()
             foreach (var sample in samples.Where(sample => AutomationProperties.GetName(sample.Button) == "Opslaan"))
                 await Capture("White primary label " + theme + ": " + sample.State, async () =>
                 {
-                    await ShowState(sample.Button, sample.State);
-                    HoverLabels(sample.Button);
+                    await MoveToStateAsync(sample.Button, sample.State);
+                    AssertStateChromeContrast(sample.Button);
                     // Every text element inside a primary button must have a solid white
                     // foreground in every state and theme.
-                    if (RecursiveChildren((DependencyObject)sample.Button.Content).OfType<TextBlock>().Any(label => (label.Foreground as SolidColorBrush)?.Color != Microsoft.UI.Colors.White))
+                    if (VisualDescendants((DependencyObject)sample.Button.Content).OfType<TextBlock>().Any(label => (label.Foreground as SolidColorBrush)?.Color != Microsoft.UI.Colors.White))
                         throw new Exception("Primary label must stay white");
                 });
             foreach (var state in states)
@@ -432,10 +432,10 @@ internal async void RunButtonDiagnostics()
                             Native.ReleaseMouseCapture();
                             // The pointer is placed 40 pixels from the popup's left and 36 from
                             // its bottom, where its action buttons are expected.
-                            Native.SetCursorPos(popup.Bounds.X + 40, popup.Bounds.Y + popup.Bounds.Height - 36);
+                            Native.SetCursorPos(Native.Bounds(popup.Handle).X + 40, Native.Bounds(popup.Handle).Y + Native.Bounds(popup.Handle).Height - 36);
                             break;
                         case "Pressed":
-                            Native.SetCursorPos(popup.Bounds.X + 40, popup.Bounds.Y + popup.Bounds.Height - 36);
+                            Native.SetCursorPos(Native.Bounds(popup.Handle).X + 40, Native.Bounds(popup.Handle).Y + Native.Bounds(popup.Handle).Height - 36);
                             // 0x0002 and 0x0004 are the left button down and up mouse event flags;
                             // the button is released after the capture so the popup is not left
                             // pressed.

@@ -54,7 +54,8 @@ public sealed partial class MainWindow
             var before = library.Query(new("", false, false, "", null, null, "", "", 0, null, 0)).Count();
             var inputDevices = AudioDevices.Capture();
             var outputDevices = AudioDevices.Loopback();
-            await Check("Repeated Core Audio enumeration remains stable and returns unique endpoint IDs", () =>
+            var suite = new RecordingTestSuite { results = results, window = this, output = output };
+            await Test(results, "Repeated Core Audio enumeration remains stable and returns unique endpoint IDs", () =>
             {
                 // Enumerates 100 times to catch unstable results; each pass needs non-blank names
                 // and no duplicate device IDs.
@@ -63,30 +64,30 @@ public sealed partial class MainWindow
                         Ensure(devices.All(d => !String.IsNullOrWhiteSpace(d.DeviceName) && !String.IsNullOrWhiteSpace(d.FriendlyName)) && devices.Select(d => d.DeviceName).Distinct().Count() == devices.Length, "Invalid audio endpoint metadata");
                 return Task.CompletedTask;
             });
-            await Check("Video page opens test dialog and all four audio modes enable the correct devices", RunRecordingTestUiAsync);
-            await Check("Live meters follow audio modes, selected devices and close without files", ValidateLiveMetersAsync);
+            await Test(results, "Video page opens test dialog and all four audio modes enable the correct devices", suite.TestAudioModesAsync);
+            await Test(results, "Live meters follow audio modes, selected devices and close without files", () => RecordingTestMeters(inputDevices, outputDevices, before));
             // Without an output device, no tone can be measured, so the check is recorded as
             // passed with a note rather than failed.
             if (outputDevices.Length == 0)
                 results.Add(new { name = "Live system percentage rises with a real tone and falls after silence", ok = true, result = "No output device available; no system signal could be tested" });
             else
-                await Check("Live system percentage rises with a real tone and falls after silence", ValidateSystemLiveMeterAsync);
-            await Check("Audio device refresh preserves unavailable selections without silent fallback", ValidateLiveMeterDeviceRefreshAsync);
-            await Check("Saving test audio updates only selected profile and survives reload", ValidateSettingsSaveAsync);
+                await Test(results, "Live system percentage rises with a real tone and falls after silence", suite.TestLiveLevelsAsync);
+            await Test(results, "Audio device refresh preserves unavailable selections without silent fallback", suite.TestMissingMicrophoneAsync);
+            await Test(results, "Saving test audio updates only selected profile and survives reload", RecordingTestProfiles);
             foreach (var mode in Enum.GetValues<RecordingAudioMode>())
             {
                 // A mode is skipped as passed when it needs a device class that has no endpoints,
                 // so machines without a microphone or speakers still finish the run.
-                if ((mode is RecordingAudioMode.Microphone or RecordingAudioMode.SystemAndMicrophone) && inputDevices.Length == 0)
+                if ((mode is RecordingAudioMode.Microphone or RecordingAudioMode.Both) && inputDevices.Length == 0)
                     results.Add(new { name = "Real recording: " + mode, ok = true, result = "No microphone available" });
-                else if ((mode is RecordingAudioMode.System or RecordingAudioMode.SystemAndMicrophone) && outputDevices.Length == 0)
+                else if ((mode is RecordingAudioMode.System or RecordingAudioMode.Both) && outputDevices.Length == 0)
                     results.Add(new { name = "Real recording: " + mode, ok = true, result = "No output device available" });
                 else
-                    await Check("Real test capture and playback: " + mode, () => RecordRealScreenAsync(mode));
+                    await Test(results, "Real test capture and playback: " + mode, () => RecordingTestRecording(mode, inputDevices, before, output));
             }
-            await Check("Closing an active test cancels and removes its recording", ValidateDialogCancelAsync);
-            await Check("Profile settings test applies to draft and waits for normal Save", ValidateSettingsDraftAsync);
-            await Check("Dark compact translated dialog remains usable", ValidateDarkCompactAsync);
+            await Test(results, "Closing an active test cancels and removes its recording", RecordingTestStop);
+            await Test(results, "Profile settings test applies to draft and waits for normal Save", RecordingTest);
+            await Test(results, "Dark compact translated dialog remains usable", RecordingTestGeometry);
         }
         catch (Exception e) { App.Log(e); results.Add(new { name = "Recording test setup", ok = false, result = e.ToString() }); }
         finally
@@ -115,61 +116,16 @@ public sealed partial class MainWindow
             {
                 dialog.CancelTest();
                 dialog.Hide();
-                // ShowRecordingTestAsync clears the field in its finally block; this loop polls
+                // TestRecordingAsync clears the field in its finally block; this loop polls
                 // every 50 ms until that happens, so Close never runs while the dialog is still
-                // being torn down.
-                await dialog.Running;
+                // being torn down. Running stays null when no test was started.
+                await (dialog.Running ?? Task.CompletedTask);
                 while (ReferenceEquals(recordingTestDialog, dialog)) await Task.Delay(50);
             }
             Close();
         }
         catch (Exception exception) { App.Log(exception); }
         finally { closingRecordingTest = false; }
-    }
-
-    /// <summary>
-    /// Opens the test dialog once. A second call only brings the open dialog to the front. With a
-    /// draft, the dialog works on unsaved settings-page values and saves back into the draft;
-    /// without one, it applies straight to the saved settings.
-    /// </summary>
-    private async Task ShowRecordingTestAsync(RecordingSettings? draft = null)
-    {
-        if (recordingTestDialog is not null) { recordingTestDialog.BringToFront(); return; }
-        // Saves first so the dialog starts from the persisted state.
-        await settingsStore.SaveAsync(settings).ConfigureAwait(true);
-        // Works on a clone, so changes made in the dialog do not touch settings until Applied or
-        // Saved.
-        var effective = Clone(settings).Recording;
-        if (draft is not null) CopyAudio(draft, effective);
-        var model = new RecordingTestModel(l, effective.SystemAudio, effective.Microphone, effective.MicrophoneDevice, effective.OutputDevice) { Theme = settings.Theme == "Dark" ? ElementTheme.Dark : ElementTheme.Light };
-        var stopMeters = () => model.StopLiveMeterAsync();
-        recordingTestDialog = new RecordingTestDialog(model, library.Directory, Root, () => recording, async () =>
-        {
-            // The close callback cancels an active recording, or otherwise stops only the live
-            // meters. A failed cancel is logged and does not stop the close.
-            if (recording is not null) { try { await recording.Cancel().ConfigureAwait(true); } catch (Exception e) { App.Log(e); } } else { await stopMeters().ConfigureAwait(true); }
-            await Task.Yield();
-        })
-        { XamlRoot = Content!.XamlRoot, RequestedTheme = model.Theme };
-        if (draft is null)
-        {
-            // Only the four audio fields are copied onto a clone before saving; other recording
-            // settings keep their saved values.
-            recordingTestDialog.Applied += (_, _) => Run(async () =>
-            {
-                var editable = Clone(settings);
-                editable.Recording.SystemAudio = model.System;
-                editable.Recording.Microphone = model.Microphone;
-                editable.Recording.MicrophoneDevice = model.MicrophoneDevice;
-                editable.Recording.OutputDevice = model.OutputDevice;
-                await SaveInMemoryAsync(editable).ConfigureAwait(true); BuildShell();
-            });
-        }
-        else recordingTestDialog.Saved += (_, _) => Run(async () => { CopyAudio(model.Settings(), draft); await SaveSettingsDraftAsync().ConfigureAwait(true); BuildShell(); });
-        // The finally block runs however the dialog closes: it cancels the test, waits for it to
-        // stop, stops the meters, then clears the field that CloseAfterRecordingTestAsync polls.
-        try { await recordingTestDialog.ShowAsync().ConfigureAwait(true); }
-        finally { recordingTestDialog.CancelTest(); await recordingTestDialog.Running; await stopMeters().ConfigureAwait(true); recordingTestDialog = null; }
     }
 
     /// <summary>

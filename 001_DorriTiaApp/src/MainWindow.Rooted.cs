@@ -59,6 +59,7 @@ public sealed partial class MainWindow
         bool dark = Environment.GetCommandLineArgs().Contains("--dark");
         string output = Path.Combine(AppContext.BaseDirectory, "diagnostics", dark ? "layout-dark" : "layout");
         List<object> results = [];
+        LayoutShots shots = new() { owner = this, output = output, results = results };
         try
         {
             // Guard so the fixture setup below, which deletes every root folder and saves sample
@@ -84,7 +85,7 @@ public sealed partial class MainWindow
                 // filter check relies on.
                 library.Save(new ScreenshotRecord { Id = "layout-" + i, FilePath = path, Title = names[i], Category = categories[i], FolderId = folder, Tags = "dashboard, design", WindowTitle = names[i] + " – Microsoft Edge", AppName = i == 3 ? "Visual Studio Code" : "Microsoft Edge", Url = "https://example.com/dashboard", Width = 1200, Height = 800, CreatedAt = DateTimeOffset.Now.AddMinutes(-i * 65), AiProcessed = i == 0, Description = "A dashboard with charts and metrics." });
             }
-            await Capture("library-wide", 1586, 992, "Library", "nl");
+            await shots.CaptureLayoutAsync("library-wide", 1586, 992, "Library", "nl");
             // Reaches into the details panel by child index. Child 0 is the header grid with the
             // close button at index 1, and child 1 is the scroll viewer. Changing the details
             // layout breaks these casts.
@@ -99,10 +100,10 @@ public sealed partial class MainWindow
             // Closing the details must collapse the host and also set the third body column to
             // zero width.
             if (detailsHost.Visibility != Visibility.Collapsed || body.ColumnDefinitions[2].Width.Value != 0) throw new Exception("Unselected library kept its details panel");
-            await Capture("library-unselected");
+            await shots.CaptureAsync("library-unselected");
             listMode = true; RefreshGallery(true); await System.Threading.Tasks.Task.Delay(500); root.UpdateLayout(); if (Math.Abs(((ItemsWrapGrid)gallery.ItemsPanelRoot).ItemWidth - gallery.ActualWidth) > 1) throw new Exception("List view did not switch to full-width rows");
             // An empty file is written first, and then the capture writes the image to that path.
-            string listPath = Path.Combine(output, "library-list.png"); File.WriteAllBytes(listPath, []); await WindowCapture.SaveAsync(hwnd, listPath);
+            string listPath = Path.Combine(output, "library-list.png"); File.WriteAllBytes(listPath, []); await WindowCapture.SaveAsync(hwnd, listPath, false);
             results.Add(new { name = "Grid to list switch", ok = true }); listMode = false; RefreshGallery(true);
             // Each delay gives the debounced search and filters time to refresh galleryCards
             // before the count is read.
@@ -114,16 +115,16 @@ public sealed partial class MainWindow
             // Sort index 2 is expected to be title order. "API documentatie" sorts first among the
             // fixture titles.
             if ((galleryCards[0].Item1.Tag as ScreenshotRecord)?.Title != "API documentatie") throw new Exception("Title sort did not update visible order"); results.Add(new { name = "Title sorting updates gallery", ok = true }); sortFilter.SelectedIndex = 0;
-            await Capture("settings-wide", 1586, 992, "Settings");
-            await Capture("library-compact", 1100, 850); await Capture("settings-compact", 1100, 850, "Settings"); await Capture("settings-german", 1460, 960, "Settings", "de"); await Capture("settings-french", 1460, 960, "Settings", "fr");
+            await shots.CaptureLayoutAsync("settings-wide", 1586, 992, "Settings");
+            await shots.CaptureLayoutAsync("library-compact", 1100, 850, "Library"); await shots.CaptureLayoutAsync("settings-compact", 1100, 850, "Settings"); await shots.CaptureLayoutAsync("settings-german", 1460, 960, "Settings", "de"); await shots.CaptureLayoutAsync("settings-french", 1460, 960, "Settings", "fr");
             // The language is reset to Dutch after the German and French captures, and the draft
             // is re-cloned so settings edits start from the saved values.
-            l.Language = "nl"; settings.Language = "nl"; settingsDraft = Clone(settings); BuildNav(); foreach (var tab in new[] { "Storage", "AiSettings", "Shortcuts", "AfterCapture", "PopupSettings", "UploadSettings" }) { settingsTab = tab; BuildSettings(); await Capture("settings-" + tab); }
+            l.Language = "nl"; settings.Language = "nl"; settingsDraft = Clone(settings); BuildNav(); foreach (var tab in new[] { "Storage", "AiSettings", "Shortcuts", "AfterCapture", "PopupSettings", "UploadSettings" }) { settingsTab = tab; BuildSettings(); await shots.CaptureAsync("settings-" + tab); }
             // The shortcut sits at a negative X and has empty Keys, so the editor is rendered with
             // an off-screen region and no key binding.
             settingsDraft.Shortcuts.Add(new ShortcutBinding { Keys = "", Name = "Vast gebied", Target = "fixedRegion", UseDefaultActions = false, Area = new PixelArea { X = -400, Y = GalleryPageSize, Width = 300, Height = 200 }, Actions = [new CaptureAction("Copy"), new CaptureAction("Save")] });
-            settingsTab = "Shortcuts"; BuildSettings(); await Capture("settings-shortcut-editor");
-            page = "Folders"; currentFolderId = null; selected = null; BuildNav(); ShowPage(page); if (detailsHost.Visibility != Visibility.Collapsed || captureButtons.Count != 3 || folderRows == null) throw new Exception("Folder page did not retain capture toolbar"); await Capture("folders"); currentFolderId = library.Folders().First(f => f.Name == "Werk").Id; BuildLibrary(); await Capture("folder-content");
+            settingsTab = "Shortcuts"; BuildSettings(); await shots.CaptureAsync("settings-shortcut-editor");
+            page = "Folders"; currentFolderId = null; selected = null; BuildNav(); ShowPage(page); if (detailsHost.Visibility != Visibility.Collapsed || captureButtons.Count != 3 || folderRows == null) throw new Exception("Folder page did not retain capture toolbar"); await shots.CaptureAsync("folders"); currentFolderId = library.Folders().First(f => f.Name == "Werk").Id; BuildLibrary(); await shots.CaptureAsync("folder-content");
             if (galleryCards.Count != 2) throw new Exception("Folder view contains the wrong screenshots");
             // Builds a three-level chain under "Werk", with a long name for the deepest level and
             // a sibling "Documentatie", to exercise nesting and breadcrumbs.
@@ -131,7 +132,7 @@ public sealed partial class MainWindow
             // One "Werk" screenshot is moved into the deepest folder. It is moved back before the
             // nested creation check.
             var nested = library.Query(new LibraryFilter { FolderId = parent! }).First(); nested.FolderId = deepId; library.Save(nested);
-            OpenFolder(null); await Capture("folders-hierarchy");
+            OpenFolder(null); await shots.CaptureAsync("folders-hierarchy");
             // The extra row beyond the root folders belongs to the shown folder page, so the count
             // must not include any nested folders.
             if (folderRows.Children.Count != library.Folders().Count(f => f.ParentId == "") + 1) throw new Exception("Root includes nested folders");
@@ -141,31 +142,31 @@ public sealed partial class MainWindow
             // Seven breadcrumb children are expected for the three-level path under the root.
             // Child 4 is then used as the link to "Projecten".
             if (currentFolderId != deepId || galleryCards.Count != 1 || folderBreadcrumbs.Children.Count != 7) throw new Exception("Search result did not navigate to nested screenshot");
-            await Capture("folder-deep-path");
+            await shots.CaptureAsync("folder-deep-path");
             new ButtonAutomationPeer((WinUiButton)folderBreadcrumbs.Children[4]).Invoke(); await System.Threading.Tasks.Task.Delay(300);
             if (currentFolderId != childId || folderRows.Children.Count != 1 || galleryCards.Count != 0) throw new Exception("Parent breadcrumb navigation failed");
-            await Capture("folder-parent-navigation");
-            OpenFolder(parent); await Capture("folder-subfolders-wide");
+            await shots.CaptureAsync("folder-parent-navigation");
+            OpenFolder(parent); await shots.CaptureAsync("folder-subfolders-wide");
             // "Werk" should now show its two direct subfolders and only its one remaining direct
             // screenshot, not the screenshot nested below.
             if (folderRows.Children.Count != 2 || galleryCards.Count != 1) throw new Exception("Nested folder section mixed direct and recursive content");
             // Window sizes are given in device-independent pixels and scaled by the window DPI
             // before Resize, which takes physical pixels. For example, at 144 DPI the scale is 1.5
             // and the window becomes 1650×1275.
-            double scale = Native.GetDpiForWindow(hwnd) / 96.0; AppWindow.Resize(new SizeInt32((int)(1100 * scale), (int)(850 * scale))); await Capture("folder-subfolders-compact");
+            double scale = Native.GetDpiForWindow(hwnd) / 96.0; AppWindow.Resize(new SizeInt32((int)(1100 * scale), (int)(850 * scale))); await shots.CaptureAsync("folder-subfolders-compact");
             if (gallery.ActualHeight < 180 || captureButtons.Any(b => b.ActualWidth < 150)) throw new Exception("Subfolders crowded out gallery or toolbar");
-            selected = library.Query(new LibraryFilter { FolderId = parent! }).Single(); BuildDetails(); await Capture("folder-subfolders-details");
+            selected = library.Query(new LibraryFilter { FolderId = parent! }).Single(); BuildDetails(); await shots.CaptureAsync("folder-subfolders-details");
             if (folderRows.ActualWidth < 250 || detailsHost.Visibility != Visibility.Visible) throw new Exception("Folder cards or details collapsed at compact size");
-            nested.FolderId = parent!; library.Save(nested); await CheckNestedFolderCreationAsync(parent!, Capture);
+            nested.FolderId = parent!; library.Save(nested); await CreateNestedFolderTrail(parent!, shots.CaptureAsync);
             // Favourite and trash flags are set on one record and then cleared again, so later
             // checks see the original library.
-            var favorite = library.Query(new LibraryFilter()).First(); favorite.Favorite = true; library.Save(favorite); Navigate("Favorites"); await Capture("favorites");
-            if (galleryCards.Count != 1) throw new Exception("Favorites page did not filter"); favorite.Favorite = false; favorite.Deleted = true; library.Save(favorite); Navigate("Trash"); await Capture("trash");
+            var favorite = library.Query(new LibraryFilter()).First(); favorite.Favorite = true; library.Save(favorite); Navigate("Favorites"); await shots.CaptureAsync("favorites");
+            if (galleryCards.Count != 1) throw new Exception("Favorites page did not filter"); favorite.Favorite = false; favorite.Deleted = true; library.Save(favorite); Navigate("Trash"); await shots.CaptureAsync("trash");
             if (galleryCards.Count != 1) throw new Exception("Trash page did not filter"); favorite.Deleted = false; library.Save(favorite);
             selected = null; settingsDraft = Clone(settings); page = "Settings"; settingsTab = "General"; BuildShell();
             double dpi = Native.GetDpiForWindow(hwnd) / 96.0; AppWindow.Resize(new SizeInt32((int)(1100 * dpi), (int)(850 * dpi)));
-            foreach (var tab in new[] { "Storage", "AiSettings", "Shortcuts", "AfterCapture", "PopupSettings", "UploadSettings" }) { settingsTab = tab; BuildSettings(); await Capture("compact-" + tab); }
-            await CheckCaptureMethodLayoutsAsync(Capture);
+            foreach (var tab in new[] { "Storage", "AiSettings", "Shortcuts", "AfterCapture", "PopupSettings", "UploadSettings" }) { settingsTab = tab; BuildSettings(); await shots.CaptureAsync("compact-" + tab); }
+            await CheckCaptureMethodLayoutsAsync(shots.CaptureAsync);
         }
         catch (Exception ex) { results.Add(new { name = "Layout diagnostics", ok = false, error = ex.ToString() }); App.Log(ex); }
         // The output directory is created again because the guard can throw before the first

@@ -21,6 +21,12 @@ public sealed partial class MainWindow
     {
         var output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "settings-design");
         var results = new List<object>();
+        // Runs one check and records its outcome; a failing check does not stop the others.
+        async Task Check(string name, Func<Task> check)
+        {
+            try { await check(); results.Add(new { name, ok = true }); }
+            catch (Exception exception) { App.Log(exception); results.Add(new { name, ok = false, result = exception.ToString() }); }
+        }
         try
         {
             // Runs only against the isolated profile under this output folder, because the Save

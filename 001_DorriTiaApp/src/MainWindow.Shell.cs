@@ -16,14 +16,22 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         // The data folder is DORRITIA_DATA_DIR when set (the self-tests' isolated profiles),
-        // otherwise %LOCALAPPDATA%\DorriTia.
-        settingsStore = new SettingsStore();
+        // otherwise %LOCALAPPDATA%\DorriTia. The active profile's settings and library live in
+        // its folder: the data folder itself for the built-in profile, accounts\<id> under it
+        // for the others.
+        accountIndex = accountStore.Load();
+        settingsStore = new SettingsStore(accountStore.AccountRoot(accountIndex.ActiveId));
         settings = settingsStore.Load();
         // Load migrates a file it can read; a corrupt file comes back as bare defaults, which are
         // migrated here so every section (shortcuts, actions, profiles) exists.
         Workflow.Migrate(settings);
+        // A first start has no capture folder yet: captures go to the profile's Captures folder, as
+        // for profiles created later (AccountStore.Create).
+        settings.StorageFolder ??= Path.Combine(settingsStore.Root, "Captures");
         // A first start has no language yet and takes Windows' display language.
         settings.Language = Localizer.NormalizeLanguage(settings.Language ?? Localizer.DefaultLanguage);
+        // The first start registers the start-with-Windows choice and writes the settings file.
+        StartupRegistration.InitializeFirstRun(settingsStore, settings, SetStartup);
         l = new Localizer(settings.Language);
         CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo(settings.Language);
         library = new LibraryStore(settingsStore.Root);
@@ -64,6 +72,7 @@ public sealed partial class MainWindow : Window
 
         BuildShell();
         SetupTray();
+        InitializeCloud();
         if (!hotkeys.Apply(ShortcutValues(settings))) ShowNotice(l["ShortcutError"], true);
     }
 

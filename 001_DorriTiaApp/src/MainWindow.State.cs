@@ -96,9 +96,9 @@ public sealed partial class MainWindow : Window
     private CancellationTokenSource? modelLoadCts;
     private int modelLoadAttempt;
     /// <summary>Lists the models the AI endpoint offers; self-tests swap in fixed lists.</summary>
-    private Func<AppSettings, CancellationToken, Task<List<string>>> loadAiModels = null!;
+    private Func<AppSettings, CancellationToken, Task<List<string>>> loadAiModels = (options, cancellation) => OpenAiAnalyzer.ModelsAsync(options, cancellation);
     /// <summary>Names and files a capture with AI; returns whether the labels are complete. Self-tests swap in recorders.</summary>
-    private Func<ScreenshotRecord, AppSettings, LibraryStore, bool, Task<bool>> analyzeWithAi = null!;
+    private Func<ScreenshotRecord, AppSettings, LibraryStore, bool, Task<bool>> analyzeWithAi = (record, options, library, categorize) => OpenAiAnalyzer.AnalyzeAsync(record, options, null, library, categorize);
 
     // Accounts and cloud support.
     private string accountTab = "personal";

@@ -13,9 +13,12 @@ public sealed partial class MainWindow
 
     private sealed partial class ProfileRecordingCase
     {
+        public go fixture;
+        public (string, int, int) choice;
+
         internal async Task RunAsync()
         {
-            MainWindow window = fixture.suite.window;
+            MainWindow window = fixture.run.window;
             // No default actions and an empty action list, so the checks at the end expect no
             // capture popups or media windows.
             ShortcutBinding binding = new() { Target = "recordScreen", RecordingProfileId = choice.Item1, UseDefaultActions = false, Actions = [] };
@@ -46,7 +49,7 @@ public sealed partial class MainWindow
                 while (window.recording is not null && DateTime.UtcNow < deadline) await Task.Delay(150);
             }
             Ensure(window.recording is null, "Recording did not finish");
-            await fixture.suite.WaitForIdleAsync();
+            await fixture.run.SettleAsync();
             ScreenshotRecord record = window.library.Query(new LibraryFilter("", false, false, "", null, null, "", "", 0, null, 0)).Single(r => !before.Contains(r.Id));
             MediaInfo media = await MediaTools.ProbeAsync(record.FilePath);
             Ensure(media.Width == choice.Item2 && media.Duration > 1 && !media.HasAudio, "Wrong output dimensions/duration/audio");
@@ -178,7 +181,7 @@ public sealed partial class MainWindow
 
         public async Task TestLiveLevelsAsync()
         {
-            await OpenRecordingTestAsync();
+            await window.OpenRecordingTestAsync();
             RecordingTestDialog dialog = window.recordingTestDialog!;
             dialog.Audio.Mode.SelectedIndex = 1;
             // The system audio meter must have a source before the tone plays, or the level never
@@ -211,7 +214,7 @@ public sealed partial class MainWindow
         {
             // A device id that no real device has. It is reset to empty at the end of this test.
             window.settings.Recording.MicrophoneDevice = "missing-test-microphone";
-            await OpenRecordingTestAsync();
+            await window.OpenRecordingTestAsync();
             RecordingTestDialog dialog = window.recordingTestDialog!;
             dialog.Audio.Mode.SelectedIndex = 2;
             Click(dialog.Audio.Refresh);

@@ -70,7 +70,7 @@ public static class AiProfileStore
         foreach (var a in AllActions(s)) if (a.AiProfileId == id) a.AiProfileId = "";
         return true;
     }
-    public static IEnumerable<CaptureAction> AllActions(AppSettings s) => s.AfterCapture.Concat(s.PopupActions).Concat((s.Shortcuts ?? []).SelectMany(b => b.Actions));
+    public static IEnumerable<CaptureAction> AllActions(AppSettings s) => s.AfterCapture.Concat(s.PopupActions).Concat((s.Shortcuts ?? []).SelectMany(b => b.Actions ?? []));
     /// Exact profiles needed by capture/popup actions.
     public static HashSet<string> RequestProfiles(AppSettings s)
     {

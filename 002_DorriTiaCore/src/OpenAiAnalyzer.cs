@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -71,7 +70,7 @@ public static class OpenAiAnalyzer
         if (!AiModels.ValidEndpoint(endpoint)) throw new InvalidOperationException("InvalidEndpoint");
         if (key.Length == 0) throw new InvalidOperationException("MissingKey");
         var model = await ModelAsync(options.AiModel, endpoint, key, handler, ct);
-        var body = new JsonObject { ["model"] = model, ["max_tokens"] = 1, ["messages"] = new JsonArray(new JsonObject { ["role"] = "user", ["content"] = "ping" }) };
+        var body = new JsonObject { ["model"] = model, ["messages"] = new JsonArray(new JsonObject { ["role"] = "user", ["content"] = "ping" }) };
         using var request = new HttpRequestMessage(HttpMethod.Post, endpoint) { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
         await SendAsync(request, key, handler, ct);
         return model;

@@ -18,6 +18,13 @@ public class SettingsTests
     }
 
     [Fact]
+    public void FreshSettingsPassValidation()
+    {
+        // What a first start loads: the settings page saves it through Validate.
+        Assert.Null(Workflow.Validate(new AppSettings { Language = "en" }));
+    }
+
+    [Fact]
     public void MigrateKeepsExistingShortcuts()
     {
         var settings = new AppSettings { ScreenHotkey = "Ctrl+Shift+1", Shortcuts = [] };
