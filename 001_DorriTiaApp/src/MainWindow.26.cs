@@ -296,6 +296,9 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // The locals that jc's methods take by reference; the decompiler dropped their declarations.
+    struct jb { public string browser; }
+    struct iz { public string output; }
     sealed class jc
     {
         public string app;
