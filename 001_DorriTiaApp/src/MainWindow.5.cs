@@ -77,7 +77,7 @@ public sealed partial class MainWindow
             grid.Children.Remove(top);
             var titleRow = new WrapPanel { Gap = 12 };
             titleRow.Children.Add(top);
-            var testButton = Ui.Button(l["TestRecording"], () => Run(() => ShowRecordingTestAsync()), "video");
+            var testButton = Ui.Button(l["TestRecording"], () => Run(() => TestRecordingAsync(null)), "video");
             testButton.VerticalAlignment = VerticalAlignment.Center;
             titleRow.Children.Add(testButton);
             Ui.Place(grid, titleRow, 1);

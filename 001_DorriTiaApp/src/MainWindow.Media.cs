@@ -208,7 +208,7 @@ public sealed partial class MainWindow
         audio.Children.Add(Ui.Text(l["Audio"], 20, "172033", true));
         audio.Children.Add(new RecordingAudioControls(draft, new Localizer(l.Language)));
         audio.Children.Add(Ui.Text(l["RecordingAudioHint"], 12, "738196"));
-        audio.Children.Add(Ui.Button(l["TestRecording"], () => Run(() => ShowRecordingTestAsync(draft)), "video", false));
+        audio.Children.Add(Ui.Button(l["TestRecording"], () => Run(() => TestRecordingAsync(draft)), "video", false));
         content.Children.Add(Ui.Card(audio));
         // The behavior card is filled earlier but added last, so it appears below the audio card.
         content.Children.Add(Ui.Card(behavior));

@@ -13,7 +13,8 @@ namespace DorriTia.App;
 
 /// <summary>
 /// Names under which several self-test files call the assertion and wait helpers of
-/// MainWindow.3.xaml.cs; each forwards to the helper of the same meaning.
+/// MainWindow.3.xaml.cs (each forwards to the helper of the same meaning), and the runs of
+/// --localization-test, --crash-log-ui-test, --editors-test and --self-test.
 /// </summary>
 public sealed partial class MainWindow : Window
 {
@@ -38,11 +39,11 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Every run below refuses any data folder but its own profile under its output folder, since
-    /// it writes into the library and settings; the results file is always written and the window
-    /// always closes, so an outside runner never waits on a window left open.
+    /// A run that writes into the library and settings refuses any data folder but its own profile
+    /// under its output folder; the results file is always written and the window always closes,
+    /// so an outside runner never waits on a window left open.
     /// </summary>
-    private async Task RunIsolatedAsync(string name, Func<string, List<object>, Task> run)
+    private async Task RunIsolatedAsync(string name, Func<string, List<object>, Task> run, bool isolated = true)
     {
         string output = Path.Combine(AppContext.BaseDirectory, "diagnostics", name);
         List<object> results = [];
@@ -50,7 +51,7 @@ public sealed partial class MainWindow : Window
         try
         {
             Directory.CreateDirectory(output);
-            Require(Path.GetFullPath(settingsStore.Root).Equals(Path.Combine(output, "profile"), StringComparison.OrdinalIgnoreCase), "Diagnostics require the isolated diagnostics/" + name + "/profile data directory.");
+            if (isolated) Require(Path.GetFullPath(settingsStore.Root).Equals(Path.Combine(output, "profile"), StringComparison.OrdinalIgnoreCase), "Diagnostics require the isolated diagnostics/" + name + "/profile data directory.");
             await run(output, results);
         }
         catch (Exception ex) { App.Log(ex); results.Add(new { Name = name + " setup", Passed = false, Error = ex.ToString() }); }
@@ -129,7 +130,7 @@ public sealed partial class MainWindow : Window
             Require(Descendants(root).OfType<Button>().Any(b => Descendants(b).OfType<TextBlock>().Any(t => t.Text == l["OpenLogFolder"])), "Open log folder button missing");
             await Screenshot(hwnd, "crash-log-settings");
         });
-    });
+    }, isolated: false);
 
     /// <summary>
     /// --editors-test: the image editor through its own controls, the editor actions of the
