@@ -65,7 +65,7 @@ public sealed partial class MainWindow:Window{
 		// Autoclose after 1 second: at 400 ms the popup must still be open, and within a further
 		// 2000 ms it must have closed. The saved capture file must survive the close.
 		CapturePopup popup = cfo(cfn(true), 1, null, null);
-		Task closed = MainWindow.akr(popup);
+		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
 		{
@@ -74,9 +74,9 @@ public sealed partial class MainWindow:Window{
 			{
 				throw new Exception("Closed before configured duration");
 			}
-			// akq is awaited as a bool, true once closed completes within the given milliseconds.
+			// AwaitWithDelayAsync is awaited as a bool, true once closed completes within the given milliseconds.
 			// Short-circuit means the file check runs only after the close is confirmed.
-			if (!(await MainWindow.akq(closed, 2000)) || !File.Exists(capture))
+			if (!(await MainWindow.AwaitWithDelayAsync(closed, 2000)) || !File.Exists(capture))
 			{
 				throw new Exception("Popup did not close or removed saved image");
 			}
@@ -94,7 +94,7 @@ public sealed partial class MainWindow:Window{
 		// A duration of 0 should disable the timer, so after 1400 ms, well past a 1 second
 		// timeout, the popup must still be open.
 		CapturePopup popup = cfo(cfn(true), 0, null, null);
-		Task closed = MainWindow.akr(popup);
+		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
 		{
@@ -118,7 +118,7 @@ public sealed partial class MainWindow:Window{
 		// its next check.
 		bool hover = true;
 		CapturePopup popup = cfo(cfn(true), 1, null, () => hover);
-		Task closed = MainWindow.akr(popup);
+		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
 		{
@@ -128,7 +128,7 @@ public sealed partial class MainWindow:Window{
 				throw new Exception("Hover did not pause timer");
 			}
 			hover = false;
-			if (!(await MainWindow.akq(closed, 2000)))
+			if (!(await MainWindow.AwaitWithDelayAsync(closed, 2000)))
 			{
 				throw new Exception("Leaving did not resume timer");
 			}
@@ -144,23 +144,23 @@ public sealed partial class MainWindow:Window{
 	internal async Task cfs()
 	{
 		CapturePopup popup = cfo(cfn(true), 1, null, null);
-		Task closed = MainWindow.akr(popup);
+		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
 		{
 			await Task.Delay(200);
-			// aks is called twice: the first call pins the popup and the second unpins it.
-			MainWindow.aks(popup);
+			// InvokePopupKeepOpen is called twice: the first call pins the popup and the second unpins it.
+			MainWindow.InvokePopupKeepOpen(popup);
 			await Task.Delay(1400);
 			if (closed.IsCompleted)
 			{
 				throw new Exception("Pinned popup closed");
 			}
-			MainWindow.aks(popup);
+			MainWindow.InvokePopupKeepOpen(popup);
 			// After unpinning, 300 ms is shorter than the 1 second duration, so an early close
 			// here means the old elapsed time was kept instead of restarting.
 			await Task.Delay(300);
-			if (closed.IsCompleted || !(await MainWindow.akq(closed, 2000)))
+			if (closed.IsCompleted || !(await MainWindow.AwaitWithDelayAsync(closed, 2000)))
 			{
 				throw new Exception("Unpin did not restart duration");
 			}
@@ -179,7 +179,7 @@ public sealed partial class MainWindow:Window{
 		// state.
 		TaskCompletionSource<string> work = new TaskCompletionSource<string>();
 		CapturePopup popup = cfo(cfn(true), 1, (CaptureAction _, nint _) => work.Task, null);
-		Task closed = MainWindow.akr(popup);
+		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
 		{
@@ -194,7 +194,7 @@ public sealed partial class MainWindow:Window{
 			work.SetResult("Gekopieerd");
 			await action;
 			await Task.Delay(300);
-			if (closed.IsCompleted || !(await MainWindow.akq(closed, 2000)))
+			if (closed.IsCompleted || !(await MainWindow.AwaitWithDelayAsync(closed, 2000)))
 			{
 				throw new Exception("Action did not restart duration");
 			}
@@ -217,7 +217,7 @@ public sealed partial class MainWindow:Window{
 		// The action reads fail each time it runs, so the same popup sees a failure first and a
 		// success on retry.
 		CapturePopup popup = cfo(cfn(true), 1, (CaptureAction _, nint _) => fail ? Task.FromException<string>(new InvalidOperationException("Timer test error")) : Task.FromResult("Gekopieerd"), null);
-		Task closed = MainWindow.akr(popup);
+		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
 		{
@@ -232,7 +232,7 @@ public sealed partial class MainWindow:Window{
 			}
 			fail = false;
 			await popup.RunActionAsync(0);
-			if (!(await MainWindow.akq(closed, 2000)))
+			if (!(await MainWindow.AwaitWithDelayAsync(closed, 2000)))
 			{
 				throw new Exception("Successful retry did not restart timer");
 			}
@@ -253,7 +253,7 @@ public sealed partial class MainWindow:Window{
 		// The action marks the record as in the library, and that change alone should switch
 		// autoclose on.
 		CapturePopup popup = cfo(record, 1, (CaptureAction _, nint _) => { record.InLibrary = true; return Task.FromResult("Opgeslagen"); }, null);
-		Task closed = MainWindow.akr(popup);
+		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
 		{
@@ -263,7 +263,7 @@ public sealed partial class MainWindow:Window{
 				throw new Exception("Unsaved capture auto-dismissed");
 			}
 			await popup.RunActionAsync(0);
-			if (!(await MainWindow.akq(closed, 2000)))
+			if (!(await MainWindow.AwaitWithDelayAsync(closed, 2000)))
 			{
 				throw new Exception("Saved capture did not enable timer");
 			}
@@ -293,7 +293,7 @@ public sealed partial class MainWindow:Window{
 			cfm.ShowCapturePopup(record, null, null);
 			// This relies on ShowCapturePopup appending the new popup last in capturePopups.
 			popup = (CapturePopup)cfm.capturePopups.Last();
-			closed = MainWindow.akr(popup);
+			closed = MainWindow.WhenHidden(popup);
 			await popup.PreviewReady.WaitAsync(TimeSpan.FromSeconds(5));
 			await Task.Delay(200);
 			string path = Path.Combine(output, "capture-popup-countdown.png");
@@ -303,7 +303,7 @@ public sealed partial class MainWindow:Window{
 			// The 3500 ms wait covers the 2 second setting plus the preview and delay time. Once
 			// closed, the popup and its record id must be gone from the window's tracking lists,
 			// while the image file stays on disk.
-			if (!(await MainWindow.akq(closed, 3500)) || cfm.popupRecords.Contains(record.Id) || cfm.capturePopups.Contains(popup) || !File.Exists(record.FilePath))
+			if (!(await MainWindow.AwaitWithDelayAsync(closed, 3500)) || cfm.popupRecords.Contains(record.Id) || cfm.capturePopups.Contains(popup) || !File.Exists(record.FilePath))
 			{
 				throw new Exception("Timed popup did not clean up ownership while preserving saved capture");
 			}
@@ -346,29 +346,29 @@ private sealed class gd
 		try
 		{
 			await test();
-			results.Add(new ab<string,bool>(name, true));
+			results.Add(new { name, ok = true });
 		}
 		catch(Exception err)
 		{
 			App.Log(err);
-			results.Add(new j<string,bool,string>(name, false, err.ToString()));
+			results.Add(new { name, ok = false, error = err.ToString() });
 		}
 	}
 	internal Button cgr(string key)
 	{
 		// Single throws if zero or more than one button carries the localized name, which also
 		// checks that the name is unique.
-		return MainWindow.ahq(cgc.mainHost).OfType<Button>().Single((Button b) => AutomationProperties.GetName(b) == cgc.l[key]);
+		return MainWindow.Descendants(cgc.mainHost).OfType<Button>().Single((Button b) => AutomationProperties.GetName(b) == cgc.l[key]);
 	}
 	internal ComboBox cgs()
 	{
 		// Filters to the visible picker, since more than one ComboBox may share the "AiProfile"
 		// header.
-		return MainWindow.ahq(cgc.mainHost).OfType<ComboBox>().Single((ComboBox c) => Equals(c.Header, cgc.l["AiProfile"]) && c.Visibility == Visibility.Visible);
+		return MainWindow.Descendants(cgc.mainHost).OfType<ComboBox>().Single((ComboBox c) => Equals(c.Header, cgc.l["AiProfile"]) && c.Visibility == Visibility.Visible);
 	}
 	internal TextBox cgu(string key)
 	{
-		return MainWindow.ahq(cgc.mainHost).OfType<TextBox>().Single((TextBox t) => Equals(t.Header, cgc.l[key]));
+		return MainWindow.Descendants(cgc.mainHost).OfType<TextBox>().Single((TextBox t) => Equals(t.Header, cgc.l[key]));
 	}
 	/// <summary>
 	/// Waits for pending UI work before forcing a layout pass, so measurements and captures see the
@@ -440,7 +440,7 @@ private sealed class gd
 				await cgv();
 				// The picker must be wider than 300 px yet narrower than the host, or its text is
 				// taken as clipped.
-				MainWindow.ahp(cgs().ActualWidth>300.0&&cgs().ActualWidth<cgc.mainHost.ActualWidth, "Profile picker clipped");
+				MainWindow.Require(cgs().ActualWidth>300.0&&cgs().ActualWidth<cgc.mainHost.ActualWidth, "Profile picker clipped");
 				await cgw("ai-profile-"+lang+"-"+theme.ToLowerInvariant());
 			}
 		}
@@ -484,16 +484,16 @@ private sealed partial class gg
 
 	internal async Task chw()
 	{
-		MainWindow.ahr(chp.cgr("AddAiProfile"));
+		MainWindow.Click(chp.cgr("AddAiProfile"));
 		await chp.cgv();
 		// The new profile's id is read from the editor state right after the add button is
 		// pressed.
 		workId = chp.cgc.editingAiProfileId;
 		chp.cgu("ProfileName").Text = "Werk";
 		chp.cgu("AiFolderContext").Text = "Group by customer and project.";
-		MainWindow.ahq(chp.cgc.mainHost).OfType<ComboBox>().Single((ComboBox c) => c.ItemsSource is string[] values && values.Contains("OpenAI")).SelectedIndex = 1;
+		MainWindow.Descendants(chp.cgc.mainHost).OfType<ComboBox>().Single((ComboBox c) => c.ItemsSource is string[] values && values.Contains("OpenAI")).SelectedIndex = 1;
 		chp.cgu("Endpoint").Text = "https://work.example.test/v1/chat/completions";
-		MainWindow.ahq(chp.cgc.mainHost).OfType<PasswordBox>().Single().Password = "fixture-work-key";
+		MainWindow.Descendants(chp.cgc.mainHost).OfType<PasswordBox>().Single().Password = "fixture-work-key";
 		Func<bool> func = chp.cgd;
 		if (func == null)
 		{
@@ -501,7 +501,7 @@ private sealed partial class gg
 		}
 		// The model list fills asynchronously once the endpoint and key are set, so this waits for
 		// the fixture model to appear before selecting it.
-		await MainWindow.ahs(func);
+		await MainWindow.WaitForUiAsync(func);
 		chp.cgc.aiModelPicker.SelectedValue = "fixture-work";
 		// Switches to the default profile and back again. The work profile's unsaved draft fields
 		// must survive the round trip.
@@ -509,9 +509,9 @@ private sealed partial class gg
 		await chp.cgv();
 		chp.cgs().SelectedValue = workId;
 		await chp.cgv();
-		MainWindow.ahp(chp.cgu("AiFolderContext").Text == "Group by customer and project." && chp.cgu("Endpoint").Text.Contains("work.example.test") && MainWindow.ahq(chp.cgc.mainHost).OfType<PasswordBox>().Single().Password == "fixture-work-key" && Equals(chp.cgc.aiModelPicker.SelectedValue, "fixture-work"), "Switching lost profile-specific draft fields");
+		MainWindow.Require(chp.cgu("AiFolderContext").Text == "Group by customer and project." && chp.cgu("Endpoint").Text.Contains("work.example.test") && MainWindow.Descendants(chp.cgc.mainHost).OfType<PasswordBox>().Single().Password == "fixture-work-key" && Equals(chp.cgc.aiModelPicker.SelectedValue, "fixture-work"), "Switching lost profile-specific draft fields");
 		// Editing the custom profile must leave the base model setting unchanged.
-		MainWindow.ahp(((AiOptions)chp.cgc.settingsDraft).AiModel == "fixture-base", "Editing custom profile changed base");
+		MainWindow.Require(((AiOptions)chp.cgc.settingsDraft).AiModel == "fixture-base", "Editing custom profile changed base");
 		await chp.cgw("ai-profile-work");
 	}
 

@@ -47,7 +47,7 @@ public sealed partial class MainWindow
             // Truncates any earlier image first, so a capture that fails leaves an empty file
             // rather than a stale image from a previous run.
             File.WriteAllBytes(path, []);
-            await WindowCapture.SaveAsync(window, path);
+            await WindowCapture.SaveAsync(window, path, false);
         }
         async Task Save(string theme)
         {
@@ -82,7 +82,7 @@ public sealed partial class MainWindow
                     {
                         Ui.Button("Opslaan", () => { }, "check", accent: true),
                         Ui.Button("Kopiëren", () => { }, "copy"),
-                        Ui.Button("Delen", () => { }, "share", primary: true),
+                        Ui.Button("Delen", () => { }, "share", blueText: true),
                         Ui.IconButton("settings", "Instellingen", () => { }),
                     };
                     foreach (var button in buttons) stack.Children.Add(button);
@@ -214,7 +214,7 @@ public sealed partial class MainWindow
                 try
                 {
                     await Task.Delay(500);
-                    Expect(editor.Content.ActualTheme == ElementTheme.Dark, "Video editor is light");
+                    Expect(((FrameworkElement)editor.Content).ActualTheme == ElementTheme.Dark, "Video editor is light");
                     await Shot(WindowNative.GetWindowHandle(editor), "video-editor-dark");
                     var caption = Descendants(editor.Content).OfType<Expander>().Single(expander => Equals(expander.Header, l["Caption"]));
                     var wrapper = (StackPanel)caption.Content;
@@ -244,7 +244,7 @@ public sealed partial class MainWindow
                 try
                 {
                     await Task.Delay(250);
-                    Expect(controls.Content.ActualTheme == ElementTheme.Dark, "Recording controls are light");
+                    Expect(((FrameworkElement)controls.Content).ActualTheme == ElementTheme.Dark, "Recording controls are light");
                     var nativeWindow = WindowNative.GetWindowHandle(controls);
                     // Turns off capture exclusion for this window so the screenshot shows the
                     // controls.
@@ -252,7 +252,7 @@ public sealed partial class MainWindow
                     await Shot(nativeWindow, "recording-dark");
                     Ui.SetTheme("Light");
                     // After the live switch this checks RequestedTheme rather than ActualTheme.
-                    Expect(controls.Content.RequestedTheme == ElementTheme.Light, "Recording controls didn't follow live switch");
+                    Expect(((FrameworkElement)controls.Content).RequestedTheme == ElementTheme.Light, "Recording controls didn't follow live switch");
                 }
                 finally
                 {
@@ -284,7 +284,7 @@ public sealed partial class MainWindow
         {
             async Task FinishStartupTrayAsync()
             {
-                await PrepareTrayStartupAsync();
+                await RequireTaskbarfulSettings();
                 settings.ShowTrayIcon = false;
                 settings.MinimizeWindowToTray = true;
                 SetupTray();

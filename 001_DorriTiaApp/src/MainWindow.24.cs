@@ -12,7 +12,7 @@ namespace DorriTia.App;
 
 public sealed partial class MainWindow
 {
-    async Task Diagnostic()
+    async Task Diagnostic(DorriTia.Core.ScreenshotRecord record)
     {
         page = "Library"; selected = record; BuildShell(); Ui.SetTheme("Dark");
         // Wait up to 5 seconds for the shell to attach. Theme and dialog checks need a XamlRoot.
@@ -44,7 +44,7 @@ public sealed partial class MainWindow
             // Dark-theme text must stay bright. A red channel above 160 rules out a default dark
             // foreground.
             Must(c.R > 160, "Activity URL is too dark");
-            await Png(hwnd, "activity-dark");
+            await Visual(hwnd, "activity-dark");
         }
         catch (Exception e) { activityProblem = e; }
         // Hide before awaiting the dialog task, or the await would never complete. This runs
@@ -62,7 +62,7 @@ public sealed partial class MainWindow
         try { Must(menu.Items[0].ActualTheme == ElementTheme.Dark, "Context menu is light"); }
         finally { menu.Hide(); }
     }
-    Task VideoToolPreviewDiagnosticAsync()
+    Task VideoToolPreviewDiagnosticAsync(string output)
     {
         foreach (var kind in DorriTia.Core.VideoAnnotation.Kinds)
         {
@@ -99,7 +99,7 @@ public sealed partial class MainWindow
         return Task.CompletedTask;
     }
 
-    async Task VideoExportRenderDiagnostic()
+    async Task VideoExportRenderDiagnostic(string video, string output)
     {
         var project = new DorriTia.Core.VideoProject
         {
@@ -111,7 +111,7 @@ public sealed partial class MainWindow
             ]
         };
         var rendered = Path.Combine(output, "timed-layers.mp4");
-        await MediaTools.ExportAsync(project, rendered);
+        await MediaTools.ExportAsync(project, rendered, CancellationToken.None);
         // Samples fall before, inside and after the highlight's window. The arrow spans 0–3, so it
         // must appear in all three.
         foreach (var c in new[] { (At: .2, Visible: false), (At: 1.0, Visible: true), (At: 2.0, Visible: false) })
@@ -142,7 +142,7 @@ public sealed partial class MainWindow
         var segment = Path.Combine(output, "preview-segment.mp4");
         // The highlight's global .5–1.5 becomes -.5 to .5 inside this segment, so it is visible at
         // .1 and gone by .8.
-        await MediaTools.ExportAsync(project, segment, now: 1.0, duration: 1.0);
+        await MediaTools.ExportAsync(project, segment, CancellationToken.None, null, 1.0, 1.0);
         var info = await MediaTools.ProbeAsync(segment);
         Must(Math.Abs(info.Duration - 1) < .2, "Preview segment duration incorrect");
         // The one-second immediate preview must contain the highlight at its
@@ -158,7 +158,7 @@ public sealed partial class MainWindow
         Must(!Directory.EnumerateFiles(output, ".dorritia-*").Any(), "Export left partial file");
     }
 
-    async Task VideoLogoSpeedProjectDiagnostic()
+    async Task VideoLogoSpeedProjectDiagnostic(string video, string output)
     {
         var project = new DorriTia.Core.VideoProject
         {
@@ -172,7 +172,7 @@ public sealed partial class MainWindow
         var loaded = System.Text.Json.JsonSerializer.Deserialize<DorriTia.Core.VideoProject>(await File.ReadAllTextAsync(json))!;
         Must(loaded.Validate() is null, "Project failed reload");
         var result = Path.Combine(output, "logo-speed.mp4");
-        await MediaTools.ExportAsync(loaded, result);
+        await MediaTools.ExportAsync(loaded, result, CancellationToken.None);
         var info = await MediaTools.ProbeAsync(result);
         // The trim from .5 to 2.5 is 2s, and speed 2 halves it to about 1s.
         Must(Math.Abs(info.Duration - 1) < .2, "Speed/trim wrong");
@@ -182,7 +182,7 @@ public sealed partial class MainWindow
         Must(bitmap.GetPixel(224, 126).B > 200, "Logo not rendered");
     }
 
-    async Task VideoEditorCrossClipTimingDiagnostic()
+    async Task VideoEditorCrossClipTimingDiagnostic(string video, string output)
     {
         var blue = Path.Combine(output, "blue.mp4");
         // Generates a 3-second solid blue clip, so the second clip is easy to tell from the first
@@ -202,7 +202,7 @@ public sealed partial class MainWindow
         // Speed .5 doubles each clip's length: 1s of the first clip becomes output 0–2 and 1.5s of
         // the blue clip becomes output 2–5. The preview window 1.5–2.5 therefore switches to blue
         // at segment time .5. The highlight's 1.75–2.25 lands at segment .25–.75.
-        await MediaTools.ExportAsync(project, segment, now: 1.5, duration: 1);
+        await MediaTools.ExportAsync(project, segment, CancellationToken.None, null, 1.5, 1);
         // Tuples are (segment time, expect blue clip, expect red highlight), matching the mapping
         // above.
         foreach (var c in new[] { (0.1, false, false), (0.3, false, true), (0.6, true, true), (0.9, true, false) })
@@ -214,7 +214,7 @@ public sealed partial class MainWindow
             Must(c.Item3 ? bitmap.GetPixel(210, 50).R > 200 : bitmap.GetPixel(210, 50).R < 15, "Wrong global annotation time at " + c.Item1);
         }
     }
-    async Task VideoEditorPublicBehaviourDiagnostic()
+    async Task VideoEditorPublicBehaviourDiagnostic(string video, string output)
     {
         var saved = new TaskCompletionSource<string>();
         var movie = video;

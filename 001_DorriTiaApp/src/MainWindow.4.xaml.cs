@@ -109,9 +109,26 @@ public sealed partial class MainWindow : Window
         public string[] Path { get; set; } = ["Customer", "Invoices"];
         public string LastBody { get; private set; } = "";
         public int RequestCount { get; private set; }
+        /// <summary>
+        /// Every completion request body, in order (model listings have no body).
+        /// </summary>
+        public List<string> Bodies { get; } = [];
+        /// <summary>
+        /// Answers with a folder path that climbs out of the root ("..").
+        /// </summary>
+        public bool Invalid { get; set; }
+        /// <summary>
+        /// Rejects every request as unauthorized, with an API error message naming the key.
+        /// </summary>
+        public bool Fail { get; set; }
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             RequestCount++;
+            if (Fail)
+                return new HttpResponseMessage(HttpStatusCode.Unauthorized)
+                {
+                    Content = new StringContent("{\"error\":{\"message\":\"No API key provided. Set OPENAI_API_KEY or pass a key.\"}}", Encoding.UTF8, "application/json"),
+                };
             // Any non-OK status short-circuits before the body is read, so LastBody keeps its
             // previous value and only RequestCount changes.
             if (Status != HttpStatusCode.OK) return new HttpResponseMessage(Status);
@@ -123,12 +140,13 @@ public sealed partial class MainWindow : Window
                     Content = new StringContent("{\"data\":[{\"id\":\"gpt-6-astra\"},{\"id\":\"gpt-4.1-mini\"}]}", Encoding.UTF8, "application/json"),
                 };
             LastBody = await request.Content.ReadAsStringAsync(cancellationToken);
+            Bodies.Add(LastBody);
             var json = JsonSerializer.Serialize(new
             {
                 category = "Administration",
                 tags = new[] { "invoice-tag" },
                 description = "Customer invoice",
-                path = Path,
+                path = Invalid ? ["Customer", ".."] : Path,
             });
             // The analysis JSON is nested as a string inside choices[0].message.content, so
             // callers must parse twice.

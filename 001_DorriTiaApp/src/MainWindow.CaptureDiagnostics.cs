@@ -47,16 +47,16 @@ public sealed partial class MainWindow : Window
             fixture=Process.Start(fixtureStart);
             // Waits up to 10000 ms; if the file never appears, ReadAllText below throws and the
             // failure is recorded as setup.
-            await Wait(()=>File.Exists(ready),10000);
+            await WaitForUiAsync(()=>File.Exists(ready),10000);
             // Shows both windows explicitly in case the hidden, no-window start left them hidden.
             foreach(string handle in File.ReadAllText(ready).Split(','))Native.ShowWindow(new(long.Parse(handle)),5/*SW_SHOW*/);
-            await Wait(()=>!busy&&Native.Windows(hwnd,false).Any(w=>w.title=="Capture menu fixture Alpha")&&
-                Native.Windows(hwnd,false).Any(w=>w.title=="Capture menu fixture Beta"),10000);
-            var choices=Native.Windows(hwnd,false).Where(w=>w.title.StartsWith("Capture menu fixture",StringComparison.Ordinal)).ToArray();
-            var target=choices.Single(w=>w.title.EndsWith("Alpha"));var beta=choices.Single(w=>w.title.EndsWith("Beta"));
+            await WaitForUiAsync(()=>!busy&&Native.Windows(hwnd,false).Any(w=>w.Title=="Capture menu fixture Alpha")&&
+                Native.Windows(hwnd,false).Any(w=>w.Title=="Capture menu fixture Beta"),10000);
+            var choices=Native.Windows(hwnd,false).Where(w=>w.Title.StartsWith("Capture menu fixture",StringComparison.Ordinal)).ToArray();
+            var target=choices.Single(w=>w.Title.EndsWith("Alpha"));var beta=choices.Single(w=>w.Title.EndsWith("Beta"));
             // The choice pins the Alpha handle and the PowerShell process id, so later checks can
             // tell a reused process identity apart from the original one.
-            var choice=new CaptureWindowChoice(target.hwnd,(uint)fixture.Id,target.title,"powershell");
+            var choice=new CaptureWindowChoice(target.Hwnd,(uint)fixture.Id,target.Title,"powershell");
             await Check(results,"Window and video submenus show manual choice, live windows and display destinations",
                 ()=>CheckCaptureSubmenusAsync(target,beta,choice));
             await Check(results,"Each window and display menu item dispatches the exact selected source",
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
                     controls.OfType<ComboBox>().Single(c=>Equals(c.Header,l["RecordingProfile"])).SelectedValue=videoProfile.Id;
                 else controls.OfType<NumberBox>().Single(n=>Equals(n.Header,l["Delay"])).Value=2;
                 await snapshot("method-settings-"+mode);
-                await CaptureMethodDialog(true);
+                await SetCaptureMethodDialogAsync(true);
                 // Reloads from disk with a new store to prove the value was persisted, not just
                 // held in memory.
                 var persisted=new SettingsStore(settingsStore.Root).Load();
@@ -150,14 +150,14 @@ public sealed partial class MainWindow : Window
         await Task.Delay(250);
         // Sets 9 and then cancels; the persisted delay must still be the 2 saved earlier.
         Descendants((DependencyObject)captureMethodDialog!.Content).OfType<NumberBox>().Single().Value=9;
-        await CaptureMethodDialog(false);
+        await SetCaptureMethodDialogAsync(false);
         if(CaptureMethods.Resolve(new SettingsStore(settingsStore.Root).Load(),"screen",null).CaptureDelaySeconds!=2)
             throw new Exception("Cancel saved a draft");
         _=ShowCaptureMethodSettingsAsync("screen");await Task.Delay(250);
         // Re-enabling general settings and saving must remove the "screen" override entirely.
         Descendants((DependencyObject)captureMethodDialog!.Content).OfType<CheckBox>()
             .Single(c=>Equals(c.Content,l["UseGeneralSettings"])).IsChecked=true;
-        await CaptureMethodDialog(true);
+        await SetCaptureMethodDialogAsync(true);
         if(new SettingsStore(settingsStore.Root).Load().CaptureMethods.ContainsKey("screen"))
             throw new Exception("General defaults were not restored");
         await snapshot("method-settings-cancel-reset");
@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
             var opened=ShowCaptureMethodSettingsAsync(mode);await Task.Delay(250);
             if(!Descendants((DependencyObject)captureMethodDialog!.Content).OfType<NumberBox>()
                 .Any(n=>Equals(n.Header,l["ScrollMaxFrames"])))throw new Exception("Scroll method limits missing");
-            await snapshot("method-settings-"+mode);await CaptureMethodDialog(false);await opened;
+            await snapshot("method-settings-"+mode);await SetCaptureMethodDialogAsync(false);await opened;
         }
         // Configuring methods must never add library items or start a recording.
         if(library.Query(new LibraryFilter()).Count!=capturesBefore||recording is not null)

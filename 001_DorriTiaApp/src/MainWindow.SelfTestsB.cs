@@ -26,17 +26,9 @@ public sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Saves a screenshot of the window as name.png in the run's output folder. The self-tests only
-    /// run with the settings store in the "profile" folder under that output folder.
+    /// Saves a screenshot of the main window as name.png in the run's output folder.
     /// </summary>
-    private async Task Shot(string name)
-    {
-        await Task.Delay(300);
-        var path = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(settingsStore.Root))!, name + ".png");
-        // Empties the file first, so an earlier shot with the same name is never judged again.
-        File.WriteAllBytes(path, []);
-        await WindowCapture.SaveAsync(hwnd, path, false);
-    }
+    private Task Shot(string name) => Visual(hwnd, name);
 
     /// <summary>
     /// Closes the recording test dialog and waits until TestRecordingAsync has released it.
@@ -47,4 +39,54 @@ public sealed partial class MainWindow
         await WaitForAsync(() => recordingTestDialog is null, 15000);
         await Task.Delay(200);
     }
+
+    /// <summary>
+    /// The first control on the page whose automation name is the translation of key.
+    /// </summary>
+    private DependencyObject Find(string key) => Descendants(mainHost).First(e => e is Control c && AutomationProperties.GetName(c) == l[key]);
+
+    /// <summary>
+    /// Puts the window back in the state every taskbar check starts from: taskbar and tray icon
+    /// shown, neither background option on, and the window restored.
+    /// </summary>
+    private async Task RequireTaskbarfulSettings()
+    {
+        settings.ShowTaskbarIcon = true;
+        settings.ShowTrayIcon = true;
+        settings.KeepTaskbarIconInBackground = false;
+        settings.MinimizeWindowToTray = false;
+        SetupTray();
+        ShowMain();
+        await Task.Delay(150);
+        Require(AppWindow.IsShownInSwitchers && Native.IsWindowVisible(hwnd) && !Native.IsIconic(hwnd), "Taskbar window not restored");
+    }
+
+    /// <summary>
+    /// Picks theme in the theme box of the general settings, on a fresh draft, without saving.
+    /// </summary>
+    private async Task ApplyAsync(string theme)
+    {
+        page = "Settings"; settingsTab = "General"; settingsDraft = Clone(settings); BuildShell(); await Task.Delay(150);
+        Descendants(root).OfType<ComboBox>().Single(c => AutomationProperties.GetName(c) == l["Theme"]).SelectedIndex = Array.IndexOf(new[] { "Auto", "Light", "Dark" }, theme);
+        await Task.Delay(150);
+    }
+
+    /// <summary>
+    /// Saves a screenshot of the window handle as name.png in the run's output folder. The
+    /// self-tests only run with the settings store in the "profile" folder under that folder.
+    /// </summary>
+    private async Task Visual(nint handle, string name)
+    {
+        await Task.Delay(300);
+        var path = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(settingsStore.Root))!, name + ".png");
+        // Empties the file first, so an earlier shot with the same name is never judged again.
+        File.WriteAllBytes(path, []);
+        await WindowCapture.SaveAsync(handle, path, false);
+    }
+
+    /// <summary>
+    /// The submenu of the capture menu that offers the sources of mode (its Tag); Single throws
+    /// when the menu has none or several.
+    /// </summary>
+    private static MenuFlyoutSubItem FindSubMenu(MenuFlyout menu, string mode) => menu.Items.OfType<MenuFlyoutSubItem>().Single(s => Equals(s.Tag, mode));
 }

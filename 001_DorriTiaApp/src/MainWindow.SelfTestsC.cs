@@ -142,4 +142,53 @@ public sealed partial class MainWindow
     /// The combo boxes on the open settings page.
     /// </summary>
     private IEnumerable<ComboBox> GetBodyComboBoxes() => Descendants(mainHost).OfType<ComboBox>();
+
+    /// <summary>
+    /// The settings navigation offers General and Storage as two tabs of their own, and the
+    /// General page shows its options directly, not folded into an expander.
+    /// </summary>
+    private async Task AssertSettingsTabsAsync()
+    {
+        SwitchSettingsTab("General");
+        await WaitLayoutAsync();
+        var tabs = Descendants(root).OfType<Button>().Select(b => Microsoft.UI.Xaml.Automation.AutomationProperties.GetName(b)).ToList();
+        Require(tabs.Contains(l["General"]) && tabs.Contains(l["Storage"]), "General and Storage are not separate tabs");
+        Require(!Descendants(mainHost).OfType<Expander>().Any(), "General settings still fold options into an expander");
+    }
+
+    /// <summary>
+    /// Typing an API key starts no model request at once, but one after the debounce, and the
+    /// models it finds fill the model picker.
+    /// </summary>
+    private async Task AssertAiEntryModelAsync()
+    {
+        var before = loads;
+        key.Password = "entry-test-key";
+        await Task.Delay(50);
+        Require(loads == before, "Models requested before the key entry settled");
+        await WaitForUiAsync(() => loads > before, 5000);
+        await WaitForUiAsync(() => aiModelPicker.ItemsSource is IEnumerable<ModelChoice> choices && choices.Any(c => c.Id == "gemini-2.5-pro"), 5000);
+    }
+
+    /// <summary>
+    /// At a compact window width the AI folder context field is still laid out inside the
+    /// window; the window size is restored afterwards.
+    /// </summary>
+    private async Task AssertAiFolderMobileAsync()
+    {
+        var size = AppWindow.Size;
+        var scale = Native.GetDpiForWindow(hwnd) / 96.0;
+        try
+        {
+            AppWindow.Resize(new SizeInt32((int)(560 * scale), (int)(800 * scale)));
+            SwitchSettingsTab("AiSettings");
+            await WaitLayoutAsync();
+            var context = Descendants(mainHost).OfType<TextBox>().Single(t => Equals(t.Header, l["AiFolderContext"]));
+            context.StartBringIntoView();
+            await WaitLayoutAsync();
+            var left = context.TransformToVisual(root).TransformPoint(default).X;
+            Require(context.ActualWidth > 0 && left >= 0 && left + context.ActualWidth <= root.ActualWidth, "AI folder options leave the compact window");
+        }
+        finally { AppWindow.Resize(size); }
+    }
 }

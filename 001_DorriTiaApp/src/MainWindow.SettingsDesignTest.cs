@@ -7,6 +7,7 @@ using Windows.Foundation;
 using Windows.Graphics;
 using DorriTia.Core;
 using static DorriTia.Core.Workflow;
+using Point = Windows.Foundation.Point;
 
 namespace DorriTia.App;
 
@@ -106,7 +107,7 @@ public sealed partial class MainWindow
                                 Ensure(Math.Abs(checkboxCenter.Y - textCenter.Y) <= 2, "Checkbox setting text is not vertically centred");
                             }
                         });
-                        await CaptureShellAsync(output, $"{tab}-{theme}-{language}.png");
+                        await CaptureSelfTestWindowAsync(output, hwnd, $"{tab}-{theme}-{language}");
                     });
             }
             await Check("Draft changes survive tab navigation; discard restores saved values", async () =>
@@ -148,7 +149,7 @@ public sealed partial class MainWindow
                 save.Command.Execute(save.CommandParameter);
                 await Task.Delay(600);
                 // Reloads through a new store, so the check reads from disk and not from memory.
-                var persisted = await new SettingsStore().LoadAsync(CancellationToken.None);
+                var persisted = new SettingsStore().Load();
                 Ensure(persisted.StorageFolder.EndsWith("saved", StringComparison.Ordinal) && persisted.Jpeg == 63, "Save did not persist through a new SettingsStore");
                 // After saving, the page must be redrawn in place; the host must still hold the
                 // layout Grid.

@@ -296,7 +296,7 @@ public sealed partial class MainWindow
             BuildShell();
             await Task.Delay(500);
             await Check("General and Storage have separate tabs; advanced foldout removed", AssertSettingsTabsAsync);
-            var loads = 0;
+            loads = 0;
             // The loader checks for cancellation both before and after its 250 ms delay. A
             // superseded or cleared key then throws instead of returning stale models, and loads
             // counts every attempt.
@@ -317,8 +317,8 @@ public sealed partial class MainWindow
                 discovered.Add("gemini-1.5-flash");
                 return discovered;
             };
-            await Check("AI model defaults to Auto; empty key makes no requests", AssertAiModelReloadsAsync);
-            var key = Descendants(mainHost).OfType<PasswordBox>().Single();
+            await Check("AI model defaults to Auto; empty key makes no requests", TestAiAutoModelAsync);
+            key = Descendants(mainHost).OfType<PasswordBox>().Single();
             await Check("Entering API key loads vision models after debounce", AssertAiEntryModelAsync);
             await Check("Old model request cannot replace newer key results", async () =>
             {
@@ -345,37 +345,18 @@ public sealed partial class MainWindow
                 // back.
                 await Task.Delay(450);
                 Assert(settingsStore.Load().AiModel == "gemini-2.0-flash", "Manual model omitted from settings JSON");
-                NavigateSettingsTab("Library");
+                SwitchSettingsTab("Library");
                 await Task.Delay(250);
-                NavigateSettingsTab("AI");
+                SwitchSettingsTab("AI");
                 await Task.Delay(350);
                 await ClickTextAsync(mainHost, "Auto-categorize");
                 Assert(GetBodyComboBoxes().First(box => box.Items.Cast<object>().Contains("gemini-2.0-flash")).SelectedItem is "gemini-2.0-flash", "Manual model reset after tab reload");
             });
-            await Check("Clearing key cancels loading; provider change clears credentials", async () =>
-            {
-                key.Password = "temporary-key";
-                // The key is cleared at once, inside the debounce window. The pending load must be
-                // cancelled, and the state must return to Auto with no key.
-                key.Password = "";
-                await Task.Delay(500);
-                Assert(settingsDraft.AiModel == "auto" && string.IsNullOrEmpty(settingsDraft.AiApiKey), "Clear-key model state incorrect");
-                settingsDraft.AiApiKey = "sensitive-provider-change";
-                settingsDraft.AiModel = "gemini-2.5-pro";
-                settingsDraft.AiModels.Add("gemini-2.5-pro");
-                // Switching provider must clear the key, reset the model to Auto and empty the
-                // cached model list. Stale values are planted just before the switch.
-                await ClickTextAsync(mainHost, "Gemini 2.5 Flash");
-                Assert(string.IsNullOrEmpty(settingsDraft.AiApiKey) && settingsDraft.AiModel == "auto" && settingsDraft.AiModels.Count == 0 &&
-                    key.Password == "", "Provider change retained credentials or model cache");
-                var flash = GetBodyComboBoxes().First(box => box.Items.Cast<object>().Contains("gemini-2.5-flash"));
-                flash.SelectedItem = "gemini-2.5-flash";
-                Assert(settingsStore.Load().AiModel == "gemini-2.5-flash", "Known switched model was not saved to JSON");
-            });
+            await Check("Clearing key cancels loading; provider change clears credentials", TestAiConnectionWorkflowAsync);
             await Check("AI folder options stay reachable at compact width", AssertAiFolderMobileAsync);
 
             // A real PNG with text gives the analysis an actual image file to send.
-            var image = Path.Combine(output, "source.png");
+            image = Path.Combine(output, "source.png");
             using (Bitmap bitmap = new(400, 250))
             using (var graphics = Graphics.FromImage(bitmap))
             using (var font = new Font("Segoe UI", 18))
@@ -385,9 +366,9 @@ public sealed partial class MainWindow
                 bitmap.Save(image, System.Drawing.Imaging.ImageFormat.Png);
             }
             // Both folders get random names so runs do not reuse folders from earlier diagnostics.
-            var rootId = library.SaveFolder("AI test " + Guid.NewGuid().ToString("N")[..8], null, null);
-            var manualId = library.SaveFolder("Manual " + Guid.NewGuid().ToString("N")[..8], null, null);
-            AppSettings options = new()
+            rootId = library.SaveFolder("AI test " + Guid.NewGuid().ToString("N")[..8], null, null);
+            manualId = library.SaveFolder("Manual " + Guid.NewGuid().ToString("N")[..8], null, null);
+            options = new()
             {
                 AiModel = "auto",
                 ProtectedApiKey = SettingsStore.Protect("fake-only"),
@@ -396,7 +377,7 @@ public sealed partial class MainWindow
                 AiFolderRootId = rootId,
                 AiFolderContext = "Group by customer, then document type."
             };
-            var handler = new AiFixtureHandler();
+            handler = new AiFixtureHandler();
             try
             {
                 page = "Folders";
@@ -410,7 +391,7 @@ public sealed partial class MainWindow
                 {
                     var record = new ScreenshotRecord { Id = "ai-new", Title = "source", FilePath = image, CreatedAt = DateTimeOffset.Now };
                     library.Save(record);
-                    await AnalyzeImageAsync(record, options, handler);
+                    await ApplyAutomaticAiAsync(record, options, handler);
                     var saved = library.Query(new(null, false, false, "", null, rootId))[0];
                     Assert(saved.FolderId == rootId, "Clean filing hierarchy incorrect");
                     Assert(saved.OcrText.Contains("Invoice", StringComparison.OrdinalIgnoreCase), "Filing suggestion stored as OCR");
@@ -423,7 +404,7 @@ public sealed partial class MainWindow
                 {
                     var record = new ScreenshotRecord { Id = "ai-manual", Title = "source", FilePath = image, CreatedAt = DateTimeOffset.Now, FolderId = manualId };
                     library.Save(record);
-                    await AnalyzeImageAsync(record, options, handler);
+                    await ApplyAutomaticAiAsync(record, options, handler);
                     // With a FolderId already set, automatic analysis must leave the record in its
                     // manual folder.
                     Assert(library.Query(new(null, false, false, "", null, manualId)).Contains(record), "AI moved a manually filed screenshot");
@@ -434,7 +415,7 @@ public sealed partial class MainWindow
                     var record = new ScreenshotRecord
                     {
                         Id = "ai-folder-only", Title = "Previous title", FilePath = image, CreatedAt = DateTimeOffset.Now,
-                        Favorite = true, Notes = "Private note", Tags = ["previous"], Categories = ["Previous"],
+                        Favorite = true, Description = "Private note", Tags = "previous", Category = "Previous",
                         OcrText = "Own OCR remains"
                     };
                     library.Save(record);
@@ -447,13 +428,13 @@ public sealed partial class MainWindow
                         AiFolderRootId = rootId,
                         AiFolderContext = options.AiFolderContext
                     };
-                    await AnalyzeImageAsync(record, folderOnly, handler);
+                    await ApplyAutomaticAiAsync(record, folderOnly, handler);
                     var saved = library.Query(new(null, false, false, "", null, rootId)).Single(r => r.Id == record.Id);
                     Assert(saved.FolderId == rootId, "Folder-only mode did not file the screenshot");
-                    // With AutoCategorize off, only the folder may change. Title, notes, tags,
-                    // categories and favorite must come back unchanged.
-                    Assert(saved.Tags is ["previous"] && saved.Categories is ["Previous"] &&
-                        saved.Title == "Previous title" && saved.Notes == "Private note" && saved.Favorite,
+                    // With AutoCategorize off, only the folder may change. Title, description,
+                    // tags, category and favorite must come back unchanged.
+                    Assert(saved.Tags == "previous" && saved.Category == "Previous" &&
+                        saved.Title == "Previous title" && saved.Description == "Private note" && saved.Favorite,
                         "Folder-only mode changed protected metadata");
                 });
 
@@ -474,8 +455,9 @@ public sealed partial class MainWindow
                         AiFolderRootId = rootId,
                         AiFolderContext = options.AiFolderContext
                     };
-                    Assert(await new AiClient(library).AnalyzeIfNeededAsync(record, folderOnly, handler)
-                        == AiAnalysisResult.Skipped, "Protected folder-only request was not skipped locally");
+                    // The analyzer answers true at once when there is nothing to label or file.
+                    Assert(await OpenAiAnalyzer.AnalyzeAsync(record, folderOnly, handler, library, folderOnly.AutoCategorize),
+                        "Protected folder-only request was not skipped locally");
                     // The body count must not grow, which shows the skip decision was made before
                     // any HTTP call.
                     Assert(handler.Bodies.Count == 2, "Skipped analysis made a network request");
@@ -485,31 +467,31 @@ public sealed partial class MainWindow
 
                 await Check("Existing-only filing declines nonexistent folder without creating it", async () =>
                 {
-                    var before = library.Folders.Count;
+                    var before = library.Folders().Count;
                     var record = new ScreenshotRecord { Id = "ai-existing-only", Title = "source", FilePath = image, CreatedAt = DateTimeOffset.Now };
                     library.Save(record);
-                    // This policy only allows folders that already exist. The folder count must
-                    // stay the same, and the record must end up listed under rootId.
-                    AppSettings existingOnly = new() { ProtectedApiKey = options.ProtectedApiKey, AiFolderPolicy = "existing", AutoCategorize = true };
-                    await new AiClient(library).AnalyzeIfNeededAsync(record, existingOnly, handler);
-                    Assert(library.Folders.Count == before && library.Query(new(null, false, false, "", null, rootId)).Contains(record),
+                    // With folder creation off only folders that already exist may be used. The
+                    // folder count must stay the same, and the record must end up listed under rootId.
+                    AppSettings existingOnly = new() { ProtectedApiKey = options.ProtectedApiKey, AiCreateFolders = false, AutoCategorize = true };
+                    await ApplyAutomaticAiAsync(record, existingOnly, handler);
+                    Assert(library.Folders().Count == before && library.Query(new(null, false, false, "", null, rootId)).Contains(record),
                         "Existing-only policy created a folder or moved an unentitled screenshot");
                 });
 
                 await Check("Invalid AI path leaves screenshot, metadata and folders intact", async () =>
                 {
-                    var before = library.Folders.Count;
+                    var before = library.Folders().Count;
                     var record = new ScreenshotRecord { Id = "ai-invalid", Title = "source", FilePath = image, CreatedAt = DateTimeOffset.Now };
                     library.Save(record);
                     AppSettings invalid = new() { ProtectedApiKey = options.ProtectedApiKey, AutoCategorize = true, AiAutoFile = true, AiFolderRootId = rootId };
                     // An invalid folder path is expected to throw InvalidOperationException.
                     // Reaching the next statement fails the check.
-                    try { await AnalyzeImageAsync(record, invalid, new AiFixtureHandler { Invalid = true }); Assert(false, "Invalid path was accepted"); }
+                    try { await ApplyAutomaticAiAsync(record, invalid, new AiFixtureHandler { Invalid = true }); Assert(false, "Invalid path was accepted"); }
                     catch (InvalidOperationException) { }
                     var after = library.Query(new(null, false, false, "", null, rootId)).Single(r => r.Id == record.Id);
-                    // Nothing may be partially applied: no folder is assigned, no categories are
-                    // added, and no folders are created.
-                    Assert(after.FolderId is null && after.Categories is [] && library.Folders.Count == before, "Invalid AI response changed state");
+                    // Nothing may be partially applied: no folder is assigned, no category is set,
+                    // and no folders are created.
+                    Assert(after.FolderId == "" && after.Category == "" && library.Folders().Count == before, "Invalid AI response changed state");
                 });
 
                 await Check("Rejected API request preserves existing screenshot", async () =>
@@ -517,12 +499,12 @@ public sealed partial class MainWindow
                     var record = new ScreenshotRecord { Id = "ai-failure", Title = "source", FilePath = image, CreatedAt = DateTimeOffset.Now };
                     library.Save(record);
                     AppSettings failing = new() { ProtectedApiKey = options.ProtectedApiKey, AutoCategorize = true, AiAutoFile = true, AiFolderRootId = rootId };
-                    try { await AnalyzeImageAsync(record, failing, new AiFixtureHandler { Fail = true }); Assert(false, "API failure accepted"); }
+                    try { await ApplyAutomaticAiAsync(record, failing, new AiFixtureHandler { Fail = true }); Assert(false, "API failure accepted"); }
                     catch (InvalidOperationException ex) { Assert(ex.Message.Contains("OPENAI_API_KEY", StringComparison.OrdinalIgnoreCase), "Keyless smoke error unclear"); }
                     // Reloading from disk shows the failed request left nothing persisted, and the
                     // image file must still exist.
                     var after = new LibraryStore(settingsStore.Root).Query(new("ai-failure", false, false, "", null, null))[0];
-                    Assert(after.OcrText == "" && after.Categories is [] && after.FolderId is null && File.Exists(image), "Rejected API altered screenshot");
+                    Assert(after.OcrText == "" && after.Category == "" && after.FolderId == "" && File.Exists(image), "Rejected API altered screenshot");
                 });
             }
             finally { handler.Dispose(); }
