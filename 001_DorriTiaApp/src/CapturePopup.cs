@@ -47,6 +47,10 @@ internal sealed class CapturePopup : Window
     internal nint Handle { get; }
     internal string RecordId { get; }
     internal IReadOnlyList<Button> ActionButtons => buttons;
+    /// <summary>
+    /// Whether the action buttons take clicks; setting it switches all of them.
+    /// </summary>
+    internal bool Enabled { get => buttons.All(b => b.IsEnabled); set { foreach (var button in buttons) button.IsEnabled = value; } }
     internal bool ResultVisible => resultPanel.Visibility == Visibility.Visible;
     internal Button KeepOpenButton => keepOpenButton;
     internal Task PreviewReady => previewReady.Task;
