@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window
                 ShowMain(); await Delay(o => !Native.IsIconic(hwnd));
                 // This issues the Windows minimize command directly, so the WM_SIZE hook decides
                 // the outcome instead of SendMainToBackground.
-                Native.ShowWindow(hwnd, 6u);
+                Native.ShowWindow(hwnd, 6);
                 await Delay(o => !AppWindow.IsVisible && !AppWindow.IsShownInSwitchers && tray.Visible);
                 ShowMain(); await Delay(o => AppWindow.IsVisible);
             });
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
             {
                 Times(o => o.ShowTaskbarIcon = false, o => o.KeepTaskbarIconInBackground = true, o => o.MinimizeWindowToTray = true, o => o.MinimizeToTray = true);
                 ShowMain(); await Delay(o => !Native.IsIconic(hwnd));
-                Native.ShowWindow(hwnd, 6u);
+                Native.ShowWindow(hwnd, 6);
                 // With keep-taskbar on, the window must only be minimized and stay visible in the
                 // switchers, even though minimize-to-tray is also on.
                 await Delay(o => Native.IsIconic(hwnd));
@@ -265,7 +265,7 @@ public sealed partial class MainWindow : Window
                 settings = new AppSettings { Theme = "Auto", Language = "nl", EnableOcr = false, Shortcuts = [], StorageFolder = Path.Combine(output, "captures") }; Workflow.Migrate(settings); l.Language = settings.Language; hotkeys.Apply([]); BuildShell(); await Task.Delay(600);
                 await Check("Default automatic uses current Windows app mode", async () => { Assert(Ui.Dark == Ui.WindowsDark, "Auto differs from Windows"); await Task.CompletedTask; });
                 await Check("Settings dropdown saves and applies dark theme", async () => { Navigate("Settings"); PickSegment("Theme", "Dark"); await Save(); Assert(settings.Theme == "Dark" && Ui.Dark && TextColorContrastSufficient("Önizleme paneli"), "Saved dark theme"); page = null; Navigate("Settings"); Assert(FlattenTexts(body).Any(t => t.Contains("Önizleme"))&&TextColorContrastSufficient("Önizleme paneli"),"Dark Turkish panel heading contrast"); });
-                var png = Path.Combine(output, "fixture.png"); DrawFixture(png, "Thema voorbeeld");
+                var png = Path.Combine(output, "fixture.png"); DrawFixture(png, "Thema voorbeeld", 0);
                 // Creating the folders only when they are missing lets the fixture setup run again
                 // on the same profile without making duplicates.
                 var original = File.ReadAllBytes(png); var folder = library.Folders().FirstOrDefault(f => f.Name == "Werk")?.Id ?? library.SaveFolder("Werk"); if (!library.Folders().Any(f => f.Name == "Ontwerpen")) library.SaveFolder("Ontwerpen", null, folder);
@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
                 await Check("Light mode saves and renders without restart", async () => { PickSegment("Theme", "Light"); await Save(); Assert(FlattenTexts(body).Any(t => t.Contains("Preview"))&&TextColorContrastSufficient("Önizleme paneli")&&!Ui.Dark,"Sun preview"); Assert(TextColorContrastSufficient("Geheugenopslag, leeg geheugen en diagnostiek"),"Light small-action text contrast"); await Render(Path.Combine(output,"settings-light.png")); PickSegment("Theme", "Dark"); await Save(); });
                 // Switching to the same account again must re-evaluate the automatic theme against
                 // Windows.
-                await Check("Account switching restores each account's saved theme", async () => { settings.Theme = "Dark"; settingsStore.Save(settings); LightAccount(); SwitchAccount(accountIndex.ActiveId); Assert(settings.Theme == "Light"&&Ui.WindowsDark!=Ui.Dark,"Light account"); SwitchAccount(settings.ActiveAccountId); Assert(settings.Theme == "Dark"&&Ui.WindowsDark!=Ui.Dark,"Dark account"); SwitchAccount(settings.ActiveAccountId); Assert(Ui.WindowsDark == Ui.Dark,"Same account refresh");});
+                await Check("Account switching restores each account's saved theme", async () => { settings.Theme = "Dark"; settingsStore.Save(settings); LightAccount(); SwitchAccount(accountIndex.ActiveId); Assert(settings.Theme == "Light"&&Ui.WindowsDark!=Ui.Dark,"Light account"); SwitchAccount(accountIndex.ActiveId); Assert(settings.Theme == "Dark"&&Ui.WindowsDark!=Ui.Dark,"Dark account"); SwitchAccount(accountIndex.ActiveId); Assert(Ui.WindowsDark == Ui.Dark,"Same account refresh");});
                 await Check("Automatic choice persists; saved dark prepared for process restart", async () => { SetSystemDark(true); PickSegment("Theme", "Auto"); await Save(); SetSystemDark(false); await Delay(_=>!Ui.Dark); PickSegment("Theme", "Dark"); await Save(); await Render(Path.Combine(output, "settings-dark.png")); });
             }
         }

@@ -17,4 +17,8 @@ public sealed class AppSettings : AiOptions
     /// fields are expected to match the Id of an entry in the corresponding profile list.
     /// </summary>
     public Dictionary<string,CaptureMethodOptions> CaptureMethods{get;set;} public RecordingSettings Recording{get;set;} public List<RecordingProfile> RecordingProfiles{get;set;} public string DefaultRecordingProfileId{get;set;} public ScrollingSettings Scrolling{get;set;}
+    /// <summary>
+    /// Whether the screen recorder is switched on; the theme self-test turns it on before opening the tray menu.
+    /// </summary>
+    public bool EnableScreenRecorder{get;set;}
 }
