@@ -15,6 +15,7 @@ public sealed partial class MainWindow
     {
         var output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "accounts");
         var results = new List<object>();
+        Task Step(string name, Func<Task> step) => Check(results, name, step);
         try
         {
             // Refuses to run unless the account store root is exactly output\profile, compared
@@ -44,20 +45,20 @@ public sealed partial class MainWindow
                 // Openers is emptied first, so a non-zero count afterwards means one of these
                 // clicks tried to open a browser.
                 AuthPersonal.Text = "person@example.test"; AuthPassword.Password = "password"; Openers.Clear();
-                ButtonWithText(Tree(Root), l["AccountsBody"]).Click(null!, null!);
-                await Flush();
-                ButtonWithText(Tree(Root), l["AccountBusinessTab"]).Click(null!, null!);
-                await Flush();
+                Click(ButtonWithText(Tree(root), l["AccountsBody"]));
+                await WaitLayoutAsync();
+                Click(ButtonWithText(Tree(root), l["AccountBusinessTab"]));
+                await WaitLayoutAsync();
                 // Switching tabs rebuilds the shell. The typed email and password must survive
                 // that rebuild, and nothing may be opened.
                 if (AuthPersonal.Text != "person@example.test" || AuthPassword.Password != "password" || Openers.Count != 0) throw new InvalidOperationException("Switching forms cleared data or opened the browser.");
-                ButtonWithText(Tree(Root), l["AccountsBody"]).Click(null!, null!); await Flush();
+                Click(ButtonWithText(Tree(root), l["AccountsBody"])); await WaitLayoutAsync();
             });
             var personal = ""; var business = "";
             await Step("Cloud forms expose credentials only, without an editable server URL", () =>
             {
-                BusinessFlow.IsChecked = true; Login.Click(null!, null!);
-                var credentials = ButtonWithText(Tree(Root), l["CloudLogin"]);
+                BusinessFlow.IsChecked = true; Click(Login);
+                var credentials = ButtonWithText(Tree(root), l["CloudLogin"]);
                 // Collects the siblings of the personal email box. The server box must not be
                 // among them, and no visible text may contain "http".
                 var fields = AuthPersonal.Parent is Panel panel ? panel.Children.ToList() : [];
@@ -67,39 +68,39 @@ public sealed partial class MainWindow
             });
             await Step("Create personal profile and switch to its isolated library", async () =>
             {
-                SetText("AccountInput", "Privat"); ((Button)ButtonWithContent(Tree(Root), l["Confirm"])).Click(null!, null!); await Flush();
-                _ = ((TextBlock)TextWithText(Tree(Root), "Privat")).Text;
+                SetText("AccountInput", "Privat"); Click((Button)ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
+                _ = ((TextBlock)TextWithText(Tree(root), "Privat")).Text;
             });
             await Step("Create business profile without moving existing screenshots and videos", async () =>
             {
-                ButtonWithText(Tree(Root), l["AddBusinessProfile"]).Click(null!, null!); SetText("AccountInput", "Werk"); ((Button)ButtonWithContent(Tree(Root), l["Confirm"])).Click(null!, null!); await Flush();
-                _ = ((TextBlock)TextWithText(Tree(Root), "Werk")).Text;
+                Click(ButtonWithText(Tree(root), l["AddBusinessProfile"])); SetText("AccountInput", "Werk"); Click((Button)ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
+                _ = ((TextBlock)TextWithText(Tree(root), "Werk")).Text;
             });
             await Step("Switch controls restore account settings and persist active identity", async () =>
             {
-                accountTab = "personal"; BuildShell(); var picker = Visual<ComboBox>(Root); picker.SelectedValue = "local"; await Flush();
+                accountTab = "personal"; BuildShell(); var picker = Visual<ComboBox>(root); picker.SelectedValue = "local"; await WaitLayoutAsync();
                 if (accountIndex.ActiveId != "local" || l["SettingsTitle"] == "" || AccountWindow?.IsActive is not true || !Equals(AppWindow.Title, $"{l["Accounts"]}{l["TitleSeparator"]}{l["Local"]}")) throw new InvalidOperationException("Account selection did not activate the account window.");
             });
             await Step("Invalid profile name stays in create dialog", async () =>
             {
-                ButtonWithText(Tree(Root), l["AddPersonalProfile"]).Click(null!, null!); SetText("AccountInput", "Bad/Name"); ((Button)ButtonWithContent(Tree(Root), l["Confirm"])).Click(null!, null!); await Flush();
+                Click(ButtonWithText(Tree(root), l["AddPersonalProfile"])); SetText("AccountInput", "Bad/Name"); Click((Button)ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
                 if (accountDialog == null) throw new InvalidOperationException("Invalid profile name closed the dialog.");
             });
-            ((Button)ButtonWithContent(Tree(Root), l["Cancel"])).Click(null!, null!);
+            Click((Button)ButtonWithContent(Tree(root), l["Cancel"]));
             await Step("Rename retains business identity and library", async () =>
             {
-                ButtonWithText(Tree(Root), l["RenameAccount"]).Click(null!, null!); SetText("AccountInput", "Kassa"); ((Button)ButtonWithContent(Tree(Root), l["Confirm"])).Click(null!, null!); await Flush();
+                Click(ButtonWithText(Tree(root), l["RenameAccount"])); SetText("AccountInput", "Kassa"); Click((Button)ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
                 var renamed = accountIndex.Accounts.Single(account => account.Kind == "business");
             });
             await Step("Copy dialog applies saved settings to destination without media or credentials", async () =>
             {
                 var source = accountIndex.Accounts.Single(account => account.Kind == "personal");
                 var destination = accountIndex.Accounts.Single(account => account.Kind == "business");
-                new SettingsStore(source.LocalRoot).Save(settings! with { Language = "en", Theme = "Dark", AutoStart = true, CopyToClipboard = false });
+                new SettingsStore(accountStore.AccountRoot(source.Id)).Save(With(settings!, s => { s.Language = "en"; s.Theme = "Dark"; s.StartWithWindows = true; s.CopyToClipboard = false; }));
                 File.WriteAllText(new SecretStore(settingsStore.Root).Path, "{\"guest\":{\"secrets\":{\"password\":\"do-not-copy\"}}}");
-                accountTab = "personal"; BuildShell(); var beforePickers = Tree(Root).OfType<ComboBox>().ToList();
-                ButtonWithText(Tree(Root), l["CopyAccountSettings"]).Click(null!, null!); await Flush();
-                var beforeDialog = Tree(Root).OfType<ComboBox>().ToList();
+                accountTab = "personal"; BuildShell(); var beforePickers = Tree(root).OfType<ComboBox>().ToList();
+                Click(ButtonWithText(Tree(root), l["CopyAccountSettings"])); await WaitLayoutAsync();
+                var beforeDialog = Tree(root).OfType<ComboBox>().ToList();
                 // The copy dialog must not add pickers to the page behind it. Before and after
                 // counts must match and both be zero.
                 if (accountDialog == null || beforeDialog.Count != beforePickers.Count || beforeDialog.Count != 0) throw new InvalidOperationException("The card action picker list changed when the dialog opened.");
@@ -108,38 +109,38 @@ public sealed partial class MainWindow
                 // Setting the picker value to the destination id triggers the copy. The checks
                 // below then expect the picker to snap back to the source id and every dialog
                 // button to be disabled.
-                sourcePicker.SelectedValue = destination.Id; await Flush();
-                var destinationSettings = new SettingsStore(destination.LocalRoot).Load();
+                sourcePicker.SelectedValue = destination.Id; await WaitLayoutAsync();
+                var destinationSettings = new SettingsStore(accountStore.AccountRoot(destination.Id)).Load();
                 // Settings must arrive at the destination. The source secret file must still match
                 // the active one in length, and the destination secret file must be empty, so
                 // credentials are never copied.
-                if (destinationSettings.Language != "en" || destinationSettings.Theme != "Dark" || !destinationSettings.AutoStart || destinationSettings.CopyToClipboard || sourcePicker.SelectedValue is not string newSourceId || newSourceId != source.Id || copyDialog.IsPrimaryButtonEnabled || copyDialog.IsSecondaryButtonEnabled || ((Button)ButtonWithContent(Tree(copyDialog), l["Cancel"])).IsEnabled || new FileInfo(new SecretStore(new SettingsStore(source.LocalRoot).Root).Path).Length != new FileInfo(new SecretStore(settingsStore.Root).Path).Length || new FileInfo(new SecretStore(new SettingsStore(destination.LocalRoot).Root).Path).Length != 0) throw new InvalidOperationException("Copy did not preserve settings while protecting account-local data.");
-                ((Button)ButtonWithContent(Tree(Root), l["Cancel"])).Click(null!, null!); await Flush();
+                if (destinationSettings.Language != "en" || destinationSettings.Theme != "Dark" || !destinationSettings.StartWithWindows || destinationSettings.CopyToClipboard || sourcePicker.SelectedValue is not string newSourceId || newSourceId != source.Id || copyDialog.IsPrimaryButtonEnabled || copyDialog.IsSecondaryButtonEnabled || ((Button)ButtonWithContent(Tree(copyDialog), l["Cancel"])).IsEnabled || new FileInfo(new SecretStore(new SettingsStore(accountStore.AccountRoot(source.Id)).Root).Path).Length != new FileInfo(new SecretStore(settingsStore.Root).Path).Length || new FileInfo(new SecretStore(new SettingsStore(accountStore.AccountRoot(destination.Id)).Root).Path).Length != 0) throw new InvalidOperationException("Copy did not preserve settings while protecting account-local data.");
+                Click((Button)ButtonWithContent(Tree(root), l["Cancel"])); await WaitLayoutAsync();
             });
             await Step("Unsaved settings cancel or discard before switching accounts", async () =>
             {
                 var destination = accountIndex.Accounts.Single(account => account.Kind == "business");
-                settingsDraft = settings! with { Language = "en" }; accountTab = "personal"; BuildShell();
+                settingsDraft = With(settings!, s => { s.Language = "en"; }); accountTab = "personal"; BuildShell();
                 // Switching while a draft exists must ask first. Cancel has to keep both the
                 // active account and the draft.
-                ButtonWithText(Tree(Root), l["Business"]).Click(null!, null!); await Flush();
-                ButtonWithContent(Tree(Root), l["Cancel"]).Click(null!, null!);
+                Click(ButtonWithText(Tree(root), l["Business"])); await WaitLayoutAsync();
+                Click(ButtonWithContent(Tree(root), l["Cancel"]));
                 if (accountIndex.ActiveId != "local" || settingsDraft == null) throw new InvalidOperationException("Cancel changed the account or discarded edits.");
-                ButtonWithText(Tree(Root), l["Business"]).Click(null!, null!); await Flush();
-                ButtonWithContent(Tree(Root), l["Confirm"]).Click(null!, null!); await Flush();
+                Click(ButtonWithText(Tree(root), l["Business"])); await WaitLayoutAsync();
+                Click(ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
                 // Discard switches to the business profile without writing the draft language into
                 // its settings.
-                if (accountIndex.ActiveId != destination.Id || new SettingsStore(new SettingsStore(destination.LocalRoot).Root).Load().Language != settings!.Language) throw new InvalidOperationException("Discard switched incorrectly.");
+                if (accountIndex.ActiveId != destination.Id || new SettingsStore(new SettingsStore(accountStore.AccountRoot(destination.Id)).Root).Load().Language != settings!.Language) throw new InvalidOperationException("Discard switched incorrectly.");
             });
             await Step("Unsaved settings save to old account before switch", async () =>
             {
                 var local = accountIndex.Accounts.Single(account => account.Kind == "personal");
-                settingsDraft = settings! with { Language = "en" }; accountTab = "personal"; BuildShell();
-                ButtonWithText(Tree(Root), l["Private"]).Click(null!, null!); await Flush();
+                settingsDraft = With(settings!, s => { s.Language = "en"; }); accountTab = "personal"; BuildShell();
+                Click(ButtonWithText(Tree(root), l["Private"])); await WaitLayoutAsync();
                 // Save writes the draft into the account being left before the switch, and
                 // afterwards the draft is cleared.
-                ButtonWithContent(Tree(Root), l["Save"]).Click(null!, null!); await Flush();
-                if (accountIndex.ActiveId != local.Id || new SettingsStore(new SettingsStore(local.LocalRoot).Root).Load().Language != "en" || settingsDraft != null) throw new InvalidOperationException("Save-before-switch failed.");
+                Click(ButtonWithContent(Tree(root), l["Save"])); await WaitLayoutAsync();
+                if (accountIndex.ActiveId != local.Id || new SettingsStore(new SettingsStore(accountStore.AccountRoot(local.Id)).Root).Load().Language != "en" || settingsDraft != null) throw new InvalidOperationException("Save-before-switch failed.");
             });
             await Step("Active operations prevent switching and leave active index intact", async () =>
             {
@@ -156,46 +157,46 @@ public sealed partial class MainWindow
                 var gate = new object(); var requested = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously); var release = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 // The share call runs off the UI thread. Its callback signals requested and then
                 // blocks on release, so the busy state stays held while the assertions below run.
-                _ = Task.Run(() => Native.ShowSharedFile(output, Path.Combine(output, "share-gate.png"), () => { if (!(Monitor.TryEnter(gate, TimeSpan.FromMilliseconds(250)) && Monitor.IsEntered(gate))) throw new InvalidOperationException("Share preparation could not cross to the UI thread."); requested.SetResult(true); release.Task.Wait(); return 0u; }));
+                _ = Task.Run(() => Native.ShowSharedFile(output, Path.Combine(output, "share-gate.png"), () => { if (!(Monitor.TryEnter(gate, TimeSpan.FromMilliseconds(250)) && Monitor.IsEntered(gate))) throw new InvalidOperationException("Share preparation could not cross to the UI thread."); requested.SetResult(); release.Task.Wait(); return 0u; }));
                 await requested.Task.WaitAsync(TimeSpan.FromSeconds(10));
                 // While sharing is held, account work must be reported as active, the capture lock
                 // must be taken, and every new-capture entry point must return null.
                 if ((!gate.IsNotifiedOrQueued() || AccountWorkActive || !captureRequestLock.IsLocked || Workflow.NewScreenshot(output) != null || Workflow.NewCut(output) != null || Workflow.NewAnnotatedCut(output) != null || Workflow.NewRecording(output) != null)) throw new InvalidOperationException("Busy state did not atomically block account work or capture requests.");
-                missing = true; CloseProgress(); OpenRecord(new ScreenshotRecord { Title = "detached", FilePath = Path.Combine(output, "detached.png"), State = ScreenshotRecordState.Ready });
+                missing = true; CloseProgress(); Run(() => OpenRecordAsync(new ScreenshotRecord { Title = "detached", FilePath = Path.Combine(output, "detached.png"), State = ScreenshotRecordState.Ready }));
                 var hotkey = settings.Shortcuts.Single(shortcut => shortcut.Id == DefaultShortcuts.ActiveWindow); hotkey.Enabled = false; settingsStore.Save(settings); hotkeys.UpsertShortcut(hotkey); Assert(hotkeys.GetShortcuts().All(installed => installed.Id != hotkey.Id), "Disabling a settings shortcut did not take effect immediately.");
                 // The hold is released first and idle is awaited before the end state is checked.
                 // The index file must be byte-identical, the active account unchanged, and all
                 // busy flags cleared.
-                release.SetResult(true); WaitForIdle(TimeSpan.FromSeconds(10)); missing = false; Assert(File.ReadAllText(accountStore.IndexPath) == beforeIndex && accountIndex.ActiveId == "local" && library.Get("dialog-blocker")!.Title == "Blocks switching" && showInfo && !busy && recording == null && !finishingRecording && !captureRequestLock.IsLocked && runningOperations <= 1 && dialogs.Count == 0 && RenameOutputName(library.Get("dialog-blocker")!, "After.png") == "After.png" && LibraryCommands.Detail(library.Get("dialog-blocker")!, page) == null, "Busy cleanup left the UI state detached or stale.");
+                release.SetResult(); WaitForIdle(TimeSpan.FromSeconds(10)); missing = false; Assert(File.ReadAllText(accountStore.IndexPath) == beforeIndex && accountIndex.ActiveId == "local" && library.FindById("dialog-blocker")!.Title == "Blocks switching" && showInfo && !busy && recording == null && !finishingRecording && !captureRequestLock.IsLocked && runningOperations <= 1 && dialogs.Count == 0 && RenameOutputName(library.FindById("dialog-blocker")!, "After.png") == "After.png" && LibraryCommands.Detail(library.FindById("dialog-blocker")!, page) == null, "Busy cleanup left the UI state detached or stale.");
             });
             await Step("Hotkey registration failure leaves current account and settings active", async () =>
             {
                 var indexText = accountIndex.ActiveId + ":" + File.ReadAllText(accountStore.IndexPath);
                 // FailNext makes the next hotkey registration fail. Account switching must then
                 // roll back without touching the index, settings or library files.
-                var settingsBefore = new FileInfo(settingsStore.Path).Length; var recordsBefore = File.ReadAllText(library.Path); hotkeys.FailNext = true; var lockout = new List<object?>();
-                ButtonWithText(Tree(Root), l["Business"]).Click(null!, null!); await Flush();
+                var settingsBefore = new FileInfo(settingsStore.FilePath).Length; var recordsBefore = File.ReadAllText(library.FilePath); hotkeys.FailNext = true; var lockout = new List<object?>();
+                Click(ButtonWithText(Tree(root), l["Business"])); await WaitLayoutAsync();
                 // KeyCaptureHeld simulates a shortcut being recorded during Save. It must still be
                 // held after the failed switch.
-                KeyCaptureHeld = true; ((Button)ButtonWithContent(Tree(Root), l["Save"])).Click(null!, null!); await Flush(); KeyCaptureHeld = false;
-                lockout.Add(ButtonWithContent(Tree(Root), l["Confirm"]));
-                hotkeys.FailNext = true; Settings(); StartCapture(Tree(Root).OfType<Button>().First(button => button.Tag is string v && v.StartsWith(ShortcutIds.Prefix, StringComparison.Ordinal) && Equals(v, DefaultShortcuts.ActiveWindow))); ((Button)lockout[0]).Click(null!, null!); await Flush();
-                lockout.Add(ButtonWithContent(Tree(Root), l["Save"]));
+                KeyCaptureHeld = true; Click((Button)ButtonWithContent(Tree(root), l["Save"])); await WaitLayoutAsync(); KeyCaptureHeld = false;
+                lockout.Add(ButtonWithContent(Tree(root), l["Confirm"]));
+                hotkeys.FailNext = true; Settings(); StartCapture(Tree(root).OfType<Button>().First(button => button.Tag is string v && v.StartsWith(ShortcutIds.Prefix, StringComparison.Ordinal) && Equals(v, DefaultShortcuts.ActiveWindow))); Click((Button)lockout[0]); await WaitLayoutAsync();
+                lockout.Add(ButtonWithContent(Tree(root), l["Save"]));
                 // After the failure, every captured button must be disabled, and no shortcut for
                 // the active window may be installed.
-                if (indexText != accountIndex.ActiveId + ":" + File.ReadAllText(accountStore.IndexPath) || settingsBefore != new FileInfo(settingsStore.Path).Length || recordsBefore != File.ReadAllText(library.Path) || accountIndex.ActiveId != "local" || settings!.Shortcuts.Count != 0 || !KeyCaptureHeld || hotkeys.Pending != null || hotkeys.GetShortcuts().Any(shortcut => shortcut.Id == DefaultShortcuts.ActiveWindow) || lockout.Any(item => item is Button { IsEnabled: true })) throw new InvalidOperationException("Failed switch activated account services, bindings, or lost the old account.");
+                if (indexText != accountIndex.ActiveId + ":" + File.ReadAllText(accountStore.IndexPath) || settingsBefore != new FileInfo(settingsStore.FilePath).Length || recordsBefore != File.ReadAllText(library.FilePath) || accountIndex.ActiveId != "local" || settings!.Shortcuts.Count != 0 || !KeyCaptureHeld || hotkeys.Pending != null || hotkeys.GetShortcuts().Any(shortcut => shortcut.Id == DefaultShortcuts.ActiveWindow) || lockout.Any(item => item is Button { IsEnabled: true })) throw new InvalidOperationException("Failed switch activated account services, bindings, or lost the old account.");
             });
             await Step("Active-account settings copy updates live preferences", async () =>
             {
                 var active = accountIndex.Accounts.Single(account => account.Id == accountIndex.ActiveId); var target = accountIndex.Accounts.Single(account => account.Kind == "business");
                 // The active account's stored settings are written to disk before the copy, so the
                 // copy has to reload them into the live UI and services.
-                new SettingsStore(active.LocalRoot).Save(settings! with { Language = "nl", LaunchQuietlyOnLogin = false });
-                accountTab = "business"; BuildShell(); ButtonWithText(Tree(Root), l["CopyAccountSettings"]).Click(null!, null!); await Flush();
-                var sourcePicker = (ComboBox)accountDialog!.Content; sourcePicker.SelectedValue = active.Id; await Flush();
+                new SettingsStore(accountStore.AccountRoot(active.Id)).Save(With(settings!, s => { s.Language = "nl"; s.LaunchQuietlyOnLogin = false; }));
+                accountTab = "business"; BuildShell(); Click(ButtonWithText(Tree(root), l["CopyAccountSettings"])); await WaitLayoutAsync();
+                var sourcePicker = (ComboBox)accountDialog!.Content; sourcePicker.SelectedValue = active.Id; await WaitLayoutAsync();
                 // Copying into the active account must update the live language, reuse the same
                 // shortcut list instance and clear the autostart toggle.
-                if (l["SettingsTitle"] != LanguageCatalog.Translations["Dutch"]["SettingsTitle"] || !ReferenceEquals(hotkeys.GetShortcuts(), settings.Shortcuts) || AutoStart.IsChecked is true || new SettingsStore(target.LocalRoot).Load().Language != "nl" || AccountOperationActive) throw new InvalidOperationException("Copying settings into the active account left stale UI or services.");
+                if (l["SettingsTitle"] != LanguageCatalog.Translations["Dutch"]["SettingsTitle"] || !ReferenceEquals(hotkeys.GetShortcuts(), settings.Shortcuts) || AutoStart.IsChecked is true || new SettingsStore(accountStore.AccountRoot(target.Id)).Load().Language != "nl" || accountTransition) throw new InvalidOperationException("Copying settings into the active account left stale UI or services.");
             });
             await Step("Compact account layouts in all six languages", () =>
             {
@@ -212,7 +213,7 @@ public sealed partial class MainWindow
                 Add(LanguagePicker, "nl"); var count = accountIndex.Accounts.Count; BuildAccounts(); count += 1; BuildAccounts(); Resize(600, 780);
                 // Fails when less than 98% of the measured width is visible. For example, 970
                 // visible out of 1000 gives 0.97, which fails.
-                foreach (var language in LanguageCatalog.Translations.Keys) { names.Add(language); Add(LanguagePicker, language); L(); RefreshBuilt(); OpenSettingsPage("account"); var compact = Coverage(Account.Child); if (compact.Visible / compact.Total < 0.98) throw new InvalidOperationException($"Compact account content leaked at {language}: {compact.Visible:0.##}/{compact.Total:0.##}."); }
+                foreach (var language in LanguageCatalog.Translations.Keys) { names.Add(language); Add(LanguagePicker, language); L(); RefreshBuilt(); OpenSettingsPage("account"); var compact = Coverage(mainHost.Child); if (compact.Visible / compact.Total < 0.98) throw new InvalidOperationException($"Compact account content leaked at {language}: {compact.Visible:0.##}/{compact.Total:0.##}."); }
                 Resize(1120, 820);
                 return Task.CompletedTask;
             });
@@ -220,25 +221,25 @@ public sealed partial class MainWindow
             {
                 // Replaces the accounts with a single "local" profile, so the welcome card is
                 // shown rather than profile-specific content.
-                accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "local", Name = l["Private"], LocalRoot = accountStore.Root }] };
+                accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "local", Name = l["Private"] }] };
                 accountStore.Save(accountIndex); hotkeys.Apply([]);
                 new AppState { Version = 1, DeletedIds = [] }.Save(settingsStore.Root); accountTab = "personal"; settings = new AppSettings(); BuildShell();
                 await Step("Dark personal account welcome uses themed surfaces and visible actions", () => AssertDarkAccount("personal", true));
-                L(); AuthPersonal.Text = "person@example.test"; AuthPassword.Password = "password"; BusinessFlow.IsChecked = true; CloudFlowButton();
+                L(); AuthPersonal.Text = "person@example.test"; AuthPassword.Password = "password"; BusinessFlow.IsChecked = true; Run(CloudLoginAsync);
                 if (AuthPersonal.Text != "person@example.test" || AuthPassword.Password != "password") throw new InvalidOperationException("Toggling between personal and business cleared the login form.");
                 accountTab = "business"; BuildShell(); await Step("Dark business account welcome uses themed surfaces and visible actions", () => AssertDarkAccount("business", true));
-                accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"], LocalRoot = accountStore.Root }, new LocalAccount { Id = "cloud-fixture-personal", Kind = "personal", Name = l["AccountPersonal"], LocalRoot = Path.Combine(accountStore.Root, "accounts", "cloud-fixture-personal"), AccountId = "personal", WorkspaceId = "workspace-fixture-personal", DisplayName = "Person" }] };
+                accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"] }, new LocalAccount { Id = "cloud-fixture-personal", Kind = "personal", Name = l["AccountPersonal"], AccountId = "personal", WorkspaceId = "workspace-fixture-personal", DisplayName = "Person" }] };
                 // Connecting to the cloud makes BuildAccounts show the cloud card in place of the
                 // welcome.
                 accountStore.Save(accountIndex); Cloud.Connect(new CloudAccount("personal", "person", "Person"), "https://cloud.example.test", "session-token"); BuildShell();
                 await Step("Dark connected cloud page keeps login layout", () => AssertDarkAccount("id=\"cloud-session\"", false));
                 Cloud.Sync!.PullWorkspace = (_, _, _) => Task.FromResult(JsonSerializer.Deserialize<SyncWorkspaceResponse>(SyncProposal)!);
-                ButtonWithContent(Tree(Root), l["CloudReload"]).Click(null!, null!); await Flush();
+                Click(ButtonWithContent(Tree(root), l["CloudReload"])); await WaitLayoutAsync();
                 await Step("Dark connected cloud page keeps login layout after reload", () => AssertDarkAccount("id=\"cloud-session\"", false));
                 // Signs out and restores the single local profile and its shortcuts, so the window
                 // closes in a plain state.
-                Cloud.SignOut(); Cloud.Sync = null; accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"], LocalRoot = accountStore.Root }] }; accountStore.Save(accountIndex);
-                var localSettings = new SettingsStore(accountStore.Root).Load(); hotkeys.Apply(localSettings.Shortcuts);
+                Cloud.SignOut(); Cloud.Sync = null; accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"] }] }; accountStore.Save(accountIndex);
+                var localSettings = new SettingsStore(accountStore.Root).Load(); hotkeys.Apply(ShortcutValues(localSettings));
             });
         }
         catch (Exception error) { results.Add(new { Name = "Account diagnostics", Passed = false, Detail = error.ToString() }); App.Log(error); }

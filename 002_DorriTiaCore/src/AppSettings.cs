@@ -21,4 +21,13 @@ public sealed class AppSettings : AiOptions
     /// Whether the screen recorder is switched on; the theme self-test turns it on before opening the tray menu.
     /// </summary>
     public bool EnableScreenRecorder{get;set;}
+    /// <summary>
+    /// JPEG quality, saved with the other settings.
+    /// </summary>
+    public int Jpeg{get;set;}
+    /// <summary>
+    /// Whether a capture is also copied to the clipboard, and whether a start at sign-in keeps the
+    /// window hidden.
+    /// </summary>
+    public bool CopyToClipboard{get;set;} public bool LaunchQuietlyOnLogin{get;set;}
 }
