@@ -111,7 +111,7 @@ public sealed partial class MainWindow
         }
         else if (settingsTab == "AiSettings")
         {
-            BuildAiSettings(content);
+            BuildAiProfilePage(content);
         }
         else if (settingsTab == "TaskbarSettings")
         {
