@@ -119,7 +119,7 @@ public sealed partial class MainWindow
         }
         else if (settingsTab == "RecordingSettings")
         {
-            BuildRecordingSettings(content, null);
+            BuildRecordingProfilePage(content);
         }
         else if (settingsTab == "ScrollingSettings")
         {
