@@ -349,7 +349,7 @@ public sealed partial class MainWindow:Window
         if(selectedProfile.Id=="default")panel.Children.Add(Ui.Text(l["BaseRecordingProfileHint"],12,"738196",false));
         // Counts recording shortcuts and recording methods that point at this profile. Bindings
         // that follow a default are not counted.
-        var assigned=(settingsDraft.Shortcuts??[]).Count(b=>(b.Target=="recordScreen"||b.Target=="recordArea")&&b.RecordingProfileId==selectedProfile.Id)+settingsDraft.CaptureMethods.Count(m=>(m.Key=="recordScreen"||m.Key=="recordArea")&&m.Value.RecordingProfileId==selectedProfile.Id);
+        var assigned=(settingsDraft.Shortcuts??[]).Count(b=>DorriTia.Core.RecordingProfileStore.IsRecording(b.Target!)&&b.RecordingProfileId==selectedProfile.Id)+settingsDraft.CaptureMethods.Count(m=>DorriTia.Core.RecordingProfileStore.IsRecording(m.Key)&&m.Value.RecordingProfileId==selectedProfile.Id);
         panel.Children.Add(Ui.Text(l["ProfileAssignments"]+": "+assigned+" · "+l["DefaultRecordingProfile"]+": "+ProfileName(settingsDraft,settingsDraft.DefaultRecordingProfileId),12,"738196",false));
         content.Children.Add(Ui.Card(panel));
         // The recording controls below edit this profile's Options object directly.

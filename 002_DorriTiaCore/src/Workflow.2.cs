@@ -21,6 +21,8 @@ public static class Workflow
         s.AfterCapture ??= [new("Save"), new("Popup")];
         s.PopupActions ??= [new("Copy"), new("Save"), new("SaveAs")];
         s.Upload ??= new();
+        // No export folder means exports ask where to save; the settings page reads its length.
+        s.ExportFolder ??= "";
         s.Recording ??= new();
         s.Scrolling ??= new();
         s.CaptureMethods ??= new();

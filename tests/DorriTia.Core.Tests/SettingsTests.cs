@@ -13,6 +13,7 @@ public class SettingsTests
         Assert.Equal(["screen", "window", "region", "library"], settings.Shortcuts.Select(s => s.Target));
         Assert.Equal("Ctrl+Shift+1", settings.Shortcuts[0].Keys);
         Assert.Equal(["Save", "Popup"], settings.AfterCapture.Select(a => a.Kind));
+        Assert.Equal("", settings.ExportFolder);
         Assert.Equal(RecordingProfileStore.BuiltInId, settings.DefaultRecordingProfileId);
         Assert.Equal(AiProfileStore.BuiltInId, settings.DefaultAiProfileId);
     }
