@@ -89,7 +89,6 @@ public sealed partial class MainWindow : Window
     private readonly Dictionary<string, Button> captureSettingsButtons = [];
     private string? focusedShortcutId;
     private string? editingAiProfileId;
-    private int switchDepth;
     private ComboBox aiModelPicker = null!;
     private CancellationTokenSource? aiModelsCancellation;
     private int aiModelsVersion;
@@ -102,9 +101,7 @@ public sealed partial class MainWindow : Window
 
     // Accounts and cloud support.
     private string accountTab = "personal";
-    private string? accountPage;
     private bool accountTransition;
-    private bool createCaptureMethodPublished;
     private bool cloudBusy;
     private DispatcherQueueTimer? cloudTimer;
     private string? supportTicket;
