@@ -126,7 +126,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 					var response = await api.SendAsync(mapping is null ? HttpMethod.Post : HttpMethod.Patch, url, body, ct).ConfigureAwait(false);
 					// A folder the server reports as deleted is treated as a conflict instead of
 					// being remapped.
-					if (response["deleted_at"] is not null) throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
+					if (response["deleted_at"] is not null) throw CloudClient.Failure(HttpStatusCode.Conflict);
 					state.Save(new("folder", f.Id, CloudClient.Text(response, "id"), CloudClient.Number(response, "revision"), fp, false));
 				}
 				pending.Remove(f); progress = true;
@@ -152,7 +152,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 			// A capture that was never uploaded and is now deleted has nothing to delete remotely.
 			if (r.Deleted) throw new InvalidOperationException("CloudInvalidInput");
 			var response = await api.UploadAsync(connection, r, Metadata(r, folder), ct).ConfigureAwait(false);
-			if (response["deleted_at"] is not null) throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
+			if (response["deleted_at"] is not null) throw CloudClient.Failure(HttpStatusCode.Conflict);
 			mapped = new("media", r.Id, CloudClient.Text(response, "id"), CloudClient.Number(response, "revision"), fp, false);
 			state.Save(mapped);
 			return mapped.RemoteId;
@@ -163,7 +163,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 		var remote = await api.SendAsync(HttpMethod.Get, Path("/media/" + mapped.RemoteId), ct: ct).ConfigureAwait(false);
 		// Update paths check the remote revision against the last known one before writing. This
 		// way a change made elsewhere surfaces as a conflict instead of being overwritten.
-		if (CloudClient.Number(remote, "revision") != mapped.Revision) throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
+		if (CloudClient.Number(remote, "revision") != mapped.Revision) throw CloudClient.Failure(HttpStatusCode.Conflict);
 		if (r.Deleted)
 		{
 			await api.SendAsync(HttpMethod.Delete, Path("/media/" + mapped.RemoteId), new { revision = mapped.Revision }, ct).ConfigureAwait(false);
@@ -202,7 +202,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 				// A local folder edited since its last sync is not silently overwritten by the
 				// remote version.
 				if (mapping is not null && localFolder is not null && Fingerprint(localFolder) != mapping.Fingerprint)
-					throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
+					throw CloudClient.Failure(HttpStatusCode.Conflict);
 				try { library.SaveFolder(name, lid, parent?.LocalId ?? ""); }
 				catch (ArgumentException e) when (e.Message == "FolderExists") { name = Clip(name, 106) + " (" + rid[..8] + ")"; library.SaveFolder(name, lid, parent?.LocalId ?? ""); }
 				// The fingerprint is built from the name actually saved, which may carry the
@@ -238,7 +238,7 @@ public sealed class CloudSync(CloudClient api, CloudConnection connection, strin
 				var existing = mapped is null ? null : library.FindById(mapped.LocalId);
 				// Only newer remote revisions are checked. If the local capture changed since the
 				// last sync as well, both sides diverged.
-				if (mapped is not null && existing is not null && revision > mapped.Revision && Fingerprint(existing) != mapped.Fingerprint) throw new CloudException("CloudConflict", (int)HttpStatusCode.Conflict);
+				if (mapped is not null && existing is not null && revision > mapped.Revision && Fingerprint(existing) != mapped.Fingerprint) throw CloudClient.Failure(HttpStatusCode.Conflict);
 				if (operation != "upsert") { if (existing is not null) { existing.Deleted = true; library.Save(existing); state.Save(mapped! with { Revision = revision, Deleted = true, Fingerprint = Fingerprint(existing) }); } continue; }
 				// An equal or older revision of a capture that still exists locally is already
 				// applied.

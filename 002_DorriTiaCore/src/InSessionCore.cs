@@ -81,18 +81,18 @@ public sealed class CloudClient : IDisposable
   }
  }
  /// <summary>
- /// Maps a failed status to the localization key the program shows for it.
+ /// The error for a failed status, carrying the localization key the program shows for it.
  /// </summary>
- static string ErrorKey(System.Net.HttpStatusCode status) => status switch
+ internal static CloudException Failure(System.Net.HttpStatusCode status) => new(status switch
  {
   System.Net.HttpStatusCode.Unauthorized => "CloudSignInRequired",
   System.Net.HttpStatusCode.Forbidden => "CloudAccessDenied",
   System.Net.HttpStatusCode.Conflict => "CloudConflict",
   _ => "CloudRequestFailed",
- };
+ }, (int)status);
  static async Task<JsonNode> ReadAsync(HttpResponseMessage response, CancellationToken ct)
  {
-  if (!response.IsSuccessStatusCode) throw new CloudException(ErrorKey(response.StatusCode), (int)response.StatusCode);
+  if (!response.IsSuccessStatusCode) throw Failure(response.StatusCode);
   if (response.StatusCode == System.Net.HttpStatusCode.NoContent) return new JsonObject();
   return JsonNode.Parse(await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false)) ?? new JsonObject();
  }
@@ -122,7 +122,7 @@ public sealed class CloudClient : IDisposable
   // the checksum 64 hex characters, the length of a SHA-256 digest in hex.
   if (expectedSize is < 1 or > 262_144_000 || sha256.Length != 64 || !sha256.All(Uri.IsHexDigit)) throw new InvalidDataException("CloudInvalidInput");
   using var response = await SendWithRateLimitAsync(() => new HttpRequestMessage(HttpMethod.Get, Workspace(connection, "/media/" + Id(id) + "/content")), ct).ConfigureAwait(false);
-  if (!response.IsSuccessStatusCode) throw new CloudException(ErrorKey(response.StatusCode), (int)response.StatusCode);
+  if (!response.IsSuccessStatusCode) throw Failure(response.StatusCode);
   // A unique temp name beside the destination keeps a partial or failed download from ever
   // replacing the destination file.
   var temp = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -76,8 +76,6 @@ public class AiTests
         return s;
     }
 
-    // AiProfileStore names the built-in profile through Localizer, which needs the embedded
-    // src/Localization/*.tsv files; the core has none yet, so this cannot run until they exist.
     [Fact]
     public void ProfilesAreValidatedAndReferencesFollowRemoval()
     {

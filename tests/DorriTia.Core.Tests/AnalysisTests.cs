@@ -97,4 +97,39 @@ public class AnalysisTests
         Assert.Equal("HTTP 401: bad key", error.Message);
         Assert.Equal("Original", record.Category);
     }
+
+    // With labelling off, only the folder of a capture may be asked for.
+    [Fact]
+    public async Task FolderOnlyAnalysisFilesTheCaptureButKeepsItsLabels()
+    {
+        using var dir = new TempDir();
+        var library = new LibraryStore(dir.Path);
+        var (record, options) = Capture(dir.Path);
+        record.Description = "Own note";
+        options.AiModel = "gpt-4.1";
+        options.AiFolderRootId = library.SaveFolder("Clients");
+        var api = new AiApi(new { category = "Administration", tags = new[] { "invoice" }, description = "An invoice", path = new[] { "Acme" } });
+
+        Assert.True(await OpenAiAnalyzer.AnalyzeAsync(record, options, api.Server, library, categorize: false));
+
+        var acme = library.Folders().Single(f => f.Id == record.FolderId);
+        Assert.Equal(("Acme", options.AiFolderRootId), (acme.Name, acme.ParentId));
+        Assert.Equal(("Original", "original", "Own note", false), (record.Category, record.Tags, record.Description, record.AiProcessed));
+        Assert.Equal(["POST /v1/chat/completions"], api.Requests);
+    }
+
+    [Fact]
+    public async Task AFiledCaptureWithNothingToLabelMakesNoRequest()
+    {
+        using var dir = new TempDir();
+        var library = new LibraryStore(dir.Path);
+        var (record, options) = Capture(dir.Path, "manual-folder");
+        options.AiFolderRootId = library.SaveFolder("Clients");
+        var api = new AiApi(new { category = "Administration" });
+
+        Assert.True(await OpenAiAnalyzer.AnalyzeAsync(record, options, api.Server, library, categorize: false));
+
+        Assert.Empty(api.Requests);
+        Assert.Equal(("manual-folder", "Original"), (record.FolderId, record.Category));
+    }
 }

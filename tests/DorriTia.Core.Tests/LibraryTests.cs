@@ -27,6 +27,7 @@ public class LibraryTests
         library.Save(new ScreenshotRecord { Title = "Quarterly report", Url = "https://www.example.com/page" });
         library.Save(new ScreenshotRecord { Title = "Holiday", Activity = [new RecordingActivityEntry { AppName = "Notepad" }] });
 
+        Assert.Equal("Quarterly report", Assert.Single(library.Query(new LibraryFilter(Query: "report"))).Title);
         Assert.Equal("Quarterly report", Assert.Single(library.Query(new LibraryFilter(Query: "ly"))).Title);
         Assert.Equal("Quarterly report", Assert.Single(library.Query(new LibraryFilter(Query: "xampl"))).Title);
         Assert.Equal("Holiday", Assert.Single(library.Query(new LibraryFilter(Query: "tepa"))).Title);
