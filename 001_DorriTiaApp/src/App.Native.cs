@@ -1,5 +1,5 @@
 namespace DorriTia.App;
-using System.Collections.Generic; using System.Runtime.InteropServices;
+using System.Runtime.InteropServices;
 sealed class NativeOwner:System.Windows.Forms.IWin32Window
 {
  public NativeOwner(nint handle){Handle=handle;}
@@ -59,13 +59,9 @@ static class Native
   return list;
  }
  internal const uint WM_CLOSE=0x0010;internal const int SW_MINIMIZE=6;
- [DllImport("user32.dll")]internal static extern bool SetCursorPos(int x,int y);[DllImport("user32.dll",EntryPoint="ReleaseCapture")]internal static extern bool ReleaseMouseCapture();[DllImport("user32.dll")]static extern void mouse_event(int flags,int dx,int dy,int data,nint extra);[DllImport("user32.dll")]static extern nint WindowFromPoint(Point point);[DllImport("user32.dll")]static extern nint GetAncestor(nint hwnd,uint flags);
+ [DllImport("user32.dll")]internal static extern bool SetCursorPos(int x,int y);[DllImport("user32.dll",EntryPoint="ReleaseCapture")]internal static extern bool ReleaseMouseCapture();[DllImport("user32.dll")]static extern void mouse_event(int flags,int dx,int dy,int data,nint extra);
  /// <summary>
  /// One mouse button event at the cursor position, e.g. 0x0002 left down, 0x0004 left up.
  /// </summary>
  internal static void SendMouse(int flags)=>mouse_event(flags,0,0,0,0);
- /// <summary>
- /// Top-level window (GA_ROOT of the window hit) under a screen point; 0 when there is none.
- /// </summary>
- internal static nint FromPoint(System.Drawing.Point point){var hit=WindowFromPoint(new Point{X=point.X,Y=point.Y});return hit==0?0:GetAncestor(hit,2);}
 }

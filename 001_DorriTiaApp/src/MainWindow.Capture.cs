@@ -24,8 +24,14 @@ public sealed partial class MainWindow
     private Task RunCaptureCardAsync(string mode) =>
         mode.StartsWith("record", StringComparison.Ordinal) ? StartRecordingAsync(mode, hwnd) : CaptureAsync(mode, hwnd);
 
+    /// <summary>
+    /// One per window: ShareService subscribes its DataRequested handler once and later shares only
+    /// swap the file and title that handler reads.
+    /// </summary>
+    private readonly ShareService shareService = new();
+
     /// <summary>The Share action: offers the capture's file in the Windows share sheet of the main window.</summary>
-    private Task CloudShareAsync(ScreenshotRecord record) => new ShareService().ShowAsync(hwnd, record);
+    private Task CloudShareAsync(ScreenshotRecord record) => shareService.ShowAsync(hwnd, record);
 
     /// <summary>Fills the capture flyout with the current windows, displays and methods.</summary>
     private void BuildCaptureMenuInto(MenuFlyout menu) => new CaptureMenuBuilder { menu = menu, owner = this }.Rebuild();
