@@ -415,7 +415,6 @@ public sealed partial class MainWindow : Window
         public List<object> results;
         public MainWindow owner;
         public string output;
-        public Func<ValueTuple<GridViewItem, Microsoft.UI.Xaml.Controls.Grid, Border>, bool> inCurrentFolder;
         public dm()
         {
         }
@@ -512,51 +511,24 @@ public sealed partial class MainWindow : Window
         internal async Task FourthCheckAsync()
         {
             // Videos, favorites and the one folder each stay paged to a full first page holding
-            // only their own records.
+            // only their own records (MainWindow.11.cs).
             owner.search.Text = "";
-            owner.Navigate("Videos");
-            await SettleAsync();
-            Require(owner.galleryCards.Count == GalleryPageSize && owner.galleryCards.All(c => ((ScreenshotRecord)c.Item1.Tag).IsVideo), "Video page failed");
-            owner.Navigate("Favorites");
-            await SettleAsync();
-            Require(owner.galleryCards.Count == GalleryPageSize && owner.galleryCards.All(c => ((ScreenshotRecord)c.Item1.Tag).Favorite), "Favorites failed");
-            owner.page = "Folders";
-            owner.currentFolderId = owner.library.Folders().Single().Id;
-            owner.BuildShell();
-            await SettleAsync();
-            Require(owner.galleryCards.Count == GalleryPageSize && owner.galleryCards.All(inCurrentFolder ??= IsInCurrentFolder), "Folder paging failed");
+            await owner.VerifyFilteredPages(SettleAsync);
             await CaptureVerifiedAsync("folder-100k");
-        }
-        internal bool IsInCurrentFolder(ValueTuple<GridViewItem, Microsoft.UI.Xaml.Controls.Grid, Border> card)
-        {
-            return ((ScreenshotRecord)card.Item1.Tag).FolderId == owner.currentFolderId;
         }
         internal async Task FifthCheckAsync()
         {
-            owner.Navigate("Library");
-            await SettleAsync();
-            // The short query starts first and the longer one replaces it 260 ms later, before the
-            // first can finish. A late result of the older search must never overwrite the newer
-            // query's single match.
-            owner.search.Text = "pt";
-            await Task.Delay(260);
-            owner.search.Text = "oject-8765?view";
-            await Task.Delay(1200);
-            Require(owner.galleryCards.Count == 1 && ((ScreenshotRecord)owner.galleryCards[0].Item1.Tag).Id == "scale-008765", "Older slow search overwrote newer results");
+            // An older slow search never replaces a newer one (MainWindow.11.cs); the search is
+            // cleared again afterwards.
+            await owner.VerifySearchRace(SettleAsync);
             owner.search.Text = "";
             await SettleAsync();
         }
         internal async Task SixthCheckAsync()
         {
-            owner.Navigate("Library");
-            owner.sortFilter.SelectedIndex = 1;
-            await SettleAsync();
-            // With oldest-first sorting the very first record must lead, which proves the sort
-            // covers the whole library and not just the loaded page.
-            Require(((ScreenshotRecord)owner.galleryCards[0].Item1.Tag).Id == "scale-000001", "Oldest sort applied only to a page");
-            owner.sortFilter.SelectedIndex = 2;
-            await SettleAsync();
-            Require(((ScreenshotRecord)owner.galleryCards[0].Item1.Tag).Title == "Capture 000001", "Title sort failed");
+            // Oldest-first and title sorting order the whole library (MainWindow.11.cs); the
+            // default sort is restored before the capture.
+            await owner.VerifyGallerySorting(SettleAsync);
             owner.sortFilter.SelectedIndex = 0;
             await CaptureVerifiedAsync("sorting-100k");
         }

@@ -78,15 +78,12 @@ public sealed partial class MainWindow
     private async Task Visual(nint handle, string name)
     {
         await Task.Delay(300);
-        var path = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(settingsStore.Root))!, name + ".png");
-        // Empties the file first, so an earlier shot with the same name is never judged again.
-        File.WriteAllBytes(path, []);
-        await WindowCapture.SaveAsync(handle, path, false);
+        await CaptureSelfTestWindowAsync(Path.GetDirectoryName(Path.GetFullPath(settingsStore.Root))!, handle, name);
     }
 
     /// <summary>
     /// The submenu of the capture menu that offers the sources of mode (its Tag); Single throws
     /// when the menu has none or several.
     /// </summary>
-    private static MenuFlyoutSubItem FindSubMenu(MenuFlyout menu, string mode) => menu.Items.OfType<MenuFlyoutSubItem>().Single(s => Equals(s.Tag, mode));
+    private static MenuFlyoutSubItem FindSubMenu(MenuFlyout menu, string mode) => MenuModeItem(menu, mode);
 }

@@ -149,8 +149,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task AssertSettingsTabsAsync()
     {
-        SwitchSettingsTab("General");
-        await WaitLayoutAsync();
+        await NavigateAsync("General");
         var tabs = Descendants(root).OfType<Button>().Select(b => Microsoft.UI.Xaml.Automation.AutomationProperties.GetName(b)).ToList();
         Require(tabs.Contains(l["General"]) && tabs.Contains(l["Storage"]), "General and Storage are not separate tabs");
         Require(!Descendants(mainHost).OfType<Expander>().Any(), "General settings still fold options into an expander");
@@ -177,12 +176,10 @@ public sealed partial class MainWindow
     private async Task AssertAiFolderMobileAsync()
     {
         var size = AppWindow.Size;
-        var scale = Native.GetDpiForWindow(hwnd) / 96.0;
         try
         {
-            AppWindow.Resize(new SizeInt32((int)(560 * scale), (int)(800 * scale)));
-            SwitchSettingsTab("AiSettings");
-            await WaitLayoutAsync();
+            Resize(560, 800);
+            await NavigateAsync("AiSettings");
             var context = Descendants(mainHost).OfType<TextBox>().Single(t => Equals(t.Header, l["AiFolderContext"]));
             context.StartBringIntoView();
             await WaitLayoutAsync();

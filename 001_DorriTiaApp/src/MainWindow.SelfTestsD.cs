@@ -68,7 +68,7 @@ public sealed partial class MainWindow
     private async Task<bool> Save()
     {
         var before = settings;
-        Click(Descendants(root).OfType<Button>().Single(b => AutomationProperties.GetName(b) == l["Save"]));
+        Click(FindButton(root, "Save"));
         await WaitLayoutAsync();
         await WaitForUiAsync(() => runningOperations == 0);
         return !ReferenceEquals(settings, before);
