@@ -21,7 +21,6 @@ internal sealed class CoreIngestService(LibraryStore library)
             Width = image.Width, Height = image.Height, FolderId = folderId, Tags = string.Join(", ", tags)
         };
         library.Save(record);
-        record.InLibrary = true;
         return record;
     }
 

@@ -130,7 +130,9 @@ public sealed partial class MainWindow : Window
         foreach (var file in Directory.EnumerateFiles(dir, "diagnostic-shot*.png")) File.Delete(file);
         string firstPath = Path.Combine(dir, "diagnostic-shot.png"); DrawFixture(firstPath, "Home", 0);
         var ingest = new CoreIngestService(library);
-        var folder = library.Folders().Single(f => f.Id == library.ResolveAiFolderPath("", ["Diagnostics"], true, 1));
+        // The folder is found or created first, so the list read after it holds it.
+        var folderId = library.ResolveAiFolderPath("", ["Diagnostics"], true, 1);
+        var folder = library.Folders().Single(f => f.Id == folderId);
         var firstShot = ingest.IngestImage(firstPath, folder.Id, new[] { "diagnostic", "first" });
         // The same file is ingested a second time to produce a duplicate of the first shot.
         var duplicateShot = ingest.IngestImage(firstPath, folder.Id, new[] { "diagnostic", "duplicate" });

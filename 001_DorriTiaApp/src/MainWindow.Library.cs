@@ -183,13 +183,8 @@ public sealed partial class MainWindow
     async Task MoveFolderAsync(ScreenshotFolder folder)
     {
         var all = library.Folders();
-        var inside = new HashSet<string> { folder.Id };
-        for (var grown = true; grown;)
-        {
-            grown = false;
-            foreach (var f in all) if (inside.Contains(f.ParentId) && inside.Add(f.Id)) grown = true;
-        }
-        var targets = all.Where(f => !inside.Contains(f.Id)).OrderBy(f => FolderPath(f, all), StringComparer.CurrentCultureIgnoreCase).ToList();
+        // A folder lies inside the moved one when the moved folder is on its chain of ancestors.
+        var targets = all.Where(f => FolderChain(f, all).All(a => a.Id != folder.Id)).OrderBy(f => FolderPath(f, all), StringComparer.CurrentCultureIgnoreCase).ToList();
         targets.Insert(0, new ScreenshotFolder("", l["Folders"], 0));
         var box = new ComboBox
         {

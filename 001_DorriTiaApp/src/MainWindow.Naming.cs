@@ -39,8 +39,8 @@ public sealed partial class MainWindow
 
             await Try("Naming defaults, live preview and persisted settings through actual controls", async () =>
             {
-                var image = NamingBox("NamingImage");
-                var folder = NamingBox("NamingFolderPattern");
+                var image = FindTextBox("NamingImage");
+                var folder = FindTextBox("NamingFolderPattern");
                 // The controls must start from the shipped naming options.
                 bool defaultsShown = image.Text == defaults.ImagePattern && folder.Text == defaults.FolderPattern;
                 // Every keystroke refreshes the preview from the unsaved values.
@@ -210,8 +210,6 @@ public sealed partial class MainWindow
             var saveAsPath = Path.Combine(Path.GetDirectoryName(importedPhoto.FilePath)!, Path.GetFileNameWithoutExtension(importedPhoto.FilePath) + " (2).png");
             Require(savedTo.FilePath == saveAsPath, "SaveTo did not preserve a collision-free import location");
         }
-
-        TextBox NamingBox(string name) => JsonControls.OfType<TextBox>().Single(box => box.Name == name);
 
         // The preview is the only selectable text of the naming card.
         string NamingPreview() => FindDescendants<TextBlock>(JsonControls.Single(element => element.Name == "NamingCard")).Single(text => text.IsTextSelectionEnabled).Text;

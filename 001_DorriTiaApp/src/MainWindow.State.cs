@@ -121,7 +121,6 @@ public sealed partial class MainWindow : Window
     private readonly HashSet<string> popupRecords = [];
     private readonly List<VideoEditor> mediaWindows = [];
     private readonly List<ImageEditor> imageEditors = [];
-    private readonly List<Window> runtimeWindows = [];
     /// <summary>Opens captured files with their program; self-tests record the requests instead.</summary>
     private Action<System.Diagnostics.ProcessStartInfo> launchMedia = info => System.Diagnostics.Process.Start(info)?.Dispose();
     /// <summary>When set by a self-test, receives capture-menu choices instead of capturing.</summary>
