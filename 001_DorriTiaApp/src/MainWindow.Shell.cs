@@ -22,9 +22,6 @@ public sealed partial class MainWindow : Window
         accountIndex = accountStore.Load();
         settingsStore = new SettingsStore(accountStore.AccountRoot(accountIndex.ActiveId));
         settings = settingsStore.Load();
-        // Load migrates a file it can read; a corrupt file comes back as bare defaults, which are
-        // migrated here so every section (shortcuts, actions, profiles) exists.
-        Workflow.Migrate(settings);
         // A first start has no capture folder yet: captures go to the profile's Captures folder, as
         // for profiles created later (AccountStore.Create).
         settings.StorageFolder ??= Path.Combine(settingsStore.Root, "Captures");

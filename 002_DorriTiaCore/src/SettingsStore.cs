@@ -41,7 +41,7 @@ public sealed class SettingsStore
             // failure within the same second does not throw.
             File.Copy(FilePath, FilePath + ".invalid-" + DateTime.Now.ToString("yyyyMMddHHmmss"), true);
             // A corrupt settings file must never register autorun with its default settings.
-            return new() { StartWithWindows = false };
+            AppSettings fresh = new() { StartWithWindows = false }; Workflow.Migrate(fresh); return fresh;
         }
     }
 

@@ -67,6 +67,7 @@ public class SettingsTests
 
         Assert.False(loaded.StartWithWindows);
         Assert.Null(loaded.Language);
+        Assert.NotNull(loaded.Shortcuts);
         var kept = Assert.Single(Directory.GetFiles(dir.Path, "settings.json.invalid-*"));
         Assert.Equal("{ not json", File.ReadAllText(kept));
     }
