@@ -29,7 +29,7 @@ public sealed partial class MainWindow
                 // New shortcuts are capped at 64. Past that, a notice is shown and nothing is
                 // added.
                 if (settingsDraft.Shortcuts.Count >= 64) { ShowNotice(l["TooManyShortcuts"], true); return; }
-                settingsDraft.Shortcuts.Add(new ShortcutBinding { Keys = "", Name = l["NewShortcut"] });
+                settingsDraft.Shortcuts.Add(new ShortcutBinding { Target = Workflow.Targets[0], Keys = "", Name = l["NewShortcut"] });
                 // The whole settings page is rebuilt so the new binding gets its own editor.
                 BuildSettings();
             }, "plus"));

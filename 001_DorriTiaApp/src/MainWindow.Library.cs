@@ -163,7 +163,7 @@ public sealed partial class MainWindow
             actions.Children.Add(Ui.Button(l[currentFolderId is null ? "AddFolder" : "AddSubfolder"], () => Run(() => CreateFolderAsync(currentFolderId ?? "")), "plus"));
         if (current is not null)
         {
-            actions.Children.Add(Ui.IconButton("edit", l["Rename"] + ": " + current.Name, () => Run(() => EditFolderAsync(current.ParentId, current)), 40));
+            actions.Children.Add(Ui.IconButton("edit", l["Rename"] + ": " + current.Name, () => Run(async () => { await EditFolderAsync(current.ParentId, current); OpenFolder(current.Id); }), 40));
             actions.Children.Add(Ui.IconButton("trash", l["DeleteFolder"] + ": " + current.Name, () => Run(async () =>
             {
                 await DeleteFolderAsync(current);

@@ -218,7 +218,7 @@ public sealed class LibraryStore
         // Each word becomes a quoted prefix term with embedded quotes doubled, and the terms are
         // ANDed. For example, the query ab "c becomes "ab"* AND """c"*, which keeps FTS operators
         // in user input from being read as syntax.
-        var terms = filter.Query.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var terms = filter.Query?.Split(' ', StringSplitOptions.RemoveEmptyEntries) ?? [];
         if (terms.Length > 0) {
             // Trigram matching needs at least three characters, so shorter queries fall back to a
             // case-insensitive instr scan over the same three columns. Length is counted in runes,

@@ -18,6 +18,8 @@ public static class Workflow
             new ShortcutBinding { Target = "region", Keys = s.RegionHotkey },
             new ShortcutBinding { Target = "library", Keys = s.LibraryHotkey }
         ];
+        // Each shortcut gets an id once, so a capture card's gear and the focused editor find it.
+        foreach (var shortcut in s.Shortcuts) shortcut.Id ??= Guid.NewGuid().ToString("N");
         s.AfterCapture ??= [new("Save"), new("Popup")];
         s.PopupActions ??= [new("Copy"), new("Save"), new("SaveAs")];
         s.Upload ??= new();

@@ -1,9 +1,9 @@
 // Stand-in for the Windows screen-recording library ScreenRecorderLib, which no package registry
 // here serves: it declares only the types and members DorriTia calls (VideoRecorder.cs,
 // App.RecordingControl.cs, MainWindow.22.cs). The real library is a capture device and video
-// encoder; this one accepts the options, raises the status and completion events in the order the
-// real one does, and writes no video: after Stop, OnRecordingComplete reports the requested path,
-// but no file is created there. SetExcludeFromCapture does what the real one does.
+// encoder; this one accepts the options, raises the status events in the order the real one does,
+// and writes no video: Stop raises OnRecordingFailed saying so, never OnRecordingComplete.
+// SetExcludeFromCapture does what the real one does.
 using System.Runtime.InteropServices;
 namespace ScreenRecorderLib;
 
@@ -80,8 +80,8 @@ public sealed class Recorder : IDisposable
     Recorder() { }
     public event EventHandler<RecordingStatusEventArgs>? OnStatusChanged;
     public event EventHandler<RecordingCompleteEventArgs>? OnRecordingComplete;
-    /// <summary>Never raised: the stand-in has no device or encoder that could fail.</summary>
-    public event EventHandler<RecordingFailedEventArgs>? OnRecordingFailed { add { } remove { } }
+    /// <summary>Raised by Stop: the stand-in has no encoder, so no recording is ever written.</summary>
+    public event EventHandler<RecordingFailedEventArgs>? OnRecordingFailed;
 
     /// <summary>The options are accepted as given; with no device or encoder behind it, nothing reads them.</summary>
     public static Recorder CreateRecorder(RecorderOptions options) => new();
@@ -92,15 +92,15 @@ public sealed class Recorder : IDisposable
     public void Record(string filePath) { path = filePath; SetStatus(RecorderStatus.Recording); }
     public void Pause() { if (status == RecorderStatus.Recording) SetStatus(RecorderStatus.Paused); }
     public void Resume() { if (status == RecorderStatus.Paused) SetStatus(RecorderStatus.Recording); }
-    /// <summary>Ends a recording: Finishing, then completion with the requested path (no file is written there), then Idle.</summary>
+    /// <summary>Ends a recording: Finishing, then a failure for the requested path (no file is written there), then Idle.</summary>
     public void Stop()
     {
         if (status is not (RecorderStatus.Recording or RecorderStatus.Paused)) return;
         SetStatus(RecorderStatus.Finishing);
-        OnRecordingComplete?.Invoke(this, new(path));
+        OnRecordingFailed?.Invoke(this, new("The ScreenRecorderLib stand-in writes no video.", path));
         SetStatus(RecorderStatus.Idle);
     }
-    public void Dispose() { OnStatusChanged = null; OnRecordingComplete = null; }
+    public void Dispose() { OnStatusChanged = null; OnRecordingComplete = null; OnRecordingFailed = null; }
 
     void SetStatus(RecorderStatus value) { status = value; OnStatusChanged?.Invoke(this, new(value)); }
 

@@ -33,6 +33,7 @@ public class LibraryTests
         Assert.Equal("Holiday", Assert.Single(library.Query(new LibraryFilter(Query: "tepa"))).Title);
         Assert.Equal("Holiday", Assert.Single(library.Query(new LibraryFilter(App: "Notepad"))).Title);
         Assert.Empty(library.Query(new LibraryFilter(Query: "report OR \"holiday")));
+        Assert.Equal(2, library.Query(new LibraryFilter(Query: null!)).Count);
     }
 
     [Fact]

@@ -21,11 +21,12 @@ public class LocalizerTests
         while (root is not null && !Directory.Exists(Path.Combine(root.FullName, "002_DorriTiaCore"))) root = root.Parent;
         Assert.NotNull(root);
         // Only literal lookups: l["Key"], owner.l["Key"], localizer["Key"], loc["Key"] and
-        // new Localizer(...)["Key"].
-        var lookup = new Regex(@"(?:\b(?:l|localizer|loc)|\bLocalizer\s*\([^()]*\))\[""(\w+)""\]");
+        // new Localizer(...)["Key"], and keys thrown as exception messages, which the window
+        // shows through l[ex.Message]: new XException("Key") or (cond ? "Key" : "Other").
+        var lookup = new Regex(@"(?:\b(?:l|localizer|loc)|\bLocalizer\s*\([^()]*\))\[""(\w+)""\]|new \w*Exception\((?:[^()"";]*\?\s*)?""(\w+)""(?:\s*:\s*""(\w+)"")?");
         var used = new[] { "001_DorriTiaApp/src", "002_DorriTiaCore/src" }
             .SelectMany(folder => Directory.EnumerateFiles(Path.Combine(root.FullName, folder), "*.cs", SearchOption.AllDirectories))
-            .SelectMany(file => lookup.Matches(File.ReadAllText(file)).Select(m => m.Groups[1].Value))
+            .SelectMany(file => lookup.Matches(File.ReadAllText(file)).SelectMany(m => m.Groups.Values.Skip(1).Where(g => g.Success).Select(g => g.Value)))
             .ToHashSet();
         Assert.NotEmpty(used);
         Assert.Empty(used.Except(new Localizer("en").Keys).Order());
