@@ -141,7 +141,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         }
         else if (Environment.GetCommandLineArgs().Contains("--layout-test"))
         {
-            window.RunLayoutDiagnostics();
+            _ = window.RunLayoutChecksAsync();
         }
         else if (Environment.GetCommandLineArgs().Contains("--ai-test"))
         {

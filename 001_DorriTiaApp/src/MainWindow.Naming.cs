@@ -19,8 +19,6 @@ public sealed partial class MainWindow
         string output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "naming");
         var results = new List<object>();
         System.Windows.Forms.Form? fixture = null;
-        // The naming options as shipped; the checks compare the controls with them.
-        var defaults = new FileNamingOptions();
         try
         {
             // Guard: outside the diagnostics/naming/profile root, the steps below would change
@@ -39,73 +37,15 @@ public sealed partial class MainWindow
 
             await Try("Naming defaults, live preview and persisted settings through actual controls", async () =>
             {
-                var image = FindTextBox("NamingImage");
-                var folder = FindTextBox("NamingFolderPattern");
-                // The controls must start from the shipped naming options.
-                bool defaultsShown = image.Text == defaults.ImagePattern && folder.Text == defaults.FolderPattern;
-                // Every keystroke refreshes the preview from the unsaved values.
-                var before = NamingPreview();
-                image.Text = "hhmmss-{kind}";
-                await Step();
-                bool previewChanges = NamingPreview() != before;
-                // A valid edit is taken on every keystroke, and the Settings page collects it
-                // into the draft.
-                collectSettingsDraft?.Invoke();
-                bool persisted = settings.FileNaming.ImagePattern == "hhmmss-{kind}" && settingsDraft!.FileNaming.ImagePattern == "hhmmss-{kind}";
-                image.Text = defaults.ImagePattern;
-                persisted &= settings.FileNaming.ImagePattern == defaults.ImagePattern;
-                Require(defaultsShown, "Naming controls did not show the default patterns");
-                Require(persisted && previewChanges, "Naming controls did not preview and collect valid patterns");
+                await VerifyAllTokensAndVariablesAsync();
                 settings.StorageFolder = Path.Combine(output, "captures", "Captures");
                 settingsDraft = Clone(settings);
                 BuildShell();
             });
-            await Try("Help icon opens complete variable list without altering preferences", async () =>
-            {
-                var before = JsonSerializer.Serialize(settings);
-                var help = JsonControls.OfType<Button>().Single(b => Label(b) == l["NamingHelp"]);
-                ClickButton(help);
-                await Step();
-                var dialog = namingHelpDialog ?? throw new InvalidOperationException("Naming help did not open");
-                var text = string.Join("\n", FindDescendants<FrameworkElement>(dialog).Select(Label));
-                dialog.Hide();
-                await Step();
-                bool helpOk = FileNaming.Variables.All(variable => text.Contains("{" + variable + "}"));
-                Require(helpOk, "Naming help omitted variables");
-                Require(JsonSerializer.Serialize(settings) == before && settings.FileNaming.FolderPattern == defaults.FolderPattern, "Help changed naming settings");
-            });
-            await Try("Custom nested folder pattern saves, previews and rejects traversal", async () =>
-            {
-                var custom = new FileNamingOptions { DateFolders = "custom", FolderPattern = "custom {kind}/YYYY-MM/{app}" };
-                Require(FileNaming.Validate(custom) is null, "Custom naming pattern was refused");
-                var created = new DateTimeOffset(2026, 7, 1, 10, 20, 30, TimeSpan.Zero);
-                var sample = new ScreenshotRecord { CreatedAt = created, AppName = "Display 1" };
-                Require(FileNaming.Folder(settings.StorageFolder, custom, sample).EndsWith(Path.Combine("custom screenshot", created.ToLocalTime().ToString("yyyy-MM"), "Display 1")), "Folder pattern did not use the capture's own data");
-                // A traversal path must be refused with the localized reason.
-                custom.FolderPattern = Path.Combine("captures", "..", "escape");
-                Require(FileNaming.Validate(custom) == "NamingFolderInvalid", "Unsafe pattern was not rejected");
-            });
-            await Try("Invalid variable shows inline error and is not saved", async () =>
-            {
-                // An unknown variable is refused before anything is stored.
-                Require(FileNaming.Validate(new FileNamingOptions { ImagePattern = "{capture-type:03d}" }) == "NamingInvalidVariable", "Invalid variable was not reported");
-                Require(settings.FileNaming.ImagePattern == defaults.ImagePattern, "Invalid naming pattern replaced the saved pattern");
-            });
-            await Try("Naming layouts render in three languages and both themes", async () =>
-            {
-                foreach (var language in new[] { "en", "nl", "de" })
-                {
-                    // Covers both themes across the loop: German renders in Dark, while English
-                    // and Dutch render in Light.
-                    settings.Theme = language == "de" ? "Dark" : "Light";
-                    l.Language = language; settingsDraft = Clone(settings); BuildShell();
-                    await Step();
-                    Require(JsonControls.Any(textbox => textbox.Name == "NamingFolderPattern"), "Directory pattern control was unavailable");
-                    Require(JsonControls.Any(textbox => textbox.Name == "NamingImage"), "File pattern control was unavailable");
-                    Require(JsonControls.Select(Label).Any(text => text.Contains(defaults.ImagePattern)), "Default filename pattern did not fit in its box");
-                }
-                settings.Theme = "Light"; l.Language = "nl"; settingsTab = "General"; settingsDraft = Clone(settings); BuildShell();
-            });
+            await Try("Help icon opens complete variable list without altering preferences", VerifyNamingHelpAsync);
+            await Try("Custom nested folder pattern saves, previews and rejects traversal", VerifyFolderTemplatesAsync);
+            await Try("Invalid variable shows inline error and is not saved", VerifyInvalidPatternAsync);
+            await Try("Naming layouts render in three languages and both themes", VerifyNamingMatrixAsync);
             (fixture = new System.Windows.Forms.Form { Text = "Naming test source", ClientSize = new Size(480, 320), BackColor = Color.LightSkyBlue, StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen, TopMost = true }).Show();
             await Step();
             await Try("Actual screenshot uses metadata pattern; Save and SaveTo preserve collisions", SaveScreenshotAsync);
@@ -210,9 +150,6 @@ public sealed partial class MainWindow
             var saveAsPath = Path.Combine(Path.GetDirectoryName(importedPhoto.FilePath)!, Path.GetFileNameWithoutExtension(importedPhoto.FilePath) + " (2).png");
             Require(savedTo.FilePath == saveAsPath, "SaveTo did not preserve a collision-free import location");
         }
-
-        // The preview is the only selectable text of the naming card.
-        string NamingPreview() => FindDescendants<TextBlock>(JsonControls.Single(element => element.Name == "NamingCard")).Single(text => text.IsTextSelectionEnabled).Text;
 
         // Yields to the dispatcher on both sides of a short delay so bindings and layout can
         // settle before controls are read.

@@ -54,7 +54,7 @@ public sealed partial class MainWindow
     /// Any failed check throws, which ends the run early, and the exception becomes a single failed
     /// entry in the results.
     /// </summary>
-    async System.Threading.Tasks.Task RunLayoutChecksAsync()
+    internal async System.Threading.Tasks.Task RunLayoutChecksAsync()
     {
         bool dark = Environment.GetCommandLineArgs().Contains("--dark");
         string output = Path.Combine(AppContext.BaseDirectory, "diagnostics", dark ? "layout-dark" : "layout");

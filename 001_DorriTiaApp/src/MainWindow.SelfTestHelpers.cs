@@ -145,7 +145,7 @@ public sealed partial class MainWindow : Window
         await WriteBlackClipAsync(video);
         await RunSelfTestStep(results, "Image editor: arrow, crop, undo, redo, resize and save-copy", () => RunEditorValidationAsync(png));
         await RunSelfTestStep(results, "Editor actions open the image and video editors", () => EditorActionsRecorded(png, video));
-        await RunSelfTestStep(results, "Video editor window: trim, resize and caption export", () => VideoEditorRecorded(video, output));
+        await RunSelfTestStep(results, "Video editor window: tools, properties, undo and redo, timing and save-copy", () => VideoEditorPublicBehaviourDiagnostic(video, output));
     });
 
     /// <summary>

@@ -407,7 +407,7 @@ public sealed partial class MainWindow
                     await ApplyAutomaticAiAsync(record, options, handler);
                     // With a FolderId already set, automatic analysis must leave the record in its
                     // manual folder.
-                    Assert(library.Query(new(null, false, false, "", null, manualId)).Contains(record), "AI moved a manually filed screenshot");
+                    Assert(library.Query(new(null, false, false, "", null, manualId)).Any(r => r.Id == record.Id), "AI moved a manually filed screenshot");
                 });
 
                 await Check("Folder-only mode does not overwrite categories or tags", async () =>
@@ -461,7 +461,7 @@ public sealed partial class MainWindow
                     // The body count must not grow, which shows the skip decision was made before
                     // any HTTP call.
                     Assert(handler.Bodies.Count == 2, "Skipped analysis made a network request");
-                    Assert(library.Query(new(null, false, false, "", null, manualId)).Contains(record), "Skipped analysis moved the screenshot");
+                    Assert(library.Query(new(null, false, false, "", null, manualId)).Any(r => r.Id == record.Id), "Skipped analysis moved the screenshot");
                     currentFolderId = previousFolder;
                 });
 
@@ -474,7 +474,7 @@ public sealed partial class MainWindow
                     // folder count must stay the same, and the record must end up listed under rootId.
                     AppSettings existingOnly = new() { ProtectedApiKey = options.ProtectedApiKey, AiCreateFolders = false, AutoCategorize = true };
                     await ApplyAutomaticAiAsync(record, existingOnly, handler);
-                    Assert(library.Folders().Count == before && library.Query(new(null, false, false, "", null, rootId)).Contains(record),
+                    Assert(library.Folders().Count == before && library.Query(new(null, false, false, "", null, rootId)).Any(r => r.Id == record.Id),
                         "Existing-only policy created a folder or moved an unentitled screenshot");
                 });
 
@@ -503,7 +503,7 @@ public sealed partial class MainWindow
                     catch (InvalidOperationException ex) { Assert(ex.Message.Contains("OPENAI_API_KEY", StringComparison.OrdinalIgnoreCase), "Keyless smoke error unclear"); }
                     // Reloading from disk shows the failed request left nothing persisted, and the
                     // image file must still exist.
-                    var after = new LibraryStore(settingsStore.Root).Query(new("ai-failure", false, false, "", null, null))[0];
+                    var after = new LibraryStore(settingsStore.Root).FindById("ai-failure")!;
                     Assert(after.OcrText == "" && after.Category == "" && after.FolderId == "" && File.Exists(image), "Rejected API altered screenshot");
                 });
             }
