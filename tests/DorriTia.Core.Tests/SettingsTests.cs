@@ -26,13 +26,15 @@ public class SettingsTests
     }
 
     [Fact]
-    public void MigrateKeepsExistingShortcuts()
+    public void MigrateKeepsExistingShortcutsAndGivesEachAnId()
     {
-        var settings = new AppSettings { ScreenHotkey = "Ctrl+Shift+1", Shortcuts = [] };
+        var settings = new AppSettings { ScreenHotkey = "Ctrl+Shift+1", Shortcuts = [new() { Id = "kept", Target = "window" }, new() { Target = "region" }] };
 
         Workflow.Migrate(settings);
 
-        Assert.Empty(settings.Shortcuts);
+        Assert.Equal(["window", "region"], settings.Shortcuts.Select(s => s.Target));
+        Assert.Equal("kept", settings.Shortcuts[0].Id);
+        Assert.False(string.IsNullOrEmpty(settings.Shortcuts[1].Id));
     }
 
     [Fact]
