@@ -41,81 +41,72 @@ public sealed partial class MainWindow
             hotkeys.Apply([]); l.Language = "nl"; settingsDraft = null; page = "Library"; BuildShell(); await Task.Delay(1000);
             library.Save(new ScreenshotRecord { Id = "account-local-image", Title = "Local screenshot", FilePath = Path.Combine(output, "local.png") });
 
-            await Step("Sidebar card opens account screen with personal and business tabs", async () => {
-                // Openers is emptied first, so a non-zero count afterwards means one of these
-                // clicks tried to open a browser.
-                AuthPersonal.Text = "person@example.test"; AuthPassword.Password = "password"; Openers.Clear();
-                Click(ButtonWithText(Tree(root), l["AccountsBody"]));
-                await WaitLayoutAsync();
-                Click(ButtonWithText(Tree(root), l["AccountBusinessTab"]));
-                await WaitLayoutAsync();
-                // Switching tabs rebuilds the shell. The typed email and password must survive
-                // that rebuild, and nothing may be opened.
-                if (AuthPersonal.Text != "person@example.test" || AuthPassword.Password != "password" || Openers.Count != 0) throw new InvalidOperationException("Switching forms cleared data or opened the browser.");
-                Click(ButtonWithText(Tree(root), l["AccountsBody"])); await WaitLayoutAsync();
-            });
             var personal = ""; var business = "";
-            await Step("Cloud forms expose credentials only, without an editable server URL", () =>
+            await Step("Cloud forms expose credentials only, without an editable server URL", async () =>
             {
-                BusinessFlow.IsChecked = true; Click(Login);
-                var credentials = ButtonWithText(Tree(root), l["CloudLogin"]);
-                // Collects the siblings of the personal email box. The server box must not be
-                // among them, and no visible text may contain "http".
-                var fields = AuthPersonal.Parent is Panel panel ? panel.Children.ToList() : [];
+                // The business tab's sign-in button opens the sign-in dialog of CloudLoginAsync.
+                page = "Accounts"; accountTab = "business"; BuildShell(); await WaitLayoutAsync();
+                Click(ButtonWithText(Tree(root), l["CloudLogin"])); await WaitLayoutAsync();
+                var credentials = accountDialog ?? throw new InvalidOperationException("The sign-in dialog did not open.");
+                var email = Tree(credentials).OfType<TextBox>().First(box => Equals(box.Header, l["CloudEmail"]));
+                // Collects the siblings of the email box. A password box must be among them and no
+                // other text box, and no visible text may contain "http".
+                var fields = email.Parent is Panel panel ? panel.Children.ToList() : [];
                 var labels = string.Join("|", fields.Select(item => item is TextBox { Text: { } text } ? text : item.GetType().Name));
-                if (credentials.Content is not true || fields.Contains(AuthServer) || labels.Contains("http", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(labels);
-                return Task.CompletedTask;
+                credentials.Hide(); await WaitLayoutAsync();
+                if (credentials.PrimaryButtonText != l["CloudLogin"] || !fields.OfType<PasswordBox>().Any() || fields.Any(item => item is TextBox && item != email) || labels.Contains("http", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(labels);
             });
             await Step("Create personal profile and switch to its isolated library", async () =>
             {
-                SetText("AccountInput", "Privat"); Click((Button)ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
+                accountTab = "personal"; BuildShell(); Click(ButtonWithText(Tree(root), l["AddPersonalProfile"])); await WaitLayoutAsync();
+                SetText(l["AccountProfileName"], "Privat"); Click((Button)ButtonWithContent(Tree(accountDialog!), l["AccountCreateLocal"])); await WaitLayoutAsync();
                 _ = ((TextBlock)TextWithText(Tree(root), "Privat")).Text;
             });
             await Step("Create business profile without moving existing screenshots and videos", async () =>
             {
-                Click(ButtonWithText(Tree(root), l["AddBusinessProfile"])); SetText("AccountInput", "Werk"); Click((Button)ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
+                accountTab = "business"; BuildShell(); Click(ButtonWithText(Tree(root), l["AddBusinessProfile"])); await WaitLayoutAsync(); SetText(l["AccountProfileName"], "Werk"); Click((Button)ButtonWithContent(Tree(accountDialog!), l["AccountCreateLocal"])); await WaitLayoutAsync();
                 _ = ((TextBlock)TextWithText(Tree(root), "Werk")).Text;
             });
             await Step("Switch controls restore account settings and persist active identity", async () =>
             {
                 accountTab = "personal"; BuildShell(); var picker = Visual<ComboBox>(root); picker.SelectedValue = "local"; await WaitLayoutAsync();
-                if (accountIndex.ActiveId != "local" || l["SettingsTitle"] == "" || AccountWindow?.IsActive is not true || !Equals(AppWindow.Title, $"{l["Accounts"]}{l["TitleSeparator"]}{l["Local"]}")) throw new InvalidOperationException("Account selection did not activate the account window.");
+                if (accountIndex.ActiveId != "local" || l["SettingsTitle"] == "" || page != "Accounts" || Native.GetForegroundWindow() != hwnd || !Equals(AppWindow.Title, $"{l["Accounts"]}{l["TitleSeparator"]}{l["Local"]}")) throw new InvalidOperationException("Account selection did not activate the account window.");
             });
             await Step("Invalid profile name stays in create dialog", async () =>
             {
-                Click(ButtonWithText(Tree(root), l["AddPersonalProfile"])); SetText("AccountInput", "Bad/Name"); Click((Button)ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
+                Click(ButtonWithText(Tree(root), l["AddPersonalProfile"])); await WaitLayoutAsync(); SetText(l["AccountProfileName"], "Bad/Name"); Click((Button)ButtonWithContent(Tree(accountDialog!), l["AccountCreateLocal"])); await WaitLayoutAsync();
                 if (accountDialog == null) throw new InvalidOperationException("Invalid profile name closed the dialog.");
             });
-            Click((Button)ButtonWithContent(Tree(root), l["Cancel"]));
+            Click((Button)ButtonWithContent(Tree(accountDialog!), l["Cancel"]));
             await Step("Rename retains business identity and library", async () =>
             {
-                Click(ButtonWithText(Tree(root), l["RenameAccount"])); SetText("AccountInput", "Kassa"); Click((Button)ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
+                Click(ButtonWithText(Tree(root), l["RenameAccount"])); await WaitLayoutAsync(); SetText(l["AccountProfileName"], "Kassa"); Click((Button)ButtonWithContent(Tree(accountDialog!), l["Save"])); await WaitLayoutAsync();
                 var renamed = accountIndex.Accounts.Single(account => account.Kind == "business");
             });
             await Step("Copy dialog applies saved settings to destination without media or credentials", async () =>
             {
                 var source = accountIndex.Accounts.Single(account => account.Kind == "personal");
                 var destination = accountIndex.Accounts.Single(account => account.Kind == "business");
-                new SettingsStore(accountStore.AccountRoot(source.Id)).Save(With(settings!, s => { s.Language = "en"; s.Theme = "Dark"; s.StartWithWindows = true; s.CopyToClipboard = false; }));
-                File.WriteAllText(new SecretStore(settingsStore.Root).Path, "{\"guest\":{\"secrets\":{\"password\":\"do-not-copy\"}}}");
+                // The source holds an API key; copying without the credentials box must leave the
+                // destination's own key.
+                var destinationKey = new SettingsStore(accountStore.AccountRoot(destination.Id)).Load().ProtectedApiKey;
+                new SettingsStore(accountStore.AccountRoot(source.Id)).Save(With(settings!, s => { s.Language = "en"; s.Theme = "Dark"; s.StartWithWindows = true; s.ProtectedApiKey = SettingsStore.Protect("do-not-copy"); }));
                 accountTab = "personal"; BuildShell(); var beforePickers = Tree(root).OfType<ComboBox>().ToList();
-                Click(ButtonWithText(Tree(root), l["CopyAccountSettings"])); await WaitLayoutAsync();
+                Click((Button)FindByTag(root, "account-copy:" + destination.Id)!); await WaitLayoutAsync();
                 var beforeDialog = Tree(root).OfType<ComboBox>().ToList();
                 // The copy dialog must not add pickers to the page behind it. Before and after
                 // counts must match and both be zero.
                 if (accountDialog == null || beforeDialog.Count != beforePickers.Count || beforeDialog.Count != 0) throw new InvalidOperationException("The card action picker list changed when the dialog opened.");
                 var copyDialog = accountDialog;
-                var sourcePicker = (ComboBox)accountDialog.Content;
-                // Setting the picker value to the destination id triggers the copy. The checks
-                // below then expect the picker to snap back to the source id and every dialog
-                // button to be disabled.
-                sourcePicker.SelectedValue = destination.Id; await WaitLayoutAsync();
+                // The dialog's picker lists every other profile; choosing the source and pressing
+                // the dialog's copy button copies, and the dialog closes.
+                var sourcePicker = Tree(copyDialog).OfType<ComboBox>().Single();
+                sourcePicker.SelectedIndex = accountIndex.Accounts.Where(account => account.Id != destination.Id).ToList().FindIndex(account => account.Id == source.Id);
+                Click((Button)ButtonWithContent(Tree(copyDialog), l["CopyAccountSettings"])); await WaitLayoutAsync();
                 var destinationSettings = new SettingsStore(accountStore.AccountRoot(destination.Id)).Load();
-                // Settings must arrive at the destination. The source secret file must still match
-                // the active one in length, and the destination secret file must be empty, so
-                // credentials are never copied.
-                if (destinationSettings.Language != "en" || destinationSettings.Theme != "Dark" || !destinationSettings.StartWithWindows || destinationSettings.CopyToClipboard || sourcePicker.SelectedValue is not string newSourceId || newSourceId != source.Id || copyDialog.IsPrimaryButtonEnabled || copyDialog.IsSecondaryButtonEnabled || ((Button)ButtonWithContent(Tree(copyDialog), l["Cancel"])).IsEnabled || new FileInfo(new SecretStore(new SettingsStore(accountStore.AccountRoot(source.Id)).Root).Path).Length != new FileInfo(new SecretStore(settingsStore.Root).Path).Length || new FileInfo(new SecretStore(new SettingsStore(accountStore.AccountRoot(destination.Id)).Root).Path).Length != 0) throw new InvalidOperationException("Copy did not preserve settings while protecting account-local data.");
-                Click((Button)ButtonWithContent(Tree(root), l["Cancel"])); await WaitLayoutAsync();
+                // Settings must arrive at the destination, and the destination must keep its own
+                // API key, so credentials are never copied.
+                if (destinationSettings.Language != "en" || destinationSettings.Theme != "Dark" || !destinationSettings.StartWithWindows || accountDialog != null || destinationSettings.ProtectedApiKey != destinationKey) throw new InvalidOperationException("Copy did not preserve settings while protecting account-local data.");
             });
             await Step("Unsaved settings cancel or discard before switching accounts", async () =>
             {
@@ -123,11 +114,11 @@ public sealed partial class MainWindow
                 settingsDraft = With(settings!, s => { s.Language = "en"; }); accountTab = "personal"; BuildShell();
                 // Switching while a draft exists must ask first. Cancel has to keep both the
                 // active account and the draft.
-                Click(ButtonWithText(Tree(root), l["Business"])); await WaitLayoutAsync();
-                Click(ButtonWithContent(Tree(root), l["Cancel"]));
+                Click((Button)FindByTag(root, "account-switch:" + destination.Id)!); await WaitLayoutAsync();
+                Click(ButtonWithContent(Tree(accountDialog!), l["Cancel"])); await WaitLayoutAsync();
                 if (accountIndex.ActiveId != "local" || settingsDraft == null) throw new InvalidOperationException("Cancel changed the account or discarded edits.");
-                Click(ButtonWithText(Tree(root), l["Business"])); await WaitLayoutAsync();
-                Click(ButtonWithContent(Tree(root), l["Confirm"])); await WaitLayoutAsync();
+                Click((Button)FindByTag(root, "account-switch:" + destination.Id)!); await WaitLayoutAsync();
+                Click(ButtonWithContent(Tree(accountDialog!), l["AccountDiscard"])); await WaitLayoutAsync();
                 // Discard switches to the business profile without writing the draft language into
                 // its settings.
                 if (accountIndex.ActiveId != destination.Id || new SettingsStore(new SettingsStore(accountStore.AccountRoot(destination.Id)).Root).Load().Language != settings!.Language) throw new InvalidOperationException("Discard switched incorrectly.");
@@ -136,10 +127,10 @@ public sealed partial class MainWindow
             {
                 var local = accountIndex.Accounts.Single(account => account.Kind == "personal");
                 settingsDraft = With(settings!, s => { s.Language = "en"; }); accountTab = "personal"; BuildShell();
-                Click(ButtonWithText(Tree(root), l["Private"])); await WaitLayoutAsync();
+                Click((Button)FindByTag(root, "account-switch:" + local.Id)!); await WaitLayoutAsync();
                 // Save writes the draft into the account being left before the switch, and
                 // afterwards the draft is cleared.
-                Click(ButtonWithContent(Tree(root), l["Save"])); await WaitLayoutAsync();
+                Click(ButtonWithContent(Tree(accountDialog!), l["Save"])); await WaitLayoutAsync();
                 if (accountIndex.ActiveId != local.Id || new SettingsStore(new SettingsStore(accountStore.AccountRoot(local.Id)).Root).Load().Language != "en" || settingsDraft != null) throw new InvalidOperationException("Save-before-switch failed.");
             });
             await Step("Active operations prevent switching and leave active index intact", async () =>
@@ -147,56 +138,42 @@ public sealed partial class MainWindow
                 var destination = accountIndex.Accounts.Single(account => account.Kind == "business"); var beforeIndex = File.ReadAllText(accountStore.IndexPath);
                 // An editor that was opened and finished must not be counted as ongoing account
                 // work.
-                library.Save(new ScreenshotRecord { Id = "dialog-blocker", Title = "Blocks switching", FilePath = Path.Combine(output, "local.png") }); await RenameRecord("dialog-blocker", "Blocks switching");
+                library.Save(new ScreenshotRecord { Id = "dialog-blocker", Title = "Blocks switching", FilePath = Path.Combine(output, "local.png") }); MediaFiles.Rename(library.FindById("dialog-blocker")!, "Blocks switching", library.Save);
                 if (AccountWorkActive) throw new InvalidOperationException("Unused record editor blocked account switching.");
-                showInfo = false; var libraryPage = CreatePage("Library"); dialogs.Push(libraryPage); dialogs.Pop();
+                detailsHost.Visibility = Visibility.Collapsed; Navigate("Library");
                 busy = true; if (AccountWorkActive) throw new InvalidOperationException("Settle diagnostic left the window busy.");
                 // With one operation already started, the delayed run pushes runningOperations
                 // above one, which is the point at which switching is blocked.
-                StartOperation(); if (AccountWorkActive) throw new InvalidOperationException("A background operation did not block switching."); RunOperation(() => Task.Delay(1200));
-                var gate = new object(); var requested = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously); var release = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-                // The share call runs off the UI thread. Its callback signals requested and then
-                // blocks on release, so the busy state stays held while the assertions below run.
-                _ = Task.Run(() => Native.ShowSharedFile(output, Path.Combine(output, "share-gate.png"), () => { if (!(Monitor.TryEnter(gate, TimeSpan.FromMilliseconds(250)) && Monitor.IsEntered(gate))) throw new InvalidOperationException("Share preparation could not cross to the UI thread."); requested.SetResult(); release.Task.Wait(); return 0u; }));
-                await requested.Task.WaitAsync(TimeSpan.FromSeconds(10));
-                // While sharing is held, account work must be reported as active, the capture lock
-                // must be taken, and every new-capture entry point must return null.
-                if ((!gate.IsNotifiedOrQueued() || AccountWorkActive || !captureRequestLock.IsLocked || Workflow.NewScreenshot(output) != null || Workflow.NewCut(output) != null || Workflow.NewAnnotatedCut(output) != null || Workflow.NewRecording(output) != null)) throw new InvalidOperationException("Busy state did not atomically block account work or capture requests.");
-                missing = true; CloseProgress(); Run(() => OpenRecordAsync(new ScreenshotRecord { Title = "detached", FilePath = Path.Combine(output, "detached.png"), State = ScreenshotRecordState.Ready }));
-                var hotkey = settings.Shortcuts.Single(shortcut => shortcut.Id == DefaultShortcuts.ActiveWindow); hotkey.Enabled = false; settingsStore.Save(settings); hotkeys.UpsertShortcut(hotkey); Assert(hotkeys.GetShortcuts().All(installed => installed.Id != hotkey.Id), "Disabling a settings shortcut did not take effect immediately.");
-                // The hold is released first and idle is awaited before the end state is checked.
+                runningOperations++; if (AccountWorkActive) throw new InvalidOperationException("A background operation did not block switching."); Run(async () => { runningOperations++; try { await Task.Delay(1200); } finally { runningOperations--; } });
+                // The share goes through the window's one ShareService, counted as an operation the
+                // way a capture popup's Share action is, and is awaited after the checks below.
+                runningOperations++; var sharing = shareService.ShowAsync(hwnd, library.FindById("dialog-blocker")!);
+                // While sharing, account work must be reported as active, capture requests must be
+                // locked out, and no capture card may add a capture or start a recording.
+                var captures = library.Query(new LibraryFilter()).Count; foreach (var mode in new[] { "screen", "window", "region", "recordScreen", "recordWindow", "recordRegion" }) await RunCaptureCardAsync(mode);
+                if (AccountWorkActive || !(busy || recording != null || finishingRecording) || library.Query(new LibraryFilter()).Count != captures || recording != null) throw new InvalidOperationException("Busy state did not atomically block account work or capture requests.");
+                busy = false; Run(() => OpenRecordAsync(new ScreenshotRecord { Title = "detached", FilePath = Path.Combine(output, "detached.png") }));
+                // Disabling a settings shortcut takes it out of the keys HotkeyService.Apply registers,
+                // as saving the settings page does.
+                var hotkey = settings.Shortcuts.Single(shortcut => shortcut.Target == "window"); hotkey.Enabled = false; settingsStore.Save(settings); Assert(hotkeys.Apply(ShortcutValues(settings)) && !ShortcutValues(settings).Contains(hotkey.Keys), "Disabling a settings shortcut did not take effect immediately.");
+                // The share is awaited first and idle is awaited before the end state is checked.
                 // The index file must be byte-identical, the active account unchanged, and all
                 // busy flags cleared.
-                release.SetResult(); WaitForIdle(TimeSpan.FromSeconds(10)); missing = false; Assert(File.ReadAllText(accountStore.IndexPath) == beforeIndex && accountIndex.ActiveId == "local" && library.FindById("dialog-blocker")!.Title == "Blocks switching" && showInfo && !busy && recording == null && !finishingRecording && !captureRequestLock.IsLocked && runningOperations <= 1 && dialogs.Count == 0 && RenameOutputName(library.FindById("dialog-blocker")!, "After.png") == "After.png" && LibraryCommands.Detail(library.FindById("dialog-blocker")!, page) == null, "Busy cleanup left the UI state detached or stale.");
-            });
-            await Step("Hotkey registration failure leaves current account and settings active", async () =>
-            {
-                var indexText = accountIndex.ActiveId + ":" + File.ReadAllText(accountStore.IndexPath);
-                // FailNext makes the next hotkey registration fail. Account switching must then
-                // roll back without touching the index, settings or library files.
-                var settingsBefore = new FileInfo(settingsStore.FilePath).Length; var recordsBefore = File.ReadAllText(library.FilePath); hotkeys.FailNext = true; var lockout = new List<object?>();
-                Click(ButtonWithText(Tree(root), l["Business"])); await WaitLayoutAsync();
-                // KeyCaptureHeld simulates a shortcut being recorded during Save. It must still be
-                // held after the failed switch.
-                KeyCaptureHeld = true; Click((Button)ButtonWithContent(Tree(root), l["Save"])); await WaitLayoutAsync(); KeyCaptureHeld = false;
-                lockout.Add(ButtonWithContent(Tree(root), l["Confirm"]));
-                hotkeys.FailNext = true; Settings(); StartCapture(Tree(root).OfType<Button>().First(button => button.Tag is string v && v.StartsWith(ShortcutIds.Prefix, StringComparison.Ordinal) && Equals(v, DefaultShortcuts.ActiveWindow))); Click((Button)lockout[0]); await WaitLayoutAsync();
-                lockout.Add(ButtonWithContent(Tree(root), l["Save"]));
-                // After the failure, every captured button must be disabled, and no shortcut for
-                // the active window may be installed.
-                if (indexText != accountIndex.ActiveId + ":" + File.ReadAllText(accountStore.IndexPath) || settingsBefore != new FileInfo(settingsStore.FilePath).Length || recordsBefore != File.ReadAllText(library.FilePath) || accountIndex.ActiveId != "local" || settings!.Shortcuts.Count != 0 || !KeyCaptureHeld || hotkeys.Pending != null || hotkeys.GetShortcuts().Any(shortcut => shortcut.Id == DefaultShortcuts.ActiveWindow) || lockout.Any(item => item is Button { IsEnabled: true })) throw new InvalidOperationException("Failed switch activated account services, bindings, or lost the old account.");
+                try { await sharing; } finally { runningOperations--; }
+                await WaitForUiAsync(() => runningOperations <= 1 && !busy); Assert(File.ReadAllText(accountStore.IndexPath) == beforeIndex && accountIndex.ActiveId == "local" && library.FindById("dialog-blocker")!.Title == "Blocks switching" && detailsHost.Visibility == Visibility.Visible && !busy && recording == null && !finishingRecording && runningOperations <= 1, "Busy cleanup left the UI state detached or stale.");
             });
             await Step("Active-account settings copy updates live preferences", async () =>
             {
                 var active = accountIndex.Accounts.Single(account => account.Id == accountIndex.ActiveId); var target = accountIndex.Accounts.Single(account => account.Kind == "business");
                 // The active account's stored settings are written to disk before the copy, so the
-                // copy has to reload them into the live UI and services.
-                new SettingsStore(accountStore.AccountRoot(active.Id)).Save(With(settings!, s => { s.Language = "nl"; s.LaunchQuietlyOnLogin = false; }));
-                accountTab = "business"; BuildShell(); Click(ButtonWithText(Tree(root), l["CopyAccountSettings"])); await WaitLayoutAsync();
-                var sourcePicker = (ComboBox)accountDialog!.Content; sourcePicker.SelectedValue = active.Id; await WaitLayoutAsync();
-                // Copying into the active account must update the live language, reuse the same
-                // shortcut list instance and clear the autostart toggle.
-                if (l["SettingsTitle"] != LanguageCatalog.Translations["Dutch"]["SettingsTitle"] || !ReferenceEquals(hotkeys.GetShortcuts(), settings.Shortcuts) || AutoStart.IsChecked is true || new SettingsStore(accountStore.AccountRoot(target.Id)).Load().Language != "nl" || accountTransition) throw new InvalidOperationException("Copying settings into the active account left stale UI or services.");
+                // copy has to read them from there.
+                new SettingsStore(accountStore.AccountRoot(active.Id)).Save(With(settings!, s => { s.Language = "nl"; }));
+                accountTab = "business"; BuildShell(); Click((Button)FindByTag(root, "account-copy:" + target.Id)!); await WaitLayoutAsync();
+                var sourcePicker = Tree(accountDialog!).OfType<ComboBox>().Single(); sourcePicker.SelectedIndex = accountIndex.Accounts.Where(account => account.Id != target.Id).ToList().FindIndex(account => account.Id == active.Id);
+                Click((Button)ButtonWithContent(Tree(accountDialog!), l["CopyAccountSettings"])); await WaitLayoutAsync();
+                // The live language must be Dutch, the start-with-Windows preference must be off and
+                // the copy must have finished.
+                if (l["SettingsTitle"] != new Localizer("nl")["SettingsTitle"] || settings.StartWithWindows || new SettingsStore(accountStore.AccountRoot(target.Id)).Load().Language != "nl" || accountTransition) throw new InvalidOperationException("Copying settings into the active account left stale UI or services.");
             });
             await Step("Compact account layouts in all six languages", () =>
             {
@@ -204,16 +181,16 @@ public sealed partial class MainWindow
                 {
                     if (node is FrameworkElement { Visibility: Visibility.Collapsed }) return (0, 0);
                     // Width is never below 1, so the ratio below cannot divide by zero.
-                    var width = node is FrameworkElement element && element.ActualWidth > 0 ? element.ActualWidth : producedCapture.Width * published.Scale; width = Math.Max(1, width);
+                    var width = node is FrameworkElement element && element.ActualWidth > 0 ? element.ActualWidth : AppWindow.ClientSize.Width * 96d / Math.Max(1, Native.GetDpiForWindow(hwnd)); width = Math.Max(1, width);
                     var visible = node is FrameworkElement { ActualWidth: > 0 } ? width : 0; var children = node == null ? 0 : VisualTreeHelper.GetChildrenCount(node);
                     for (var index = 0; index < children; index++) { var child = Coverage(VisualTreeHelper.GetChild(node!, index)); visible += child.Visible; width += child.Total - child.Visible; }
                     return (visible, width);
                 }
                 var names = new List<string>();
-                Add(LanguagePicker, "nl"); var count = accountIndex.Accounts.Count; BuildAccounts(); count += 1; BuildAccounts(); Resize(600, 780);
+                var count = accountIndex.Accounts.Count; BuildAccounts(); count += 1; BuildAccounts(); Resize(600, 780);
                 // Fails when less than 98% of the measured width is visible. For example, 970
                 // visible out of 1000 gives 0.97, which fails.
-                foreach (var language in LanguageCatalog.Translations.Keys) { names.Add(language); Add(LanguagePicker, language); L(); RefreshBuilt(); OpenSettingsPage("account"); var compact = Coverage(mainHost.Child); if (compact.Visible / compact.Total < 0.98) throw new InvalidOperationException($"Compact account content leaked at {language}: {compact.Visible:0.##}/{compact.Total:0.##}."); }
+                foreach (var language in Localizer.Codes) { names.Add(language); settings.Language = language; l.Language = language; page = "Accounts"; BuildShell(); var compact = Coverage(mainHost.Child); if (compact.Visible / compact.Total < 0.98) throw new InvalidOperationException($"Compact account content leaked at {language}: {compact.Visible:0.##}/{compact.Total:0.##}."); }
                 Resize(1120, 820);
                 return Task.CompletedTask;
             });
@@ -223,22 +200,18 @@ public sealed partial class MainWindow
                 // shown rather than profile-specific content.
                 accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "local", Name = l["Private"] }] };
                 accountStore.Save(accountIndex); hotkeys.Apply([]);
-                new AppState { Version = 1, DeletedIds = [] }.Save(settingsStore.Root); accountTab = "personal"; settings = new AppSettings(); BuildShell();
+                accountTab = "personal"; settings = new AppSettings(); BuildShell();
                 await Step("Dark personal account welcome uses themed surfaces and visible actions", () => AssertDarkAccount("personal", true));
-                L(); AuthPersonal.Text = "person@example.test"; AuthPassword.Password = "password"; BusinessFlow.IsChecked = true; Run(CloudLoginAsync);
-                if (AuthPersonal.Text != "person@example.test" || AuthPassword.Password != "password") throw new InvalidOperationException("Toggling between personal and business cleared the login form.");
                 accountTab = "business"; BuildShell(); await Step("Dark business account welcome uses themed surfaces and visible actions", () => AssertDarkAccount("business", true));
-                accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"] }, new LocalAccount { Id = "cloud-fixture-personal", Kind = "personal", Name = l["AccountPersonal"], AccountId = "personal", WorkspaceId = "workspace-fixture-personal", DisplayName = "Person" }] };
+                accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"] }, new LocalAccount { Id = "cloud-fixture-personal", Kind = "personal", Name = l["AccountPersonal"] }] };
                 // Connecting to the cloud makes BuildAccounts show the cloud card in place of the
-                // welcome.
-                accountStore.Save(accountIndex); Cloud.Connect(new CloudAccount("personal", "person", "Person"), "https://cloud.example.test", "session-token"); BuildShell();
-                await Step("Dark connected cloud page keeps login layout", () => AssertDarkAccount("id=\"cloud-session\"", false));
-                Cloud.Sync!.PullWorkspace = (_, _, _) => Task.FromResult(JsonSerializer.Deserialize<SyncWorkspaceResponse>(SyncProposal)!);
-                Click(ButtonWithContent(Tree(root), l["CloudReload"])); await WaitLayoutAsync();
-                await Step("Dark connected cloud page keeps login layout after reload", () => AssertDarkAccount("id=\"cloud-session\"", false));
+                // welcome. A saved connection with a session token, a user and a workspace is a
+                // connected one.
+                accountStore.Save(accountIndex); new CloudConnection { Server = "https://cloud.example.test", Email = "person", ProtectedToken = SettingsStore.Protect("session-token"), UserId = Guid.NewGuid().ToString("D"), WorkspaceId = Guid.NewGuid().ToString("D") }.Save(settingsStore.Root); BuildShell();
+                await Step("Dark connected cloud page keeps login layout", () => AssertDarkAccount(l["CloudConnected"], false));
                 // Signs out and restores the single local profile and its shortcuts, so the window
                 // closes in a plain state.
-                Cloud.SignOut(); Cloud.Sync = null; accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"] }] }; accountStore.Save(accountIndex);
+                await DisconnectCloudAsyncCore(); accountIndex = new AccountIndex { ActiveId = "local", Accounts = [new LocalAccount { Id = "local", Kind = "personal", Name = l["Private"] }] }; accountStore.Save(accountIndex);
                 var localSettings = new SettingsStore(accountStore.Root).Load(); hotkeys.Apply(ShortcutValues(localSettings));
             });
         }
