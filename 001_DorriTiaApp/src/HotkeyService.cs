@@ -17,14 +17,6 @@ sealed class HotkeyService : IDisposable
     private readonly Action<int> action;
     private int registeredCount;
     private string[] current = [];
-    private List<DorriTia.Core.ShortcutBinding> shortcuts = [];
-    /// <summary>
-    /// When set, the next registration fails as a conflicting one would and leaves the current
-    /// hotkeys in place; the flag then clears.
-    /// </summary>
-    public bool FailNext { get; set; }
-    /// <summary>The shortcut UpsertShortcut could not register, until a later change succeeds.</summary>
-    public DorriTia.Core.ShortcutBinding? Pending { get; private set; }
     public HotkeyService(nint hwnd, Action<int> action)
     {
         this.hwnd = hwnd;
@@ -65,7 +57,6 @@ sealed class HotkeyService : IDisposable
     /// </summary>
     public bool Apply(string[] keys)
     {
-        if (FailNext) { FailNext = false; return false; }
         var parsed = new List<(uint, uint)>();
         foreach (var key in keys) { if (!TryParse(key, out var mods, out var vk)) return false; parsed.Add((mods, vk)); }
         // Rejects lists where two entries parse to the same combination, e.g. "Ctrl+A" and
@@ -81,20 +72,6 @@ sealed class HotkeyService : IDisposable
         Clear(); registeredCount = current.Length;
         for (var i = 0; i < current.Length; i++) if (TryParse(current[i], out var m, out var v)) Native.RegisterHotKey(hwnd, 100 + i, m | 0x4000, v);
         return false;
-    }
-    /// <summary>The shortcuts registered through UpsertShortcut, in registration order.</summary>
-    public List<DorriTia.Core.ShortcutBinding> GetShortcuts() => shortcuts;
-    /// <summary>
-    /// Registers shortcut in place of the one with its id, or removes it when it is disabled or
-    /// has no keys. A failed registration keeps the previous set and leaves shortcut in Pending.
-    /// </summary>
-    public void UpsertShortcut(DorriTia.Core.ShortcutBinding shortcut)
-    {
-        var next = shortcuts.Where(s => s.Id != shortcut.Id).ToList();
-        if (shortcut.Enabled && !string.IsNullOrWhiteSpace(shortcut.Keys)) next.Add(shortcut);
-        if (!Apply(next.Select(s => s.Keys!).ToArray())) { Pending = shortcut; return; }
-        shortcuts = next;
-        Pending = null;
     }
     private nint WndProc(nint h, uint msg, nint w, nint l, nuint id, nuint data)
     {

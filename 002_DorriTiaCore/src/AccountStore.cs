@@ -11,12 +11,6 @@ public sealed class LocalAccount
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
     public string Kind { get; set; } = "local";
-    /// <summary>
-    /// The cloud identity a signed-in profile belongs to; empty for a profile without login.
-    /// </summary>
-    public string AccountId { get; set; } = "";
-    public string WorkspaceId { get; set; } = "";
-    public string DisplayName { get; set; } = "";
 }
 
 /// <summary>

@@ -25,9 +25,4 @@ public sealed class AppSettings : AiOptions
     /// JPEG quality, saved with the other settings.
     /// </summary>
     public int Jpeg{get;set;}
-    /// <summary>
-    /// Whether a capture is also copied to the clipboard, and whether a start at sign-in keeps the
-    /// window hidden.
-    /// </summary>
-    public bool CopyToClipboard{get;set;} public bool LaunchQuietlyOnLogin{get;set;}
 }

@@ -6,8 +6,6 @@ namespace DorriTia.Core;
 public sealed class LibraryStore
 {
     private readonly string connectionString;
-    /// <summary>The library database file.</summary>
-    public string FilePath { get; }
 
     /// <summary>
     /// Opening creates the database file, folders and indexes if needed, then upgrades older
@@ -19,8 +17,7 @@ public sealed class LibraryStore
         Directory.CreateDirectory(root);
         // Pooling is off so each disposed connection really closes the file. With a pooled handle
         // still open, copying or replacing library.db next to a backup would see a file in use.
-        FilePath = Path.Combine(root, "library.db");
-        connectionString = new SqliteConnectionStringBuilder { DataSource = FilePath, Pooling = false }.ToString();
+        connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(root, "library.db"), Pooling = false }.ToString();
         using var c = Open();
         using var cmd = c.CreateCommand();
         cmd.CommandText = """

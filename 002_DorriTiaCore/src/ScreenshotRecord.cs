@@ -1,11 +1,7 @@
 using System.Text.Json.Serialization;
 namespace DorriTia.Core;
-/// <summary>Whether a record's file is ready to be opened.</summary>
-public enum ScreenshotRecordState { Ready }
-
 public sealed class ScreenshotRecord
 {
-    public ScreenshotRecordState State { get; set; }
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public string FilePath { get; set; } = "";
     public string Title { get; set; } = "";
