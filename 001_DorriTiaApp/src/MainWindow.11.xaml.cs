@@ -70,8 +70,10 @@ private sealed class VideoEditorTestHost
             // The start slider is the one below its maximum. The end slider is the one above its
             // minimum. Setting them to 0.5 and 1.5 keeps a 1.0 second window, which the export
             // check below relies on.
-            trim.Single(s => s.Value < s.Maximum).Value = .5;
-            trim.Single(s => s.Value > s.Minimum).Value = 1.5;
+            var start = trim.Single(s => s.Value < s.Maximum);
+            var end = trim.Single(s => s.Value > s.Minimum);
+            start.Value = .5;
+            end.Value = 1.5;
             Assert(Descendants(root).OfType<ListView>().Single().Items[0].ToString()!.Contains("00:00:01.50"), "Timeline label did not update");
             Descendants(root).OfType<Expander>().Single(x => x.Header == l["Resize"]).IsExpanded = true;
             await Task.Delay(200);
