@@ -122,6 +122,7 @@ public sealed partial class MainWindow
                     }
                 }
             });
+            WriteResults();
             return;
         }
         if (mode == "SaveThemeLoad")
@@ -152,6 +153,7 @@ public sealed partial class MainWindow
                 await Task.Delay(700);
                 Expect(settings.Theme == "Dark" && Ui.Dark && root.ActualTheme == ElementTheme.Dark, "Theme lost on restart");
             });
+            WriteResults();
             return;
         }
         if (mode == "AccountSwitch")
@@ -198,6 +200,7 @@ public sealed partial class MainWindow
                 }
                 Expect(Ui.Dark && settings.Theme == "Dark", "Original account lost dark preference");
             });
+            WriteResults();
             return;
         }
         if (mode == "Editor")
@@ -231,6 +234,7 @@ public sealed partial class MainWindow
                     editor.Close();
                 }
             });
+            WriteResults();
             return;
         }
         if (mode == "Recording")
@@ -259,6 +263,7 @@ public sealed partial class MainWindow
                     controls.Finish();
                 }
             });
+            WriteResults();
             return;
         }
         if (mode == "Tray")
@@ -278,6 +283,7 @@ public sealed partial class MainWindow
                 Expect(img.GetPixel(15, 15).R < 100, "Tray background is light");
                 return Task.CompletedTask;
             });
+            WriteResults();
             return;
         }
         if (mode == "TrayIcon")
@@ -307,9 +313,15 @@ public sealed partial class MainWindow
             }
             await FinishStartupTrayAsync();
             await RestoreTaskbarOptionAsync();
+            WriteResults();
             return;
         }
-        var json = JsonSerializer.Serialize(results);
-        File.WriteAllText(Path.Combine(output, "results-" + mode + ".json"), json);
+        WriteResults();
+
+        void WriteResults()
+        {
+            var json = JsonSerializer.Serialize(results);
+            File.WriteAllText(Path.Combine(output, "results-" + mode + ".json"), json);
+        }
     }
 }
