@@ -237,7 +237,7 @@ public sealed partial class MainWindow : Window
                     // Cutting at the checked index when the character there starts a surrogate
                     // pair keeps the pair from being split, so the ellipsis never follows half a
                     // character.
-                    int r = char.IsHighSurrogate(item.Text[GalleryPageSize]) ? GalleryPageSize : 61;
+                    int r = char.IsHighSurrogate(item.Text[60]) ? 60 : 61;
                     item.Text = item.Text[..r] + "…";
                 }
                 sub.Items.Add(item);
