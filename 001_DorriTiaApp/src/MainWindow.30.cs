@@ -145,16 +145,16 @@ public sealed partial class MainWindow : Window
 
     internal async Task VerifyUxProtocolAsync(string output)
     {
-        var results = new List<object>();
+        var results = new List<(string name, bool pass, string error)>();
         // Each check records a pass or its exception, so one failing check does not stop the
         // checks after it.
         async Task Check(string name, Func<Task> test)
         {
             try
             {
-                await test(); results.Add(new { name, pass = true, error = "" });
+                await test(); results.Add((name, true, ""));
             }
-            catch (Exception exception) { App.Log(exception); results.Add(new { name, pass = false, error = exception.ToString() }); }
+            catch (Exception exception) { App.Log(exception); results.Add((name, false, exception.ToString())); }
         }
         async Task Capture(nint handle, string name)
         {
@@ -266,5 +266,8 @@ public sealed partial class MainWindow : Window
             // The light theme is restored because each pass in the loop changed the global theme.
             Ui.SetTheme("Light");
         });
+        var failures = results.Where(r => !r.pass).ToList();
+        if (failures.Count > 0)
+            throw new Exception(string.Join(Environment.NewLine, failures.Select(f => f.name + ": " + f.error)));
     }
 }
