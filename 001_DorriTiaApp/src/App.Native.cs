@@ -59,7 +59,7 @@ static class Native
   return list;
  }
  internal const uint WM_CLOSE=0x0010;internal const int SW_MINIMIZE=6;
- [DllImport("user32.dll")]internal static extern bool SetCursorPos(int x,int y);[DllImport("user32.dll",EntryPoint="ReleaseCapture")]internal static extern bool ReleaseMouseCapture();[DllImport("user32.dll")]static extern void mouse_event(int flags,int dx,int dy,int data,nint extra);
+ [DllImport("user32.dll")]internal static extern bool SetCursorPos(int x,int y);[DllImport("user32.dll")]internal static extern bool ClientToScreen(nint hWnd,ref Windows.Graphics.PointInt32 point);[DllImport("user32.dll",EntryPoint="ReleaseCapture")]internal static extern bool ReleaseMouseCapture();[DllImport("user32.dll")]static extern void mouse_event(int flags,int dx,int dy,int data,nint extra);
  /// <summary>
  /// One mouse button event at the cursor position, e.g. 0x0002 left down, 0x0004 left up.
  /// </summary>

@@ -71,6 +71,7 @@ async Task CheckBrowserUrlsAsync(string output)
     var title = "DorriTia URL fixture " + Guid.NewGuid().ToString("N")[..8];
     var serve = Task.Run(async () =>
     {
+        Task<HttpListenerContext>? pending = null;
         while (!stop.IsCancellationRequested)
         {
             HttpListenerContext? context = null;
@@ -78,7 +79,9 @@ async Task CheckBrowserUrlsAsync(string output)
             {
                 // The 250 ms timeout lets the loop notice cancellation regularly instead of
                 // blocking on GetContextAsync until a request arrives.
-                context = await server.GetContextAsync().WaitAsync(TimeSpan.FromMilliseconds(250));
+                if (pending == null || pending.IsFaulted) pending = server.GetContextAsync();
+                context = await pending.WaitAsync(TimeSpan.FromMilliseconds(250));
+                pending = null;
                 var encoded = JavaScriptEncoder.Default.Encode(title);
                 // The hidden input holds text other than the page address, so a reader that took
                 // field contents instead of the real address would fail the exact-URL comparison.
@@ -87,6 +90,7 @@ async Task CheckBrowserUrlsAsync(string output)
                 context.Response.ContentType = "text/html";
                 context.Response.OutputStream.Write(buffer, 0, buffer.Length);
             }
+            catch (TimeoutException) { }
             catch (OperationCanceledException) { }
             catch (HttpListenerException) { }
             catch (ObjectDisposedException) { }
@@ -298,7 +302,7 @@ internal async void RunButtonDiagnostics()
                     case "Normal": break;
                     case "PointerOver":
                         Native.ReleaseMouseCapture();
-                        Native.SetCursorPos((int)capture.ActualOffset.X + 32, (int)capture.ActualOffset.Y + 32);
+                        MoveCursorOver(capture);
                         capture.Focus(FocusState.Programmatic);
                         await Task.Delay(120);
                         break;
@@ -312,7 +316,7 @@ internal async void RunButtonDiagnostics()
                 capture.IsEnabled = true;
             });
         var matrix = new Grid { ColumnSpacing = 20, RowSpacing = 22, Padding = new Thickness(28) };
-        for (var item = 0; item < 5; item++) matrix.ColumnDefinitions.Add(new ColumnDefinition());
+        for (var item = 0; item < 6; item++) matrix.ColumnDefinitions.Add(new ColumnDefinition());
         for (var row = 0; row < 6; row++) matrix.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var states = new[] { "Normal", "PointerOver", "Pressed", "Disabled" };
         var names = new[] { "Primair", "Standaard", "Blauwe tekst", "Icoon" };
@@ -383,7 +387,7 @@ internal async void RunButtonDiagnostics()
                         case "Normal": break;
                         case "PointerOver":
                             Native.ReleaseMouseCapture();
-                            Native.SetCursorPos((int)nativeAccent.ActualOffset.X + 32, (int)nativeAccent.ActualOffset.Y + 32);
+                            MoveCursorOver(nativeAccent);
                             nativeAccent.Focus(FocusState.Programmatic);
                             await Task.Delay(120);
                             break;
@@ -404,7 +408,7 @@ internal async void RunButtonDiagnostics()
         {
             var original = ((SolidColorBrush)capture.Background).Color;
             Native.ReleaseMouseCapture();
-            Native.SetCursorPos((int)capture.ActualOffset.X + 32, (int)capture.ActualOffset.Y + 32);
+            MoveCursorOver(capture);
             capture.Focus(FocusState.Programmatic);
             await Task.Delay(120);
             // Hover must give exactly the color Hover derives from the selected background, and
@@ -466,5 +470,13 @@ internal async void RunButtonDiagnostics()
     File.WriteAllText(Path.Combine(output, "results.json"), JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true }));
     quitting = true;
     Close();
+}
+private void MoveCursorOver(UIElement element)
+{
+    var scale = Native.GetDpiForWindow(hwnd) / 96.0;
+    var offset = element.TransformToVisual(null).TransformPoint(new Windows.Foundation.Point(32, 32));
+    var point = new PointInt32((int)(offset.X * scale), (int)(offset.Y * scale));
+    Native.ClientToScreen(hwnd, ref point);
+    Native.SetCursorPos(point.X, point.Y);
 }
 }
