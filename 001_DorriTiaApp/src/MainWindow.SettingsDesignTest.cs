@@ -122,7 +122,7 @@ public sealed partial class MainWindow
                 Ensure((string)((ComboBox)FindByTag(settingsScroll!, "theme")!).SelectedItem == "Dark" && (string)((TextBox)FindByTag(settingsScroll!, "folder")!).Text == "draft-folder", "Draft control values were not restored after tab navigation");
                 var discard = (Button)FindByTag(mainHost, "settings-revert")!;
                 discard.Command.Execute(discard.CommandParameter);
-                Ensure(((ComboBox)FindByTag(settingsScroll!, "theme")!).SelectedItem?.ToString() == "Light" && ((TextBox)FindByTag(settingsScroll!, "folder")!).Text == settings.StorageFolder, "Discard did not restore saved values");
+                Ensure(((ComboBox)FindByTag(settingsScroll!, "theme")!).SelectedItem?.ToString() == settings.Theme && ((TextBox)FindByTag(settingsScroll!, "folder")!).Text == settings.StorageFolder, "Discard did not restore saved values");
             });
             await Check("Tab navigation restores the previous scroll position", async () =>
             {
