@@ -38,7 +38,6 @@ public sealed partial class MainWindow
                 // Every button must have a real height and sit fully inside the control, with 1 px
                 // of tolerance for rounding.
                 Ensure(VisualDescendants(control).OfType<Button>().All(b => b.ActualHeight > 0 && b.TransformToVisual(control).TransformPoint(default).Y + b.ActualHeight <= control.ActualHeight + 1), "Recording buttons clipped");
-                fixture.small.Options.FramesPerSecond = GalleryPageSize;
             }
             finally
             {
