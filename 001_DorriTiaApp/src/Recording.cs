@@ -154,8 +154,8 @@ sealed class RecordingTestDialog :ContentDialog,IDisposable
     internal void CancelTest()=>cancellation?.Cancel();
     void ReleaseResult()
     {
-        player.Pause();
-        player.Source=null;
+        if(!disposed){player.Pause();
+        player.Source=null;}
         preview.Visibility=Visibility.Collapsed;
         session?.Dispose();
         session=null;Result=null;
