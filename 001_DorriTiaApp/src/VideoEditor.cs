@@ -314,6 +314,7 @@ internal sealed class VideoEditor : Window
 		catch (Exception error)
 		{
 			project = JsonSerializer.Deserialize<VideoProject>(old)!;
+			BuildInspector();
 			status.Text = l[error.Message];
 		}
 	}
