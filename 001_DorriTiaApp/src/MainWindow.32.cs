@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
             }
             if ((draft.AfterCapture.Any(a => a.Enabled && a.Kind == "Upload") ||
                     draft.Shortcuts.Any(b => b.Enabled && !b.UseDefaultActions &&
-                        b.Actions.Any(a => a.Enabled && a.Kind == "Upload"))) &&
+                        (b.Actions ?? []).Any(a => a.Enabled && a.Kind == "Upload"))) &&
                     !UploadClient.ValidUrl(draft.Upload.Endpoint))
             {
                 ShowNotice(l["InvalidUploadEndpoint"], true);

@@ -67,11 +67,11 @@ public static class Workflow
         foreach (var x in s.Shortcuts.Where(x => x.Enabled))
         {
             if (!Targets.Contains(x.Target)) return "InvalidTarget";
-            if (x.Target == "fixedWindow" && (x.WindowTitle.Length == 0 || x.WindowProcess.Length == 0)) return "ChooseWindow";
-            if (x.Target == "fixedRegion" && !x.Area.IsValid) return "ChooseArea";
+            if (x.Target == "fixedWindow" && (string.IsNullOrEmpty(x.WindowTitle) || string.IsNullOrEmpty(x.WindowProcess))) return "ChooseWindow";
+            if (x.Target == "fixedRegion" && x.Area is not { IsValid: true }) return "ChooseArea";
             // A shortcut that uses the default actions skips this check, because AfterCapture is
             // validated at the end.
-            if (!x.UseDefaultActions) { var error = ValidateActions(x.Actions); if (error != null) return error; }
+            if (!x.UseDefaultActions) { var error = ValidateActions(x.Actions ?? []); if (error != null) return error; }
         }
         return ValidateActions(s.AfterCapture) ?? ValidateActions(s.PopupActions, true);
     }

@@ -26,6 +26,14 @@ public class SettingsTests
     }
 
     [Fact]
+    public void FixedShortcutsWithoutTheirWindowOrAreaAreRefused()
+    {
+        // A new shortcut aimed at a fixed window or area before one is chosen.
+        Assert.Equal("ChooseWindow", Workflow.Validate(new AppSettings { Shortcuts = [new() { Target = "fixedWindow", Enabled = true }] }));
+        Assert.Equal("ChooseArea", Workflow.Validate(new AppSettings { Shortcuts = [new() { Target = "fixedRegion", Enabled = true }] }));
+    }
+
+    [Fact]
     public void MigrateKeepsExistingShortcutsAndGivesEachAnId()
     {
         var settings = new AppSettings { ScreenHotkey = "Ctrl+Shift+1", Shortcuts = [new() { Id = "kept", Target = "window" }, new() { Target = "region" }] };
