@@ -13,9 +13,9 @@ public static class Workflow
         // Builds the shortcut list from the separate hotkey fields only when the list is missing.
         s.Shortcuts ??=
         [
-            new ShortcutBinding { Target = "screen", Keys = s.ScreenHotkey },
-            new ShortcutBinding { Target = "window", Keys = s.WindowHotkey },
-            new ShortcutBinding { Target = "region", Keys = s.RegionHotkey },
+            new ShortcutBinding { Target = "screen", Keys = s.ScreenHotkey, UseDefaultActions = true },
+            new ShortcutBinding { Target = "window", Keys = s.WindowHotkey, UseDefaultActions = true },
+            new ShortcutBinding { Target = "region", Keys = s.RegionHotkey, UseDefaultActions = true },
             new ShortcutBinding { Target = "library", Keys = s.LibraryHotkey }
         ];
         // Each shortcut gets an id once, so a capture card's gear and the focused editor find it.

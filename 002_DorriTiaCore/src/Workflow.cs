@@ -27,7 +27,7 @@ public sealed class ShortcutBinding
     public string? Name { get; set; }
     public string? Keys { get; set; }
     public string? Target { get; set; }
-    public bool Enabled { get; set; }
+    public bool Enabled { get; set; } = true;
     public bool UseDefaultActions { get; set; }
     public string? RecordingProfileId { get; set; }
     public string? AiProfileId { get; set; }

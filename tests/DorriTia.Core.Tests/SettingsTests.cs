@@ -12,6 +12,8 @@ public class SettingsTests
 
         Assert.Equal(["screen", "window", "region", "library"], settings.Shortcuts.Select(s => s.Target));
         Assert.Equal("Ctrl+Shift+1", settings.Shortcuts[0].Keys);
+        // The old hotkey keeps working, with the after-capture actions it always ran.
+        Assert.True(settings.Shortcuts[0].Enabled && settings.Shortcuts[0].UseDefaultActions);
         Assert.Equal(["Save", "Popup"], settings.AfterCapture.Select(a => a.Kind));
         Assert.Equal("", settings.ExportFolder);
         Assert.Equal(RecordingProfileStore.BuiltInId, settings.DefaultRecordingProfileId);
