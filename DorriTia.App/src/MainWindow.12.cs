@@ -157,7 +157,7 @@ public sealed partial class MainWindow : H::Window
                     Speed = 1.25,
                     Crop = new DorriTia.Core.PixelArea { X = 20, Y = 20, Width = 280, Height = 200 },
                     Rotation = 1,
-                    Redaction = new DorriTia.Core.PixelArea { X = 20, Y = 20, Width = GalleryPageSize, Height = 50 },
+                    Redaction = new DorriTia.Core.PixelArea { X = 20, Y = 20, Width = 60, Height = 50 },
                     Caption = "Test 100% : [tekst] ' café",
                     CaptionSize = 12,
                     FadeSeconds = .1
@@ -502,8 +502,8 @@ public sealed partial class MainWindow : H::Window
 
             await Task.Run(delegate ()
             {
-                // -1 is the UI Automation NoScroll value, so only the vertical position changes.
-                target!.Pattern.SetScrollPercent(-1, 40);
+                // NoScroll leaves the horizontal position, so only the vertical position changes.
+                target!.Pattern.SetScrollPercent(AccessibilityApi.ScrollPattern.NoScroll, 40);
             });
 
             await Task.Delay(300);
@@ -520,7 +520,7 @@ public sealed partial class MainWindow : H::Window
             {
                 // Puts the fixture back where it was, so later checks start from the same scroll
                 // position.
-                target!.Pattern.SetScrollPercent(-1, target.OriginalPosition);
+                target!.Pattern.SetScrollPercent(AccessibilityApi.ScrollPattern.NoScroll, target.OriginalPosition);
             });
         }
 
@@ -633,7 +633,7 @@ public sealed partial class MainWindow : H::Window
             Rectangle windowBounds = Native.Bounds(fixtureHandle);
 
             Rectangle recordArea = new Rectangle(
-                windowBounds.X + GalleryPageSize,
+                windowBounds.X + 60,
                 windowBounds.Y + 100,
                 320,
                 240);

@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
         // The "$default" choice, which skips method-level inheritance and goes straight to the
         // default profile, is only offered where there is a level in between: method pickers and
         // action pickers.
-        if(mode is not null || action)choices.Add(new("$default",l["FollowDefaultAiProfile"]+" · "+AiProfileName(source,source.DefaultAiProfileId)));
+        if(mode is not null || action)choices.Add(new(AiProfileStore.FollowDefault,l["FollowDefaultAiProfile"]+" · "+AiProfileName(source,source.DefaultAiProfileId)));
         choices.AddRange(AiProfileStore.All(source).Select(p=>new AiProfileChoice(p.Id,p.Name+(p.Id==source.DefaultAiProfileId?" · "+l["DefaultAiProfile"]:""))));
         // An id that matches no profile still gets an entry labelled as missing. The picker then
         // shows the broken reference instead of silently selecting nothing.
@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window
         // If the profile being edited no longer exists, for example after a delete or a reload,
         // the page falls back to the profile with id "default". The Single call assumes that
         // profile is always present in the draft.
-        var draft=settingsDraft!;var profiles=AiProfileStore.All(draft);var selected=profiles.FirstOrDefault(p=>p.Id==editingAiProfileId)??profiles.Single(p=>p.Id=="default");
+        var draft=settingsDraft!;var profiles=AiProfileStore.All(draft);var selected=profiles.FirstOrDefault(p=>p.Id==editingAiProfileId)??profiles.Single(p=>p.Id==AiProfileStore.BuiltInId);
         editingAiProfileId=selected.Id;
         var selector=Ui.Stack(14,Orientation.Vertical);selector.Children.Add(Ui.Text(l["AiProfilesHint"],14,"738196"));ComboBox picker;
         selector.Children.Add(picker=new ComboBox{Header=l["AiProfile"],ItemsSource=profiles.Select(p=>new AiProfileChoice(p.Id,p.Name)).ToList(),DisplayMemberPath="Label",SelectedValuePath="Id",SelectedValue=selected.Id,HorizontalAlignment=HorizontalAlignment.Stretch});
@@ -65,25 +65,25 @@ public sealed partial class MainWindow : Window
         var actions=new WrapPanel{Gap=8};
         // New and duplicated profiles become the profile being edited. A null default id is set
         // to "default" so the reference always points at an existing profile.
-        var add=Ui.Button(l["AddAiProfile"],()=>{AiProfileStore.Add(draft,l["AiProfileName"]);draft.DefaultAiProfileId??="default";editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"plus");
+        var add=Ui.Button(l["AddAiProfile"],()=>{AiProfileStore.Add(draft,l["AiProfileName"]);draft.DefaultAiProfileId??=AiProfileStore.BuiltInId;editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"plus");
         // Adding and duplicating are both disabled once the draft holds 32 profiles.
-        add.IsEnabled=draft.AiProfiles.Count<32;actions.Children.Add(add);
-        var duplicate=Ui.Button(l["DuplicateRecordingProfile"],()=>{AiProfileStore.Add(draft,selected.Name,selected.Options);draft.DefaultAiProfileId??="default";editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"copy");
+        add.IsEnabled=draft.AiProfiles.Count<AiProfileStore.MaximumProfiles;actions.Children.Add(add);
+        var duplicate=Ui.Button(l["DuplicateRecordingProfile"],()=>{AiProfileStore.Add(draft,selected.Name,selected.Options);draft.DefaultAiProfileId??=AiProfileStore.BuiltInId;editingAiProfileId=draft.AiProfiles[^1].Id;Navigate(page!);},"copy");
         duplicate.IsEnabled=add.IsEnabled;actions.Children.Add(duplicate);
         var makeDefault=Ui.Button(l["SetDefaultRecordingProfile"],()=>{draft.DefaultAiProfileId=selected.Id;Navigate(page!);},"check");
         makeDefault.IsEnabled=draft.DefaultAiProfileId!=selected.Id;actions.Children.Add(makeDefault);
         var remove=Ui.Button(l["RemoveAiProfile"],()=>{AiProfileStore.Remove(draft,selected.Id);editingAiProfileId=null;Navigate(page!);},"trash");
         // The profile with id "default" is the base profile. It can't be removed, and its name
         // field is read-only.
-        remove.IsEnabled=selected.Id != "default";actions.Children.Add(remove);
+        remove.IsEnabled=selected.Id != AiProfileStore.BuiltInId;actions.Children.Add(remove);
         selector.Children.Add(actions);
-        var name=Ui.Field(l["ProfileName"],selected.Name);name.MaxLength=80;name.IsReadOnly=selected.Id=="default";
+        var name=Ui.Field(l["ProfileName"],selected.Name);name.MaxLength=80;name.IsReadOnly=selected.Id==AiProfileStore.BuiltInId;
         // The name is trimmed, and an empty entry is never stored. The base profile falls back to
         // its localised name, and any other profile falls back to the localised generic profile
         // name.
-        name.TextChanged+=((_,_)=>{string requested=(name.Text??"").Trim();selected.Name=requested.Length==0&&selected.Id=="default"?l["BaseAiProfile"]:(requested.Length==0?l["AiProfileName"]:requested);});
+        name.TextChanged+=((_,_)=>{string requested=(name.Text??"").Trim();selected.Name=requested.Length==0&&selected.Id==AiProfileStore.BuiltInId?l["BaseAiProfile"]:(requested.Length==0?l["AiProfileName"]:requested);});
         selector.Children.Add(name);
-        if(selected.Id=="default")selector.Children.Add(Ui.Text(l["BaseAiProfileHint"],12,"738196"));
+        if(selected.Id==AiProfileStore.BuiltInId)selector.Children.Add(Ui.Text(l["BaseAiProfileHint"],12,"738196"));
         // This counts how many shortcuts, capture methods and after-capture actions refer to the
         // selected profile by id. References that inherit through "" or "$default" are not
         // counted.

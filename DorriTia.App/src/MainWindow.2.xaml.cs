@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window
                 ShowMain(); await Delay(o => !Native.IsIconic(hwnd));
                 // This issues the Windows minimize command directly, so the WM_SIZE hook decides
                 // the outcome instead of SendMainToBackground.
-                Native.ShowWindow(hwnd, 6);
+                Native.ShowWindow(hwnd, Native.SW_MINIMIZE);
                 await Delay(o => !AppWindow.IsVisible && !AppWindow.IsShownInSwitchers && tray.Visible);
                 ShowMain(); await Delay(o => AppWindow.IsVisible);
             });
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
             {
                 Times(o => o.ShowTaskbarIcon = false, o => o.KeepTaskbarIconInBackground = true, o => o.MinimizeWindowToTray = true, o => o.MinimizeToTray = true);
                 ShowMain(); await Delay(o => !Native.IsIconic(hwnd));
-                Native.ShowWindow(hwnd, 6);
+                Native.ShowWindow(hwnd, Native.SW_MINIMIZE);
                 // With keep-taskbar on, the window must only be minimized and stay visible in the
                 // switchers, even though minimize-to-tray is also on.
                 await Delay(o => Native.IsIconic(hwnd));
@@ -180,7 +180,7 @@ public sealed partial class MainWindow : Window
                 Times(o => o.ShowTaskbarIcon = false, o => o.KeepTaskbarIconInBackground = false, o => o.MinimizeToTray = true);
                 ApplyStartupPresence();
                 await Delay(o => !AppWindow.IsVisible);
-                RunEvent(0x8080u, IntPtr.Zero, IntPtr.Zero);
+                RunEvent(Native.RestoreMainMessage, IntPtr.Zero, IntPtr.Zero);
                 await Delay(o => AppWindow.IsVisible && AppWindow.IsShownInSwitchers);
             });
             await Check("Settings controls, translations and persistence through real Save button", async () =>
@@ -337,7 +337,7 @@ public sealed partial class MainWindow : Window
             // The second-launch diagnostic sends this message to reopen a hidden main window. It
             // returns 0 without calling the default procedure, and ShowMain is queued onto the UI
             // thread.
-            if (message == 0x8080)
+            if (message == Native.RestoreMainMessage)
             {
                 DispatcherQueue.TryEnqueue(ShowMain);
                 return 0;
@@ -369,7 +369,7 @@ public sealed partial class MainWindow : Window
         // this as a real exit and not a move to the background.
         quitting = true;
         // Delivering WM_CLOSE exercises the same lifecycle as clicking the titlebar close action.
-        Native.SendMessage(hwnd, 0x0010, 0, 0);
+        Native.SendMessage(hwnd, Native.WM_CLOSE, 0, 0);
     }
     void DisposeWindowPresence()
     {

@@ -86,7 +86,7 @@ public sealed partial class MainWindow:Window
  /// The short delay gives the close message time to be handled before the window state is checked.
  /// </summary>
  internal async Task closeKeepsTray()
- {await prepare();Native.SendMessage(owner.hwnd,16u,IntPtr.Zero,IntPtr.Zero);await Task.Delay(200);Assert(!owner.quitting&&!Native.IsWindowVisible(owner.hwnd)&&owner.tray?.Visible==true,"Close did not keep app available in tray");}
+ {await prepare();Native.SendMessage(owner.hwnd,Native.WM_CLOSE,IntPtr.Zero,IntPtr.Zero);await Task.Delay(200);Assert(!owner.quitting&&!Native.IsWindowVisible(owner.hwnd)&&owner.tray?.Visible==true,"Close did not keep app available in tray");}
  /// <summary>
  /// With the taskbar icon kept in the background, a minimised start must stay visible but iconic.
  /// Without it, the window must be hidden.

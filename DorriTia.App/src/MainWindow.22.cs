@@ -294,7 +294,7 @@ public sealed partial class MainWindow
                 settings.ShowTrayIcon = false;
                 settings.MinimizeWindowToTray = true;
                 SetupTray();
-                Native.SendMessage(hwnd, 16u, IntPtr.Zero, IntPtr.Zero);
+                Native.SendMessage(hwnd, Native.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
                 await Task.Delay(250);
                 // With the tray disabled, the minimized window must stay visible, iconic and
                 // listed in switchers so the app can still be reached.

@@ -81,9 +81,9 @@ public sealed partial class MainWindow : Window {
    ((IExpandCollapseProvider)FrameworkElementAutomationPeer.CreatePeerForElement(FindSubMenu(menu,"window")).GetPattern(PatternInterface.ExpandCollapse)).Expand();
    await session.wait("windows-menu");
    menu.Hide();await Task.Delay(500);
-   // Show command 6 minimizes the second fixture window, so a rebuilt menu must still list it with
+   // This minimizes the second fixture window, so a rebuilt menu must still list it with
    // the localized minimized marker.
-   Native.ShowWindow(beta.Item1,6);
+   Native.ShowWindow(beta.Item1,Native.SW_MINIMIZE);
    Require(FindSubMenu(session.czd(),"window").Items.OfType<MenuFlyoutItem>().Any(isMinimizedBeta),"Minimized source missing");
   }
   internal bool isTarget(MenuFlyoutItem i)=>i.Tag is CaptureMenuRequest{Window:{} w}&&w.Handle==target.Item1;

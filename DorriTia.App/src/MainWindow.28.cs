@@ -11,14 +11,12 @@ public sealed partial class MainWindow : Window
 {
     sealed partial class CaptureSourceChecks
     {
-        const int SwMinimize = 6;
-        const uint WmClose = 0x0010;
 
         internal async Task ModesAsync()
         {
             // The target is minimized first, so the capture must restore it before taking the
             // image.
-            Native.ShowWindow(target.Item1, SwMinimize);
+            Native.ShowWindow(target.Item1, Native.SW_MINIMIZE);
             await harness.window.DispatchCaptureMenuAsync(new("window", choice));
             Assert(!Native.IsIconic(target.Item1), "Selected minimized window not restored");
             var service = harness.window.library;
@@ -88,7 +86,7 @@ public sealed partial class MainWindow : Window
             bool badDisplayIsolated=false; try { CaptureDisplayBounds("not-a-connected-display"); } catch (InvalidOperationException) { badDisplayIsolated=true; } Assert(badDisplayIsolated, "Missing display accepted");
             // The window is closed by message, then the check waits until its handle is no longer
             // valid.
-            Native.SendMessage(beta.Item1, WmClose, IntPtr.Zero, IntPtr.Zero); await WaitForAsync(() => !Native.IsWindow(beta.Item1), 10000);
+            Native.SendMessage(beta.Item1, Native.WM_CLOSE, IntPtr.Zero, IntPtr.Zero); await WaitForAsync(() => !Native.IsWindow(beta.Item1), 10000);
             // A freshly built menu must omit the closed window. Dispatching its stale handle
             // directly must throw rather than capture a different source.
             var removedItems=FindSubMenu(harness.CreateCaptureFlyout(), "window").Items.OfType<MenuFlyoutItem>().Where(i=>i.Tag is CaptureMenuRequest { Window: CaptureWindowChoice w } && w.Handle==beta.Item1); Assert(!removedItems.Any(), "Closed window still listed"); bool directIsolated=false; try { await harness.window.DispatchCaptureMenuAsync(new("window", new CaptureWindowChoice(beta.Item1,(uint)harness.fixture!.Id,beta.Item2,"powershell"))); } catch (InvalidOperationException) { directIsolated=true; } Assert(directIsolated, "Closed window silently fell back to another source");

@@ -299,7 +299,7 @@ public sealed partial class MainWindow:Window
         var resolved=shortcut?DorriTia.Core.RecordingProfileStore.SelectedId(options,mode??"recordScreen"):options.DefaultRecordingProfileId;var choices=new List<RecordingProfileChoice>{new(string.Empty,l[shortcut?"FollowRecordingMethod":"FollowDefaultRecordingProfile"]+" · "+ProfileName(options,resolved))};
         // Only shortcuts get the extra "$default" choice, which skips the method and uses the
         // default profile directly.
-        if(shortcut)choices.Add(new("$default",l["FollowDefaultRecordingProfile"]+" · "+ProfileName(options,options.DefaultRecordingProfileId)));
+        if(shortcut)choices.Add(new(RecordingProfileStore.FollowDefault,l["FollowDefaultRecordingProfile"]+" · "+ProfileName(options,options.DefaultRecordingProfileId)));
         choices.AddRange(DorriTia.Core.RecordingProfileStore.All(options).Select(p=>new RecordingProfileChoice(p.Id,p.Name+(p.Id==options.DefaultRecordingProfileId?" · "+l["DefaultRecordingProfile"]:""))));
         // A selected id that no longer exists is kept as a "missing" entry, so the picker does not
         // appear blank and the stored value is not lost.
@@ -324,7 +324,7 @@ public sealed partial class MainWindow:Window
         var profiles=DorriTia.Core.RecordingProfileStore.All(settingsDraft);
         // An unknown editing id falls back to the base "default" profile. Single throws if that
         // base profile is absent.
-        var selectedProfile=profiles.FirstOrDefault(p=>p.Id==editingRecordingProfileId)??profiles.Single(p=>p.Id=="default");editingRecordingProfileId=selectedProfile.Id;
+        var selectedProfile=profiles.FirstOrDefault(p=>p.Id==editingRecordingProfileId)??profiles.Single(p=>p.Id==RecordingProfileStore.BuiltInId);editingRecordingProfileId=selectedProfile.Id;
         var panel=Ui.Stack(14,Orientation.Vertical);
         panel.Children.Add(Ui.Text(l["RecordingProfilesHint"],14,"738196",false));
         var selector=new ComboBox{Header=l["RecordingProfile"],ItemsSource=profiles.Select(p=>new RecordingProfileChoice(p.Id,p.Name+(p.Id==settingsDraft.DefaultRecordingProfileId?" · "+l["DefaultRecordingProfile"]:""))).ToList(),DisplayMemberPath="Label",SelectedValuePath="Id",SelectedValue=selectedProfile.Id,HorizontalAlignment=HorizontalAlignment.Stretch};
@@ -332,21 +332,21 @@ public sealed partial class MainWindow:Window
         var actions=new WrapPanel{Gap=8};
         // Add and Duplicate are disabled at 32 profiles. A null result from the store leaves the
         // page unchanged.
-        var add=Ui.Button(l["AddRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Add(settingsDraft,l["NewRecordingProfileName"],settingsDraft.Recording)is{} profile){editingRecordingProfileId=profile.Id;BuildShell();}},"plus",false,false);add.IsEnabled=settingsDraft.RecordingProfiles.Count<32;actions.Children.Add(add);
+        var add=Ui.Button(l["AddRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Add(settingsDraft,l["NewRecordingProfileName"],settingsDraft.Recording)is{} profile){editingRecordingProfileId=profile.Id;BuildShell();}},"plus",false,false);add.IsEnabled=settingsDraft.RecordingProfiles.Count<RecordingProfileStore.MaximumProfiles;actions.Children.Add(add);
         var duplicate=Ui.Button(l["DuplicateRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Add(settingsDraft,selectedProfile.Name,selectedProfile.Options)is{} copy){editingRecordingProfileId=copy.Id;BuildShell();}},"copy",false,false);duplicate.IsEnabled=add.IsEnabled;actions.Children.Add(duplicate);
         // Disabled when the profile is already the default.
         var makeDefault=Ui.Button(l["SetDefaultRecordingProfile"],()=>{settingsDraft.DefaultRecordingProfileId=selectedProfile.Id;BuildShell();},"check",false,false);makeDefault.IsEnabled=settingsDraft.DefaultRecordingProfileId!=selectedProfile.Id;actions.Children.Add(makeDefault);
         // The base "default" profile can never be removed. On success the page is rebuilt on the
         // recording settings tab.
-        var remove=Ui.Button(l["RemoveRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Remove(settingsDraft,editingRecordingProfileId)){settingsTab="RecordingSettings";BuildShell();}},"trash",false,false);remove.IsEnabled=editingRecordingProfileId!="default";actions.Children.Add(remove);
+        var remove=Ui.Button(l["RemoveRecordingProfile"],()=>{if(DorriTia.Core.RecordingProfileStore.Remove(settingsDraft,editingRecordingProfileId)){settingsTab="RecordingSettings";BuildShell();}},"trash",false,false);remove.IsEnabled=editingRecordingProfileId!=RecordingProfileStore.BuiltInId;actions.Children.Add(remove);
         panel.Children.Add(actions);
         // The base profile's name is read-only. The handler below also skips base profiles.
-        var name=Ui.Field(l["ProfileName"],selectedProfile.Name);name.MaxLength=80;name.IsReadOnly=selectedProfile.Id=="default";
+        var name=Ui.Field(l["ProfileName"],selectedProfile.Name);name.MaxLength=80;name.IsReadOnly=selectedProfile.Id==RecordingProfileStore.BuiltInId;
         // Names are stored trimmed. The target is looked up again by id, so a rebuilt page edits
         // the current draft entry.
         name.TextChanged+=(_,_)=>{var profile=settingsDraft.RecordingProfiles.FirstOrDefault(item=>item.Id==editingRecordingProfileId);if(profile is not null&&profile.Id!=DorriTia.Core.RecordingProfileStore.BuiltInId)profile.Name=name.Text.Trim();};
         panel.Children.Add(name);
-        if(selectedProfile.Id=="default")panel.Children.Add(Ui.Text(l["BaseRecordingProfileHint"],12,"738196",false));
+        if(selectedProfile.Id==RecordingProfileStore.BuiltInId)panel.Children.Add(Ui.Text(l["BaseRecordingProfileHint"],12,"738196",false));
         // Counts recording shortcuts and recording methods that point at this profile. Bindings
         // that follow a default are not counted.
         var assigned=(settingsDraft.Shortcuts??[]).Count(b=>DorriTia.Core.RecordingProfileStore.IsRecording(b.Target!)&&b.RecordingProfileId==selectedProfile.Id)+settingsDraft.CaptureMethods.Count(m=>DorriTia.Core.RecordingProfileStore.IsRecording(m.Key)&&m.Value.RecordingProfileId==selectedProfile.Id);

@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
       for(int i=0;i<10;i++)
       {
         bool found=false;
-        for(int x=20+i*50;x<GalleryPageSize+i*50;x++)for(int y=20;y<GalleryPageSize;y++)if(rendered.GetPixel(x,y).R<240)found=true;
+        for(int x=20+i*50;x<60+i*50;x++)for(int y=20;y<60;y++)if(rendered.GetPixel(x,y).R<240)found=true;
         Assert(found,"Icon missing: "+i);
       }
       Assert(rendered.GetPixel(200,200).R>200&&rendered.GetPixel(200,200).G<80&&rendered.GetPixel(200,250).B>200&&rendered.GetPixel(200,250).R<80,"Line/arrow missing");
@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
 
     await Task.Run(() =>
     {
-      ImageProject spotlight=new(){Source=png,Edits=[new(){Tool="Spotlight",Opacity=GalleryPageSize,Points=[new(100,100),new(300,250)]},
+      ImageProject spotlight=new(){Source=png,Edits=[new(){Tool="Spotlight",Opacity=60,Points=[new(100,100),new(300,250)]},
         new(){Tool="Number",Text="1",Opacity=0,Size=40,Points=[new(200,200)]}]};
       using Bitmap rendered=ImageEditing.Render(spotlight);
       // Inside the spotlight the source stays at full brightness, and outside it is dimmed to
@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
       WinFormsControls(editor).OfType<Button>().Single(b=>b.Text==l["ApplyStyle"]).PerformClick();
       using(Bitmap styled=editor.DiagnosticImage())
       {
-        Color c=styled.GetPixel(GalleryPageSize,GalleryPageSize);
+        Color c=styled.GetPixel(60,60);
         // Red at opacity 25 over white leaves green near 255 × 0.75 ≈ 191, which proves the
         // inspector value reached the layer.
         Assert(c.G is >=190 and <=193,"Style inspector did not apply opacity");
@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
       // WaitAsync throws after 10 s if the save callback never runs, so the check cannot hang.
       using(Bitmap result=new(await saved.Task.WaitAsync(TimeSpan.FromSeconds(10))))
       {
-        Color c=result.GetPixel(GalleryPageSize,GalleryPageSize);
+        Color c=result.GetPixel(60,60);
         // The saved copy must match the preview colour checked above, so export and preview use
         // the same styling.
         Assert(c.G is >=190 and <=193,"Export differs from preview");

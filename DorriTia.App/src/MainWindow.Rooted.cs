@@ -122,7 +122,7 @@ public sealed partial class MainWindow
             l.Language = "nl"; settings.Language = "nl"; settingsDraft = Clone(settings); BuildNav(); foreach (var tab in new[] { "Storage", "AiSettings", "Shortcuts", "AfterCapture", "PopupSettings", "UploadSettings" }) { settingsTab = tab; BuildSettings(); await shots.CaptureAsync("settings-" + tab); }
             // The shortcut sits at a negative X and has empty Keys, so the editor is rendered with
             // an off-screen region and no key binding.
-            settingsDraft.Shortcuts.Add(new ShortcutBinding { Keys = "", Name = "Vast gebied", Target = "fixedRegion", UseDefaultActions = false, Area = new PixelArea { X = -400, Y = GalleryPageSize, Width = 300, Height = 200 }, Actions = [new CaptureAction("Copy"), new CaptureAction("Save")] });
+            settingsDraft.Shortcuts.Add(new ShortcutBinding { Keys = "", Name = "Vast gebied", Target = "fixedRegion", UseDefaultActions = false, Area = new PixelArea { X = -400, Y = 60, Width = 300, Height = 200 }, Actions = [new CaptureAction("Copy"), new CaptureAction("Save")] });
             settingsTab = "Shortcuts"; BuildSettings(); await shots.CaptureAsync("settings-shortcut-editor");
             page = "Folders"; currentFolderId = null; selected = null; BuildNav(); ShowPage(page); if (detailsHost.Visibility != Visibility.Collapsed || captureButtons.Count != 3 || folderRows == null) throw new Exception("Folder page did not retain capture toolbar"); await shots.CaptureAsync("folders"); currentFolderId = library.Folders().First(f => f.Name == "Werk").Id; BuildLibrary(); await shots.CaptureAsync("folder-content");
             if (galleryCards.Count != 2) throw new Exception("Folder view contains the wrong screenshots");

@@ -169,9 +169,9 @@ public sealed partial class MainWindow
             {
                 tracker?.Stop();
                 recorder.Stop();
-                // 0x10 is WM_CLOSE, which asks the fixture form to close normally so its timer and
-                // form get disposed.
-                if (target != 0) Native.SendMessage(target, 0x10, 0, 0);
+                // WM_CLOSE asks the fixture form to close normally so its timer and form get
+                // disposed.
+                if (target != 0) Native.SendMessage(target, Native.WM_CLOSE, 0, 0);
                 if (!process.HasExited)
                 {
                     // The script gets 3 s to exit after the close request. After that it is

@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
         if (await AccountPromptAsync(l[kind == "business" ? "AddBusinessProfile" :
                 "AddPersonalProfile"], body, l["AccountCreateLocal"], "", () =>
                 AccountStore.ValidName(name.Text) && !accountIndex.Accounts.Any(a =>
-                    a.Id != "local" && a.Name.Equals(name.Text.Trim(),
+                    a.Id != AccountStore.LocalId && a.Name.Equals(name.Text.Trim(),
                         StringComparison.OrdinalIgnoreCase)) ? null : "InvalidAccountName") !=
             ContentDialogResult.Primary)
             return;
@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
         name.MaxLength = 80;
         if (await AccountPromptAsync(l["RenameAccount"], name, l["Save"], "", () =>
                 AccountStore.ValidName(name.Text) && !accountIndex.Accounts.Any(a =>
-                    a.Id != account.Id && a.Id != "local" &&
+                    a.Id != account.Id && a.Id != AccountStore.LocalId &&
                     a.Name.Equals(name.Text.Trim(), StringComparison.OrdinalIgnoreCase)) ?
                     null : "InvalidAccountName") != ContentDialogResult.Primary)
             return;

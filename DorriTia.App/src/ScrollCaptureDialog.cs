@@ -222,7 +222,7 @@ sealed class ScrollCaptureDialog : Form
         {
             await Task
                 .Run(() => scroll.Pattern.SetScrollPercent(
-                    -1,
+                    AccessibilityApi.ScrollPattern.NoScroll,
                     scroll.OriginalPosition))
                 .WaitAsync(TimeSpan.FromSeconds(2));
         }
@@ -250,7 +250,7 @@ sealed class ScrollCaptureDialog : Form
         {
             await Task
                 .Run(() => scroll.Pattern.SetScrollPercent(
-                    -1,
+                    AccessibilityApi.ScrollPattern.NoScroll,
                     0))
                 .WaitAsync(TimeSpan.FromSeconds(3));
             await Task.Delay(settings.Scrolling.DelayMilliseconds);
@@ -280,7 +280,7 @@ sealed class ScrollCaptureDialog : Form
                         (40 * view) / Math.Max(1, 100 - view)));
                 await Task
                     .Run(() => scroll.Pattern.SetScrollPercent(
-                        -1,
+                        AccessibilityApi.ScrollPattern.NoScroll,
                         next))
                     .WaitAsync(TimeSpan.FromSeconds(3));
                 await Task.Delay(settings.Scrolling.DelayMilliseconds);

@@ -19,10 +19,6 @@ internal sealed record ScrollTarget(
 /// </summary>
 internal static class ScrollingCapture
 {
-    /// <summary>
-    /// UI Automation ScrollPattern identifier.
-    /// </summary>
-    private const int ScrollPatternId = 10004;
     private static readonly SemaphoreSlim detector = new(1, 1);
 
     /// <summary>
@@ -69,7 +65,7 @@ internal static class ScrollingCapture
                         // the smallest one wins, as the innermost scroller.
                         if (rect.Contains(middle)
                             && element.TryGetCurrentPattern(
-                                ScrollPatternId,
+                                AccessibilityApi.ScrollPattern.Pattern,
                                 out object? value)
                             && value is AccessibilityApi.ScrollPattern scroll
                             && scroll.Current.VerticallyScrollable)

@@ -13,7 +13,6 @@ internal sealed record WindowPart(nint Handle, DrawingRectangle Bounds, string N
 
 internal sealed class WindowSelector:Form
 {
- const int ScrollPatternId=10004;
  readonly Bitmap screenshot;readonly DrawingRectangle desktop;readonly Localizer l;readonly bool wholeOnly;
  readonly List<WindowPart> windows;readonly Dictionary<nint,List<WindowPart>> parts=[];readonly HashSet<nint> pending=[];
  bool querying;int parentLevel;DrawingPoint lastPoint;WindowPart? highlighted;
@@ -73,7 +72,7 @@ internal sealed class WindowSelector:Form
     {var current=child.Current;var r=current.BoundingRectangle;
      // Elements smaller than 32×24 are skipped together with their whole subtree.
      if(!current.IsOffscreen && !r.IsEmpty && r.Width>=32 && r.Height>=24)
-     {var b=DrawingRectangle.Intersect(window.Bounds,new DrawingRectangle(r.X,r.Y,r.Width,r.Height));var scrollable=!current.IsPassword && child.TryGetCurrentPattern(ScrollPatternId,out var p) && p is AccessibilityApi.ScrollPattern scroll && scroll.Current.VerticallyScrollable;
+     {var b=DrawingRectangle.Intersect(window.Bounds,new DrawingRectangle(r.X,r.Y,r.Width,r.Height));var scrollable=!current.IsPassword && child.TryGetCurrentPattern(AccessibilityApi.ScrollPattern.Pattern,out var p) && p is AccessibilityApi.ScrollPattern scroll && scroll.Current.VerticallyScrollable;
      // For password fields only the control type is shown, never the field's name.
      if(b.Width>=32 && b.Height>=24) result.Add(window with{Bounds=b,Name=current.IsPassword?current.LocalizedControlType:current.LocalizedControlType+" · "+current.Name,WholeWindow=false,Scrollable=scrollable});
      Visit(child,depth+1);}
