@@ -422,13 +422,11 @@ private sealed class gd
 	{
 		// GetDpiForWindow returns 96 at 100% scaling, so at 150% (144 DPI) the window becomes
 		// 1650x1275 physical pixels for a 1100x850 logical size.
-		double num = (double)Native.GetDpiForWindow(cgc.hwnd) / 96.0;
-		cgc.AppWindow.Resize(new SizeInt32((int)(1100.0 * num), (int)(850.0 * num)));
-		string[] array = new string[3] { "nl", "de", "fr" };
-		foreach (string lang in array)
+		double scale = Native.GetDpiForWindow(cgc.hwnd) / 96.0;
+		cgc.AppWindow.Resize(new SizeInt32((int)(1100.0 * scale), (int)(850.0 * scale)));
+		foreach (string lang in new[] { "nl", "de", "fr" })
 		{
-			string[] array2 = new string[2] { "Light", "Dark" };
-			foreach (string theme in array2)
+			foreach (string theme in new[] { "Light", "Dark" })
 			{
 				cgc.l.Language=lang;
 				cgc.settings.Language=lang;

@@ -63,8 +63,7 @@ public sealed partial class MainWindow
                     .Instance)!;
             // The returned Task is awaited so the settings are persisted before the test asserts
             // anything.
-            var task = (Task)info.Invoke(this, [false])!;
-            await task;
+            await (Task)info.Invoke(this, [false])!;
         }
         if (mode == "Settings")
         {

@@ -240,7 +240,7 @@ public sealed partial class MainWindow : Window
 
         internal void PickWindow()
         {
-            owner.Run((Func<Task>)PickWindowAsync);
+            owner.Run(PickWindowAsync);
         }
 
         internal async Task PickWindowAsync()
@@ -264,7 +264,7 @@ public sealed partial class MainWindow : Window
             {
                 Header = header,
                 Value = value,
-                Minimum = (double)(dimension ? 1 : (-100000)),
+                Minimum = dimension ? 1 : -100000,
                 Maximum = 100000.0,
                 SmallChange = 1.0,
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact
@@ -285,7 +285,7 @@ public sealed partial class MainWindow : Window
 
         internal void PickArea()
         {
-            owner.Run((Func<Task>)PickAreaAsync);
+            owner.Run(PickAreaAsync);
         }
 
         internal async Task PickAreaAsync()

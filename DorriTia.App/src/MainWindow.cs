@@ -32,7 +32,7 @@ public sealed partial class MainWindow
             var time = 0.0;
             var paused = false;
             var reads = 0;
-            RecordingActivityTracker.Source source = new((nint)123, "browser", "Private title");
+            RecordingActivityTracker.Source source = new(123, "browser", "Private title");
             // Time, pause state and foreground source are read through closures, so the test can
             // advance them between samples. Both flags are false here, and the check expects that
             // URLs are never read and titles are blanked.
@@ -58,12 +58,12 @@ public sealed partial class MainWindow
             // completes, so the late URL must not be attached to the new window.
             var stale = new RecordingActivityTracker(() => time, () => paused, true, true, () => source, _ => delayed.Task);
             var wait = stale.SampleAsync();
-            source = new((nint)124, "editor", "New window");
+            source = new(124, "editor", "New window");
             delayed.SetResult("https://example.com/old");
             await wait;
             Assert(stale.Stop(2).Count == 0, "Old browser URL assigned after focus changed");
 
-            source = new((nint)125, "browser", "Browser");
+            source = new(125, "browser", "Browser");
             TaskCompletionSource<string> pending = new();
             var stopping = new RecordingActivityTracker(() => time, () => paused, true, true, () => source, _ => pending.Task);
             var task = stopping.SampleAsync();
@@ -76,7 +76,7 @@ public sealed partial class MainWindow
 
             // A window whose app name is this application must never appear in the timeline, even
             // while it holds focus.
-            source = new((nint)126, "DorriTia", "Recording control");
+            source = new(126, "DorriTia", "Recording control");
             var own = new RecordingActivityTracker(() => time, () => paused, true, true, () => source, _ => Task.FromResult(""));
             await own.SampleAsync();
             Assert(own.Stop(2).Count == 0, "Recorder controls leaked into activity");
