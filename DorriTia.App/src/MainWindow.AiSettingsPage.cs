@@ -10,7 +10,7 @@ namespace DorriTia.App;
 public sealed partial class MainWindow
 {
     /// <summary>
-    /// The AI settings tab: the profile picker and its actions (locals in iw, 26.cs), then the
+    /// The AI settings tab: the profile picker and its actions (locals in iw, MainWindow.AiProfileForms.cs), then the
     /// selected profile's connection, categories and filing (BuildAiConnectionOptions, locals in
     /// ix). Every change of profile collects the form into the draft and rebuilds the page.
     /// </summary>

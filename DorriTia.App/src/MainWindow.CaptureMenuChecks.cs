@@ -5,8 +5,8 @@ namespace DorriTia.App;
 
 /// <summary>
 /// The checks of the capture-menu run (RunCaptureMenuDiagnostics): the menu checks are the
-/// session closures jo and jr (MainWindow.26.cs, 27.cs), the direct-source checks are
-/// CaptureSourceChecks (MainWindow.28.cs); here each is handed the run's fixture windows.
+/// session closures jo and jr (MainWindow.AiProfileForms.cs, MainWindow.CaptureMenuSessionChecks.cs), the direct-source checks are
+/// CaptureSourceChecks (MainWindow.CaptureMenuBuilder.cs); here each is handed the run's fixture windows.
 /// </summary>
 public sealed partial class MainWindow
 {

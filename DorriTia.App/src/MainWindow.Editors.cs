@@ -154,7 +154,7 @@ public sealed partial class MainWindow
         FinishSettingsPage(page, content);
     }
     /// <summary>
-    /// Builds one shortcut's expander. Its handlers live in ShortcutEditorView (MainWindow.25.cs),
+    /// Builds one shortcut's expander. Its handlers live in ShortcutEditorView (MainWindow.ShortcutEditorViews.cs),
     /// which shows the window picker, the area boxes, the recording-profile and AI-profile pickers
     /// and the action list for the chosen target.
     /// </summary>
@@ -202,7 +202,7 @@ public sealed partial class MainWindow
     /// </summary>
     static int Pixel(double value) { return double.IsFinite(value) ? (int)Math.Clamp(value, -100000, 100000) : 0; }
     /// <summary>
-    /// Builds an action list editor; ActionListView (MainWindow.25.cs) draws one card per action and
+    /// Builds an action list editor; ActionListView (MainWindow.ShortcutEditorViews.cs) draws one card per action and
     /// rebuilds the list after every move, removal or addition.
     /// </summary>
     FrameworkElement ActionListEditor(List<CaptureAction> actions,bool popup)

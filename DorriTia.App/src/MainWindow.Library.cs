@@ -29,7 +29,7 @@ public sealed partial class MainWindow
 {
     [DllImport("user32.dll")] static extern uint GetDoubleClickTime();
 
-    // Closures of DeleteFolderAsync; the state machine that uses them is MainWindow.10.cs's cu.vl.
+    // Closures of DeleteFolderAsync; the state machine that uses them is MainWindow.AccountFolderHandlers.cs's cu.vl.
     private sealed class ct { internal MainWindow brp = null!; }
     private sealed partial class cu
     {

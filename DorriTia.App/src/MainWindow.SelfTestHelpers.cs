@@ -13,7 +13,7 @@ namespace DorriTia.App;
 
 /// <summary>
 /// Names under which several self-test files call the assertion and wait helpers of
-/// MainWindow.3.xaml.cs (each forwards to the helper of the same meaning), and the runs of
+/// MainWindow.UiTestHelpers.cs (each forwards to the helper of the same meaning), and the runs of
 /// --localization-test, --crash-log-ui-test, --editors-test and --self-test.
 /// </summary>
 public sealed partial class MainWindow : Window

@@ -1,6 +1,6 @@
 // Stand-in for the Windows screen-recording library ScreenRecorderLib, which no package registry
 // here serves: it declares only the types and members DorriTia calls (VideoRecorder.cs,
-// App.RecordingControl.cs, MainWindow.22.cs). The real library is a capture device and video
+// App.RecordingControl.cs, MainWindow.ThemeChecks.cs). The real library is a capture device and video
 // encoder; this one accepts the options, raises the status events in the order the real one does,
 // and writes no video: Stop raises OnRecordingFailed saying so, never OnRecordingComplete.
 // SetExcludeFromCapture does what the real one does.

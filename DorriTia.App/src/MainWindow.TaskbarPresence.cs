@@ -320,7 +320,7 @@ public sealed partial class MainWindow : Window
     }
     async Task CheckVideoWorkspaceAsync(string video, string output, Func<string, Func<Task>, Task> check)
     {
-        // The video checks live in MainWindow.24.cs and MainWindow.25.cs and drive the editor,
+        // The video checks live in MainWindow.VideoDiagnostics.cs and MainWindow.ShortcutEditorViews.cs and drive the editor,
         // the annotation renderer and MediaTools directly.
         await check("Video annotation renderer: every tool, alpha, opaque redaction and image watermark", () => VideoToolPreviewDiagnosticAsync(output));
         await check("Video timed overlays: exported MP4, exact edited frame and seeked playback segment agree", () => VideoExportRenderDiagnostic(video, output));

@@ -511,14 +511,14 @@ public sealed partial class MainWindow : Window
         internal async Task FourthCheckAsync()
         {
             // Videos, favorites and the one folder each stay paged to a full first page holding
-            // only their own records (MainWindow.11.cs).
+            // only their own records (MainWindow.GalleryPagingChecks.cs).
             owner.search.Text = "";
             await owner.VerifyFilteredPages(SettleAsync);
             await CaptureVerifiedAsync("folder-100k");
         }
         internal async Task FifthCheckAsync()
         {
-            // An older slow search never replaces a newer one (MainWindow.11.cs); the search is
+            // An older slow search never replaces a newer one (MainWindow.GalleryPagingChecks.cs); the search is
             // cleared again afterwards.
             await owner.VerifySearchRace(SettleAsync);
             owner.search.Text = "";
@@ -526,7 +526,7 @@ public sealed partial class MainWindow : Window
         }
         internal async Task SixthCheckAsync()
         {
-            // Oldest-first and title sorting order the whole library (MainWindow.11.cs); the
+            // Oldest-first and title sorting order the whole library (MainWindow.GalleryPagingChecks.cs); the
             // default sort is restored before the capture.
             await owner.VerifyGallerySorting(SettleAsync);
             owner.sortFilter.SelectedIndex = 0;

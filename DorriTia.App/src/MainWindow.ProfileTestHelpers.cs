@@ -9,7 +9,7 @@ namespace DorriTia.App;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// State shared by the popup timer checks of MainWindow.15.cs: the window that owns the popups,
+    /// State shared by the popup timer checks of MainWindow.PopupAutoCloseChecks.cs: the window that owns the popups,
     /// the saved sample capture they show, and the folder their screenshots go to.
     /// </summary>
     private sealed partial class fx
@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Finds elements of this window for the recording-profile checks of MainWindow.8.cs.
+    /// Finds elements of this window for the recording-profile checks of MainWindow.RecordingProfiles.cs.
     /// </summary>
     private UiProbe UiTree => new(this);
 

@@ -15,9 +15,9 @@ using ScreenRecorderLib;
 using ZXing;
 using ZXing.Common;
 
-// Moved unchanged out of MainWindow.8.cs and kept out of the build: nothing calls it, and its checks
+// Moved unchanged out of MainWindow.RecordingProfiles.cs and kept out of the build: nothing calls it, and its checks
 // are written against a popup and capture-scenario API that the program does not have (the popup
-// timer checks of MainWindow.15.cs cover the same cases against the real CapturePopup).
+// timer checks of MainWindow.PopupAutoCloseChecks.cs cover the same cases against the real CapturePopup).
 public sealed partial class MainWindow:Window
 {
     /// <summary>

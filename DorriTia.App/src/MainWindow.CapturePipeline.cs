@@ -205,7 +205,7 @@ public sealed partial class MainWindow : Window {
         var output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "media"); Directory.CreateDirectory(output);
         var results = new List<object>(); Window? fixture = null; nint fixtureHandle = 0;
         string imagePath = Path.Combine(output, "image-source.png"), videoPath = Path.Combine(output, "video-source.mp4");
-        // The media checks' shared state (closure ef of MainWindow.12.cs); the fixture-window checks
+        // The media checks' shared state (closure ef of MainWindow.MediaScrollChecks.cs); the fixture-window checks
         // get theirs (closure eg) once the fixture window exists.
         var media = new ef { bxb = this, output = output, videoPath = videoPath, imagePath = imagePath };
         eg? shown = null;
@@ -257,8 +257,8 @@ public sealed partial class MainWindow : Window {
             await RunDiagnosticAsync("Library: video import, poster, media filter, folders and editor settings layouts", VideoLibraryUiAsync);
             await CheckActivityAsync(RunDiagnosticAsync, RecordWindowActivityAsync, output, videoPath, imagePath);
 
-            // Where each check's body lives: the image checks of MainWindow.11.cs and the methods of
-            // the closures ef and eg (MainWindow.12.cs); the two window recordings are here.
+            // Where each check's body lives: the image checks of MainWindow.GalleryPagingChecks.cs and the methods of
+            // the closures ef and eg (MainWindow.MediaScrollChecks.cs); the two window recordings are here.
             Task EditImageAsync() => VerifyImageAnnotations(imagePath, output);
             Task CropImageAsync() => VerifyImageTransforms(imagePath, output);
             Task ScrollingVisionAsync() => media.bxl();

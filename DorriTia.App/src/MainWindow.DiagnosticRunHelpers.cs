@@ -10,7 +10,7 @@ namespace DorriTia.App;
 public sealed partial class MainWindow
 {
     // The AI diagnostics' fixture: key box, fake endpoint, analysis options, model-list request
-    // count, the two test folders and the source image (read by the checks in MainWindow.6.xaml.cs).
+    // count, the two test folders and the source image (read by the checks in MainWindow.AiFilingChecks.cs).
     private PasswordBox key = null!;
     private AiFixtureHandler handler = null!;
     private AppSettings options = null!;
@@ -18,7 +18,7 @@ public sealed partial class MainWindow
     private string rootId = "", manualId = "", image = "";
 
     // The self-test run's output folder, its Windows Forms fixture window and a sample capture
-    // file (read by the smoke checks in MainWindow.7.xaml.cs and the diagnostics of 24.cs).
+    // file (read by the smoke checks in MainWindow.CaptureSmokeTests.cs and the diagnostics of MainWindow.VideoDiagnostics.cs).
     private string output = "", capture = "";
     private System.Windows.Forms.Form fixture = null!;
 
