@@ -15,7 +15,7 @@ static class WindowCapture
     /// Native interop interface for creating a GraphicsCaptureItem from a window or monitor handle.
     /// </summary>
     [ComImport, Guid("3628e81b-3cac-4c60-b7f4-23ce0e0c3356"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    interface ICaptureInterop
+    interface IGraphicsCaptureItemInterop
     {
         void CreateForWindow(nint window, ref Guid iid, out nint result);
         void CreateForMonitor(nint monitor, ref Guid iid, out nint result);
@@ -28,7 +28,7 @@ static class WindowCapture
     static extern int WindowsDeleteString(nint value);
 
     [DllImport("combase.dll")]
-    static extern int RoGetActivationFactory(nint name, ref Guid iid, out ICaptureInterop factory);
+    static extern int RoGetActivationFactory(nint name, ref Guid iid, out IGraphicsCaptureItemInterop factory);
 
     [DllImport("d3d11.dll")]
     static extern int D3D11CreateDevice(nint adapter, int driver, nint software, uint flags, nint levels, uint count, uint sdk, out nint device, out int level, out nint context);
@@ -39,10 +39,10 @@ static class WindowCapture
     {
         // 44 is the character length of the class name string.
         Marshal.ThrowExceptionForHR(WindowsCreateString("Windows.Graphics.Capture.GraphicsCaptureItem", 44, out var name));
-        ICaptureInterop? factory = null;
+        IGraphicsCaptureItemInterop? factory = null;
         try
         {
-            var af = typeof(ICaptureInterop).GUID;
+            var af = typeof(IGraphicsCaptureItemInterop).GUID;
             Marshal.ThrowExceptionForHR(RoGetActivationFactory(name, ref af, out factory));
             var iid = new Guid("79c3f95b-31f7-4ec2-a464-632ef5d30760");
             factory.CreateForWindow(hwnd, ref iid, out var item);
