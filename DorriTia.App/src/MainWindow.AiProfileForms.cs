@@ -16,85 +16,85 @@ namespace DorriTia.App;
 
 public sealed partial class MainWindow : Window
 {
-    sealed class iw
+    sealed class AiProfileEditor
     {
-        public MainWindow cwa;
+        public MainWindow window;
         public AppSettings draft;
         public ComboBox picker;
         public AiProfile selected;
         public TextBox name;
 
-        internal bool cwc(AiProfile p) { return p.Id == cwa.editingAiProfileId; }
+        internal bool IsEditingProfile(AiProfile p) { return p.Id == window.editingAiProfileId; }
 
-        internal bool cwd(AiProfile p) { return p.Id == draft.DefaultAiProfileId; }
+        internal bool IsDefaultProfile(AiProfile p) { return p.Id == draft.DefaultAiProfileId; }
 
-        internal MainWindow.AiProfileChoice cwe(AiProfile p) { return new MainWindow.AiProfileChoice(p.Id, p.Name + (p.Id == draft.DefaultAiProfileId ? " · " + cwa.l["DefaultAiProfile"] : "")); }
+        internal MainWindow.AiProfileChoice ToProfileChoice(AiProfile p) { return new MainWindow.AiProfileChoice(p.Id, p.Name + (p.Id == draft.DefaultAiProfileId ? " · " + window.l["DefaultAiProfile"] : "")); }
 
-        internal void cwf(string id)
+        internal void SelectProfile(string id)
         {
             // Pulls edits from the current controls into the draft before BuildSettings replaces
             // them.
-            cwa.collectSettingsDraft?.Invoke();
-            cwa.editingAiProfileId = id;
-            cwa.BuildSettings();
+            window.collectSettingsDraft?.Invoke();
+            window.editingAiProfileId = id;
+            window.BuildSettings();
         }
 
-        internal void cwg(object a, SelectionChangedEventArgs b) { if (picker.SelectedItem is MainWindow.AiProfileChoice c) cwf(c.Id); }
+        internal void OnProfilePicked(object a, SelectionChangedEventArgs b) { if (picker.SelectedItem is MainWindow.AiProfileChoice c) SelectProfile(c.Id); }
 
-        internal void cwh()
+        internal void AddProfile()
         {
-            cwa.collectSettingsDraft?.Invoke();
-            cwa.editingAiProfileId = AiProfileStore.Add(draft, cwa.l["NewAiProfile"]).Id;
-            cwa.BuildSettings();
+            window.collectSettingsDraft?.Invoke();
+            window.editingAiProfileId = AiProfileStore.Add(draft, window.l["NewAiProfile"]).Id;
+            window.BuildSettings();
         }
 
-        internal void cwi()
+        internal void DuplicateProfile()
         {
-            cwa.collectSettingsDraft?.Invoke();
-            cwa.editingAiProfileId = AiProfileStore.Add(draft, selected.Name + " · " + cwa.l["ProfileCopy"], selected.Options).Id;
-            cwa.BuildSettings();
+            window.collectSettingsDraft?.Invoke();
+            window.editingAiProfileId = AiProfileStore.Add(draft, selected.Name + " · " + window.l["ProfileCopy"], selected.Options).Id;
+            window.BuildSettings();
         }
 
-        internal void cwj() { draft.DefaultAiProfileId = selected.Id; cwf(selected.Id); }
+        internal void MakeDefault() { draft.DefaultAiProfileId = selected.Id; SelectProfile(selected.Id); }
 
-        public Func<Task> cwb;
-        internal void cwk() { cwa.Run(cwb ??= cwl); }
+        public Func<Task> confirmRemoveHandler;
+        internal void RemoveProfile() { window.Run(confirmRemoveHandler ??= ConfirmRemoveProfileAsync); }
 
-        async Task cwl()
+        async Task ConfirmRemoveProfileAsync()
         {
-            cwa.collectSettingsDraft?.Invoke();
+            window.collectSettingsDraft?.Invoke();
             var dialog = new ThemedContentDialog
             {
-                XamlRoot = cwa.root.XamlRoot,
-                Title = cwa.l["RemoveAiProfile"],
-                Content = selected.Name + "\n\n" + cwa.l["RemoveAiProfileHint"],
-                PrimaryButtonText = cwa.l["RemoveAiProfile"],
-                CloseButtonText = cwa.l["Cancel"]
+                XamlRoot = window.root.XamlRoot,
+                Title = window.l["RemoveAiProfile"],
+                Content = selected.Name + "\n\n" + window.l["RemoveAiProfileHint"],
+                PrimaryButtonText = window.l["RemoveAiProfile"],
+                CloseButtonText = window.l["Cancel"]
             };
-            cwa.aiProfileDeleteDialog = dialog;
+            window.aiProfileDeleteDialog = dialog;
             // The open dialog is exposed through aiProfileDeleteDialog and cleared in every case,
             // including cancel.
             try { if (await dialog.ShowAsync() != ContentDialogResult.Primary) return; }
-            finally { cwa.aiProfileDeleteDialog = null; }
+            finally { window.aiProfileDeleteDialog = null; }
             AiProfileStore.Remove(draft, selected.Id);
             // After removal the editor falls back to the default profile.
-            cwa.editingAiProfileId = draft.DefaultAiProfileId;
-            cwa.BuildSettings();
+            window.editingAiProfileId = draft.DefaultAiProfileId;
+            window.BuildSettings();
         }
 
         /// <summary>
         /// A read-only name box never writes back into the profile.
         /// </summary>
-        internal void cwm(object a, TextChangedEventArgs b) { if (!name.IsReadOnly) selected.Name = name.Text.Trim(); }
+        internal void OnNameChanged(object a, TextChangedEventArgs b) { if (!name.IsReadOnly) selected.Name = name.Text.Trim(); }
 
-        internal bool cwn(ShortcutBinding b) { return b.AiProfileId == selected.Id; }
+        internal bool ShortcutUsesProfile(ShortcutBinding b) { return b.AiProfileId == selected.Id; }
 
-        internal bool cwo(CaptureMethodOptions m) { return m.AiProfileId == selected.Id; }
+        internal bool MethodUsesProfile(CaptureMethodOptions m) { return m.AiProfileId == selected.Id; }
 
-        internal bool cwp(CaptureAction a) { return a.Kind == "Analyze" && a.AiProfileId == selected.Id; }
+        internal bool ActionUsesProfile(CaptureAction a) { return a.Kind == "Analyze" && a.AiProfileId == selected.Id; }
     }
 
-    sealed class ix
+    sealed class AiConnectionForm
     {
         public ComboBox provider;
         public TextBox endpoint;
@@ -103,18 +103,18 @@ public sealed partial class MainWindow : Window
         public ComboBox model;
         public bool filling;
         public TextBlock status;
-        public MainWindow cwq;
+        public MainWindow window;
         public string credentialOrigin;
         public List<ScreenshotFolder> folders;
         public ComboBox rootFolder;
         public List<ScreenshotFolder> options;
         public TextBox context;
 
-        internal string cws() { return provider.SelectedIndex == 0 ? "https://api.openai.com/v1/chat/completions" : endpoint.Text.Trim(); }
+        internal string EndpointUrl() { return provider.SelectedIndex == 0 ? "https://api.openai.com/v1/chat/completions" : endpoint.Text.Trim(); }
 
-        internal void cwt()
+        internal void CollectConnection()
         {
-            editing.AiEndpoint = cws();
+            editing.AiEndpoint = EndpointUrl();
             var protectedKey = key.Password.Trim();
             // The key is compared in plain form and protected again only when it changed, so an
             // unchanged key keeps its stored value.
@@ -123,16 +123,16 @@ public sealed partial class MainWindow : Window
             if (model.IsEditable && model.SelectedItem is null && !string.IsNullOrWhiteSpace(model.Text)) editing.AiModel = model.Text.Trim();
         }
 
-        internal void cwu(IEnumerable<string> ids)
+        internal void FillModelPicker(IEnumerable<string> ids)
         {
             // An empty AiModel means automatic choice.
             var chosen = editing.AiModel.Length > 0 ? editing.AiModel : "auto";
-            var choices = new List<MainWindow.ModelChoice> { new("auto", cwq.l["AiAutoModel"]) };
+            var choices = new List<MainWindow.ModelChoice> { new("auto", window.l["AiAutoModel"]) };
             choices.AddRange(ids.Where(id => id != "auto").Distinct().Select(id => new MainWindow.ModelChoice(id, id)));
             // A saved model missing from the fetched list is still offered, marked as saved, so
             // the current choice is not lost.
-            if (chosen != "auto" && !choices.Any(m => m.Id == chosen)) choices.Add(new(chosen, chosen + " (" + cwq.l["Saved"] + ")"));
-            // Resetting ItemsSource raises SelectionChanged; the flag stops cwv from writing that
+            if (chosen != "auto" && !choices.Any(m => m.Id == chosen)) choices.Add(new(chosen, chosen + " (" + window.l["Saved"] + ")"));
+            // Resetting ItemsSource raises SelectionChanged; the flag stops OnModelSelected from writing that
             // transient selection into AiModel.
             filling = true;
             model.ItemsSource = choices;
@@ -140,138 +140,138 @@ public sealed partial class MainWindow : Window
             filling = false;
         }
 
-        internal void cwv(object a, SelectionChangedEventArgs b) { if (!filling && model.SelectedItem is MainWindow.ModelChoice m) editing.AiModel = m.Id; }
+        internal void OnModelSelected(object a, SelectionChangedEventArgs b) { if (!filling && model.SelectedItem is MainWindow.ModelChoice m) editing.AiModel = m.Id; }
 
-        internal void cww(ComboBox a, ComboBoxTextSubmittedEventArgs b)
+        internal void OnModelSubmitted(ComboBox a, ComboBoxTextSubmittedEventArgs b)
         {
             if (!model.IsEditable || string.IsNullOrWhiteSpace(model.Text)) return;
             editing.AiModel = model.Text.Trim();
             // An empty id list rebuilds the picker with "auto" plus the typed model as a saved
             // entry.
-            cwu([]);
+            FillModelPicker([]);
         }
 
-        internal async Task cwx(bool debounce)
+        internal async Task LoadModelsAsync(bool debounce)
         {
             // Each load cancels and replaces the previous one, and the version bump makes any
             // reply still in flight count as stale.
-            cwq.aiModelsCancellation?.Cancel();
-            cwq.aiModelsCancellation?.Dispose();
+            window.aiModelsCancellation?.Cancel();
+            window.aiModelsCancellation?.Dispose();
             var cancellation = new CancellationTokenSource();
-            cwq.aiModelsCancellation = cancellation;
-            var version = ++cwq.aiModelsVersion;
-            cwt();
-            var options = AiProfileStore.Apply(cwq.settingsDraft, editing);
-            cwu([]);
+            window.aiModelsCancellation = cancellation;
+            var version = ++window.aiModelsVersion;
+            CollectConnection();
+            var options = AiProfileStore.Apply(window.settingsDraft, editing);
+            FillModelPicker([]);
             // With no key the picker keeps only "auto" and any saved model, and no request is
             // made.
-            if (key.Password.Trim().Length == 0) { status.Text = cwq.l["AiEnterKey"]; return; }
-            status.Text = cwq.l["AiLoadingModels"];
+            if (key.Password.Trim().Length == 0) { status.Text = window.l["AiEnterKey"]; return; }
+            status.Text = window.l["AiLoadingModels"];
             try
             {
                 // The 750 ms wait lets keystrokes settle; cancelling during it throws
                 // OperationCanceledException, which is ignored below.
                 if (debounce) await Task.Delay(750, cancellation.Token);
-                var found = await cwq.loadAiModels(options, cancellation.Token);
+                var found = await window.loadAiModels(options, cancellation.Token);
                 // The settings page may have been rebuilt while the request ran, creating a new
                 // model picker; a result is applied only if it is still the latest request, was
                 // not cancelled and belongs to the picker on screen.
-                if (version != cwq.aiModelsVersion || cancellation.IsCancellationRequested || cwq.aiModelPicker != model) return;
+                if (version != window.aiModelsVersion || cancellation.IsCancellationRequested || window.aiModelPicker != model) return;
                 // The fixed provider lists only vision-capable models; a custom endpoint keeps
                 // every id it returns.
                 var usable = (provider.SelectedIndex == 0 ? found.Where(AiModels.IsVisionCandidate) : (IEnumerable<string>)found).ToList();
-                cwu(usable);
+                FillModelPicker(usable);
                 string recommended;
                 // An empty list makes Best throw, which shows the no-models text instead of a
                 // recommendation.
                 try { recommended = AiModels.Best(usable); }
-                catch (InvalidOperationException) { recommended = cwq.l["AiNoModels"]; }
-                status.Text = usable.Count + " " + cwq.l["AiModelsLoaded"] + " · Auto: " + recommended;
+                catch (InvalidOperationException) { recommended = window.l["AiNoModels"]; }
+                status.Text = usable.Count + " " + window.l["AiModelsLoaded"] + " · Auto: " + recommended;
             }
             catch (OperationCanceledException) { }
-            catch (Exception exception) { if (version == cwq.aiModelsVersion && !cancellation.IsCancellationRequested) status.Text = cwq.l["AiLoadFailed"] + " · " + cwq.l[exception.Message]; }
+            catch (Exception exception) { if (version == window.aiModelsVersion && !cancellation.IsCancellationRequested) status.Text = window.l["AiLoadFailed"] + " · " + window.l[exception.Message]; }
         }
 
         /// <summary>
         /// Remembers which origin the key was entered for, then loads models after a debounce.
         /// </summary>
-        internal void cwy(object a, RoutedEventArgs b) { if (key.Password.Length > 0) credentialOrigin = ApiOrigin(cws()); cwx(true); }
+        internal void OnKeyChanged(object a, RoutedEventArgs b) { if (key.Password.Length > 0) credentialOrigin = ApiOrigin(EndpointUrl()); LoadModelsAsync(true); }
 
-        internal void cwz(object a, SelectionChangedEventArgs b)
+        internal void OnProviderChanged(object a, SelectionChangedEventArgs b)
         {
             // Index 1 is the custom provider: its endpoint is editable and a model can be typed
             // freely. Switching providers always clears the key.
             endpoint.IsEnabled = model.IsEditable = provider.SelectedIndex == 1;
             key.Password = "";
             if (provider.SelectedIndex == 0) endpoint.Text = "https://api.openai.com/v1/chat/completions";
-            cwx(false);
+            LoadModelsAsync(false);
         }
 
         /// <summary>
         /// Typing in the endpoint only invalidates the pending load; the next load starts when the
         /// field is committed.
         /// </summary>
-        internal void cxa(object a, TextChangedEventArgs b) { cwq.aiModelsCancellation?.Cancel(); cwq.aiModelsVersion++; }
+        internal void OnEndpointTextChanged(object a, TextChangedEventArgs b) { window.aiModelsCancellation?.Cancel(); window.aiModelsVersion++; }
 
         /// <summary>
         /// A key typed for one endpoint origin is cleared when the endpoint moves to another
         /// origin, so it is not sent to the new host.
         /// </summary>
-        internal void cxb(object a, RoutedEventArgs b) { if (key.Password.Length > 0 && ApiOrigin(cws()) != credentialOrigin) key.Password = ""; cwx(false); }
+        internal void OnEndpointLostFocus(object a, RoutedEventArgs b) { if (key.Password.Length > 0 && ApiOrigin(EndpointUrl()) != credentialOrigin) key.Password = ""; LoadModelsAsync(false); }
 
-        internal void cxc() { cwx(false); }
+        internal void ReloadModels() { LoadModelsAsync(false); }
 
-        public Func<Task> cwr;
-        internal void cxd() { cwq.Run(cwr ??= cxe); }
+        public Func<Task> testConnectionHandler;
+        internal void TestConnection() { window.Run(testConnectionHandler ??= TestConnectionAsync); }
 
-        async Task cxe()
+        async Task TestConnectionAsync()
         {
-            cwt();
-            var options = AiProfileStore.Apply(cwq.settingsDraft, editing);
+            CollectConnection();
+            var options = AiProfileStore.Apply(window.settingsDraft, editing);
             _ = await OpenAiAnalyzer.TestAsync(options, options.AiEndpoint, SettingsStore.Unprotect(options.ProtectedApiKey));
-            cwq.ShowNotice(cwq.l["Connected"]);
+            window.ShowNotice(window.l["Connected"]);
         }
 
-        internal void cxf(bool v) { editing.AutoCategorize = v; }
+        internal void SetAutoCategorize(bool v) { editing.AutoCategorize = v; }
 
-        internal void cxg(bool v) { editing.AiAutoFile = v; }
+        internal void SetAutoFile(bool v) { editing.AiAutoFile = v; }
 
-        internal string cxh(ScreenshotFolder f) { return MainWindow.FolderPath(f, folders); }
+        internal string FolderSortKey(ScreenshotFolder f) { return MainWindow.FolderPath(f, folders); }
 
-        internal bool cxi(ScreenshotFolder f) { return f.Id == editing.AiFolderRootId; }
+        internal bool IsRootFolder(ScreenshotFolder f) { return f.Id == editing.AiFolderRootId; }
 
-        internal string cxj(ScreenshotFolder f) { return MainWindow.FolderPath(f, folders); }
+        internal string FolderLabel(ScreenshotFolder f) { return MainWindow.FolderPath(f, folders); }
 
-        internal bool cxk(ScreenshotFolder f) { return f.Id == editing.AiFolderRootId; }
+        internal bool IsSelectedRoot(ScreenshotFolder f) { return f.Id == editing.AiFolderRootId; }
 
         /// <summary>
         /// Picker positions match the options list one to one; -1 means nothing is selected.
         /// </summary>
-        internal void cxl(object a, SelectionChangedEventArgs b) { if (rootFolder.SelectedIndex >= 0) editing.AiFolderRootId = options[rootFolder.SelectedIndex].Id; }
+        internal void OnRootFolderChanged(object a, SelectionChangedEventArgs b) { if (rootFolder.SelectedIndex >= 0) editing.AiFolderRootId = options[rootFolder.SelectedIndex].Id; }
 
-        internal void cxm(bool v) { editing.AiCreateFolders = v; }
+        internal void SetCreateFolders(bool v) { editing.AiCreateFolders = v; }
 
-        internal void cxn(bool v) { editing.AiFolderOnlyUnfiled = v; }
+        internal void SetOnlyUnfiled(bool v) { editing.AiFolderOnlyUnfiled = v; }
 
-        internal void cxo(int v) { editing.AiFolderMaxDepth = v; }
+        internal void SetMaxDepth(int v) { editing.AiFolderMaxDepth = v; }
 
-        internal void cxp() { cwt(); editing.AiFolderContext = context.Text.Trim(); }
+        internal void CollectDraft() { CollectConnection(); editing.AiFolderContext = context.Text.Trim(); }
 
-        internal void cxq(object a, RoutedEventArgs b) { cwx(false); }
+        internal void OnModelPickerLoaded(object a, RoutedEventArgs b) { LoadModelsAsync(false); }
 
         /// <summary>
         /// Cancels only while this picker is still the current one.
         /// </summary>
-        internal void cxr(object a, RoutedEventArgs b) { if (cwq.aiModelPicker == model) cwq.aiModelsCancellation?.Cancel(); }
+        internal void OnModelPickerUnloaded(object a, RoutedEventArgs b) { if (window.aiModelPicker == model) window.aiModelsCancellation?.Cancel(); }
     }
 
-    sealed class ja
+    sealed class BrowserTestPageServer
     {
         public HttpListener server;
         public CancellationTokenSource stop;
         public string title;
 
-        internal async Task cxt()
+        internal async Task ServeAsync()
         {
             try
             {
@@ -296,20 +296,20 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // The locals that jc's methods take by reference; the decompiler dropped their declarations.
-    struct jb { public string browser; }
-    struct iz { public string output; }
-    sealed class jc
+    // The locals that BrowserUrlCheck's methods take by reference; the decompiler dropped their declarations.
+    struct BrowserPathRef { public string browser; }
+    struct OutputPathRef { public string output; }
+    sealed class BrowserUrlCheck
     {
         public string app;
         public string profile;
         public nint target;
         public string url;
-        public ja cxu;
-        public Func<(nint, string), bool> cxv;
-        public Func<(nint, string), bool> cxw;
+        public BrowserTestPageServer pageServer;
+        public Func<(nint, string), bool> isTestWindowCache;
+        public Func<(nint, string), bool> isOtherTestWindowCache;
 
-        internal ProcessStartInfo cxx(string address, ref jb a)
+        internal ProcessStartInfo CreateStartInfo(string address, ref BrowserPathRef a)
         {
             var psi = new ProcessStartInfo(a.browser) { UseShellExecute = true, WindowStyle = ProcessWindowStyle.Normal };
             // A separate profile keeps the test browser apart from any running one; the Chromium
@@ -320,9 +320,9 @@ public sealed partial class MainWindow : Window
             return psi;
         }
 
-        internal bool cxy((nint Handle, string Title) w) { return w.Title.StartsWith(cxu.title, StringComparison.Ordinal) && Native.ProcessName(w.Handle) == app; }
+        internal bool IsTestWindow((nint Handle, string Title) w) { return w.Title.StartsWith(pageServer.title, StringComparison.Ordinal) && Native.ProcessName(w.Handle) == app; }
 
-        internal void cxz(ScreenshotRecord record, ref iz a)
+        internal void VerifyUrlSurvivesReopen(ScreenshotRecord record, ref OutputPathRef a)
         {
             var libraryDirectory = Path.Combine(a.output, "url-metadata-" + app);
             // A clone is saved and then read back through a fresh store filtered by URL, so the
@@ -334,49 +334,49 @@ public sealed partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Same match as cxy but skips the first window, for finding another test window.
+        /// Same match as IsTestWindow but skips the first window, for finding another test window.
         /// </summary>
-        internal bool cya((nint Handle, string Title) w) { return w.Handle != target && w.Title.StartsWith(cxu.title, StringComparison.Ordinal) && Native.ProcessName(w.Handle) == app; }
+        internal bool IsOtherTestWindow((nint Handle, string Title) w) { return w.Handle != target && w.Title.StartsWith(pageServer.title, StringComparison.Ordinal) && Native.ProcessName(w.Handle) == app; }
     }
 
-    sealed class jd
+    sealed class WindowPartsScope
     {
         public WindowPart rootPart;
 
-        public jc cyb;
-        internal List<WindowPart> cyc() { return WindowSelector.ReadParts(rootPart); }
+        public BrowserUrlCheck urlCheck;
+        internal List<WindowPart> ReadParts() { return WindowSelector.ReadParts(rootPart); }
     }
 
-    sealed class je
+    sealed class BrowserAddressTrace
     {
         public ConcurrentQueue<string> trace;
 
-        public jd cyd;
-        internal void cye() { BrowserUrlReader.ActivateBrowserContent(cyd.cyb.target, trace.Enqueue); BrowserUrlReader.ReadAccessibleWindow(cyd.cyb.target, trace.Enqueue); BrowserUrlReader.ReadWindow(cyd.cyb.target, trace.Enqueue); }
+        public WindowPartsScope partsScope;
+        internal void ReadAllAddresses() { BrowserUrlReader.ActivateBrowserContent(partsScope.urlCheck.target, trace.Enqueue); BrowserUrlReader.ReadAccessibleWindow(partsScope.urlCheck.target, trace.Enqueue); BrowserUrlReader.ReadWindow(partsScope.urlCheck.target, trace.Enqueue); }
     }
 
-    sealed class jg
+    sealed class AccessibleAddressRead
     {
         public ConcurrentQueue<string> trace;
 
-        public jd cyg;
-        internal string cyh() { return BrowserUrlReader.ReadAccessibleWindow(cyg.cyb.target, trace.Enqueue); }
+        public WindowPartsScope partsScope;
+        internal string ReadAccessibleAddress() { return BrowserUrlReader.ReadAccessibleWindow(partsScope.urlCheck.target, trace.Enqueue); }
     }
 
-    sealed class jh
+    sealed class ContrastTestRun
     {
         public List<object> results;
         public string output;
-        public MainWindow cyi;
+        public MainWindow window;
 
-        internal async Task cyj(string name, Func<Task> action)
+        internal async Task RunCheckAsync(string name, Func<Task> action)
         {
             // A failing check is logged and recorded, and the remaining checks still run.
             try { await action(); results.Add(new { name, passed = true }); }
             catch (Exception exception) { results.Add(new { name, passed = false, error = exception.ToString() }); App.Log(exception); }
         }
 
-        internal async Task cyk(nint handle, string name)
+        internal async Task SaveScreenshotAsync(nint handle, string name)
         {
             // The 300 ms pause lets the new visual state render before the capture.
             await Task.Delay(300);
@@ -385,10 +385,10 @@ public sealed partial class MainWindow : Window
             await WindowCapture.SaveAsync(handle, screenshot, false);
         }
 
-        internal bool cyl(Button b) { return AutomationProperties.GetName(b) == cyi.l["NewScreenshot"]; }
+        internal bool IsNewScreenshotButton(Button b) { return AutomationProperties.GetName(b) == window.l["NewScreenshot"]; }
     }
 
-    sealed class ji
+    sealed class ButtonStateChecks
     {
         public Button capture;
         public Button legacy;
@@ -396,8 +396,8 @@ public sealed partial class MainWindow : Window
         public List<(Button Button, string Before, string After)> samples;
 
         public CapturePopup popup;
-        public jh cym;
-        internal async Task cyn()
+        public ContrastTestRun run;
+        internal async Task VerifyLegacyContrastFailsAsync()
         {
             await MainWindow.MoveToStateAsync(legacy, "PointerOver");
             var before = MainWindow.Contrast(Colors.White, MainWindow.ButtonStateBackground(legacy));
@@ -406,7 +406,7 @@ public sealed partial class MainWindow : Window
             if (before >= 4.5) throw new Exception("Legacy failure was not reproduced");
         }
 
-        internal async Task cyo()
+        internal async Task VerifyCustomBackgroundRestoredAsync()
         {
             var missing = samples.Last().Button;
             missing.IsEnabled = true;
@@ -416,65 +416,65 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    sealed class jj
+    sealed class ToolbarStateCheck
     {
         public string state;
 
-        public ji cyp;
-        internal async Task cyq()
+        public ButtonStateChecks checks;
+        internal async Task VerifyStateAsync()
         {
-            await MainWindow.MoveToStateAsync(cyp.capture, state);
-            MainWindow.AssertStateChromeContrast(cyp.capture);
-            if (state == "PointerOver") await cyp.cym.cyk(cyp.cym.cyi.hwnd, "toolbar-hover");
+            await MainWindow.MoveToStateAsync(checks.capture, state);
+            MainWindow.AssertStateChromeContrast(checks.capture);
+            if (state == "PointerOver") await checks.run.SaveScreenshotAsync(checks.run.window.hwnd, "toolbar-hover");
         }
     }
 
-    sealed class jm
+    sealed class NativeAccentStateCheck
     {
         public string state;
 
-        public ji cyt;
-        internal async Task cyu()
+        public ButtonStateChecks checks;
+        internal async Task VerifyStateAsync()
         {
-            await MainWindow.MoveToStateAsync(cyt.nativeAccent, state);
+            await MainWindow.MoveToStateAsync(checks.nativeAccent, state);
             // Disabled is excluded from the contrast check.
-            if (state != "Disabled") MainWindow.AssertStateChromeContrast(cyt.nativeAccent);
+            if (state != "Disabled") MainWindow.AssertStateChromeContrast(checks.nativeAccent);
         }
     }
 
-    sealed class jn
+    sealed class PopupStateCheck
     {
         public string state;
 
-        public ji cyv;
-        internal async Task cyw()
+        public ButtonStateChecks checks;
+        internal async Task VerifyStateAsync()
         {
-            foreach (var button in cyv.popup.ActionButtons) { await MainWindow.MoveToStateAsync(button, state); MainWindow.AssertStateChromeContrast(button); }
-            if (state == "PointerOver") await cyv.cym.cyk(cyv.popup.Handle, "popup-hover");
+            foreach (var button in checks.popup.ActionButtons) { await MainWindow.MoveToStateAsync(button, state); MainWindow.AssertStateChromeContrast(button); }
+            if (state == "PointerOver") await checks.run.SaveScreenshotAsync(checks.popup.Handle, "popup-hover");
         }
     }
 
-    sealed partial class jo
+    sealed partial class CaptureMenuRun
     {
-        public MainWindow cyx;
+        public MainWindow window;
         public List<MenuFlyout> keptMenus;
         public List<object> results;
         public string output;
         public Process fixture;
-        public Func<(nint, string), bool> cyy;
+        public Func<(nint, string), bool> ownedByFixtureCache;
         public Func<System.Windows.Forms.Button, bool> cyz;
         public Func<Task> cza;
-        public Func<ScreenshotRecord, bool> czb;
+        public Func<ScreenshotRecord, bool> inStorageCache;
         public Func<bool> czc;
 
-        internal MenuFlyout czd()
+        internal MenuFlyout BuildKeptMenu()
         {
-            var menu = cyx.BuildCaptureMenu();
+            var menu = window.BuildCaptureMenu();
             // Built menus are held in keptMenus for the whole test run.
             keptMenus.Add(menu);
             return menu;
         }
 
-        internal async Task cze(string name, Func<Task> action) { try { await action(); results.Add(new { name, passed = true }); } catch (Exception exception) { App.Log(exception); results.Add(new { name, passed = false, error = exception.ToString() }); } }
+        internal async Task RunCheckAsync(string name, Func<Task> action) { try { await action(); results.Add(new { name, passed = true }); } catch (Exception exception) { App.Log(exception); results.Add(new { name, passed = false, error = exception.ToString() }); } }
     }
 }

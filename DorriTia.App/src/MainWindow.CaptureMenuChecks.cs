@@ -5,7 +5,7 @@ namespace DorriTia.App;
 
 /// <summary>
 /// The checks of the capture-menu run (RunCaptureMenuDiagnostics): the menu checks are the
-/// session closures jo and jr (MainWindow.AiProfileForms.cs, MainWindow.CaptureMenuSessionChecks.cs), the direct-source checks are
+/// session closures CaptureMenuRun and WindowMenuChecks (MainWindow.AiProfileForms.cs, MainWindow.CaptureMenuSessionChecks.cs), the direct-source checks are
 /// CaptureSourceChecks (MainWindow.CaptureMenuBuilder.cs); here each is handed the run's fixture windows.
 /// </summary>
 public sealed partial class MainWindow
@@ -37,7 +37,7 @@ public sealed partial class MainWindow
 
     private static string CaptureMenuOutput => Path.Combine(AppContext.BaseDirectory, "diagnostics", "capture-menu");
 
-    private jo CaptureMenuSession(List<MenuFlyout> keptMenus) => new() { cyx = this, keptMenus = keptMenus, results = [], output = CaptureMenuOutput };
+    private CaptureMenuRun CaptureMenuSession(List<MenuFlyout> keptMenus) => new() { window = this, keptMenus = keptMenus, results = [], output = CaptureMenuOutput };
 
     private CaptureSourceChecks SourceChecks((nint, string) target, (nint, string) beta, CaptureWindowChoice choice) => new()
     {
@@ -46,10 +46,10 @@ public sealed partial class MainWindow
     };
 
     private Task CheckCaptureSubmenusAsync((nint, string) target, (nint, string) beta, CaptureWindowChoice choice) =>
-        new jr { target = target, beta = beta, choice = choice, session = CaptureMenuSession([]) }.windowMenu();
+        new WindowMenuChecks { target = target, beta = beta, choice = choice, session = CaptureMenuSession([]) }.windowMenu();
 
     private Task CheckMenuDispatchAsync((nint, string) target, (nint, string) beta, CaptureWindowChoice choice) =>
-        new jr { target = target, beta = beta, choice = choice, session = CaptureMenuSession([]) }.menuRouting();
+        new WindowMenuChecks { target = target, beta = beta, choice = choice, session = CaptureMenuSession([]) }.menuRouting();
 
     private Task CheckManualSelectorsAsync(List<MenuFlyout> keptMenus) => CaptureMenuSession(keptMenus).windowCaptures();
 
