@@ -31,21 +31,21 @@ using SystemIcons = System.Drawing.SystemIcons;
 using Task = System.Threading.Tasks.Task;
 namespace DorriTia.App;
 public sealed partial class MainWindow:Window{
- private sealed partial class fx
+ private sealed partial class PopupTimerChecks
  {
 	/// <summary>
 	/// Builds a popup with one "Copy" action, a Dutch localizer and autoclose on. When no action is
 	/// given, it reports "Gekopieerd" at once. When no hover probe is given, the pointer is never
 	/// over the popup.
 	/// </summary>
-	internal CapturePopup cfo(DorriTia.Core.ScreenshotRecord record,int seconds=1,Func<CaptureAction,nint,Task<string>> action=null,Func<bool> hover=null)
+	internal CapturePopup CreatePopup(DorriTia.Core.ScreenshotRecord record,int seconds=1,Func<CaptureAction,nint,Task<string>> action=null,Func<bool> hover=null)
 	{
 		DorriTia.Core.ScreenshotRecord record2 = record;
 		int seconds2 = seconds;
 		List<CaptureAction> actions = new List<CaptureAction>(1) { new CaptureAction("Copy") };
 		bool close = false;
 		Localizer localizer = new Localizer("nl");
-		nint handle = cfm.hwnd;
+		nint handle = window.hwnd;
 		Func<CaptureAction, nint, Task<string>> func = action;
 		if (action == null)
 		{
@@ -60,11 +60,11 @@ public sealed partial class MainWindow:Window{
 		}
 		return new CapturePopup(record2, actions, close, localizer, handle, func, seconds3, auto, hover2);
 	}
-	internal async Task cfp()
+	internal async Task VerifyAutoCloseAsync()
 	{
 		// Autoclose after 1 second: at 400 ms the popup must still be open, and within a further
 		// 2000 ms it must have closed. The saved capture file must survive the close.
-		CapturePopup popup = cfo(cfn(true), 1, null, null);
+		CapturePopup popup = CreatePopup(SampleRecord(true), 1, null, null);
 		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
@@ -89,11 +89,11 @@ public sealed partial class MainWindow:Window{
 			}
 		}
 	}
-	internal async Task cfq()
+	internal async Task VerifyZeroDurationKeepsOpenAsync()
 	{
 		// A duration of 0 should disable the timer, so after 1400 ms, well past a 1 second
 		// timeout, the popup must still be open.
-		CapturePopup popup = cfo(cfn(true), 0, null, null);
+		CapturePopup popup = CreatePopup(SampleRecord(true), 0, null, null);
 		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
@@ -112,12 +112,12 @@ public sealed partial class MainWindow:Window{
 			}
 		}
 	}
-	internal async Task cfr()
+	internal async Task VerifyHoverPausesAsync()
 	{
 		// The hover lambda captures this local, so setting it false later is seen by the popup on
 		// its next check.
 		bool hover = true;
-		CapturePopup popup = cfo(cfn(true), 1, null, () => hover);
+		CapturePopup popup = CreatePopup(SampleRecord(true), 1, null, () => hover);
 		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
@@ -141,9 +141,9 @@ public sealed partial class MainWindow:Window{
 			}
 		}
 	}
-	internal async Task cfs()
+	internal async Task VerifyPinRestartsTimerAsync()
 	{
-		CapturePopup popup = cfo(cfn(true), 1, null, null);
+		CapturePopup popup = CreatePopup(SampleRecord(true), 1, null, null);
 		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
@@ -173,12 +173,12 @@ public sealed partial class MainWindow:Window{
 			}
 		}
 	}
-	internal async Task cft()
+	internal async Task VerifyActionHoldsTimerAsync()
 	{
 		// The action stays pending until SetResult is called, which holds the popup in its running
 		// state.
 		TaskCompletionSource<string> work = new TaskCompletionSource<string>();
-		CapturePopup popup = cfo(cfn(true), 1, (CaptureAction _, nint _) => work.Task, null);
+		CapturePopup popup = CreatePopup(SampleRecord(true), 1, (CaptureAction _, nint _) => work.Task, null);
 		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
@@ -211,12 +211,12 @@ public sealed partial class MainWindow:Window{
 			}
 		}
 	}
-	internal async Task cfu()
+	internal async Task VerifyRetryRestartsTimerAsync()
 	{
 		bool fail = true;
 		// The action reads fail each time it runs, so the same popup sees a failure first and a
 		// success on retry.
-		CapturePopup popup = cfo(cfn(true), 1, (CaptureAction _, nint _) => fail ? Task.FromException<string>(new InvalidOperationException("Timer test error")) : Task.FromResult("Gekopieerd"), null);
+		CapturePopup popup = CreatePopup(SampleRecord(true), 1, (CaptureAction _, nint _) => fail ? Task.FromException<string>(new InvalidOperationException("Timer test error")) : Task.FromResult("Gekopieerd"), null);
 		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
@@ -245,14 +245,14 @@ public sealed partial class MainWindow:Window{
 			}
 		}
 	}
-	internal async Task cfv()
+	internal async Task VerifyUnsavedStaysOpenAsync()
 	{
-		// cfn(false) gives a record that is not yet in the library, which should keep the popup
+		// SampleRecord(false) gives a record that is not yet in the library, which should keep the popup
 		// open.
-		DorriTia.Core.ScreenshotRecord record = cfn(false);
+		DorriTia.Core.ScreenshotRecord record = SampleRecord(false);
 		// The action marks the record as in the library, and that change alone should switch
 		// autoclose on.
-		CapturePopup popup = cfo(record, 1, (CaptureAction _, nint _) => { record.InLibrary = true; return Task.FromResult("Opgeslagen"); }, null);
+		CapturePopup popup = CreatePopup(record, 1, (CaptureAction _, nint _) => { record.InLibrary = true; return Task.FromResult("Opgeslagen"); }, null);
 		Task closed = MainWindow.WhenHidden(popup);
 		popup.Activate();
 		try
@@ -276,23 +276,23 @@ public sealed partial class MainWindow:Window{
 			}
 		}
 	}
-	internal async Task cfw()
+	internal async Task VerifyPopupCleanupAsync()
 	{
 		// Live settings are changed below, so a clone is taken here and restored in finally, even
 		// when the test fails.
-		DorriTia.Core.AppSettings saved = MainWindow.Clone(cfm.settings);
+		DorriTia.Core.AppSettings saved = MainWindow.Clone(window.settings);
 		CapturePopup popup = null;
 		Task closed = null;
 		try
 		{
-			cfm.settings.PopupAutoClose = true;
-			cfm.settings.PopupAutoCloseSeconds = 2;
-			cfm.settings.PopupPauseOnHover = false;
+			window.settings.PopupAutoClose = true;
+			window.settings.PopupAutoCloseSeconds = 2;
+			window.settings.PopupPauseOnHover = false;
 			// The filter is meant to match any record. First() throws when the library is empty.
-			DorriTia.Core.ScreenshotRecord record = cfm.library.Query(new DorriTia.Core.LibraryFilter("", false, false, "", null, null, "", "", 0, null, 0)).First();
-			cfm.ShowCapturePopup(record, null, null);
+			DorriTia.Core.ScreenshotRecord record = window.library.Query(new DorriTia.Core.LibraryFilter("", false, false, "", null, null, "", "", 0, null, 0)).First();
+			window.ShowCapturePopup(record, null, null);
 			// This relies on ShowCapturePopup appending the new popup last in capturePopups.
-			popup = (CapturePopup)cfm.capturePopups.Last();
+			popup = (CapturePopup)window.capturePopups.Last();
 			closed = MainWindow.WhenHidden(popup);
 			await popup.PreviewReady.WaitAsync(TimeSpan.FromSeconds(5));
 			await Task.Delay(200);
@@ -303,14 +303,14 @@ public sealed partial class MainWindow:Window{
 			// The 3500 ms wait covers the 2 second setting plus the preview and delay time. Once
 			// closed, the popup and its record id must be gone from the window's tracking lists,
 			// while the image file stays on disk.
-			if (!(await MainWindow.AwaitWithDelayAsync(closed, 3500)) || cfm.popupRecords.Contains(record.Id) || cfm.capturePopups.Contains(popup) || !File.Exists(record.FilePath))
+			if (!(await MainWindow.AwaitWithDelayAsync(closed, 3500)) || window.popupRecords.Contains(record.Id) || window.capturePopups.Contains(popup) || !File.Exists(record.FilePath))
 			{
 				throw new Exception("Timed popup did not clean up ownership while preserving saved capture");
 			}
 		}
 		finally
 		{
-			cfm.settings = saved;
+			window.settings = saved;
 			if (popup != null && closed?.IsCompleted != true)
 			{
 				popup.Close();
@@ -318,30 +318,30 @@ public sealed partial class MainWindow:Window{
 		}
 	}
 }
-private sealed class gd
+private sealed class AiProfileChecks
 {
 	public List<object> results;
-	public MainWindow cgc;
+	public MainWindow window;
 	public string output;
 	public Window fixture;
-	public Func<bool> cgd;
-	public Func<bool> cge;
-	public Func<ComboBox, bool> cgf;
-	public Func<CheckBox, bool> cgg;
-	public Func<ComboBox, bool> cgh;
-	public Func<ComboBox, bool> cgi;
-	public Func<ToggleSwitch, bool> cgj;
-	public Func<bool> cgk;
-	public Func<bool> cgl;
-	public Func<bool> cgm;
-	public Func<bool> cgn;
-	public Func<bool> cgo;
-	public Func<bool> cgp;
+	public Func<bool> hasWorkModel;
+	public Func<bool> hasPrivateModel;
+	public Func<ComboBox, bool> isProfilePicker;
+	public Func<CheckBox, bool> isUseGeneralBox;
+	public Func<ComboBox, bool> hasProfileHeader;
+	public Func<ComboBox, bool> isAiProfileComboBox;
+	public Func<ToggleSwitch, bool> isAutoCategorizeToggle;
+	public Func<bool> isConsentDialogOpen;
+	public Func<bool> consentDialogShown;
+	public Func<bool> isDeleteDialogOpen;
+	public Func<bool> isDeleteDialogClosed;
+	public Func<bool> deleteDialogShown;
+	public Func<bool> deleteDialogGone;
 	/// <summary>
 	/// Runs one named test and records pass or fail. Exceptions are logged and stored with their
 	/// text, never rethrown, so the later tests still run.
 	/// </summary>
-	internal async Task cgq(string name,Func<Task> test)
+	internal async Task RunTestAsync(string name,Func<Task> test)
 	{
 		try
 		{
@@ -354,116 +354,116 @@ private sealed class gd
 			results.Add(new { name, ok = false, error = err.ToString() });
 		}
 	}
-	internal Button cgr(string key)
+	internal Button ButtonByName(string key)
 	{
 		// Single throws if zero or more than one button carries the localized name, which also
 		// checks that the name is unique.
-		return MainWindow.Descendants(cgc.mainHost).OfType<Button>().Single((Button b) => AutomationProperties.GetName(b) == cgc.l[key]);
+		return MainWindow.Descendants(window.mainHost).OfType<Button>().Single((Button b) => AutomationProperties.GetName(b) == window.l[key]);
 	}
-	internal ComboBox cgs()
+	internal ComboBox ProfilePicker()
 	{
 		// Filters to the visible picker, since more than one ComboBox may share the "AiProfile"
 		// header.
-		return MainWindow.Descendants(cgc.mainHost).OfType<ComboBox>().Single((ComboBox c) => Equals(c.Header, cgc.l["AiProfile"]) && c.Visibility == Visibility.Visible);
+		return MainWindow.Descendants(window.mainHost).OfType<ComboBox>().Single((ComboBox c) => Equals(c.Header, window.l["AiProfile"]) && c.Visibility == Visibility.Visible);
 	}
-	internal TextBox cgu(string key)
+	internal TextBox TextBoxByHeader(string key)
 	{
-		return MainWindow.Descendants(cgc.mainHost).OfType<TextBox>().Single((TextBox t) => Equals(t.Header, cgc.l[key]));
+		return MainWindow.Descendants(window.mainHost).OfType<TextBox>().Single((TextBox t) => Equals(t.Header, window.l[key]));
 	}
 	/// <summary>
 	/// Waits for pending UI work before forcing a layout pass, so measurements and captures see the
 	/// settled state.
 	/// </summary>
-	internal async Task cgv()
+	internal async Task SettleAsync()
 	{
 		await Task.Delay(300);
-		cgc.root.UpdateLayout();
+		window.root.UpdateLayout();
 	}
-	internal async Task cgw(string name)
+	internal async Task SaveScreenshotAsync(string name)
 	{
-		await cgv();
+		await SettleAsync();
 		string path = Path.Combine(output, name + ".png");
 		File.WriteAllBytes(path, Array.Empty<byte>());
-		await WindowCapture.SaveAsync(cgc.hwnd, path, false);
+		await WindowCapture.SaveAsync(window.hwnd, path, false);
 	}
-	internal bool cgy()
+	internal bool HasPrivateModel()
 	{
-		return ((System.Collections.Generic.IEnumerable<MainWindow.ModelChoice>)cgc.aiModelPicker.ItemsSource).Any((MainWindow.ModelChoice m) => m.Id == "fixture-private");
+		return ((System.Collections.Generic.IEnumerable<MainWindow.ModelChoice>)window.aiModelPicker.ItemsSource).Any((MainWindow.ModelChoice m) => m.Id == "fixture-private");
 	}
-	internal bool cgz(ComboBox c)
+	internal bool IsProfilePicker(ComboBox c)
 	{
-		return Equals(c.Header, cgc.l["AiProfile"]);
+		return Equals(c.Header, window.l["AiProfile"]);
 	}
-	internal bool cha(CheckBox c)
+	internal bool IsUseGeneralBox(CheckBox c)
 	{
-		return Equals(c.Content, cgc.l["UseGeneralSettings"]);
+		return Equals(c.Content, window.l["UseGeneralSettings"]);
 	}
-	internal bool chb(ComboBox c)
+	internal bool HasProfileHeader(ComboBox c)
 	{
-		return Equals(c.Header, cgc.l["AiProfile"]);
+		return Equals(c.Header, window.l["AiProfile"]);
 	}
-	internal bool chc(ComboBox c)
+	internal bool IsAiProfileComboBox(ComboBox c)
 	{
-		return Equals(c.Header, cgc.l["AiProfile"]);
+		return Equals(c.Header, window.l["AiProfile"]);
 	}
-	internal bool chd(ToggleSwitch t)
+	internal bool IsAutoCategorizeToggle(ToggleSwitch t)
 	{
-		return AutomationProperties.GetName(t) == cgc.l["AutoShort"];
+		return AutomationProperties.GetName(t) == window.l["AutoShort"];
 	}
-	internal bool che()
+	internal bool IsConsentDialogOpen()
 	{
-		return cgc.aiConsentDialog != null;
+		return window.aiConsentDialog != null;
 	}
-	internal bool chf()
+	internal bool ConsentDialogShown()
 	{
-		return cgc.aiConsentDialog != null;
+		return window.aiConsentDialog != null;
 	}
-	internal async Task chg()
+	internal async Task VerifyPickerFitsLanguagesAsync()
 	{
 		// GetDpiForWindow returns 96 at 100% scaling, so at 150% (144 DPI) the window becomes
 		// 1650x1275 physical pixels for a 1100x850 logical size.
-		double scale = Native.GetDpiForWindow(cgc.hwnd) / 96.0;
-		cgc.AppWindow.Resize(new SizeInt32((int)(1100.0 * scale), (int)(850.0 * scale)));
+		double scale = Native.GetDpiForWindow(window.hwnd) / 96.0;
+		window.AppWindow.Resize(new SizeInt32((int)(1100.0 * scale), (int)(850.0 * scale)));
 		foreach (string lang in new[] { "nl", "de", "fr" })
 		{
 			foreach (string theme in new[] { "Light", "Dark" })
 			{
-				cgc.l.Language=lang;
-				cgc.settings.Language=lang;
-				cgc.settings.Theme=theme;
+				window.l.Language=lang;
+				window.settings.Language=lang;
+				window.settings.Theme=theme;
 				// The draft is cloned after each language and theme change so that BuildShell
 				// renders from the new values.
-				cgc.settingsDraft=MainWindow.Clone(cgc.settings);
-				cgc.BuildShell();
-				await cgv();
+				window.settingsDraft=MainWindow.Clone(window.settings);
+				window.BuildShell();
+				await SettleAsync();
 				// The picker must be wider than 300 px yet narrower than the host, or its text is
 				// taken as clipped.
-				MainWindow.Require(cgs().ActualWidth>300.0&&cgs().ActualWidth<cgc.mainHost.ActualWidth, "Profile picker clipped");
-				await cgw("ai-profile-"+lang+"-"+theme.ToLowerInvariant());
+				MainWindow.Require(ProfilePicker().ActualWidth>300.0&&ProfilePicker().ActualWidth<window.mainHost.ActualWidth, "Profile picker clipped");
+				await SaveScreenshotAsync("ai-profile-"+lang+"-"+theme.ToLowerInvariant());
 			}
 		}
 		// Leaves both the localizer and the settings set to Dutch, which the later fixtures
 		// expect.
-		cgc.l.Language=cgc.settings.Language="nl";
+		window.l.Language=window.settings.Language="nl";
 	}
-	internal bool chh()
+	internal bool IsDeleteDialogOpen()
 	{
-		return cgc.aiProfileDeleteDialog != null;
+		return window.aiProfileDeleteDialog != null;
 	}
-	internal bool chi()
+	internal bool IsDeleteDialogClosed()
 	{
-		return cgc.aiProfileDeleteDialog == null;
+		return window.aiProfileDeleteDialog == null;
 	}
-	internal bool chj()
+	internal bool DeleteDialogShown()
 	{
-		return cgc.aiProfileDeleteDialog != null;
+		return window.aiProfileDeleteDialog != null;
 	}
-	internal bool chk()
+	internal bool DeleteDialogGone()
 	{
-		return cgc.aiProfileDeleteDialog == null;
+		return window.aiProfileDeleteDialog == null;
 	}
 }
-private sealed partial class gg
+private sealed partial class AiProfileRunState
 {
 	public string workId;
 	public string copyId;
@@ -472,48 +472,48 @@ private sealed partial class gg
 	public System.Drawing.Rectangle bounds;
 	public nint handle;
 	public DorriTia.Core.ScreenshotRecord recordForAction;
-	public gd chp;
-	public Func<AiProfile, bool> chq;
+	public AiProfileChecks checks;
+	public Func<AiProfile, bool> isWorkProfile;
 	public Func<AiProfile, bool> chr;
 	public Func<AiProfile, bool> chs;
 	public Func<AiProfile, bool> cht;
 	public Func<AiProfile, bool> chu;
 	public Func<AiProfile, bool> chv;
 
-	internal async Task chw()
+	internal async Task VerifyProfileSwitchKeepsDraftAsync()
 	{
-		MainWindow.Click(chp.cgr("AddAiProfile"));
-		await chp.cgv();
+		MainWindow.Click(checks.ButtonByName("AddAiProfile"));
+		await checks.SettleAsync();
 		// The new profile's id is read from the editor state right after the add button is
 		// pressed.
-		workId = chp.cgc.editingAiProfileId;
-		chp.cgu("ProfileName").Text = "Werk";
-		chp.cgu("AiFolderContext").Text = "Group by customer and project.";
-		MainWindow.Descendants(chp.cgc.mainHost).OfType<ComboBox>().Single((ComboBox c) => c.ItemsSource is string[] values && values.Contains("OpenAI")).SelectedIndex = 1;
-		chp.cgu("Endpoint").Text = "https://work.example.test/v1/chat/completions";
-		MainWindow.Descendants(chp.cgc.mainHost).OfType<PasswordBox>().Single().Password = "fixture-work-key";
-		Func<bool> func = chp.cgd;
+		workId = checks.window.editingAiProfileId;
+		checks.TextBoxByHeader("ProfileName").Text = "Werk";
+		checks.TextBoxByHeader("AiFolderContext").Text = "Group by customer and project.";
+		MainWindow.Descendants(checks.window.mainHost).OfType<ComboBox>().Single((ComboBox c) => c.ItemsSource is string[] values && values.Contains("OpenAI")).SelectedIndex = 1;
+		checks.TextBoxByHeader("Endpoint").Text = "https://work.example.test/v1/chat/completions";
+		MainWindow.Descendants(checks.window.mainHost).OfType<PasswordBox>().Single().Password = "fixture-work-key";
+		Func<bool> func = checks.hasWorkModel;
 		if (func == null)
 		{
-			func = chp.cgd = () => ((System.Collections.Generic.IEnumerable<MainWindow.ModelChoice>)chp.cgc.aiModelPicker.ItemsSource).Any((MainWindow.ModelChoice m) => m.Id == "fixture-work");
+			func = checks.hasWorkModel = () => ((System.Collections.Generic.IEnumerable<MainWindow.ModelChoice>)checks.window.aiModelPicker.ItemsSource).Any((MainWindow.ModelChoice m) => m.Id == "fixture-work");
 		}
 		// The model list fills asynchronously once the endpoint and key are set, so this waits for
 		// the fixture model to appear before selecting it.
 		await MainWindow.WaitForUiAsync(func);
-		chp.cgc.aiModelPicker.SelectedValue = "fixture-work";
+		checks.window.aiModelPicker.SelectedValue = "fixture-work";
 		// Switches to the default profile and back again. The work profile's unsaved draft fields
 		// must survive the round trip.
-		chp.cgs().SelectedValue = "default";
-		await chp.cgv();
-		chp.cgs().SelectedValue = workId;
-		await chp.cgv();
-		MainWindow.Require(chp.cgu("AiFolderContext").Text == "Group by customer and project." && chp.cgu("Endpoint").Text.Contains("work.example.test") && MainWindow.Descendants(chp.cgc.mainHost).OfType<PasswordBox>().Single().Password == "fixture-work-key" && Equals(chp.cgc.aiModelPicker.SelectedValue, "fixture-work"), "Switching lost profile-specific draft fields");
+		checks.ProfilePicker().SelectedValue = "default";
+		await checks.SettleAsync();
+		checks.ProfilePicker().SelectedValue = workId;
+		await checks.SettleAsync();
+		MainWindow.Require(checks.TextBoxByHeader("AiFolderContext").Text == "Group by customer and project." && checks.TextBoxByHeader("Endpoint").Text.Contains("work.example.test") && MainWindow.Descendants(checks.window.mainHost).OfType<PasswordBox>().Single().Password == "fixture-work-key" && Equals(checks.window.aiModelPicker.SelectedValue, "fixture-work"), "Switching lost profile-specific draft fields");
 		// Editing the custom profile must leave the base model setting unchanged.
-		MainWindow.Require(((AiOptions)chp.cgc.settingsDraft).AiModel == "fixture-base", "Editing custom profile changed base");
-		await chp.cgw("ai-profile-work");
+		MainWindow.Require(((AiOptions)checks.window.settingsDraft).AiModel == "fixture-base", "Editing custom profile changed base");
+		await checks.SaveScreenshotAsync("ai-profile-work");
 	}
 
-	internal bool chy(AiProfile p)
+	internal bool IsWorkProfile(AiProfile p)
 	{
 		return p.Id == workId;
 	}

@@ -12,9 +12,9 @@ public sealed partial class MainWindow : Window
     /// State shared by the popup timer checks of MainWindow.PopupAutoCloseChecks.cs: the window that owns the popups,
     /// the saved sample capture they show, and the folder their screenshots go to.
     /// </summary>
-    private sealed partial class fx
+    private sealed partial class PopupTimerChecks
     {
-        public MainWindow cfm = null!;
+        public MainWindow window = null!;
         public string capture = "";
         public string output = "";
 
@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
         /// A record of the saved sample capture; inLibrary false stands for a capture that has not
         /// been saved to the library yet.
         /// </summary>
-        internal ScreenshotRecord cfn(bool inLibrary)
+        internal ScreenshotRecord SampleRecord(bool inLibrary)
         {
             using var image = System.Drawing.Image.FromFile(capture);
             return new ScreenshotRecord { FilePath = capture, Title = Path.GetFileName(capture), Width = image.Width, Height = image.Height, InLibrary = inLibrary };
@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Starts a screen recording with a recording profile ("$default" follows the default
     /// profile) into the storage folder as id.mp4, without the control bar or the library, and
-    /// returns the id; Op("StopVideo") ends it.
+    /// returns the id; RunRecordingOperationAsync("StopVideo") ends it.
     /// </summary>
     private async Task<string> StartRecordingAsync(AppSettings options, string profileId)
     {
@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
     /// Runs a recording operation by name. StopVideo stops the recording and waits until its file
     /// is written.
     /// </summary>
-    private async Task Op(string name)
+    private async Task RunRecordingOperationAsync(string name)
     {
         switch (name)
         {

@@ -19,31 +19,31 @@ using Windows.Storage.Streams;
 namespace DorriTia.App;
 public sealed partial class MainWindow : Window
 {
-private sealed partial class go
+private sealed partial class RecordingProfileChecks
 {
     /// <summary>
     /// Self-test: the duplicate must get its own options object, so editing its frame rate leaves
     /// the source profile at 24.
     /// </summary>
-    async System.Threading.Tasks.Task VerifyDuplicateSharesRecordingProfileAsync()
+    async System.Threading.Tasks.Task VerifyDuplicateHasOwnOptionsAsync()
     {
         InvokeButton(run.FindButton("DuplicateRecordingProfile"));
         await run.SettleAsync();
-        duplicateId = settings.editingRecordingProfileId;
-        // The editor shows the profile picked just above, so this box edits the duplicate even
-        // though the variable says "source".
-        var sourceFrameRate = Descendants(settings.mainHost).OfType<NumberBox>().Single(item => Equals(item.Header, settings.l["FramesPerSecond"]));
-        sourceFrameRate.Value = 15;
+        duplicateId = window.editingRecordingProfileId;
+        // The editor shows the profile picked just above, so this box edits the duplicate, not
+        // the source profile.
+        var duplicateFrameRate = Descendants(window.mainHost).OfType<NumberBox>().Single(item => Equals(item.Header, window.l["FramesPerSecond"]));
+        duplicateFrameRate.Value = 15;
         await run.SettleAsync();
         Require(
-            settings.settingsDraft.RecordingProfiles.Single(profile => profile.Id == profileId).Options.FramesPerSecond == 24
-            && settings.settingsDraft.RecordingProfiles.Single(profile => profile.Id == duplicateId).Options.FramesPerSecond == 15,
+            window.settingsDraft.RecordingProfiles.Single(profile => profile.Id == profileId).Options.FramesPerSecond == 24
+            && window.settingsDraft.RecordingProfiles.Single(profile => profile.Id == duplicateId).Options.FramesPerSecond == 15,
             "Duplicate shares options");
         // Saving and then loading from the store checks the round trip, not just the in-memory
         // draft.
-        await settings.SaveSettingsDraftAsync();
+        await window.SaveSettingsDraftAsync();
         await run.SettleAsync();
-        var rt = settings.settingsStore.Load();
+        var rt = window.settingsStore.Load();
         // Two profiles are expected: the original and its duplicate. Duplicating must not change
         // which one is the default.
         Require(rt.RecordingProfiles.Count == 2 && rt.DefaultRecordingProfileId == profileId, "Saved profiles/default not restored");
@@ -51,15 +51,15 @@ private sealed partial class go
 
     async System.Threading.Tasks.Task VerifyInUseProfileInteractionsAsync()
     {
-        var shortcuts = settings.settingsDraft.Shortcuts;
+        var shortcuts = window.settingsDraft.Shortcuts;
         shortcuts.Add(binding);
-        settings.SwitchSettingsTab("Shortcuts");
+        window.SwitchSettingsTab("Shortcuts");
         await run.SettleAsync();
         ((Microsoft.UI.Xaml.Controls.Primitives.Selector)run.RecordingProfileSelector()).SelectedValue = duplicateId;
         await run.SettleAsync();
-        await settings.SaveSettingsDraftAsync();
+        await window.SaveSettingsDraftAsync();
         await run.SettleAsync();
-        var s = settings.settingsStore.Load();
+        var s = window.settingsStore.Load();
         Require(Enumerable.Single(s.Shortcuts).RecordingProfileId == duplicateId, "Shortcut profile did not persist");
         await VerifyInUseDeletionConfirmationAsync("profile-shortcut", 0);
     }
@@ -68,47 +68,47 @@ private sealed partial class go
     {
         // Not awaited on purpose: the call stays pending while the dialog is open, so the test
         // keeps going and drives the dialog itself.
-        settings.ShowCaptureMethodSettingsAsync("recordWindow");
+        window.ShowCaptureMethodSettingsAsync("recordWindow");
         await run.SettleAsync();
-        var dialog = settings.captureMethodDialog;
+        var dialog = window.captureMethodDialog;
         // Unchecking "use general settings" enables the per-method profile choice. Without it the
         // profile selection would not apply.
-        Descendants(dialog).OfType<CheckBox>().Single(item => Equals(item.Content, settings.l["UseGeneralSettings"])).IsChecked = false;
-        Descendants(dialog).OfType<ComboBox>().Single(item => Equals(item.Header, settings.l["RecordingProfile"])).SelectedValue = profileId;
+        Descendants(dialog).OfType<CheckBox>().Single(item => Equals(item.Content, window.l["UseGeneralSettings"])).IsChecked = false;
+        Descendants(dialog).OfType<ComboBox>().Single(item => Equals(item.Header, window.l["RecordingProfile"])).SelectedValue = profileId;
         InvokeButton(Descendants(dialog).OfType<Button>().Single(button => button.Name == "PrimaryButton"));
         await run.SettleAsync();
-        Require(settings.settingsStore.Load().CaptureMethods["recordWindow"].RecordingProfileId == profileId, "Method assignment not saved");
-        settings.ShowCaptureMethodSettingsAsync("recordWindow");
+        Require(window.settingsStore.Load().CaptureMethods["recordWindow"].RecordingProfileId == profileId, "Method assignment not saved");
+        window.ShowCaptureMethodSettingsAsync("recordWindow");
         await run.SettleAsync();
-        Descendants(this.settings.captureMethodDialog).OfType<ComboBox>().Single(item => Equals(item.Header, settings.l["RecordingProfile"])).SelectedValue = duplicateId;
+        Descendants(this.window.captureMethodDialog).OfType<ComboBox>().Single(item => Equals(item.Header, window.l["RecordingProfile"])).SelectedValue = duplicateId;
         // Hide acts as cancel. The profile picked on the line above must be thrown away, so the
         // applied settings still name profileId.
-        settings.captureMethodDialog.Hide();
+        window.captureMethodDialog.Hide();
         await run.SettleAsync();
-        Require(settings.settings.CaptureMethods["recordWindow"].RecordingProfileId == profileId, "Cancel changed profile");
+        Require(window.settings.CaptureMethods["recordWindow"].RecordingProfileId == profileId, "Cancel changed profile");
     }
 
     async System.Threading.Tasks.Task VerifyInUseMethodDeletionConfirmationAsync()
     {
         // Start from a fresh copy of the applied settings so edits left by earlier steps don't
         // affect this check.
-        settings.settingsDraft = Clone(settings.settings);
-        settings.editingRecordingProfileId = profileId;
-        settings.SwitchSettingsTab("RecordingSettings");
+        window.settingsDraft = Clone(window.settings);
+        window.editingRecordingProfileId = profileId;
+        window.SwitchSettingsTab("RecordingSettings");
         await run.SettleAsync();
         InvokeButton(run.FindButton("RemoveRecordingProfile"));
         await run.SettleAsync();
-        InvokeButton(Descendants(settings.recordingProfileDeleteDialog).OfType<Button>().Single(button => button.Name == "PrimaryButton"));
+        InvokeButton(Descendants(window.recordingProfileDeleteDialog).OfType<Button>().Single(button => button.Name == "PrimaryButton"));
         // Deleting a profile in use must move the default back to "default" and clear the method's
         // profile reference to an empty id.
-        await run.WaitUntilAsync(() => settings.settingsDraft.DefaultRecordingProfileId == "default" && settings.settingsDraft.CaptureMethods["recordWindow"].RecordingProfileId == "", "Delete left dangling method/default references");
+        await run.WaitUntilAsync(() => window.settingsDraft.DefaultRecordingProfileId == "default" && window.settingsDraft.CaptureMethods["recordWindow"].RecordingProfileId == "", "Delete left dangling method/default references");
         await run.SettleAsync();
-        var saved = settings.settingsStore.Load();
+        var saved = window.settingsStore.Load();
         // Deleting only edits the draft. The store keeps the profile until the draft is saved.
         Require(saved.RecordingProfiles.Any(p => p.Id == profileId), "Delete immediately saved draft");
-        await settings.SaveSettingsDraftAsync();
+        await window.SaveSettingsDraftAsync();
         await run.SettleAsync();
-        saved = settings.settingsStore.Load();
+        saved = window.settingsStore.Load();
         Require(!saved.RecordingProfiles.Any(p => p.Id == profileId), "Deleted profile returned after reload");
     }
 
@@ -119,15 +119,15 @@ private sealed partial class go
     /// </summary>
     async System.Threading.Tasks.Task VerifyInUseDeletionConfirmationAsync(string name, int index)
     {
-        settings.editingRecordingProfileId = duplicateId;
-        settings.SwitchSettingsTab("RecordingSettings");
+        window.editingRecordingProfileId = duplicateId;
+        window.SwitchSettingsTab("RecordingSettings");
         await run.SettleAsync();
         InvokeButton(run.FindButton("RemoveRecordingProfile"));
         await run.SettleAsync();
-        Require(settings.recordingProfileDeleteDialog is not null, "In-use profile removed without confirmation");
+        Require(window.recordingProfileDeleteDialog is not null, "In-use profile removed without confirmation");
         await run.SaveScreenshotAsync(name);
-        InvokeButton(Descendants(settings.recordingProfileDeleteDialog).OfType<Button>().Single(button => button.Name == "PrimaryButton"));
-        await run.WaitUntilAsync(() => settings.settingsDraft.Shortcuts[index].RecordingProfileId == "" && settings.settingsDraft.RecordingProfiles.All(p => p.Id != duplicateId), "Delete left a dangling shortcut reference");
+        InvokeButton(Descendants(window.recordingProfileDeleteDialog).OfType<Button>().Single(button => button.Name == "PrimaryButton"));
+        await run.WaitUntilAsync(() => window.settingsDraft.Shortcuts[index].RecordingProfileId == "" && window.settingsDraft.RecordingProfiles.All(p => p.Id != duplicateId), "Delete left a dangling shortcut reference");
     }
 }
 }

@@ -14,18 +14,18 @@ namespace DorriTia.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class gi
+    private sealed partial class AssignedCaptureCheck
     {
-        public gg ciq;
+        public AiProfileRunState state;
         public (string, string, string) assignment;
 
         internal async Task VerifyAssignedCaptureAsync()
         {
-            ciq.chp.fixture.Activate();
-            await ciq.chp.cgv();
+            state.checks.fixture.Activate();
+            await state.checks.SettleAsync();
             // Snapshot existing record ids first so the capture's new record can be found as the
             // one id not in this set; Single throws if the capture adds none or more than one.
-            var before = ciq.chp.cgc.library.Query(new LibraryFilter("", false, false, "", null, null, "", "", 0, null, 0))
+            var before = state.checks.window.library.Query(new LibraryFilter("", false, false, "", null, null, "", "", 0, null, 0))
                 .Select(r => r.Id)
                 .ToHashSet();
             var binding = new ShortcutBinding
@@ -34,25 +34,25 @@ public sealed partial class MainWindow : Window
                 AiProfileId = assignment.Item1,
                 UseDefaultActions = false,
                 Actions = [new CaptureAction("Save")],
-                Area = new PixelArea { X = ciq.bounds.X + 30, Y = ciq.bounds.Y + 70, Width = 300, Height = 200 },
+                Area = new PixelArea { X = state.bounds.X + 30, Y = state.bounds.Y + 70, Width = 300, Height = 200 },
             };
             // Target "fixedRegion" with an explicit Area captures a 300x200 region offset 30,70
             // from the window bounds; only the "Save" action runs because default actions are off.
-            await ciq.chp.cgc.CaptureAsync("fixedRegion", ciq.handle, binding, null, null, false);
-            var record = ciq.chp.cgc.library.Query(new LibraryFilter("", false, false, "", null, null, "", "", 0, null, 0))
+            await state.checks.window.CaptureAsync("fixedRegion", state.handle, binding, null, null, false);
+            var record = state.checks.window.library.Query(new LibraryFilter("", false, false, "", null, null, "", "", 0, null, 0))
                 .Single(r => !before.Contains(r.Id));
             // The profile is looked up by assignment.Item2 while the binding uses
             // assignment.Item1, so both must name the same profile for the folder and connection
             // checks to pass.
-            var profile = ciq.chp.cgc.settings.AiProfiles.Single(p => p.Id == assignment.Item2);
+            var profile = state.checks.window.settings.AiProfiles.Single(p => p.Id == assignment.Item2);
             Require(record.Category == assignment.Item3
-                && ciq.chp.cgc.library.Folders().Single(f => f.Id == record.FolderId).ParentId == profile.Options.AiFolderRootId,
+                && state.checks.window.library.Folders().Single(f => f.Id == record.FolderId).ParentId == profile.Options.AiFolderRootId,
                 "Capture used wrong model/folder");
             // The stored key is compared after SettingsStore.Unprotect, so the handler must
             // receive the plain token, not the protected form.
-            Require(ciq.handler.Endpoint == profile.Options.AiEndpoint
-                && ciq.handler.Token == SettingsStore.Unprotect(profile.Options.ProtectedApiKey)
-                && ciq.handler.Body.Contains(profile.Options.AiFolderContext),
+            Require(state.handler.Endpoint == profile.Options.AiEndpoint
+                && state.handler.Token == SettingsStore.Unprotect(profile.Options.ProtectedApiKey)
+                && state.handler.Body.Contains(profile.Options.AiFolderContext),
                 "Capture used wrong connection/key/context");
         }
     }
@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class go
+    private sealed partial class RecordingProfileChecks
     {
         public string profileId;
         public string duplicateId;
@@ -199,7 +199,7 @@ public sealed partial class MainWindow : Window
         public nint fixtureHandle;
         public RecordingProfile small;
         public VisualQaRun run;
-        public MainWindow settings;
+        public MainWindow window;
 
         internal async Task CheckCustomProfileAsync()
         {

@@ -280,7 +280,7 @@ public sealed partial class MainWindow:Window
             // profile, hence 960/15.
             foreach(var (profile,width,fps) in new[]{(small.Id,640,10),("$default",960,15)})
                 await Check("Real video pipeline uses "+width+"px / "+fps+"fps profile",async()=>{
-                    var id=await StartRecordingAsync(settings,profile);await Task.Delay(700);await Op("StopVideo");
+                    var id=await StartRecordingAsync(settings,profile);await Task.Delay(700);await RunRecordingOperationAsync("StopVideo");
                     // A file of 1000 bytes or less counts as no usable video.
                     if(new FileInfo(Path.Combine(settings.StorageFolder,id+".mp4")).Length<=1000)throw new InvalidOperationException("Check failed.");
                 });

@@ -13,7 +13,7 @@ public sealed partial class MainWindow
 
     private sealed partial class ProfileRecordingCase
     {
-        public go fixture;
+        public RecordingProfileChecks fixture;
         public (string, int, int) choice;
 
         internal async Task RunAsync()
