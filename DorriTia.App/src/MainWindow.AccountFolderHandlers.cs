@@ -25,14 +25,14 @@ namespace DorriTia.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class cu
+    private sealed partial class DeleteFolderScope
     {
-        internal partial struct vl : IAsyncStateMachine
+        internal partial struct DeleteFolderStateMachine : IAsyncStateMachine
         {
             void IAsyncStateMachine.MoveNext()
             {
-                int state = fpm;
-                cu closure = fpo;
+                int state = resumeState;
+                DeleteFolderScope closure = scope;
                 try
                 {
                     TaskAwaiter<Microsoft.UI.Xaml.Controls.ContentDialogResult> awaiter;
@@ -42,47 +42,47 @@ public sealed partial class MainWindow : Window
                     {
                         awaiter = new ThemedContentDialog
                         {
-                            XamlRoot = closure.bru.brp.root.XamlRoot, Title = closure.bru.brp.l["DeleteFolder"] + ": " + closure.folder.Name, Content = closure.bru.brp.l["DeleteFolderHint"], PrimaryButtonText = closure.bru.brp.l["DeleteFolder"], CloseButtonText = closure.bru.brp.l["Cancel"]
+                            XamlRoot = closure.windowScope.window.root.XamlRoot, Title = closure.windowScope.window.l["DeleteFolder"] + ": " + closure.folder.Name, Content = closure.windowScope.window.l["DeleteFolderHint"], PrimaryButtonText = closure.windowScope.window.l["DeleteFolder"], CloseButtonText = closure.windowScope.window.l["Cancel"]
                         }.ShowAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             // The awaiter is saved in the state before returning, so that MoveNext
                             // can pick the result up when the dialog completes.
-                            fpm = 0;
-                            fpp = awaiter;
-                            fpn.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                            resumeState = 0;
+                            dialogAwaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
-                        awaiter = fpp;
-                        fpp = default(TaskAwaiter<Microsoft.UI.Xaml.Controls.ContentDialogResult>);
-                        fpm = -1;
+                        awaiter = dialogAwaiter;
+                        dialogAwaiter = default(TaskAwaiter<Microsoft.UI.Xaml.Controls.ContentDialogResult>);
+                        resumeState = -1;
                     }
                     // Only the primary button deletes. Cancel, or closing the dialog any other
                     // way, leaves the folder and the gallery untouched.
                     if (awaiter.GetResult() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
                     {
-                        closure.bru.brp.library.DeleteFolder(closure.folder.Id);
-                        closure.bru.brp.RefreshGallery(true);
+                        closure.windowScope.window.library.DeleteFolder(closure.folder.Id);
+                        closure.windowScope.window.RefreshGallery(true);
                     }
                 }
                 catch (Exception ex)
                 {
                     // A state of -2 marks the method as finished, whether it ended in an exception
                     // or in a result.
-                    fpm = -2;
-                    fpn.SetException(ex);
+                    resumeState = -2;
+                    builder.SetException(ex);
                     return;
                 }
-                fpm = -2;
-                fpn.SetResult();
+                resumeState = -2;
+                builder.SetResult();
             }
             [DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                fpn.SetStateMachine(stateMachine);
+                builder.SetStateMachine(stateMachine);
             }
         }
     }
@@ -410,12 +410,12 @@ public sealed partial class MainWindow : Window
             Microsoft.UI.Xaml.Controls.Grid.SetRow(tile, narrow ? 1 : 0);
         }
     }
-    private sealed partial class dm
+    private sealed partial class ScaleLibraryChecks
     {
         public List<object> results;
         public MainWindow owner;
         public string output;
-        public dm()
+        public ScaleLibraryChecks()
         {
         }
         internal async Task RunTestAsync(string name, Func<Task> test)
@@ -484,7 +484,7 @@ public sealed partial class MainWindow : Window
             Require(owner.galleryCards.All(c => !(c.Item1.Tag as ScreenshotRecord).IsVideo), "Screenshots page contains videos");
             await CaptureVerifiedAsync("library-100k");
         }
-        internal async Task SecondCheckAsync()
+        internal async Task NextPageCheckAsync()
         {
             // The next page must be full, share no card with the first page, and enable the
             // "previous" button.
@@ -508,7 +508,7 @@ public sealed partial class MainWindow : Window
             Require(owner.selected?.Url == "https://example.com/customer/project-9876?view=overview#details", "Details lost the exact URL");
             await CaptureVerifiedAsync("url-search-100k");
         }
-        internal async Task FourthCheckAsync()
+        internal async Task FilteredPagesCheckAsync()
         {
             // Videos, favorites and the one folder each stay paged to a full first page holding
             // only their own records (MainWindow.GalleryPagingChecks.cs).
@@ -516,7 +516,7 @@ public sealed partial class MainWindow : Window
             await owner.VerifyFilteredPages(SettleAsync);
             await CaptureVerifiedAsync("folder-100k");
         }
-        internal async Task FifthCheckAsync()
+        internal async Task SearchRaceCheckAsync()
         {
             // An older slow search never replaces a newer one (MainWindow.GalleryPagingChecks.cs); the search is
             // cleared again afterwards.
@@ -524,7 +524,7 @@ public sealed partial class MainWindow : Window
             owner.search.Text = "";
             await SettleAsync();
         }
-        internal async Task SixthCheckAsync()
+        internal async Task SortingCheckAsync()
         {
             // Oldest-first and title sorting order the whole library (MainWindow.GalleryPagingChecks.cs); the
             // default sort is restored before the capture.

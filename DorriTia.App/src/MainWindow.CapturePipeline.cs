@@ -205,10 +205,10 @@ public sealed partial class MainWindow : Window {
         var output = Path.Combine(AppContext.BaseDirectory, "diagnostics", "media"); Directory.CreateDirectory(output);
         var results = new List<object>(); Window? fixture = null; nint fixtureHandle = 0;
         string imagePath = Path.Combine(output, "image-source.png"), videoPath = Path.Combine(output, "video-source.mp4");
-        // The media checks' shared state (closure ef of MainWindow.MediaScrollChecks.cs); the fixture-window checks
-        // get theirs (closure eg) once the fixture window exists.
-        var media = new ef { bxb = this, output = output, videoPath = videoPath, imagePath = imagePath };
-        eg? shown = null;
+        // The media checks' shared state (closure MediaChecks of MainWindow.MediaScrollChecks.cs); the fixture-window checks
+        // get theirs (closure FixtureWindowChecks) once the fixture window exists.
+        var media = new MediaChecks { window = this, output = output, videoPath = videoPath, imagePath = imagePath };
+        FixtureWindowChecks? shown = null;
         // Runs one named check and records it as passed or failed with the exception; a failing
         // check does not stop the checks after it.
         async Task RunDiagnosticAsync(string name, Func<Task> check) {
@@ -258,22 +258,22 @@ public sealed partial class MainWindow : Window {
             await CheckActivityAsync(RunDiagnosticAsync, RecordWindowActivityAsync, output, videoPath, imagePath);
 
             // Where each check's body lives: the image checks of MainWindow.GalleryPagingChecks.cs and the methods of
-            // the closures ef and eg (MainWindow.MediaScrollChecks.cs); the two window recordings are here.
+            // the closures MediaChecks and FixtureWindowChecks (MainWindow.MediaScrollChecks.cs); the two window recordings are here.
             Task EditImageAsync() => VerifyImageAnnotations(imagePath, output);
             Task CropImageAsync() => VerifyImageTransforms(imagePath, output);
-            Task ScrollingVisionAsync() => media.bxl();
-            Task CreateVideoFixtureAsync() => media.bxm();
-            Task EditVideoAsync() => media.bxn();
-            Task ExportVideoFormatsAsync() => media.bxo();
-            Task VideoExportFailureAsync() => media.bxp();
-            Task ImageWindowUiAsync() => media.bxq();
-            Task VideoWindowUiAsync() => media.bxu();
-            Task VideoLibraryUiAsync() => media.bxx();
-            Task RecordWindowActivityAsync(nint handle, string name) => media.bxi(handle, name);
-            eg Shown() => shown ??= new eg { bxy = media, fixtureHandle = fixtureHandle, scrollContent = scrollContent };
-            Task ScrollingNativeAsync() => Shown().bya();
-            Task ScrollingDialogAsync() => Shown().byc();
-            Task RecordFixedRegionAsync() => Shown().bye();
+            Task ScrollingVisionAsync() => media.ScrollingVisionAsync();
+            Task CreateVideoFixtureAsync() => media.CreateVideoFixtureAsync();
+            Task EditVideoAsync() => media.EditVideoAsync();
+            Task ExportVideoFormatsAsync() => media.ExportVideoFormatsAsync();
+            Task VideoExportFailureAsync() => media.VideoExportFailureAsync();
+            Task ImageWindowUiAsync() => media.ImageWindowUiAsync();
+            Task VideoWindowUiAsync() => media.VideoWindowUiAsync();
+            Task VideoLibraryUiAsync() => media.VideoLibraryUiAsync();
+            Task RecordWindowActivityAsync(nint handle, string name) => media.SaveWindowCaptureAsync(handle, name);
+            FixtureWindowChecks Shown() => shown ??= new FixtureWindowChecks { media = media, fixtureHandle = fixtureHandle, scrollContent = scrollContent };
+            Task ScrollingNativeAsync() => Shown().ScrollingNativeAsync();
+            Task ScrollingDialogAsync() => Shown().ScrollingDialogAsync();
+            Task RecordFixedRegionAsync() => Shown().RecordFixedRegionAsync();
             // Records the fixture window for about 2.4 s with a 1 s pause in the middle: the
             // recorder's clock must stand still while paused, and the finished MP4 must open with
             // the window's size and a duration without the pause.

@@ -48,60 +48,60 @@ public sealed partial class MainWindow
     /// Synchronizes the active profile with its cloud workspace; visible is false for the
     /// automatic sync of the cloud timer, which never opens the scope picker.
     /// </summary>
-    [AsyncStateMachine(typeof(ox))]
+    [AsyncStateMachine(typeof(SyncCloudStateMachine))]
     private Task SyncCloudAsync(bool visible)
     {
-        ox machine = new ox
+        SyncCloudStateMachine machine = new SyncCloudStateMachine
         {
-            ekp = AsyncTaskMethodBuilder.Create(), ekq = this, visible = visible, eko = -1
+            builder = AsyncTaskMethodBuilder.Create(), window = this, visible = visible, resumeState = -1
         };
-        machine.ekp.Start(ref machine);
-        return machine.ekp.Task;
+        machine.builder.Start(ref machine);
+        return machine.builder.Task;
     }
 
     /// <summary>
     /// The sync run's window and the connection it loaded.
     /// </summary>
-    private sealed class kk
+    private sealed class SyncConnectionScope
     {
-        public MainWindow ddn = null!;
-        public CloudConnection c = null!;
+        public MainWindow window = null!;
+        public CloudConnection connection = null!;
 
         /// <summary>
         /// The account reply's entry for the stored workspace.
         /// </summary>
-        internal bool ddo(JsonNode? workspace) => string.Equals(CloudClient.Text(workspace, "id"), c.WorkspaceId, StringComparison.OrdinalIgnoreCase);
+        internal bool IsStoredWorkspace(JsonNode? workspace) => string.Equals(CloudClient.Text(workspace, "id"), connection.WorkspaceId, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// Shows how many items the running sync has handled.
         /// </summary>
-        internal void ddp(string count) => ddn.ShowNotice(ddn.l["CloudSyncNow"] + " · " + count, false);
+        internal void ShowSyncProgress(string count) => window.ShowNotice(window.l["CloudSyncNow"] + " · " + count, false);
     }
 
     /// <summary>
     /// The sync client and its progress reporter for one run.
     /// </summary>
-    private sealed class kl
+    private sealed class SyncRunScope
     {
-        public kk ddq = null!;
+        public SyncConnectionScope connectionScope = null!;
         public CloudClient api = null!;
         public Progress<string> progress = null!;
 
-        internal Task ddr() => new CloudSync(api, ddq.c, ddq.ddn.settingsStore.Root, ddq.ddn.library).SynchronizeAsync(progress);
+        internal Task SynchronizeAsync() => new CloudSync(api, connectionScope.connection, connectionScope.window.settingsStore.Root, connectionScope.window.library).SynchronizeAsync(progress);
     }
 
-    private partial struct ox : IAsyncStateMachine
+    private partial struct SyncCloudStateMachine : IAsyncStateMachine
     {
-        public int eko;
-        public AsyncTaskMethodBuilder ekp;
-        public MainWindow ekq;
+        public int resumeState;
+        public AsyncTaskMethodBuilder builder;
+        public MainWindow window;
         public bool visible;
-        private kl? ekr;
-        private kk? eks;
-        private TaskAwaiter<bool> ekt;
-        private CloudClient? eku;
-        private TaskAwaiter<JsonNode> ekv;
-        private TaskAwaiter ekw;
+        private SyncRunScope? syncRun;
+        private SyncConnectionScope? connectionScope;
+        private TaskAwaiter<bool> scopeAwaiter;
+        private CloudClient? identityClient;
+        private TaskAwaiter<JsonNode> identityAwaiter;
+        private TaskAwaiter syncAwaiter;
 
         /// <summary>
         /// Resumes the cloud sync at the await it stopped on: state 0 is the scope picker, 1 the
@@ -109,8 +109,8 @@ public sealed partial class MainWindow
         /// </summary>
         void IAsyncStateMachine.MoveNext()
         {
-            var num = eko;
-            var mainWindow = ekq;
+            var num = resumeState;
+            var mainWindow = window;
             var stopped = false;
             try
             {
@@ -118,7 +118,7 @@ public sealed partial class MainWindow
                 // never re-enters this guard.
                 if (num < 0 || num > 2)
                 {
-                    eks = new MainWindow.kk { ddn = ekq };
+                    connectionScope = new MainWindow.SyncConnectionScope { window = window };
                     // A sync already in flight makes this call finish at once as a success,
                     // without touching cloudBusy, which still belongs to the running sync.
                     if (mainWindow.cloudBusy)
@@ -127,8 +127,8 @@ public sealed partial class MainWindow
                     }
                     else
                     {
-                        eks.c = mainWindow.Cloud;
-                        if (!eks.c.Connected)
+                        connectionScope.connection = mainWindow.Cloud;
+                        if (!connectionScope.connection.Connected)
                         {
                             // Thrown before cloudBusy is set, so the outer finally does not clear
                             // a flag this run never took.
@@ -152,20 +152,20 @@ public sealed partial class MainWindow
                                 var scopeChosen = false;
                                 if (num == 0)
                                 {
-                                    awaiter = ekt;
-                                    ekt = default;
+                                    awaiter = scopeAwaiter;
+                                    scopeAwaiter = default;
                                     num = -1;
-                                    eko = -1;
+                                    resumeState = -1;
                                     scopeChosen = true;
                                 }
                                 else
                                 {
-                                    ekr = new MainWindow.kl { ddq = eks };
+                                    syncRun = new MainWindow.SyncRunScope { connectionScope = connectionScope };
                                     // The picker opens when the user has not confirmed a
                                     // selection, or when the stored cloud state has no upload
                                     // scope.
-                                    if (!ekr.ddq.c.SyncSelectionConfirmed
-                                        || !new CloudStateStore(mainWindow.settingsStore.Root, ekr.ddq.c).UploadScopeConfigured)
+                                    if (!syncRun.connectionScope.connection.SyncSelectionConfirmed
+                                        || !new CloudStateStore(mainWindow.settingsStore.Root, syncRun.connectionScope.connection).UploadScopeConfigured)
                                     {
                                         // With no visible window there is nobody to ask, so the
                                         // sync is skipped quietly instead of failing.
@@ -175,13 +175,13 @@ public sealed partial class MainWindow
                                         }
                                         else
                                         {
-                                            awaiter = mainWindow.ChooseCloudScopeAsync(ekr.ddq.c, mainWindow.settingsStore.Root, mainWindow.library).GetAwaiter();
+                                            awaiter = mainWindow.ChooseCloudScopeAsync(syncRun.connectionScope.connection, mainWindow.settingsStore.Root, mainWindow.library).GetAwaiter();
                                             if (!awaiter.IsCompleted)
                                             {
                                                 num = 0;
-                                                eko = 0;
-                                                ekt = awaiter;
-                                                ekp.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                                resumeState = 0;
+                                                scopeAwaiter = awaiter;
+                                                builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                                 return;
                                             }
 
@@ -196,7 +196,7 @@ public sealed partial class MainWindow
                                     // without saving and without turning auto-sync off.
                                     if (awaiter.GetResult())
                                     {
-                                        ekr.ddq.c.Save(mainWindow.settingsStore.Root);
+                                        syncRun.connectionScope.connection.Save(mainWindow.settingsStore.Root);
                                     }
                                     else
                                     {
@@ -206,10 +206,10 @@ public sealed partial class MainWindow
 
                                 // Only this identity origin gets a live check of the account
                                 // against the server before syncing.
-                                if (!stopped && CloudRouting.IdentityOrigin(ekr.ddq.c) == "https://cloud.example")
+                                if (!stopped && CloudRouting.IdentityOrigin(syncRun.connectionScope.connection) == "https://cloud.example")
                                 {
-                                    var cloudConnection = new CloudConnection { Server = "https://cloud.example", ProtectedToken = ekr.ddq.c.ProtectedToken };
-                                    eku = new CloudClient(cloudConnection);
+                                    var cloudConnection = new CloudConnection { Server = "https://cloud.example", ProtectedToken = syncRun.connectionScope.connection.ProtectedToken };
+                                    identityClient = new CloudClient(cloudConnection);
                                     verifyIdentity = true;
                                 }
                             }
@@ -221,29 +221,29 @@ public sealed partial class MainWindow
                                     TaskAwaiter<JsonNode> awaiter2;
                                     if (num != 1)
                                     {
-                                        awaiter2 = eku.SendAsync(HttpMethod.Get, "me").GetAwaiter();
+                                        awaiter2 = identityClient.SendAsync(HttpMethod.Get, "me").GetAwaiter();
                                         if (!awaiter2.IsCompleted)
                                         {
                                             num = 1;
-                                            eko = 1;
-                                            ekv = awaiter2;
-                                            ekp.AwaitUnsafeOnCompleted(ref awaiter2, ref this);
+                                            resumeState = 1;
+                                            identityAwaiter = awaiter2;
+                                            builder.AwaitUnsafeOnCompleted(ref awaiter2, ref this);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        awaiter2 = ekv;
-                                        ekv = default;
+                                        awaiter2 = identityAwaiter;
+                                        identityAwaiter = default;
                                         num = -1;
-                                        eko = -1;
+                                        resumeState = -1;
                                     }
 
                                     var jsonNode = awaiter2.GetResult();
                                     var workspaces = jsonNode["workspaces"];
                                     // The workspace list may be absent; that case counts as access
                                     // denied, the same as no entry matching the stored connection.
-                                    var jsonNode2 = workspaces == null ? null : workspaces.AsArray().FirstOrDefault(ekr.ddq.ddo);
+                                    var jsonNode2 = workspaces == null ? null : workspaces.AsArray().FirstOrDefault(syncRun.connectionScope.IsStoredWorkspace);
                                     if (jsonNode2 == null)
                                     {
                                         throw new InvalidOperationException("CloudAccessDenied");
@@ -252,28 +252,28 @@ public sealed partial class MainWindow
                                     // Routing data from the account reply is written into the
                                     // connection and saved before the sync client is built from
                                     // it.
-                                    CloudRouting.Apply(ekr.ddq.c, jsonNode, jsonNode2);
-                                    ekr.ddq.c.Save(mainWindow.settingsStore.Root);
+                                    CloudRouting.Apply(syncRun.connectionScope.connection, jsonNode, jsonNode2);
+                                    syncRun.connectionScope.connection.Save(mainWindow.settingsStore.Root);
                                 }
                                 finally
                                 {
                                     // num below zero means the method is finishing rather than
                                     // suspending at an await, so the temporary client is disposed
                                     // only once, after the reply.
-                                    if (num < 0 && eku != null)
+                                    if (num < 0 && identityClient != null)
                                     {
-                                        ((IDisposable)eku).Dispose();
+                                        ((IDisposable)identityClient).Dispose();
                                     }
                                 }
 
-                                eku = null;
+                                identityClient = null;
                             }
 
                             // On resume at state 2 the sync client already exists, so it is not
                             // built a second time.
                             if (!stopped && num != 2)
                             {
-                                ekr.api = new CloudClient(ekr.ddq.c);
+                                syncRun.api = new CloudClient(syncRun.connectionScope.connection);
                             }
 
                             if (!stopped)
@@ -283,26 +283,26 @@ public sealed partial class MainWindow
                                     TaskAwaiter awaiter3;
                                     if (num != 2)
                                     {
-                                        ekr.progress = new Progress<string>(ekr.ddq.ddp);
+                                        syncRun.progress = new Progress<string>(syncRun.connectionScope.ShowSyncProgress);
                                         // The sync runs on a worker thread; progress text returns
                                         // through Progress<string>, which posts to the context it
                                         // was created on.
-                                        awaiter3 = Task.Run(ekr.ddr).GetAwaiter();
+                                        awaiter3 = Task.Run(syncRun.SynchronizeAsync).GetAwaiter();
                                         if (!awaiter3.IsCompleted)
                                         {
                                             num = 2;
-                                            eko = 2;
-                                            ekw = awaiter3;
-                                            ekp.AwaitUnsafeOnCompleted(ref awaiter3, ref this);
+                                            resumeState = 2;
+                                            syncAwaiter = awaiter3;
+                                            builder.AwaitUnsafeOnCompleted(ref awaiter3, ref this);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        awaiter3 = ekw;
-                                        ekw = default;
+                                        awaiter3 = syncAwaiter;
+                                        syncAwaiter = default;
                                         num = -1;
-                                        eko = -1;
+                                        resumeState = -1;
                                     }
 
                                     awaiter3.GetResult();
@@ -328,13 +328,13 @@ public sealed partial class MainWindow
                                 {
                                     // As with the identity client, disposal waits until the run
                                     // truly ends, not merely suspends.
-                                    if (num < 0 && ekr.api != null)
+                                    if (num < 0 && syncRun.api != null)
                                     {
-                                        ((IDisposable)ekr.api).Dispose();
+                                        ((IDisposable)syncRun.api).Dispose();
                                     }
                                 }
 
-                                ekr = null;
+                                syncRun = null;
                             }
                         }
                         catch
@@ -342,8 +342,8 @@ public sealed partial class MainWindow
                             // Any failure after the busy flag is taken turns auto-sync off and
                             // saves that, so a broken account does not retry on its own; the error
                             // is still rethrown.
-                            eks.c.AutoSync = false;
-                            eks.c.Save(mainWindow.settingsStore.Root);
+                            connectionScope.connection.AutoSync = false;
+                            connectionScope.connection.Save(mainWindow.settingsStore.Root);
                             throw;
                         }
                     }
@@ -362,21 +362,21 @@ public sealed partial class MainWindow
             {
                 // State -2 marks the machine finished; dropping the captured scope releases the
                 // window reference.
-                eko = -2;
-                eks = null;
-                ekp.SetException(exception);
+                resumeState = -2;
+                connectionScope = null;
+                builder.SetException(exception);
                 return;
             }
 
-            eko = -2;
-            eks = null;
-            ekp.SetResult();
+            resumeState = -2;
+            connectionScope = null;
+            builder.SetResult();
         }
 
         [DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            ekp.SetStateMachine(stateMachine);
+            builder.SetStateMachine(stateMachine);
         }
     }
 }

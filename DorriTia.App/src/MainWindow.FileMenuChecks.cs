@@ -34,38 +34,38 @@ public sealed partial class MainWindow : Window
     /// State shared by the file-menu checks: the window under test, the shell launches it asked
     /// for (recorded instead of run) and the folder its screenshots go to.
     /// </summary>
-    private sealed partial class ey
+    private sealed partial class FileMenuTestRun
     {
-        public MainWindow bzt;
+        public MainWindow window;
         public List<System.Diagnostics.ProcessStartInfo> shell = [];
         public string output;
 
         /// <summary>
         /// Saves the main window as name.png in the output folder.
         /// </summary>
-        internal async Task bzv(string name)
+        internal async Task SaveScreenshotAsync(string name)
         {
             Directory.CreateDirectory(output);
-            await WindowCapture.SaveAsync(bzt.hwnd, Path.Combine(output, name + ".png"), false);
+            await WindowCapture.SaveAsync(window.hwnd, Path.Combine(output, name + ".png"), false);
         }
     }
 
-    private sealed partial class ez
+    private sealed partial class FileMenuChecks
     {
-        public ey bzy;
+        public FileMenuTestRun run;
         public ScreenshotRecord image;
         public string folder;
         public string fixture;
 
         internal async Task VerifyCopyImageAsync()
         {
-            await this.bzy.bzt.CopyMediaFileAsync(this.image);
+            await this.run.window.CopyMediaFileAsync(this.image);
             // Copying an image must put bitmap data on the clipboard; the link is then copied as
             // plain text and must match the URL exactly.
-            MainWindow.akh(Clipboard.GetContent().Contains(StandardDataFormats.Bitmap), "Bitmap format missing");
-            await this.bzy.bzt.CopyMediaTextAsync(this.image.Url);
+            MainWindow.FileMenuAssert(Clipboard.GetContent().Contains(StandardDataFormats.Bitmap), "Bitmap format missing");
+            await this.run.window.CopyMediaTextAsync(this.image.Url);
             string text = await Clipboard.GetContent().GetTextAsync();
-            MainWindow.akh(text == this.image.Url, "Wrong URL");
+            MainWindow.FileMenuAssert(text == this.image.Url, "Wrong URL");
         }
 
         internal async Task VerifyMixedListMenusAsync()
@@ -74,26 +74,26 @@ public sealed partial class MainWindow : Window
             for (int i = 0; i < tabs.Length; i++)
             {
                 string tab = tabs[i];
-                this.bzy.bzt.Navigate(tab);
+                this.run.window.Navigate(tab);
                 if (tab == "Folders")
                 {
                     // The Folders tab shows nothing until a current folder is set and the library
                     // is rebuilt.
-                    this.bzy.bzt.currentFolderId = this.folder;
-                    this.bzy.bzt.BuildLibrary();
+                    this.run.window.currentFolderId = this.folder;
+                    this.run.window.BuildLibrary();
                 }
-                this.bzy.bzt.listMode = true;
-                this.bzy.bzt.RefreshGallery(true);
-                await this.bzy.bzt.WaitLayoutAsync();
+                this.run.window.listMode = true;
+                this.run.window.RefreshGallery(true);
+                await this.run.window.WaitLayoutAsync();
                 // Each tab must show exactly the two fixture records in list mode, and every card
                 // must carry a MenuFlyout as its context menu.
-                MainWindow.akh(this.bzy.bzt.galleryCards.Count == 2
-                    && this.bzy.bzt.galleryCards.All(c => c.Item1.ContextFlyout is MenuFlyout),
+                MainWindow.FileMenuAssert(this.run.window.galleryCards.Count == 2
+                    && this.run.window.galleryCards.All(c => c.Item1.ContextFlyout is MenuFlyout),
                     "Mixed list missing context menu");
             }
-            await this.bzy.bzv("mixed-list");
+            await this.run.SaveScreenshotAsync("mixed-list");
             // List mode is reset to off so later checks run against the normal card layout.
-            this.bzy.bzt.listMode = false;
+            this.run.window.listMode = false;
         }
 
         internal async Task VerifyMissingFileMenuAsync()
@@ -103,10 +103,10 @@ public sealed partial class MainWindow : Window
                 FilePath = Path.Combine(this.fixture, "missing.png"),
                 Title = "Missing"
             };
-            List<MenuFlyoutItem> items = this.bzy.bzt.ScreenshotMenu(missing).Items.OfType<MenuFlyoutItem>().ToList();
+            List<MenuFlyoutItem> items = this.run.window.ScreenshotMenu(missing).Items.OfType<MenuFlyoutItem>().ToList();
             // For a missing file, Open is disabled while Locate stays visible and Move to trash
             // stays enabled, so the user can find or remove the broken entry.
-            MainWindow.akh(!items.Single(i => object.Equals(i.Tag, "OpenDefaultViewer")).IsEnabled
+            MainWindow.FileMenuAssert(!items.Single(i => object.Equals(i.Tag, "OpenDefaultViewer")).IsEnabled
                 && items.Single(i => object.Equals(i.Tag, "LocateMediaFile")).Visibility == Visibility.Visible
                 && items.Single(i => object.Equals(i.Tag, "MoveTrash")).IsEnabled,
                 "Missing file menu unsafe");
@@ -115,109 +115,109 @@ public sealed partial class MainWindow : Window
             {
                 // Opening a missing file must throw FileNotFoundException before any shell launch;
                 // if it returns normally, prevented stays false and the check fails.
-                this.bzy.bzt.OpenMedia(missing, false);
+                this.run.window.OpenMedia(missing, false);
             }
             catch (FileNotFoundException)
             {
                 prevented = true;
             }
-            MainWindow.akh(prevented, "Missing file shell launch not prevented");
+            MainWindow.FileMenuAssert(prevented, "Missing file shell launch not prevented");
             await Task.CompletedTask;
         }
     }
 
-    private sealed partial class fa
+    private sealed partial class MediaCardChecks
     {
         public ScreenshotRecord record;
-        public ez cac;
+        public FileMenuChecks fileMenu;
         public Func<ScreenshotRecord, bool> cad;
         public Func<ScreenshotRecord, bool> cae;
         public Func<ScreenshotRecord, bool> caf;
 
-        public fa()
+        public MediaCardChecks()
         {
         }
 
-        internal Task cag()
+        internal Task VerifyCardOpensFileAsync()
         {
-            GridViewItem card = this.cac.bzy.bzt.galleryCards.Single().Item1;
-            int count = this.cac.bzy.shell.Count;
-            MainWindow.akh(this.cac.bzy.bzt.ActivateMediaCard(card, ((Grid)((ContentControl)card).Content).Children[0]), "Card not activated");
+            GridViewItem card = this.fileMenu.run.window.galleryCards.Single().Item1;
+            int count = this.fileMenu.run.shell.Count;
+            MainWindow.FileMenuAssert(this.fileMenu.run.window.ActivateMediaCard(card, ((Grid)((ContentControl)card).Content).Children[0]), "Card not activated");
             // Exactly one new shell launch is expected, through UseShellExecute, with the record's
             // own path as the file name.
-            MainWindow.akh(this.cac.bzy.shell.Count == count + 1
-                && this.cac.bzy.shell.Last().UseShellExecute
-                && this.cac.bzy.shell.Last().FileName == this.record.FilePath,
+            MainWindow.FileMenuAssert(this.fileMenu.run.shell.Count == count + 1
+                && this.fileMenu.run.shell.Last().UseShellExecute
+                && this.fileMenu.run.shell.Last().FileName == this.record.FilePath,
                 "Wrong shell launch");
             // Activating through a button inside the card must return false and add no shell
             // launch, so the count stays at the earlier value plus one.
-            MainWindow.akh(!this.cac.bzy.bzt.ActivateMediaCard(card, MainWindow.Visual(card).OfType<Button>().First()) && this.cac.bzy.shell.Count == count + 1, "Button activated external viewer");
+            MainWindow.FileMenuAssert(!this.fileMenu.run.window.ActivateMediaCard(card, MainWindow.Visual(card).OfType<Button>().First()) && this.fileMenu.run.shell.Count == count + 1, "Button activated external viewer");
             return Task.CompletedTask;
         }
 
-        internal async Task cah()
+        internal async Task VerifyContextMenuAsync()
         {
-            GridViewItem card4 = this.cac.bzy.bzt.galleryCards.Single().Item1;
+            GridViewItem card4 = this.fileMenu.run.window.galleryCards.Single().Item1;
             MenuFlyout menu2 = (MenuFlyout)card4.ContextFlyout;
             menu2.ShowAt(card4);
-            await this.cac.bzy.bzt.WaitLayoutAsync();
-            MainWindow.akh(new[] { "OpenDefaultViewer", "ShowInExplorer", "CutFile", "CopyFile", "Rename", "MoveToFolder", "MoveTrash" }
+            await this.fileMenu.run.window.WaitLayoutAsync();
+            MainWindow.FileMenuAssert(new[] { "OpenDefaultViewer", "ShowInExplorer", "CutFile", "CopyFile", "Rename", "MoveToFolder", "MoveTrash" }
                 .All(t => menu2.Items.OfType<MenuFlyoutItem>().Any(i => object.Equals(i.Tag, t))), "Missing menu action");
             // The Copy Image action must appear for screenshots and be absent for videos.
-            MainWindow.akh(menu2.Items.OfType<MenuFlyoutItem>().Any(i => object.Equals(i.Tag, "CopyImage")) == !this.record.IsVideo, "Incorrect image-only action");
-            await this.cac.bzy.bzv(this.record.IsVideo ? "video-menu" : "screenshot-menu");
+            MainWindow.FileMenuAssert(menu2.Items.OfType<MenuFlyoutItem>().Any(i => object.Equals(i.Tag, "CopyImage")) == !this.record.IsVideo, "Incorrect image-only action");
+            await this.fileMenu.run.SaveScreenshotAsync(this.record.IsVideo ? "video-menu" : "screenshot-menu");
             MainWindow.InvokeMenuItem(menu2.Items.OfType<MenuFlyoutItem>().Single(i => object.Equals(i.Tag, "ShowInExplorer")));
-            await this.cac.bzy.bzt.WaitLayoutAsync();
+            await this.fileMenu.run.window.WaitLayoutAsync();
             // Both the program and the argument are checked: with /select and the path quoted,
             // Explorer highlights this exact file even when the path contains spaces, rather than
             // only opening its folder.
-            MainWindow.akh(this.cac.bzy.shell.Last().FileName == "explorer.exe"
-                && this.cac.bzy.shell.Last().Arguments == "/select,\"" + this.record.FilePath + "\"",
+            MainWindow.FileMenuAssert(this.fileMenu.run.shell.Last().FileName == "explorer.exe"
+                && this.fileMenu.run.shell.Last().Arguments == "/select,\"" + this.record.FilePath + "\"",
                 "Explorer would not select exact file");
             menu2.Hide();
         }
 
-        internal async Task cai()
+        internal async Task VerifyFileClipboardAsync()
         {
             foreach (bool cut in new[] { false, true })
             {
-                await this.cac.bzy.bzt.CopyMediaFileAsync(this.record, cut);
+                await this.fileMenu.run.window.CopyMediaFileAsync(this.record, cut);
                 // A short pause lets the clipboard settle before it is read back, so the check
                 // sees the content just set rather than the one before.
                 await Task.Delay(150);
                 DataPackageView content = Clipboard.GetContent();
-                MainWindow.akh(content.Contains(StandardDataFormats.StorageItems),
+                MainWindow.FileMenuAssert(content.Contains(StandardDataFormats.StorageItems),
                     "Clipboard file format missing (cut=" + cut + ")");
                 IReadOnlyList<IStorageItem> items = await content.GetStorageItemsAsync();
                 // Even after a cut, the file must still exist, because cut only marks the
                 // clipboard with a Move operation and the file moves when it is pasted; the single
                 // item's path must match the record exactly.
-                MainWindow.akh(items.Count == 1
+                MainWindow.FileMenuAssert(items.Count == 1
                     && items[0].Path == this.record.FilePath
                     && content.RequestedOperation == (cut ? DataPackageOperation.Move : DataPackageOperation.Copy)
                     && File.Exists(this.record.FilePath),
                     "Invalid file clipboard or premature move (cut=" + cut + ")");
             }
-            await this.cac.bzy.bzt.CopyMediaTextAsync(this.record.FilePath);
+            await this.fileMenu.run.window.CopyMediaTextAsync(this.record.FilePath);
             await Task.Delay(150);
-            MainWindow.akh(await Clipboard.GetContent().GetTextAsync() == this.record.FilePath, "Path clipboard mismatch");
+            MainWindow.FileMenuAssert(await Clipboard.GetContent().GetTextAsync() == this.record.FilePath, "Path clipboard mismatch");
         }
 
         /// <summary>
         /// These predicates match a record only by Id, so a copy of the record with other fields
         /// changed still matches.
         /// </summary>
-        internal bool cak(ScreenshotRecord r)
+        internal bool HasRecordId(ScreenshotRecord r)
         {
             return r.Id == this.record.Id;
         }
 
-        internal bool cam(ScreenshotRecord r)
+        internal bool HasSameId(ScreenshotRecord r)
         {
             return r.Id == this.record.Id;
         }
 
-        internal bool can(ScreenshotRecord r)
+        internal bool MatchesRecordId(ScreenshotRecord r)
         {
             return r.Id == this.record.Id;
         }

@@ -29,18 +29,18 @@ public sealed partial class MainWindow
 {
     [DllImport("user32.dll")] static extern uint GetDoubleClickTime();
 
-    // Closures of DeleteFolderAsync; the state machine that uses them is MainWindow.AccountFolderHandlers.cs's cu.vl.
-    private sealed class ct { internal MainWindow brp = null!; }
-    private sealed partial class cu
+    // Closures of DeleteFolderAsync; the state machine that uses them is MainWindow.AccountFolderHandlers.cs's DeleteFolderScope.DeleteFolderStateMachine.
+    private sealed class DeleteFolderWindowScope { internal MainWindow window = null!; }
+    private sealed partial class DeleteFolderScope
     {
-        internal ct bru = null!;
+        internal DeleteFolderWindowScope windowScope = null!;
         internal ScreenshotFolder folder = null!;
-        internal partial struct vl
+        internal partial struct DeleteFolderStateMachine
         {
-            internal int fpm;
-            internal AsyncTaskMethodBuilder fpn;
-            internal cu fpo;
-            internal TaskAwaiter<ContentDialogResult> fpp;
+            internal int resumeState;
+            internal AsyncTaskMethodBuilder builder;
+            internal DeleteFolderScope scope;
+            internal TaskAwaiter<ContentDialogResult> dialogAwaiter;
         }
     }
 
@@ -50,9 +50,9 @@ public sealed partial class MainWindow
     /// </summary>
     private Task DeleteFolderAsync(ScreenshotFolder folder)
     {
-        var machine = new cu.vl { fpm = -1, fpn = AsyncTaskMethodBuilder.Create(), fpo = new cu { bru = new ct { brp = this }, folder = folder } };
-        machine.fpn.Start(ref machine);
-        return machine.fpn.Task;
+        var machine = new DeleteFolderScope.DeleteFolderStateMachine { resumeState = -1, builder = AsyncTaskMethodBuilder.Create(), scope = new DeleteFolderScope { windowScope = new DeleteFolderWindowScope { window = this }, folder = folder } };
+        machine.builder.Start(ref machine);
+        return machine.builder.Task;
     }
 
     /// <summary>

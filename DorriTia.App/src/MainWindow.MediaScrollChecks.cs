@@ -14,9 +14,9 @@ namespace DorriTia.App;
 
 public sealed partial class MainWindow : H::Window
 {
-    private sealed partial class ef
+    private sealed partial class MediaChecks
     {
-        public MainWindow bxb;
+        public MainWindow window;
         public string output;
         public string videoPath;
         public string imagePath;
@@ -25,7 +25,7 @@ public sealed partial class MainWindow : H::Window
         /// Saves a capture of the window into the run's output folder, after a short pause so the
         /// window has rendered.
         /// </summary>
-        internal async Task bxi(nint handle, string name)
+        internal async Task SaveWindowCaptureAsync(nint handle, string name)
         {
             await Task.Delay(500);
             await CaptureSelfTestWindowAsync(output, handle, name);
@@ -35,7 +35,7 @@ public sealed partial class MainWindow : H::Window
         /// Self-check for scroll stitching: three overlapping slices of one noise image must join
         /// into a single strip with no repeated or missing rows.
         /// </summary>
-        internal Task bxl()
+        internal Task ScrollingVisionAsync()
         {
             FixtureView slices = default;
             slices.source = new Bitmap(240, 500);
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : H::Window
         /// Builds the shared 320x240, 3-second clip with audio that the video checks below read
         /// from videoPath.
         /// </summary>
-        internal async Task bxm()
+        internal async Task CreateVideoFixtureAsync()
         {
             await MediaTools.RunAsync(
                 "ffmpeg",
@@ -140,7 +140,7 @@ public sealed partial class MainWindow : H::Window
         /// Exports an edited project built from two clips of the fixture. It checks output size and
         /// length, that the source file is untouched, and that the redaction is drawn.
         /// </summary>
-        internal async Task bxn()
+        internal async Task EditVideoAsync()
         {
             string path = Path.Combine(output, "video-edited.mp4");
             DorriTia.Core.VideoProject project =
@@ -200,7 +200,7 @@ public sealed partial class MainWindow : H::Window
         /// Each non-MP4 target must yield a file larger than 100 bytes. Mute is set, yet .wav and
         /// .mp3 are still expected to be written.
         /// </summary>
-        internal async Task bxo()
+        internal async Task ExportVideoFormatsAsync()
         {
             DorriTia.Core.VideoProject project =
                 new DorriTia.Core.VideoProject
@@ -230,7 +230,7 @@ public sealed partial class MainWindow : H::Window
         /// Covers two export refusals: a cancelled export must leave an existing destination as it
         /// was, and exporting over the source must be rejected.
         /// </summary>
-        internal async Task bxp()
+        internal async Task VideoExportFailureAsync()
         {
             DorriTia.Core.VideoProject project =
                 new DorriTia.Core.VideoProject
@@ -279,7 +279,7 @@ public sealed partial class MainWindow : H::Window
         /// Drives the image editor through its own toolbar. A crop, then undo and redo, then
         /// save-copy, checking the image width after each step.
         /// </summary>
-        internal async Task bxq()
+        internal async Task ImageWindowUiAsync()
         {
             var saved = new TaskCompletionSource<string>();
             var editor = new DorriTia.App.ImageEditor(
@@ -311,7 +311,7 @@ public sealed partial class MainWindow : H::Window
                 // Buttons are found by their localized text, so the lookup uses the same localizer
                 // table the editor shows.
                 toolbar.Items.OfType<ToolStripButton>()
-                    .First(b => b.Text == bxb.l["Undo"]).PerformClick();
+                    .First(b => b.Text == window.l["Undo"]).PerformClick();
 
                 // After undo, the width must be back to 480, the width before the crop. After redo
                 // it must be 200, the crop width.
@@ -319,15 +319,15 @@ public sealed partial class MainWindow : H::Window
                 { Require(afterUndo.Width == 480, "Undo failed"); }
 
                 toolbar.Items.OfType<ToolStripButton>()
-                    .First(b => b.Text == bxb.l["Redo"]).PerformClick();
+                    .First(b => b.Text == window.l["Redo"]).PerformClick();
 
                 using (Bitmap afterRedo = editor.DiagnosticImage())
                 { Require(afterRedo.Width == 200, "Redo failed"); }
 
-                await bxi(editor.Handle, "image-editor");
+                await SaveWindowCaptureAsync(editor.Handle, "image-editor");
 
                 toolbar.Items.OfType<ToolStripButton>()
-                    .First(b => b.Text == bxb.l["SaveCopy"]).PerformClick();
+                    .First(b => b.Text == window.l["SaveCopy"]).PerformClick();
 
                 using Bitmap savedImage = new Bitmap(await saved.Task.WaitAsync(TimeSpan.FromSeconds(10)));
                 Require(
@@ -343,7 +343,7 @@ public sealed partial class MainWindow : H::Window
         /// Opens the video editor on the fixture and presses save-copy through UI Automation. The
         /// result must keep nearly the whole 3-second clip.
         /// </summary>
-        internal async Task bxu()
+        internal async Task VideoWindowUiAsync()
         {
             var saved = new TaskCompletionSource<string>();
             var source = videoPath;
@@ -363,7 +363,7 @@ public sealed partial class MainWindow : H::Window
             try
             {
                 await editor.DiagnosticReady();
-                await bxi(WinRT.Interop.WindowNative.GetWindowHandle(editor), "video-editor");
+                await SaveWindowCaptureAsync(WinRT.Interop.WindowNative.GetWindowHandle(editor), "video-editor");
 
                 ((Microsoft.UI.Xaml.Automation.Provider.IInvokeProvider)
                     new Microsoft.UI.Xaml.Automation.Peers.ButtonAutomationPeer(
@@ -394,58 +394,58 @@ public sealed partial class MainWindow : H::Window
             }
         }
 
-        internal async Task bxx()
+        internal async Task VideoLibraryUiAsync()
         {
             // Imports the fixture so the Videos filter has at least one card to show.
-            await bxb.ImportFilesAsync([videoPath]);
+            await window.ImportFilesAsync([videoPath]);
 
-            bxb.Navigate("Videos");
+            window.Navigate("Videos");
             await Task.Delay(500);
 
             // Count > 0 is required as well, since All is true on an empty list.
             Require(
-                bxb.galleryCards.Count > 0 &&
-                bxb.galleryCards.All(
+                window.galleryCards.Count > 0 &&
+                window.galleryCards.All(
                     c => ((DorriTia.Core.ScreenshotRecord)c.Item1.Tag).IsVideo),
                 "Videos filter includes an image");
 
-            await bxi(bxb.hwnd, "video-library");
+            await SaveWindowCaptureAsync(window.hwnd, "video-library");
 
-            bxb.page = "Settings";
+            window.page = "Settings";
             // Settings pages edit a cloned draft, so switching tabs here does not change
-            // bxb.settings.
-            bxb.settingsDraft = MainWindow.Clone(bxb.settings);
+            // window.settings.
+            window.settingsDraft = MainWindow.Clone(window.settings);
 
             foreach (string tab in new string[] { "RecordingSettings", "ScrollingSettings" })
             {
-                bxb.settingsTab = tab;
+                window.settingsTab = tab;
                 // Rebuilds the shell for each tab, then waits before the snapshot.
-                bxb.BuildShell();
+                window.BuildShell();
                 await Task.Delay(400);
-                await bxi(bxb.hwnd, "settings-" + tab);
+                await SaveWindowCaptureAsync(window.hwnd, "settings-" + tab);
             }
         }
     }
 
-    private sealed partial class eg
+    private sealed partial class FixtureWindowChecks
     {
         /// <summary>The scroll dialog of the automatic scroll check and the target it scrolls.</summary>
-        private sealed class em
+        private sealed class NativeScrollState
         {
             public ScrollTarget? target;
             public ScrollCaptureDialog dialog;
 
             /// <summary>Waits until the dialog has finished its current capture work.</summary>
-            internal Task byl() => WaitForUiAsync(() => !dialog.DiagnosticBusy, 30_000);
+            internal Task WaitUntilIdleAsync() => WaitForUiAsync(() => !dialog.DiagnosticBusy, 30_000);
 
-            internal double bym() => target!.Pattern.Current.VerticalScrollPercent;
+            internal double ReadScrollPercent() => target!.Pattern.Current.VerticalScrollPercent;
         }
 
         public nint fixtureHandle;
 
         public Microsoft.UI.Xaml.Controls.StackPanel? scrollContent;
 
-        public ef bxy;
+        public MediaChecks media;
 
         public Func<string> describeTree;
 
@@ -454,16 +454,16 @@ public sealed partial class MainWindow : H::Window
         /// setting its scroll percent moves the content. The original position is restored at the
         /// end.
         /// </summary>
-        internal async Task bya()
+        internal async Task ScrollingNativeAsync()
         {
             // 5 is SW_SHOW. The window must be visible and in front for UI Automation to find it.
             Native.ShowWindow(fixtureHandle, 5);
             Native.SetForegroundWindow(fixtureHandle);
             await Task.Delay(400);
-            await bxy.bxi(fixtureHandle, "scroll-fixture");
+            await media.SaveWindowCaptureAsync(fixtureHandle, "scroll-fixture");
 
             File.WriteAllText(
-                Path.Combine(bxy.output, "fixture-state.txt"),
+                Path.Combine(media.output, "fixture-state.txt"),
                 $"visible={Native.IsWindowVisible(fixtureHandle)} iconic={Native.IsIconic(fixtureHandle)} bounds={Native.Bounds(fixtureHandle)} foreground={Native.GetForegroundWindow()} fixture={fixtureHandle}");
 
             Require(Native.IsWindowVisible(fixtureHandle), "Fixture hidden");
@@ -494,7 +494,7 @@ public sealed partial class MainWindow : H::Window
                     }));
 
                 File.WriteAllText(
-                    Path.Combine(bxy.output, "scroll-uia.txt"),
+                    Path.Combine(media.output, "scroll-uia.txt"),
                     uiaDiagnostic);
             }
 
@@ -529,9 +529,9 @@ public sealed partial class MainWindow : H::Window
         /// result taller than 1.5 times the area, and the scroll position restored within 1
         /// percent.
         /// </summary>
-        internal async Task byc()
+        internal async Task ScrollingDialogAsync()
         {
-            em nativeScroll = new em();
+            NativeScrollState nativeScroll = new NativeScrollState();
             ScrollTarget? scrollTarget = await ScrollingCapture.FindAsync(
                 fixtureHandle,
                 Native.Bounds(fixtureHandle));
@@ -546,7 +546,7 @@ public sealed partial class MainWindow : H::Window
             area.Width -= 24;
 
             DorriTia.Core.AppSettings nativeSettings = MainWindow.Clone(
-                bxy.bxb.settings);
+                media.window.settings);
             // The limits apply to a clone, so the app's own settings are left unchanged.
             nativeSettings.Scrolling.MaxFrames = 8;
             nativeSettings.Scrolling.DelayMilliseconds = 200;
@@ -564,9 +564,9 @@ public sealed partial class MainWindow : H::Window
                 try
                 {
                     await Task.Delay(300);
-                    await nativeScroll.byl();
+                    await nativeScroll.WaitUntilIdleAsync();
 
-                    await bxy.bxi(
+                    await media.SaveWindowCaptureAsync(
                         nativeScroll.dialog.Handle,
                         "scroll-controls");
 
@@ -576,10 +576,10 @@ public sealed partial class MainWindow : H::Window
 
                     buttons.Controls
                         .OfType<Button>()
-                        .Single(b => b.Text == bxy.bxb.l["ScrollAutomatic"])
+                        .Single(b => b.Text == media.window.l["ScrollAutomatic"])
                         .PerformClick();
 
-                    await nativeScroll.byl();
+                    await nativeScroll.WaitUntilIdleAsync();
 
                     Require(
                         nativeScroll.dialog.DiagnosticFrameCount >= 3,
@@ -587,11 +587,11 @@ public sealed partial class MainWindow : H::Window
 
                     buttons.Controls
                         .OfType<Button>()
-                        .Single(b => b.Text == bxy.bxb.l["Save"])
+                        .Single(b => b.Text == media.window.l["Save"])
                         .PerformClick();
 
                     await Task.Delay(300);
-                    await nativeScroll.byl();
+                    await nativeScroll.WaitUntilIdleAsync();
 
                     Require(
                         nativeScroll.dialog.Output is not null &&
@@ -601,7 +601,7 @@ public sealed partial class MainWindow : H::Window
 
                     nativeScroll.dialog.Output.Save(
                         Path.Combine(
-                            bxy.output,
+                            media.output,
                             "scroll-native-result.png"));
 
                     // The dialog output is disposed here after saving, since nothing else in this
@@ -609,7 +609,7 @@ public sealed partial class MainWindow : H::Window
                     nativeScroll.dialog.Output.Dispose();
 
                     double afterScrollSave = await Task.Run<double>(
-                        nativeScroll.bym);
+                        nativeScroll.ReadScrollPercent);
 
                     Require(
                         Math.Abs(
@@ -628,7 +628,7 @@ public sealed partial class MainWindow : H::Window
         /// Records a fixed 320x240 region of the fixture window, and checks that a region far off
         /// screen is refused.
         /// </summary>
-        internal async Task bye()
+        internal async Task RecordFixedRegionAsync()
         {
             Rectangle windowBounds = Native.Bounds(fixtureHandle);
 
@@ -642,7 +642,7 @@ public sealed partial class MainWindow : H::Window
             using (recorder)
             {
                 string path = Path.Combine(
-                    bxy.output,
+                    media.output,
                     "recorded-region.mp4");
 
                 Native.ShowWindow(fixtureHandle, 5);
@@ -695,7 +695,7 @@ public sealed partial class MainWindow : H::Window
                         // InvalidOperationException.
                         await invalidRecorder.StartAsync(
                             Path.Combine(
-                                bxy.output,
+                                media.output,
                                 "invalid.mp4"),
                             IntPtr.Zero,
                             new Rectangle(

@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window
 {
     private static void Must(bool value, string message) => Require(value, message);
     private static void AiAssert(bool value, string message) => Require(value, message);
-    private static void akh(bool value, string message) => Require(value, message);
+    private static void FileMenuAssert(bool value, string message) => Require(value, message);
     private static Task Until(Func<bool> condition, int timeout) => WaitForRecordingAsync(condition, timeout);
     private static Task WaitForAsync(Func<bool> condition, int timeout) => WaitForRecordingAsync(condition, timeout);
     private Task Settle() => WaitLayoutAsync();
@@ -163,13 +163,13 @@ public sealed partial class MainWindow : Window
         await RunSelfTestStep(results, "Image transforms: crop, rotate, resize and pixelate", () => VerifyImageTransforms(png, output));
         await RunSelfTestStep(results, "Image and video editing: opacity, icons, styles and captions", () => RunDiagnosticsAsync(output));
         await RunSelfTestStep(results, "Library of 100,000 items seeded", () => SeedScaleLibraryAsync(png));
-        var scale = new dm { owner = this, output = output, results = results };
+        var scale = new ScaleLibraryChecks { owner = this, output = output, results = results };
         await scale.RunTestAsync("100k library shows one bounded page of screenshots", scale.LibraryCheckAsync);
-        await scale.RunTestAsync("Next page replaces every card", scale.SecondCheckAsync);
+        await scale.RunTestAsync("Next page replaces every card", scale.NextPageCheckAsync);
         await scale.RunTestAsync("URL search finds one record and keeps its exact URL", scale.UrlSearchCheckAsync);
-        await scale.RunTestAsync("Videos, favorites and folder pages stay bounded", scale.FourthCheckAsync);
-        await scale.RunTestAsync("An older slow search never replaces a newer one", scale.FifthCheckAsync);
-        await scale.RunTestAsync("Oldest and title sorting cover the whole library", scale.SixthCheckAsync);
+        await scale.RunTestAsync("Videos, favorites and folder pages stay bounded", scale.FilteredPagesCheckAsync);
+        await scale.RunTestAsync("An older slow search never replaces a newer one", scale.SearchRaceCheckAsync);
+        await scale.RunTestAsync("Oldest and title sorting cover the whole library", scale.SortingCheckAsync);
     });
 
     /// <summary>

@@ -24,7 +24,7 @@ using Windows.Storage.Pickers;
 namespace DorriTia.App;
 
 public sealed partial class MainWindow : Window {
-    private async Task V02Visual(string mode) {
+    private async Task VerifyThemeSavedAsync(string mode) {
         page = "Settings"; settingsTab = "General"; settingsDraft = Clone(settings); BuildShell(); await Task.Delay(150);
         ComboBox themeBox = Descendants(root).OfType<ComboBox>().Single(c => AutomationProperties.GetName(c) == l["Theme"]);
         // The array order must match the combo box item order. A mode outside these three yields
