@@ -121,8 +121,6 @@ public sealed partial class MainWindow
                     }
                 }
             });
-            WriteResults();
-            return;
         }
         if (mode == "SaveThemeLoad")
         {
@@ -152,8 +150,6 @@ public sealed partial class MainWindow
                 await Task.Delay(700);
                 Expect(settings.Theme == "Dark" && Ui.Dark && root.ActualTheme == ElementTheme.Dark, "Theme lost on restart");
             });
-            WriteResults();
-            return;
         }
         if (mode == "AccountSwitch")
         {
@@ -199,8 +195,6 @@ public sealed partial class MainWindow
                 }
                 Expect(Ui.Dark && settings.Theme == "Dark", "Original account lost dark preference");
             });
-            WriteResults();
-            return;
         }
         if (mode == "Editor")
         {
@@ -233,8 +227,6 @@ public sealed partial class MainWindow
                     editor.Close();
                 }
             });
-            WriteResults();
-            return;
         }
         if (mode == "Recording")
         {
@@ -262,8 +254,6 @@ public sealed partial class MainWindow
                     controls.Finish();
                 }
             });
-            WriteResults();
-            return;
         }
         if (mode == "Tray")
         {
@@ -282,8 +272,6 @@ public sealed partial class MainWindow
                 Expect(img.GetPixel(15, 15).R < 100, "Tray background is light");
                 return Task.CompletedTask;
             });
-            WriteResults();
-            return;
         }
         if (mode == "TrayIcon")
         {
@@ -312,15 +300,9 @@ public sealed partial class MainWindow
             }
             await FinishStartupTrayAsync();
             await RestoreTaskbarOptionAsync();
-            WriteResults();
-            return;
         }
-        WriteResults();
-
-        void WriteResults()
-        {
-            var json = JsonSerializer.Serialize(results);
-            File.WriteAllText(Path.Combine(output, "results-" + mode + ".json"), json);
-        }
+        // The modes exclude one another, so whichever branch ran, the results are written here once.
+        var json = JsonSerializer.Serialize(results);
+        File.WriteAllText(Path.Combine(output, "results-" + mode + ".json"), json);
     }
 }
