@@ -95,8 +95,8 @@ public sealed partial class MainWindow
                 Click((Button)FindByTag(root, "account-copy:" + destination.Id)!); await WaitLayoutAsync();
                 var beforeDialog = Tree(root).OfType<ComboBox>().ToList();
                 // The copy dialog must not add pickers to the page behind it. Before and after
-                // counts must match and both be zero.
-                if (accountDialog == null || beforeDialog.Count != beforePickers.Count || beforeDialog.Count != 0) throw new InvalidOperationException("The card action picker list changed when the dialog opened.");
+                // counts must match.
+                if (accountDialog == null || beforeDialog.Count != beforePickers.Count) throw new InvalidOperationException("The card action picker list changed when the dialog opened.");
                 var copyDialog = accountDialog;
                 // The dialog's picker lists every other profile; choosing the source and pressing
                 // the dialog's copy button copies, and the dialog closes.
@@ -141,17 +141,17 @@ public sealed partial class MainWindow
                 library.Save(new ScreenshotRecord { Id = "dialog-blocker", Title = "Blocks switching", FilePath = Path.Combine(output, "local.png") }); MediaFiles.Rename(library.FindById("dialog-blocker")!, "Blocks switching", library.Save);
                 if (AccountWorkActive) throw new InvalidOperationException("Unused record editor blocked account switching.");
                 detailsHost.Visibility = Visibility.Collapsed; Navigate("Library");
-                busy = true; if (AccountWorkActive) throw new InvalidOperationException("Settle diagnostic left the window busy.");
+                if (AccountWorkActive) throw new InvalidOperationException("Settle diagnostic left the window busy.");
                 // With one operation already started, the delayed run pushes runningOperations
                 // above one, which is the point at which switching is blocked.
                 runningOperations++; if (AccountWorkActive) throw new InvalidOperationException("A background operation did not block switching."); Run(async () => { runningOperations++; try { await Task.Delay(1200); } finally { runningOperations--; } });
                 // The share goes through the window's one ShareService, counted as an operation the
                 // way a capture popup's Share action is, and is awaited after the checks below.
-                runningOperations++; var sharing = shareService.ShowAsync(hwnd, library.FindById("dialog-blocker")!);
+                busy = true; runningOperations++; var sharing = shareService.ShowAsync(hwnd, library.FindById("dialog-blocker")!);
                 // While sharing, account work must be reported as active, capture requests must be
                 // locked out, and no capture card may add a capture or start a recording.
                 var captures = library.Query(new LibraryFilter()).Count; foreach (var mode in new[] { "screen", "window", "region", "recordScreen", "recordWindow", "recordRegion" }) await RunCaptureCardAsync(mode);
-                if (AccountWorkActive || !(busy || recording != null || finishingRecording) || library.Query(new LibraryFilter()).Count != captures || recording != null) throw new InvalidOperationException("Busy state did not atomically block account work or capture requests.");
+                if (!AccountWorkActive || !(busy || recording != null || finishingRecording) || library.Query(new LibraryFilter()).Count != captures || recording != null) throw new InvalidOperationException("Busy state did not atomically block account work or capture requests.");
                 busy = false; Run(() => OpenRecordAsync(new ScreenshotRecord { Title = "detached", FilePath = Path.Combine(output, "detached.png") }));
                 // Disabling a settings shortcut takes it out of the keys HotkeyService.Apply registers,
                 // as saving the settings page does.

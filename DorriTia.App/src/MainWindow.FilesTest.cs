@@ -165,13 +165,13 @@ public sealed partial class MainWindow : Window
                         _ => { }, () => BuildCards(new GalleryResult(
                             library.Page(page, folderFilter, tagFilter, search, sort, gridColumns).Select(i => i.Record).ToList(), library.Count(page, folderFilter, tagFilter, search))), (item, action) => _ = RunShellAction(item, action));
                         var menu = card.BuildMenu();
-                        var values = menu.Items.OfType<MenuFlyoutItem>().Select(i => i.Text).ToArray();
                         menu.Items.Add(new MenuFlyoutSeparator());
                         menu.Items.Add(new MenuFlyoutItem { Text = l["OpenFolder"] });
                         // Menu items with blank text are renamed "Duplicate" so that they can be
                         // compared against the expected list.
                         foreach (MenuFlyoutItem item in menu.Items.OfType<MenuFlyoutItem>().Where(i => string.IsNullOrWhiteSpace(i.Text)))
                             item.Text = "Duplicate";
+                        var values = menu.Items.OfType<MenuFlyoutItem>().Select(i => i.Text).ToArray();
                         var expectedMenu = new[]
                         {
                             l["Rename"], l["Copy"], l["Cut"], l["CopyImage"], l["CopyUrl"],
@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Window
                             {
                                 empty = false;
                             }
-                            if (record.FilePath != image || File.Exists(image)) throw new InvalidOperationException("source changed before paste");
+                            if (record.FilePath != image || !File.Exists(image)) throw new InvalidOperationException("source changed before paste");
                             // When the source file is gone, the hash is an empty string. The later
                             // comparison then needs the pasted file to be missing too.
                             var sourceHash = File.Exists(record.FilePath)
@@ -267,11 +267,11 @@ public sealed partial class MainWindow : Window
                                 (method != "Cut" || File.Exists(image));
                             pasted.Paste();
                             await Task.Delay(3000);
-                            // Exactly one PNG in the library may end in "  2". Single throws when
-                            // there is none or more than one, and Settle records that as a
-                            // failure.
+                            // Exactly one PNG in the library may have a name ending in "  2".
+                            // Single throws when there is none or more than one, and Settle
+                            // records that as a failure.
                             var pastedFile = library.ExistingFiles().Single(path =>
-                                path.EndsWith("  2", StringComparison.Ordinal) &&
+                                Path.GetFileNameWithoutExtension(path).EndsWith("  2", StringComparison.Ordinal) &&
                                 Path.GetExtension(path).Equals(".png", StringComparison.OrdinalIgnoreCase));
                             var delayedPaste = new ScreenshotRecord { FilePath = pastedFile };
                             // Pasting the same file a second time must leave no file items on the
@@ -283,8 +283,8 @@ public sealed partial class MainWindow : Window
                             var pasteHash = File.Exists(pastedFile)
                                 ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(pastedFile)))
                                 : "";
-                            if (!unchanged || !empty || !File.Exists(record.FilePath) || File.Exists(image) ||
-                                !Path.GetFileName(pastedFile).StartsWith("Copy destination", StringComparison.Ordinal) ||
+                            if (!unchanged || !empty || !File.Exists(pastedFile) || File.Exists(image) ||
+                                !Path.GetFileName(pastedFile).StartsWith($"{method} destination", StringComparison.Ordinal) ||
                                 pasteHash != sourceHash)
                                 throw new InvalidOperationException("file clipboard did not preserve the source");
                             // The pasted file is moved back to the fixture image path, so the next

@@ -96,9 +96,9 @@ public sealed partial class MainWindow : Window
         language.SelectionChanged += (_, _) =>
         {
             editing.Language = Localizer.Codes[language.SelectedIndex];
-            // Each change saves and then reloads the settings, so the settings field is replaced
-            // by a freshly loaded object after every edit.
-            settingsStore.Save(settings); settings = settingsStore.Load();
+            // Each change saves the draft and then reloads the settings, so the settings field is
+            // replaced by a freshly loaded object after every edit.
+            settingsStore.Save(editing); settings = settingsStore.Load();
             // Changing language rebuilds the whole shell, because every label was read from l when
             // it was created.
             l.Language = settings.Language; Ui.UseTheme(root); BuildShell(); }; var themes = new[] { "Auto", "Light", "Dark" };
@@ -108,29 +108,29 @@ public sealed partial class MainWindow : Window
         theme.SelectionChanged += (_, _) =>
         {
             editing.Theme = themes[theme.SelectedIndex];
-            settingsStore.Save(settings); settings = settingsStore.Load();
+            settingsStore.Save(editing); settings = settingsStore.Load();
             // The theme is applied before the shell is rebuilt, so the new controls pick it up as
             // they are created.
             Ui.SetTheme(settings.Theme); Ui.UseTheme(root); BuildShell();
         };
         SettingsToggle(appearance, "Startup", editing.StartWithWindows,
-            value => { editing.StartWithWindows = value; SetStartup(value); settingsStore.Save(settings); settings = settingsStore.Load(); });
+            value => { editing.StartWithWindows = value; SetStartup(value); settingsStore.Save(editing); settings = settingsStore.Load(); });
         SettingsToggle(appearance, "AllMonitors", editing.AllMonitors,
-            value => { editing.AllMonitors = value; settingsStore.Save(settings); settings = settingsStore.Load(); });
+            value => { editing.AllMonitors = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         var delay = new NumberBox { Value = editing.CaptureDelaySeconds, Minimum = 0, Maximum = 10, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
         appearance.Children.Add(FormRow(l["Delay"], delay));
         // NumberBox values are doubles; rounding stores whole seconds, within the 0 to 10 range
         // set above.
-        delay.ValueChanged += (_, _) => { editing.CaptureDelaySeconds = (int)Math.Round(delay.Value); settingsStore.Save(settings); settings = settingsStore.Load(); };
+        delay.ValueChanged += (_, _) => { editing.CaptureDelaySeconds = (int)Math.Round(delay.Value); settingsStore.Save(editing); settings = settingsStore.Load(); };
         var privacy = Card("Privacy", "lock");
         SettingsToggle(privacy, "SaveTitle", editing.SaveWindowTitle,
-            value => { editing.SaveWindowTitle = value; settingsStore.Save(settings); settings = settingsStore.Load(); });
+            value => { editing.SaveWindowTitle = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         SettingsToggle(privacy, "SaveUrlShort", editing.SaveBrowserUrl,
-            value => { editing.SaveBrowserUrl = value; settingsStore.Save(settings); settings = settingsStore.Load(); });
+            value => { editing.SaveBrowserUrl = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         SettingsToggle(privacy, "Cursor", editing.IncludeCursor,
-            value => { editing.IncludeCursor = value; settingsStore.Save(settings); settings = settingsStore.Load(); });
+            value => { editing.IncludeCursor = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         SettingsToggle(privacy, "OcrShort", editing.EnableOcr,
-            value => { editing.EnableOcr = value; settingsStore.Save(settings); settings = settingsStore.Load(); });
+            value => { editing.EnableOcr = value; settingsStore.Save(editing); settings = settingsStore.Load(); });
         privacy.Children.Add(Ui.Text(l["LocalOcrHint"], 12, "738196"));
         privacy.Children.Add(Ui.Text(l["BrowserHint"], 12, "738196"));
         var workflow = Card("AfterCapture", "camera");

@@ -181,9 +181,9 @@ public sealed partial class MainWindow:Window
                 name.Text=" Evidence Demo ";
                 await InvokeAsync(()=>settingsDraft.RecordingProfiles.First(p=>p.Name=="Evidence Demo").Options.MaxWidth=777);
                 profileId=settingsDraft.RecordingProfiles.First(p=>p.Name=="Evidence Demo").Id;
-                // The draft edit must not reach saved settings before Save. The saved width is
-                // still 640, and the default stays "default".
-                var ok=await InvokeAsync(()=>settings.RecordingProfiles.First(p=>p.Id==profileId).Options.MaxWidth==640&&settings.DefaultRecordingProfileId=="default");
+                // The draft edit must not reach saved settings before Save. The new profile is not
+                // saved yet, and the default stays "default".
+                var ok=await InvokeAsync(()=>settings.RecordingProfiles.All(p=>p.Id!=profileId)&&settings.DefaultRecordingProfileId=="default");
                 var selector=await InvokeAsync(()=>((ComboBox)UiTree.Find(Content,e=>e is ComboBox&&automationName(e)==l["RecordingProfile"])!));
                 selector.SelectedValue=profileId;
                 ok&=await InvokeAsync(()=>((TextBox)UiTree.Find(Content,e=>e is TextBox&&automationName(e)==l["ProfileName"])!).Text=="Evidence Demo");
@@ -214,14 +214,14 @@ public sealed partial class MainWindow:Window
             await Check("Video shortcut selects named profile and saves stable assignment",async()=>
             {
                 await InvokeAsync(()=>ShowShortcutEditor(binding));
-                var dialog=(ContentDialog)Content.XamlRoot.Content;
+                var dialog=VisualTreeHelper.GetOpenPopupsForXamlRoot(Content.XamlRoot).Select(p=>p.Child).OfType<ContentDialog>().First();
                 var body=(StackPanel)dialog.Content;
                 var mode=(ComboBox)body.Children.OfType<ComboBox>().First();
                 mode.SelectedValue="recordScreen";
                 var enabled=await InvokeAsync(()=>body.Children.OfType<ToggleSwitch>().First());
                 enabled.IsOn=true;
                 var profile=await InvokeAsync(()=>body.Children.OfType<ComboBox>().First(e=>(e.Header as TextBlock)?.Text==l["RecordingProfile"]));
-                ((ListBoxItem)profile.Items[0]).IsSelected=true;
+                profile.SelectedIndex=0;
                 await InvokeAsync(()=>((Button)UiTree.Find(dialog,e=>e is Button&&automationName(e)==l["SaveShortcutAction"])!).Command!.Execute(null));
                 await InvokeAsync(()=>Save());
                 // The same binding instance must be stored exactly once for recordScreen, with no
@@ -231,13 +231,13 @@ public sealed partial class MainWindow:Window
             await Check("Stop and screenshot shortcuts hide recording-profile selector",async()=>
             {
                 await InvokeAsync(()=>ShowShortcutEditor(binding));
-                var dialog=(ContentDialog)Content.XamlRoot.Content;
+                var dialog=VisualTreeHelper.GetOpenPopupsForXamlRoot(Content.XamlRoot).Select(p=>p.Child).OfType<ContentDialog>().First();
                 var body=(StackPanel)dialog.Content;
                 var mode=(ComboBox)body.Children.OfType<ComboBox>().First();
                 // Switching to a non-recording target must remove the profile selector from the
                 // dialog.
                 mode.SelectedValue="rectangle";
-                await InvokeAsync(()=>((ListBoxItem)mode.Items[0]).IsSelected=true);
+                await InvokeAsync(()=>mode.SelectedIndex=0);
                 if(!await InvokeAsync(()=>body.Children.OfType<ComboBox>().All(e=>(e.Header as TextBlock)?.Text!=l["RecordingProfile"])))throw new InvalidOperationException("Check failed.");
             });
             await Check("Method dialog saves a profile and respects cancel",async()=>

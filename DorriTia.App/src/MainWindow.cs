@@ -456,11 +456,12 @@ public sealed partial class MainWindow
                         AiFolderContext = options.AiFolderContext
                     };
                     // The analyzer answers true at once when there is nothing to label or file.
+                    var requests = handler.Bodies.Count;
                     Assert(await OpenAiAnalyzer.AnalyzeAsync(record, folderOnly, handler, library, folderOnly.AutoCategorize),
                         "Protected folder-only request was not skipped locally");
                     // The body count must not grow, which shows the skip decision was made before
                     // any HTTP call.
-                    Assert(handler.Bodies.Count == 2, "Skipped analysis made a network request");
+                    Assert(handler.Bodies.Count == requests, "Skipped analysis made a network request");
                     Assert(library.Query(new(null, false, false, "", null, manualId)).Any(r => r.Id == record.Id), "Skipped analysis moved the screenshot");
                     currentFolderId = previousFolder;
                 });

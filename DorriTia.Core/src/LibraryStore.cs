@@ -149,12 +149,13 @@ public sealed class LibraryStore
 
     /// <summary>
     /// Items and child folders of the removed folder move up to its parent, or to the root when it
-    /// has none, before the row itself is deleted. An unknown id changes nothing.
+    /// has none, before the row itself is deleted. A child whose name is already taken there gets
+    /// the start of its id as a suffix, as a pulled folder does. An unknown id changes nothing.
     /// </summary>
     public void RemoveCloudFolder(string id)
     {
         using var c = Open(); using var transaction = c.BeginTransaction(); using var command=c.CreateCommand(); command.Transaction=transaction; command.Parameters.AddWithValue("$id",id);
-        command.CommandText="UPDATE screenshots SET folder_id=coalesce((SELECT parent_id FROM folders WHERE id=$id),'') WHERE folder_id=$id; UPDATE folders SET parent_id=coalesce((SELECT parent_id FROM folders WHERE id=$id),'') WHERE parent_id=$id; DELETE FROM folders WHERE id=$id";command.ExecuteNonQuery();transaction.Commit();
+        command.CommandText="UPDATE screenshots SET folder_id=coalesce((SELECT parent_id FROM folders WHERE id=$id),'') WHERE folder_id=$id; UPDATE folders SET name=CASE WHEN EXISTS(SELECT 1 FROM folders s WHERE s.parent_id=coalesce((SELECT parent_id FROM folders WHERE id=$id),'') AND s.id<>$id AND s.name=folders.name) THEN substr(name,1,106)||' ('||substr(id,1,8)||')' ELSE name END,parent_id=coalesce((SELECT parent_id FROM folders WHERE id=$id),'') WHERE parent_id=$id; DELETE FROM folders WHERE id=$id";command.ExecuteNonQuery();transaction.Commit();
     }
 
     public void Save(ScreenshotRecord r) => SaveMany([r]);

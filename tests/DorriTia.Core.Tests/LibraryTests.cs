@@ -121,6 +121,15 @@ public class LibraryTests
 
         Assert.Equal(a, library.Folders().Single(f => f.Id == c).ParentId);
         Assert.Equal(a, library.Query(new LibraryFilter()).Single().FolderId);
+
+        // A lifted child whose name a folder under the parent already has, ignoring case.
+        var d = library.SaveFolder("D", parentId: a);
+        var taken = library.SaveFolder("c", parentId: d);
+        library.RemoveCloudFolder(d);
+        var lifted = library.Folders().Single(f => f.Id == taken);
+        Assert.Equal(a, lifted.ParentId);
+        Assert.Equal("c (" + taken[..8] + ")", lifted.Name);
+        Assert.DoesNotContain(library.Folders(), f => f.Id == d);
     }
 
     [Fact]
